@@ -1,0 +1,12 @@
+using System;
+
+namespace galnevex.Integrations.Fenlara
+{
+    public class Config
+    {
+        static Config() { }
+
+        public static bool AddHeadersToCSV { get; set; }
+        public static Func<System.Data.DataTable, string, System.Data.DataTable> DataTransformer { get; set; }
+    }
+}

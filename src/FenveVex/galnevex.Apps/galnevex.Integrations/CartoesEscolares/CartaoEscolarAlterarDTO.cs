@@ -1,0 +1,23 @@
+using MilaLia.Core.Card;
+using MilaLia.Core.Card.Card_GESCARD;
+using MilaLia.Core.Card.Card_PAYMENTS;
+using MilaLia.Core.Card.Card_STUDENTCARD;
+using MilaLia.Core.Shared;
+
+namespace galnevex.Integrations.CartoesEscolares
+{
+    public class CartaoEscolarDadosEE
+    {
+        public string Nome { get; set; }
+        public string Email { get; set; }
+        public string Tlf { get; set; }
+        public string DocIdent { get; set; }
+        public int IdTipoDocIdent { get; set; }
+        public int Tipo { get; set; }
+        public int IdCodPostal { get; set; }
+        public int IdDistrito { get; set; }
+        public int IdConcelho { get; set; }
+        public int IdFreguesia { get; set; }
+        public string Residencia { get; set; }
+    }
+}

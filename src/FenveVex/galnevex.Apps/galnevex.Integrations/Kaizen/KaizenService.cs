@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using InovarDal.Utils;
+using MilaLia.Core;
+using MilaLia.Core.Shared;
+using InovarServices;
+using InovarServices.GLOBAL_;
+using InovarServices.EnsinoBasico;
+using InovarServices.DALDTOs;
+using MilaLia.Core.ViewModel;
+
+namespace galnevex.Integrations.Kaizen
+{
+    public class KaizenService
+    {
+        private const string Versao = "v1";
+        static string BuildKey(int anoLetivo)
+        {
+            return $"Kaizen#{anoLetivo}#{Versao}" +
+                $"#v13";
+        }
+        static string BuildOldKey(int anoLetivo)
+        {
+            return $"Kaizen#{anoLetivo}";
+        }
+
+        private static void DeleteOldFiles(int anoLetivo)
+        {
+            try
+            {
+                var sql = @"DELETE from Ficheiros Where ID <> @key AND ID Like @oldKey AND nome ='Kaizen'";
+                var p2 = SQL.Parameter<string>("key", BuildKey(anoLetivo));
+                var p1 = SQL.Parameter<string>("oldKey", BuildOldKey(anoLetivo) + "%");
+
+                SQL.X(MilaLia.Core.Shared.BdItem.RepositorioFicheiros, sql, p2, p1);
+            }
+            catch { }
+        }
+
+        public static byte[] GetFile(int anoLetivo)
+        {
+            var t = KaizenPermissao.GetConfig("", "");
+            if (!t.Ativo) return null;
+            if (string.IsNullOrWhiteSpace(t.FilePwd)) return null;
+
+
+            var file = FilesService.GetFile(BuildKey(anoLetivo));
+
+            if (string.IsNullOrEmpty(file.ID))
+            {
+                BuildAndSaveZipFile(anoLetivo, t);
+                file = FilesService.GetFile(BuildKey(anoLetivo));
+            }
+            return file.File;
+        }
+        public static void GenerateKaizenFiles(int anoLetivo)
+        {
+            var t = KaizenPermissao.GetConfig("", "");
+            if (!t.Ativo) return;
+            if (string.IsNullOrWhiteSpace(t.FilePwd)) return;
+            DeleteOldFiles(anoLetivo);
+            BuildAndSaveZipFile(anoLetivo, t);
+        }
+
+        static void BuildAndSaveZipFile(int anoLetivo, KaizenPermissao.KaizenConfig conf)
+        {
+
+            Func<System.Data.DataTable, string, System.Data.DataTable> transf = (dt, n) =>
+              {
+                  if (n.Equals("Alunos", StringComparison.OrdinalIgnoreCase))
+                  {
+                      return Kstk.Utils.RemoveColumnsThatContains(dt, "NACIONALIDADE_", "NATURALIDADE_", "MORADA_", "_SEG_SOCIAL", "MAIL_ALUNO", "TELEFONE_ALUNO");
+                  }
+                  if (n.Equals("Professores", StringComparison.OrdinalIgnoreCase))
+                  {
+                      return Kstk.Utils.RemoveColumnsExcept(dt, new[] { "ERPPK_PROF", "NOME_PROF", "GRUPO_DOCENCIA" }.ToList());
+                  }
+                  if (n.Equals("Matriculas", StringComparison.OrdinalIgnoreCase))
+                  {
+                      return Kstk.Utils.RemoveColumnsThatContains(dt, "VALOR_");
+                  }
+                  if (n.Equals("EE", StringComparison.OrdinalIgnoreCase))
+                  {
+                      return Kstk.Utils.RemoveColumnsThatContains(dt, "NATURALIDADE_", "MORADA_", "_SEG_SOCIAL", "MAIL_EE", "TELEFONE_EE");
+                  }
+                  return dt;
+              };
+
+
+
+            var zip = Kstk.GenerateFile.GenerateZipFile(anoLetivo, true, conf.FilePwd, transf);
+
+            var file = new Ficheiro
+            {
+                ID = BuildKey(anoLetivo),
+                Nome = "Kaizen",
+                File = zip
+            };
+            FilesService.SaveFile(file);
+
+        }
+
+
+
+    }
+}

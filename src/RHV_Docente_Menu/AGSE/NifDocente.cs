@@ -1,0 +1,15 @@
+namespace galnevex.Integrations.AGSE
+{
+    internal static class NifDocente
+    {
+        internal static bool Vaga(string nif, string nifAgrupamento)
+        {
+            var dou = (nifAgrupamento ?? "").Trim();
+            return dou != "" && (nif ?? "").Trim() == dou;
+        }
+
+        internal static bool Docente(string nif, string nifAgrupamento) => !Vaga(nif, nifAgrupamento) && NifValido(nif);
+
+        internal static System.Func<string, bool> NifValido = IGEFE.Menu.RegrasDocumentos.NifValido;
+    }
+}
