@@ -4,7 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Web;
 
-namespace galnevex.Integrations.Fenlara
+namespace galnevex.Integrations.Kstk
 {
     public class ClassificacoesRegularIntercalares
     {

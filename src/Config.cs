@@ -1,6 +1,6 @@
 using System;
 
-namespace galnevex.Integrations.Fenlara
+namespace galnevex.Integrations.Kstk
 {
     public class Config
     {

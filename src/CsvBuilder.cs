@@ -5,7 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Text;
 
-namespace galnevex.Integrations.Fenlara
+namespace galnevex.Integrations.Kstk
 {
     public class CsvBuilder
     {

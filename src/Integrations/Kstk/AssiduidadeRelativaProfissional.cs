@@ -1,4 +1,3 @@
-using galnevex.Services;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
 using System.Data;

@@ -1,5 +1,4 @@
 using System.Data;
-using galnevex.Services;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
 

@@ -1,4 +1,3 @@
-using galnevex.Services;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
 using System;
@@ -134,7 +133,6 @@ where DataCartaCurso is not null AND AnoLectivoConclusao = {anoLetivo} ";
             lines.Add("\"Passou\"");
             lines.Add("\"\"");
             lines.Add("\"N\"");
-            lines.Add("\"\"");
             lines.Add("\"\"");
             lines.Add("\"\"");
             return string.Join(",", lines.ToArray());

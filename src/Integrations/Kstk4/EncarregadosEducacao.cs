@@ -59,7 +59,7 @@ SELECT
     N.Sigla 'NATURALIDADE_SIGLA_PAIS_EE'
 FROM {strBDRegular}D_EncarregadoEducacao  
     LEFT JOIN {strBDGeral}Parentesco_MISI P on P.ID = Tipo 
-    LEFT JOIN {strBDGeral}Nacionalidade_MISI N ON PK_NacionalidadeMISI = FK_Nacionalidade 
+    LEFT JOIN {strBDGeral}Nacionalidade_MISI N ON PK_NacionalidadeMISI = FK_Naturalidade 
     LEFT JOIN {strBDGeral}T_CODIGOS_POSTAIS CP ON cp.ID = FK_CodigoPostal 
     LEFT JOIN {strBDGeral}FormacaoAcademica_MISI FA ON FA.PK_FormacaoAcademicaMISI  = FK_FormacaoProfissional 
     LEFT JOIN {strBDGeral}Profissao_MISI PF ON PF.PK_ProfissaoMISI = FK_Profissao 

@@ -93,7 +93,7 @@ namespace galnevex.Integrations.Kstk
             {
                 var classifRegular = new ClassificacoesRegular();
                 var classifIntercalRegular = new ClassificacoesRegularIntercalares();
-                ret.Avaliacoes = JoinStrings(classifRegular.GetCSV(anoLetivo, csvBuilder, withColumnHeaders), classifIntercalRegular.GetCSV(anoLetivo, csvBuilder), avaliacoesProfissionalModular);
+                ret.Avaliacoes = JoinStrings(classifRegular.GetCSV(anoLetivo, csvBuilder, withColumnHeaders), classifIntercalRegular.GetCSV(anoLetivo, csvBuilder, false), avaliacoesProfissionalModular);
             }
 
             var provPorModulo = new ClassificacoesProfissionalPorModulo();
@@ -116,7 +116,7 @@ namespace galnevex.Integrations.Kstk
 
         private static string JoinStrings(params string[] p)
         {
-            return string.Join(Environment.NewLine, p);
+            return string.Join(Environment.NewLine, p.Where(s => !string.IsNullOrEmpty(s)));
         }
 
         static MemoryStream getStreamFromCSV(List<string> csv )

@@ -54,5 +54,25 @@ namespace galnevex.Integrations.Kstk
 		SitPendente = 6,
 		[Description( "Não Admitido A Estágio" )]
 		NAE = 6,
+		Sem = 12,
+		Suspenso = 13,
+	}
+
+	/// <summary> Nível de ensino (FK_NivelEnsino) </summary>
+	public enum NivelEnsino
+	{
+		PrimeiroCEB = 1,
+		SegundoCEB = 2,
+		PreEscolar = 4,
+		Secundario = 5,
+	}
+
+	/// <summary> Resultado no fim de ciclo </summary>
+	public enum ResultadoCiclo
+	{
+		Aprovado = 3,
+		NaoAprovado = 4,
+		ConcluiuAt = 9,
+		NaoConcluiAt = 10,
 	}
 }

@@ -1,19 +1,15 @@
 namespace galnevex.Integrations.Kstk
 {
-    using Helpers;
     using InovarDal;
     using InovarDal.DataStructRegular;
     using InovarDal.IdentOrmModel;
-    using InovarDal.iNOVARORM;
     using InovarMais.Avaliacoes.V3;
     using InovarMais.Core;
     using InovarMais.Core.Extensions.Data;
     using InovarMais.Core.Shared;
     using InovarServices;
-    using InovarServices.Helpers;
     using InovarServices.Semestres;
-    using KSTK;
-    using KSTK.XMLHelpers;
+    using ServiceStack;
     using ServiceStack.Text;
     using System;
     using System.Collections.Generic;

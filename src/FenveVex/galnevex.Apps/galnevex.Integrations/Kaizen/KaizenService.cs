@@ -2,13 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using InovarDal.Utils;
-using MilaLia.Core;
-using MilaLia.Core.Shared;
+using InovarMais.Core;
+using InovarMais.Core.Shared;
 using InovarServices;
 using InovarServices.GLOBAL_;
 using InovarServices.EnsinoBasico;
 using InovarServices.DALDTOs;
-using MilaLia.Core.ViewModel;
 
 namespace galnevex.Integrations.Kaizen
 {
@@ -33,7 +32,7 @@ namespace galnevex.Integrations.Kaizen
                 var p2 = SQL.Parameter<string>("key", BuildKey(anoLetivo));
                 var p1 = SQL.Parameter<string>("oldKey", BuildOldKey(anoLetivo) + "%");
 
-                SQL.X(MilaLia.Core.Shared.BdItem.RepositorioFicheiros, sql, p2, p1);
+                SQL.X(InovarMais.Core.Shared.BdItem.RepositorioFicheiros, sql, p2, p1);
             }
             catch { }
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using MilaLia.Core;
+using InovarMais.Core;
 using galnevex.Integrations.Kstk;
 
 namespace galnevex.Integrations.Kstk
@@ -13,13 +13,13 @@ namespace galnevex.Integrations.Kstk
         private bool temPessoal;
         public Professores()
         {
-            dbIdent = SQL.GetBdName(MilaLia.Core.Shared.BdItem.Identificadores) + ".dbo.";
-            dbPessoal = SQL.GetBdName(MilaLia.Core.Shared.BdItem.Pessoal) + ".dbo.";
+            dbIdent = SQL.GetBdName(InovarMais.Core.Shared.BdItem.Identificadores) + ".dbo.";
+            dbPessoal = SQL.GetBdName(InovarMais.Core.Shared.BdItem.Pessoal) + ".dbo.";
             try
             {
-                if (SQL.CanConnectTo(MilaLia.Core.Shared.BdItem.Pessoal))
+                if (SQL.CanConnectTo(InovarMais.Core.Shared.BdItem.Pessoal))
                 {
-                    temPessoal = SQL.Q(MilaLia.Core.Shared.BdItem.Pessoal, "select pk_pessoal from pessoal", SQL.EmptyParam).Rows.Count > 0;
+                    temPessoal = SQL.Q(InovarMais.Core.Shared.BdItem.Pessoal, "select pk_pessoal from pessoal", SQL.EmptyParam).Rows.Count > 0;
                 }
             }
             catch
@@ -32,8 +32,8 @@ namespace galnevex.Integrations.Kstk
             DataTable resultado;
             if (temPessoal)
             {
-                resultado = SQL.Q(MilaLia.Core.Shared.BdItem.Pessoal, this.GetSQLDadosDocente(), SQL.EmptyParam);
-                DataTable dtHabilitacoes = SQL.Q(MilaLia.Core.Shared.BdItem.Pessoal, this.GetSQLDadosDocenteHabilitacoes(), SQL.EmptyParam);
+                resultado = SQL.Q(InovarMais.Core.Shared.BdItem.Pessoal, this.GetSQLDadosDocente(), SQL.EmptyParam);
+                DataTable dtHabilitacoes = SQL.Q(InovarMais.Core.Shared.BdItem.Pessoal, this.GetSQLDadosDocenteHabilitacoes(), SQL.EmptyParam);
                 resultado.Columns["COD_FORM_ACADEMICA_PROF"].ReadOnly = false;
                 resultado.Columns["COD_FORM_ACADEMICA_PROF"].MaxLength = 6;
                 resultado.Columns["NOME_FORM_ACADEMICA_PROF"].ReadOnly = false;
@@ -54,7 +54,7 @@ namespace galnevex.Integrations.Kstk
             }
             else
             {
-                resultado = SQL.Q(MilaLia.Core.Shared.BdItem.Identificadores, this.GetSQLDadosDocenteSemPessoal(), SQL.EmptyParam);
+                resultado = SQL.Q(InovarMais.Core.Shared.BdItem.Identificadores, this.GetSQLDadosDocenteSemPessoal(), SQL.EmptyParam);
             }
 
             resultado.Columns.Remove("PK_Pessoal");

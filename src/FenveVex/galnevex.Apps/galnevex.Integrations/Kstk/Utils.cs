@@ -6,8 +6,8 @@ using System.Reflection;
 using System.Collections;
 using System.Globalization;
 using System.ComponentModel;
-using MilaLia.Core;
-using MilaLia.Core.Shared;
+using InovarMais.Core;
+using InovarMais.Core.Shared;
 
 namespace galnevex.Integrations.Kstk
 {

@@ -1,0 +1,53 @@
+-- General lookups and file store (BdItem Geral / RecorrenteGeral / RepositorioFicheiros).
+CREATE TABLE Nacionalidade_MISI (
+    PK_NacionalidadeMISI int NOT NULL PRIMARY KEY,
+    Nacionalidade nvarchar(100) NULL,
+    Sigla varchar(10) NULL
+);
+GO
+CREATE TABLE T_CODIGOS_POSTAIS (
+    ID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Codigo varchar(4) NULL,
+    CP3 varchar(3) NULL,
+    Localidade nvarchar(100) NULL
+);
+GO
+CREATE TABLE TipoAbonoFamilia (
+    PK_TipoAbonoFamilia int NOT NULL PRIMARY KEY,
+    Descricao nvarchar(100) NULL
+);
+GO
+CREATE TABLE FormacaoAcademica_MISI (
+    PK_FormacaoAcademicaMISI int NOT NULL PRIMARY KEY,
+    FormacaoAcademica nvarchar(200) NULL
+);
+GO
+CREATE TABLE Profissao_MISI (
+    PK_ProfissaoMISI int NOT NULL PRIMARY KEY,
+    Profissao nvarchar(200) NULL,
+    Classe_id int NULL
+);
+GO
+CREATE TABLE ClasseProfissao_MISI (
+    PK_ClasseProfissaoMISI int NOT NULL PRIMARY KEY,
+    CodClasseProf int NULL,
+    Classe_Profissao nvarchar(200) NULL
+);
+GO
+CREATE TABLE SituacaoEmprego_MISI (
+    PK_SituacaoEmpregoMISI int NOT NULL PRIMARY KEY,
+    SituacaoEmp nvarchar(100) NULL,
+    CodSitEmp int NULL
+);
+GO
+CREATE TABLE Parentesco_MISI (
+    ID int NOT NULL PRIMARY KEY,
+    Parentesco varchar(50) NULL
+);
+GO
+CREATE TABLE Ficheiros (
+    ID varchar(200) NOT NULL PRIMARY KEY,
+    Nome varchar(200) NULL,
+    Ficheiro varbinary(max) NULL
+);
+GO

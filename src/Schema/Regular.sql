@@ -1,0 +1,195 @@
+-- Regular school database (BdItem Aluno / Regular / I9 / Recorrente): the tables the KSTK export reads.
+CREATE TABLE M_Turma (
+    PK_Turma int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLectivo int NOT NULL,
+    Designacao varchar(50) NULL,
+    FK_Escola int NULL,
+    DadosExtra nvarchar(max) NULL
+);
+GO
+CREATE TABLE M_Matricula (
+    PK_Matricula int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Aluno int NOT NULL,
+    FK_Turma int NULL,
+    FK_EncarregadoEducacao int NULL,
+    FK_SituacaoDaMatricula int NULL,
+    FK_AnoNaTurma int NULL,
+    FK_Nivel int NULL,
+    DataMatricula datetime NULL,
+    DataSituacaoDaMatricula datetime NULL,
+    EscalaoAse varchar(10) NULL,
+    AlunoComEnsinoArticulado bit NULL,
+    TemComputador bit NULL,
+    TemInternet bit NULL,
+    UsaTransporte bit NULL,
+    AutorizaSairLivre bit NULL,
+    AutorizaSairAlmoco bit NULL,
+    AutorizaSairTempo bit NULL,
+    AlunoComNEE bit NULL,
+    CEI bit NULL,
+    NumeroOrdemTurma int NULL,
+    ReduzTurma int NULL,
+    TransitaExtenso varchar(50) NULL
+);
+GO
+CREATE TABLE M_LinhaMatricula (
+    PK_LinhaMatricula int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Matricula int NOT NULL,
+    FK_OfertaTurno int NOT NULL,
+    TransitaAno bit NULL
+);
+GO
+CREATE TABLE M_LinhaMatriculaNotas (
+    PK_LinhaMatriculaNota int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_LinhaMatricula int NOT NULL,
+    Nota1P varchar(20) NULL,
+    Nota2P varchar(20) NULL,
+    Nota3P varchar(20) NULL,
+    Nota1PPositiva bit NULL,
+    Nota2PPositiva bit NULL,
+    Nota3PPositiva bit NULL
+);
+GO
+CREATE TABLE M_LinhaMatriculaNotasIntercalares (
+    PK_LinhaMatriculaNotasIntercalares int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_LinhaMatricula int NOT NULL,
+    Nota1P varchar(20) NULL,
+    Nota2P varchar(20) NULL,
+    Nota3P varchar(20) NULL,
+    Nota1PPositiva bit NULL,
+    Nota2PPositiva bit NULL,
+    Nota3PPositiva bit NULL
+);
+GO
+CREATE TABLE M_LinhaMatriculaNotasSecundario (
+    PK_LinhaMatriculaNotasSecundario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_LinhaMatriculaNotas int NOT NULL,
+    Nota_CIF varchar(10) NULL,
+    Nota_CFD varchar(10) NULL,
+    Nota_CE_1_1 int NULL,
+    Nota_CE_2 int NULL
+);
+GO
+CREATE TABLE M_OfertaTurno (
+    PK_OfertaTurno int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_OfertaCurricular int NOT NULL,
+    Numero int NULL
+);
+GO
+CREATE TABLE M_OfertaCurricular (
+    PK_OfertaCurricular int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_MatrizCurricular int NOT NULL,
+    FK_Turma int NOT NULL
+);
+GO
+CREATE TABLE M_OfertaProfessor (
+    PK_OfertaProfessor int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_OfertaTurno int NOT NULL,
+    FK_Professor int NOT NULL
+);
+GO
+CREATE TABLE C_MatrizCurricular (
+    PK_MatrizCurricular int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Disciplina int NOT NULL,
+    FK_Curso int NOT NULL,
+    FK_GrupoOpcaoDisciplinar int NULL
+);
+GO
+CREATE TABLE C_Disciplina (
+    PK_Disciplina int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    NomeExtenso nvarchar(200) NULL
+);
+GO
+CREATE TABLE C_CorrespondenciaTipoDisciplinasSecundario (
+    PK_CorrespondenciaTipoDisciplinasSecundario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_MatrizCurricular int NOT NULL,
+    FK_TipoDisciplina int NULL
+);
+GO
+CREATE TABLE C_Curso (
+    PK_Curso int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL,
+    DecretoLei varchar(100) NULL
+);
+GO
+CREATE TABLE D_RegistoExames (
+    PK_RegistoExames2_3Ciclo int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Aluno int NOT NULL,
+    AnoLectivo int NOT NULL,
+    FK_Disciplina int NOT NULL,
+    DataExame datetime NULL,
+    NotaExame1Fase int NULL,
+    NotaExame2Fase int NULL,
+    CreatedOn datetime NULL
+);
+GO
+CREATE TABLE M_MatriculaFalta (
+    PK_MatriculaFalta int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_LinhaMatricula int NOT NULL,
+    DataFalta datetime NULL,
+    HoraInicio varchar(5) NULL,
+    FK_TipoFalta int NULL
+);
+GO
+CREATE TABLE P_ProfessorSumario (
+    PK_ProfessorSumario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_OfertaTurno int NOT NULL,
+    FK_Turma int NOT NULL,
+    FK_Disciplina int NOT NULL,
+    DataSumario datetime NULL
+);
+GO
+CREATE TABLE D_EncarregadoEducacao (
+    PK_EncarregadoEducacao int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL,
+    NIF varchar(20) NULL,
+    Tipo int NULL,
+    FK_Naturalidade int NULL,
+    FK_Nacionalidade int NULL,
+    Residencia nvarchar(400) NULL,
+    FK_CodigoPostal int NULL,
+    EMAIL varchar(200) NULL,
+    Telefone varchar(50) NULL,
+    FK_FormacaoProfissional int NULL,
+    FK_Profissao int NULL,
+    FK_SituacaoEmprego int NULL
+);
+GO
+CREATE TABLE M_AvaliacaoMatriculaTurma (
+    PK_AvaliacaoMatriculaTurma int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Matricula int NOT NULL,
+    FK_Turma int NOT NULL,
+    FK_AvaliacaoMatricula int NOT NULL
+);
+GO
+CREATE TABLE D_AvaliacaoMatricula (
+    PK_AvaliacaoMatricula int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Avaliacao varchar(50) NULL
+);
+GO
+CREATE TABLE SituacaoMatricula (
+    PK_SituacaoMatricula int NOT NULL PRIMARY KEY,
+    Abreviatura varchar(10) NULL,
+    Descricao varchar(100) NULL
+);
+GO
+CREATE TABLE Escolas_MISI (
+    Cod_Escola int NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL,
+    Agrup_ID int NULL
+);
+GO
+CREATE TABLE Agrupamentos_MISI (
+    Cod_Agrupamento int NOT NULL PRIMARY KEY,
+    Nome_Agrupamento nvarchar(200) NULL
+);
+GO
+CREATE TABLE Logs (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Data datetime NOT NULL,
+    Utilizador varchar(100) NULL,
+    IP varchar(50) NULL,
+    Accao varchar(200) NULL,
+    Descricao nvarchar(max) NULL
+);
+GO
