@@ -50,7 +50,10 @@ CREATE TABLE D_EscolasAgrupamento (
     PK_EscolaAgrupamento int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CodigoEscolaMISI int NULL,
     CodigoEscola varchar(20) NULL,
-    NomeEscola nvarchar(200) NULL
+    NomeEscola nvarchar(200) NULL,
+    Sigla varchar(20) NULL,
+    Activa bit NULL,
+    Fk_EscolaSede int NULL
 );
 GO
 CREATE TABLE D_ESCOLA (
@@ -91,5 +94,139 @@ GO
 CREATE TABLE ModelPersistence (
     Chave varchar(200) NOT NULL PRIMARY KEY,
     Modelo nvarchar(max) NULL
+);
+GO
+CREATE TABLE H_ManchaHoraria (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLetivo int NOT NULL,
+    IdHorario varchar(50) NULL,
+    IdEscola varchar(20) NULL,
+    GrupoRecrutamento varchar(10) NULL,
+    GrupoNecessidade varchar(50) NULL,
+    Estado varchar(2) NULL,
+    AppItem int NOT NULL,
+    IdDia varchar(2) NULL,
+    TipoEvento varchar(2) NULL,
+    HoraInicio varchar(10) NULL,
+    HoraFim varchar(10) NULL,
+    Local nvarchar(100) NULL,
+    FK_Disciplina int NOT NULL,
+    IdDisciplina varchar(20) NULL,
+    FK_Turma int NOT NULL,
+    IdTurma varchar(20) NULL,
+    IdRegime varchar(2) NULL,
+    Turno int NOT NULL,
+    FK_Professor int NOT NULL,
+    FK_ProfessorTitular int NULL,
+    FK_ProfessorActividadeNaoLectiva int NULL,
+    FK_GrupoOpcaoDisciplinar int NULL,
+    DocenteAtribuido bit NOT NULL,
+    DocenteId varchar(20) NULL,
+    DocenteAtivo varchar(2) NULL,
+    DocenteTipo varchar(2) NULL,
+    DocenteSubIdMotivo varchar(5) NULL,
+    DocenteDataAtribuicao varchar(10) NULL,
+    DocenteDataInicio varchar(10) NULL,
+    DocenteDataFim varchar(10) NULL,
+    EventoDocenteInicio varchar(10) NULL,
+    EventoDocenteFim varchar(10) NULL,
+    HoraExtraDataAprovacao varchar(10) NULL,
+    HoraExtraIdAprovador varchar(20) NULL,
+    HoraExtraNomeAprovador nvarchar(200) NULL,
+    HoraExtraHorarioInicial varchar(2) NULL,
+    HoraExtraPrimeiraHora varchar(2) NULL,
+    Periodicidade varchar(30) NULL,
+    Ocorrencias varchar(max) NULL,
+    IdExportacao int NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL,
+    ModifiedOn datetime NULL,
+    ModifiedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE H_ManchaHoraria_Log (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdHorario varchar(50) NULL,
+    AnoLetivo int NOT NULL,
+    IdEscola varchar(20) NULL,
+    GrupoRecrutamento varchar(10) NULL,
+    AppItem int NULL,
+    FK_Turma int NULL,
+    FK_Disciplina int NULL,
+    FK_Professor int NULL,
+    FK_ProfessorActividadeNaoLectiva int NULL,
+    Operacao varchar(50) NULL,
+    Mensagem nvarchar(max) NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE H_ManchaHoraria_Envio (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLetivo int NOT NULL,
+    IdHorario varchar(50) NULL,
+    Semana datetime NOT NULL,
+    Aceite bit NOT NULL,
+    IdExportacao int NOT NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE H_ManchaHoraria_Estado (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLetivo int NOT NULL,
+    DataGeracao datetime NOT NULL,
+    TotalHorarios int NOT NULL,
+    TotalAlterados int NOT NULL,
+    TotalNovos int NOT NULL,
+    TotalApagados int NOT NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL,
+    ModifiedOn datetime NULL,
+    ModifiedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE AGSE_Exportacao (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Data datetime NOT NULL,
+    AnoLetivo int NOT NULL,
+    CodAgrupamento varchar(20) NULL,
+    SwName varchar(100) NULL,
+    SwVersion varchar(50) NULL,
+    Tipo int NOT NULL,
+    Ip varchar(50) NULL,
+    Utilizador nvarchar(200) NULL,
+    Sucesso bit NOT NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE AGSE_ExportacaoLog (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdExportacao int NOT NULL,
+    Erros nvarchar(max) NULL,
+    Json nvarchar(max) NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE C_GrupoRecrutamentoDisciplina (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdDisciplina int NOT NULL,
+    IdNivel int NOT NULL,
+    GrupoRecrutamento varchar(10) NULL,
+    IdTurma int NULL,
+    AppItem int NULL,
+    AnoLetivo int NULL,
+    CreatedOn datetime NULL,
+    CreatedBy nvarchar(250) NULL,
+    ModifiedOn datetime NULL,
+    ModifiedBy nvarchar(250) NULL
+);
+GO
+CREATE TABLE D_MotivosSumarioNaoNumerado (
+    Pk_MotivosSumarioNaoNumerado int NOT NULL PRIMARY KEY,
+    Descricao nvarchar(200) NULL,
+    EstadoNacionalAula varchar(5) NULL
 );
 GO

@@ -193,3 +193,58 @@ CREATE TABLE Logs (
     Descricao nvarchar(max) NULL
 );
 GO
+CREATE TABLE D_DisciplinaTurmaMISI (
+    PK_DisciplinaTurmaMISI int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_MatrizCurricular int NOT NULL,
+    FK_Turma int NOT NULL,
+    AppItem int NOT NULL,
+    FK_Nivel int NULL,
+    Igefe nvarchar(max) NULL,
+    CodigoMISI varchar(20) NULL,
+    ParametroDisciplinaMISI varchar(20) NULL,
+    ExportarParaMISI bit NULL
+);
+GO
+CREATE TABLE M_TurmaAgrupadaParaMISI (
+    PK_TurmaAgrupadaParaMISI int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_TurmaPrincipal int NULL,
+    FK_TurmaAgrupada int NOT NULL,
+    Regular bit NULL,
+    Profissional bit NULL
+);
+GO
+CREATE TABLE D_TurmaMISI (
+    FK_Turma int NOT NULL,
+    AppItem int NOT NULL,
+    CodigoDGEstE varchar(20) NULL
+);
+GO
+CREATE TABLE D_ActividadeNaoLectiva (
+    PK_ActividadeNaoLectiva int NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL
+);
+GO
+CREATE TABLE P_ProfessorActividadesNaoLectivas (
+    PK_ProfessorActividadeNaoLectiva int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Professor int NOT NULL,
+    FK_ActividadeNaoLectiva int NOT NULL,
+    FK_Turma int NULL,
+    AnoLectivo int NOT NULL,
+    Inicio datetime NOT NULL,
+    Termo datetime NOT NULL
+);
+GO
+CREATE TABLE P_HoraExtraSemanal (
+    PK_HoraExtraSemanal int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Professor int NOT NULL,
+    AppItem int NOT NULL,
+    FK_Turma int NOT NULL,
+    FK_Disciplina int NOT NULL,
+    NumeroTurno int NOT NULL,
+    IdDia varchar(2) NOT NULL,
+    HoraInicio varchar(10) NOT NULL,
+    DataAprovacao datetime NULL,
+    FK_ProfessorAprovador int NULL,
+    PrimeiraHora bit NULL
+);
+GO

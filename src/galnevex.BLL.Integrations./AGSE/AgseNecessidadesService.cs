@@ -5,6 +5,7 @@ using galnevex.Integrations.AGSE.Exportacao.Lookups;
 using galnevex.Integrations.AGSE.Models;
 using galnevex.Services.Responses;
 using InovarDal.IdentOrmModel;
+using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Extensions.Data;
@@ -14,7 +15,6 @@ using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using static galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo.SubstituicoesGeracao;
 using static InovarServices.SubSistema;
-using static galnevex.Integrations.IGEFE.Menu.NomesTurmas;
 
 namespace galnevex.Integrations.AGSE
 {
@@ -277,7 +277,7 @@ namespace galnevex.Integrations.AGSE
                 .ToTypedList<TurmaAnoRow>();
             if (profissional)
             {
-                var anoCurricular123 = AnoCurricular123();
+                var anoCurricular123 = ProfisionalService.GetConfig(1).AnoCurricular123HasValue && ProfisionalService.GetConfig(1).AnoCurricular123; // = IGEFE.Menu.NomesTurmas.AnoCurricular123(), out of the build
                 return turmas.ToDictionary(x => x.PK_Turma,
                     x => InovarProfissionalDAL.DAL.UtilService.GetDescricaoAnoCurricular(x.FK_Ano, anoCurricular123));
             }

@@ -1,18 +1,11 @@
-using InovarMais.Core.MenuAcesso;
 using InovarMais.Core.Shared;
-using InovarMais.Core.Shared.Security;
 using System.Collections.Generic;
 using System.Data.Common;
 using System;
 using InovarServices;
-using IgefeLIB;
 using System.Net.Http.Headers;
-using galnevex.Integrations.Data;
 using System.Xml.Serialization;
-using galnevex.Services.Data;
 using System.Data.SqlClient;
-using SubSonic;
-using Exceptionless.Dependency;
 
 namespace galnevex.Integrations.AGSE
 {

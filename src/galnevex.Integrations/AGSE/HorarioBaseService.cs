@@ -1,4 +1,5 @@
 using InovarDal.IdentOrmModel;
+using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using InovarMais.Core.Extensions.Collections;
 using galnevex.Integrations.AGSE.Exportacao;
 using galnevex.Integrations.AGSE.Models;

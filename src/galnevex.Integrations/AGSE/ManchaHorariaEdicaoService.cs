@@ -6,6 +6,7 @@ using galnevex.Services.Models;
 using galnevex.Services.Responses;
 using InovarDal.DALENSINOBASICO;
 using InovarDal.IdentOrmModel;
+using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Extensions.Data;

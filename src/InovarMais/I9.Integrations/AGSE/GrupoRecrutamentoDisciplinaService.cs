@@ -1,5 +1,5 @@
 using InovarDal;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using ServiceStack.OrmLite;
 using galnevex.Integrations.AGSE.Exportacao;
 using galnevex.Integrations.AGSE.Exportacao.Lookups;

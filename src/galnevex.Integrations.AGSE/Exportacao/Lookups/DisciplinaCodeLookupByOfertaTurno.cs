@@ -5,6 +5,7 @@ using System.Data;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
 using InovarMais.Core.Extensions.Data;
+using ServiceStack;
 using ServiceStack.Text;
 using InovarServices;
 

@@ -1,5 +1,5 @@
 using InovarDal;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using galnevex.Integrations.AGSE.Exportacao;
 using galnevex.Integrations.AGSE.Models;
@@ -77,7 +77,7 @@ namespace galnevex.Integrations.AGSE
 
         private static AGSE_Exportacao Registar(int anoLetivo, string organizationUnit, int tipo, string ip, string utilizador, bool sucesso, string erro, string json)
         {
-            string by = UtilService.BuildBySubSonic(utilizador, ip, 250);
+            string by = InovarServices.EnsinoBasico.UtilService.BuildBySubSonic(utilizador, ip, 250);
 
             AGSE_Exportacao r = new AGSE_Exportacao()
             {

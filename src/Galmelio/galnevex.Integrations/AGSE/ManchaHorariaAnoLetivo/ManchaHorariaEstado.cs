@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GalmelioDal;
-using GalmelioDal.IdentOrmModel;
+using InovarDal;
+using InovarDal.IdentOrmModel;
+using ServiceStack.OrmLite;
+using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using galnevex.Integrations.AGSE.Models;
 using galnevex.Services.Responses;
 
@@ -48,7 +50,7 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                 linha.TotalNovos = totais.TotalNovos;
                 linha.TotalApagados = totais.TotalApagados;
 
-                db.Save(linha, GalmelioServices.EnsinoBasico.UtilService.BuildBySubSonic(user, ip, 250));
+                db.Save(linha, InovarServices.EnsinoBasico.UtilService.BuildBySubSonic(user, ip, 250));
             }
         }
 
@@ -62,7 +64,7 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
             catch (Exception ex)
             {
                 // O resumo é informativo: nunca pode falhar a geração
-                galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo.HorariosImportacaoService.RegistarErro(anoLetivo, user, ip, ex, "ErroEstadoGeracao");
+                galnevex.Integrations.AGSE.HorariosImportacaoService.RegistarErro(anoLetivo, user, ip, ex, "ErroEstadoGeracao");
             }
         }
 

@@ -1,5 +1,6 @@
 using galnevex.Integrations.AGSE.Exportacao;
 using InovarDal;
+using IdentOrmModel = InovarDal.IdentOrmModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InovarDal.DALENSINOBASICO;
 using InovarMais.Core.Shared;
 using InovarProfissionalDAL.DAL;
 using InovarServices.EnsinoBasico;
-using InovarServices.FileExtractors;
 
 namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 {
@@ -79,7 +77,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
             private static Dictionary<int, NomesDisciplina> LerRegular(List<int> ids)
             {
-                return UtilService.HashDisciplinas(ids)
+                return InovarServices.EnsinoBasico.UtilService.HashDisciplinas(ids)
                     .ToDictionary(
                         x => x.Key,
                         x => new NomesDisciplina { Reduzido = x.Value.NomeReduzido, Extenso = x.Value.NomeExtenso });
@@ -87,7 +85,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
             private static Dictionary<int, NomesDisciplina> LerProfissional(List<int> ids)
             {
-                return UtilService.HashDisciplinasProfissional(ids)
+                return InovarServices.EnsinoBasico.UtilService.HashDisciplinasProfissional(ids)
                     .ToDictionary(
                         x => x.Key,
                         x => new NomesDisciplina { Reduzido = x.Value.NomeReduzido, Extenso = x.Value.NomeExtenso });

@@ -1,4 +1,4 @@
-using Inovar.MOD.Utils;
+using InovarMais.Core.Shared;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace galnevex.Integrations.AGSE.Mappers
                            from D_MotivosSumarioNaoNumerado
                            where EstadoNacionalAula is not null and EstadoNacionalAula <> ''";
 
-            return SQL.Q(Entities.BdIdentity, sql, SQL.EmptyParam)
+            return SQL.Q(BdItem.BdIdent, sql, SQL.EmptyParam)
                   .ToDictionary("Pk_MotivosSumarioNaoNumerado", "EstadoNacionalAula");
         }
 

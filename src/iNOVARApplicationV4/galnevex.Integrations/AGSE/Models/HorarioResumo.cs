@@ -1,4 +1,4 @@
-using i9.Services.Models;
+using galnevex.Services.Models;
 using System.Collections.Generic;
 
 namespace galnevex.Integrations.AGSE.Models

@@ -1,4 +1,4 @@
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InovarDal.AlunosOrmModel;
 using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
 using InovarMais.Core;

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using InovarDal.DALIDENT;
+using InovarMais.Core;
+using InovarMais.Core.Extensions.Data;
+using InovarMais.Core.Shared;
+
+namespace InovarServices.EnsinoBasico
+{
+    /// <summary>The names of a discipline.</summary>
+    public partial class DisciplinaNomes
+    {
+        public int PK_Disciplina { get; set; }
+        public string NomeReduzido { get; set; }
+        public string NomeExtenso { get; set; }
+    }
+
+    /// <summary>A school of the group (D_EscolasAgrupamento).</summary>
+    public partial class EscolaAgrupamento
+    {
+        public int PK_EscolaAgrupamento { get; set; }
+        public string CodigoEscolaMISI { get; set; }
+        public string NomeEscola { get; set; }
+        public string Sigla { get; set; }
+    }
+
+    public static partial class UtilService
+    {
+        /// <summary>"user (ip)", cut to the column's size: who changed a row.</summary>
+        public static string BuildBySubSonic(string user, string ip, int max)
+        {
+            var by = string.IsNullOrEmpty(ip) ? (user ?? "") : (user ?? "") + " (" + ip + ")";
+            return by.Length > max ? by.Substring(0, max) : by;
+        }
+
+        /// <summary>The text as an int; 0 when it is empty or not a number.</summary>
+        public static int CInteger(string value)
+        {
+            int ret;
+            return int.TryParse((value ?? "").Trim(), out ret) ? ret : 0;
+        }
+
+        /// <summary>The teachers (D_Professor) of the ids.</summary>
+        public static Dictionary<int, Professor> DaIdentProfs(List<int> ids)
+        {
+            var lista = (ids ?? new List<int>()).Distinct().ToList();
+            if (!lista.Any()) return new Dictionary<int, Professor>();
+            return SQL.Q(BdItem.Ident, "SELECT PK_Professor, Nome, NumeroContribuinte FROM D_Professor WHERE PK_Professor IN (" + string.Join(",", lista) + ")")
+                .ToTypedList<Professor>().ToDictionary(p => p.PK_Professor, p => p);
+        }
+
+        public static Dictionary<int, string> HashNomesProfessores(IEnumerable<int> ids)
+        {
+            return DaIdentProfs(ids.ToList()).ToDictionary(p => p.Key, p => p.Value.Nome);
+        }
+
+        /// <summary>The names of regular classes: the year's short name (when known), the separator and the designation, then the suffix.</summary>
+        public static Dictionary<int, string> HashNomesTurmas(IEnumerable<int> ids, bool comAno, string separador, string sufixo)
+        {
+            return NomesTurmas(BdItem.Regular, ids, comAno, separador, sufixo);
+        }
+
+        public static Dictionary<int, string> HashNomesTurmasProfissional(List<int> ids, bool comAno, bool anoCurricular123, string separador, string sufixo)
+        {
+            return NomesTurmas(BdItem.Profissional, ids, comAno, separador, sufixo);
+        }
+
+        private static Dictionary<int, string> NomesTurmas(BdItem bd, IEnumerable<int> ids, bool comAno, string separador, string sufixo)
+        {
+            var lista = ids.Where(i => i > 0).Distinct().ToList();
+            if (!lista.Any()) return new Dictionary<int, string>();
+            return SQL.Q(bd, "SELECT PK_Turma, Designacao FROM M_Turma WHERE PK_Turma IN (" + string.Join(",", lista) + ")").Rows.Cast<DataRow>()
+                .ToDictionary(r => Convert.ToInt32(r["PK_Turma"]), r => Convert.ToString(r["Designacao"]) + (sufixo ?? ""));
+        }
+
+        public static Dictionary<int, DisciplinaNomes> HashDisciplinas(List<int> ids)
+        {
+            return Disciplinas(BdItem.Regular, ids);
+        }
+
+        public static Dictionary<int, DisciplinaNomes> HashDisciplinasProfissional(List<int> ids)
+        {
+            return Disciplinas(BdItem.Profissional, ids);
+        }
+
+        private static Dictionary<int, DisciplinaNomes> Disciplinas(BdItem bd, IEnumerable<int> ids)
+        {
+            var lista = ids.Where(i => i > 0).Distinct().ToList();
+            if (!lista.Any()) return new Dictionary<int, DisciplinaNomes>();
+            return SQL.Q(bd, "SELECT PK_Disciplina, NomeExtenso NomeReduzido, NomeExtenso FROM C_Disciplina WHERE PK_Disciplina IN (" + string.Join(",", lista) + ")")
+                .ToTypedList<DisciplinaNomes>().ToDictionary(d => d.PK_Disciplina, d => d);
+        }
+
+        /// <summary>The names of the teachers' cargos (P_ProfessorActividadesNaoLectivas → D_ActividadeNaoLectiva).</summary>
+        public static Dictionary<int, string> HashActividadesNaoLectivasProfessor(IEnumerable<int> ids)
+        {
+            var lista = ids.Where(i => i > 0).Distinct().ToList();
+            if (!lista.Any()) return new Dictionary<int, string>();
+            return SQL.Q(BdItem.Regular, "SELECT p.PK_ProfessorActividadeNaoLectiva, a.Nome FROM P_ProfessorActividadesNaoLectivas p JOIN D_ActividadeNaoLectiva a ON a.PK_ActividadeNaoLectiva = p.FK_ActividadeNaoLectiva WHERE p.PK_ProfessorActividadeNaoLectiva IN (" + string.Join(",", lista) + ")")
+                .ToDictionary("PK_ProfessorActividadeNaoLectiva", "Nome");
+        }
+
+        /// <summary>The schools of the group by PK_EscolaAgrupamento.</summary>
+        public static Dictionary<int, EscolaAgrupamento> HashEscolaAgrupamento(IEnumerable<int> ids)
+        {
+            var lista = ids.Distinct().ToList();
+            if (!lista.Any()) return new Dictionary<int, EscolaAgrupamento>();
+            return SQL.Q(BdItem.Ident, "SELECT PK_EscolaAgrupamento, CodigoEscolaMISI, NomeEscola, Sigla FROM D_EscolasAgrupamento WHERE PK_EscolaAgrupamento IN (" + string.Join(",", lista) + ")")
+                .ToTypedList<EscolaAgrupamento>().ToDictionary(e => e.PK_EscolaAgrupamento, e => e);
+        }
+    }
+}

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using galnevex.Integrations.AGSE;
+using galnevex.Integrations.AGSE.Exportacao;
+using InovarDal;
+using InovarDal.IdentOrmModel;
+using ServiceStack.OrmLite;
+using Xunit;
+
+namespace galnevex.Integrations.Tests
+{
+    /// <summary>The AGSE schedule store (H_ManchaHoraria) and its export log.</summary>
+    public class AgseHorariosTests : BaseDados
+    {
+        internal static ManchaHoraria Linha(string idHorario, int professor, string idDia = "2", int? idExportacao = null, string estado = "1",
+            string inicio = "2024-09-16", string fim = "2025-06-20", string periodicidade = "Semanal", string ocorrencias = null, int turma = 10, int disciplina = 500)
+        {
+            return new ManchaHoraria
+            {
+                AnoLetivo = 2024, IdHorario = idHorario, IdEscola = "1001", GrupoRecrutamento = "500", Estado = estado, AppItem = 2,
+                IdDia = idDia, TipoEvento = "1", HoraInicio = "08:30", HoraFim = "09:20", FK_Disciplina = disciplina, IdDisciplina = "410",
+                FK_Turma = turma, IdTurma = "7A", IdRegime = "1", Turno = 1, FK_Professor = professor, DocenteAtribuido = true,
+                DocenteId = "210000007", DocenteTipo = "1", EventoDocenteInicio = inicio, EventoDocenteFim = fim,
+                Periodicidade = periodicidade, Ocorrencias = ocorrencias, IdExportacao = idExportacao
+            };
+        }
+
+        internal static List<ManchaHoraria> Gravar(params ManchaHoraria[] linhas)
+        {
+            using (var db = IdentDataConnection.DBFactory.OpenDbConnection())
+                foreach (var l in linhas)
+                    db.Insert(l);
+            return linhas.ToList();
+        }
+
+        [Fact]
+        public void AGSEExportacaoService_lista_relatorio_e_json_das_exportacoes()
+        {
+            Assert.Equal(4, AGSEExportacaoService.CriarDadosDummy(2024, "admin", "10.0.0.1").Value);
+
+            var lista = AGSEExportacaoService.GetLista(2024).Value;
+            Assert.Equal(4, lista.Count);
+            Assert.Empty(AGSEExportacaoService.GetLista(2023).Value);
+            Assert.All(lista, x => Assert.Equal("1001", x.CodAgrupamento));
+
+            var falhada = lista.First(x => !x.Sucesso);
+            Assert.Contains("(dados de teste)", AGSEExportacaoService.GetRelatorio(falhada.Id).Value.Erros);
+            Assert.Null(AGSEExportacaoService.GetRelatorio(lista.First(x => x.Sucesso).Id).Value.Erros);
+            Assert.StartsWith("{\"", AGSEExportacaoService.GetJson(falhada.Id).Value);
+            Assert.False(AGSEExportacaoService.GetRelatorio(999).Ok);
+            Assert.False(AGSEExportacaoService.GetJson(999).Ok);
+        }
+
+        [Fact]
+        public void GetAtuais_da_a_versao_pendente_ou_a_ultima_exportada_e_deixa_de_fora_os_fechados()
+        {
+            Gravar(Linha("A", 7, idExportacao: 1), Linha("A", 7, idExportacao: 2, idDia: "3"), Linha("A", 7, idDia: "4"),
+                Linha("B", 8, idExportacao: 1), Linha("B", 8, idExportacao: 2, idDia: "5"),
+                Linha("C", 9, estado: "2"), Linha("C", 9, idExportacao: 1));
+
+            var atuais = HorarioBaseManagerService.GetAtuais(2024);
+
+            Assert.Equal(new[] { "A#4#", "B#5#2" }, atuais.OrderBy(x => x.IdHorario).Select(x => x.IdHorario + "#" + x.IdDia + "#" + x.IdExportacao));
+            Assert.Equal(2, HorarioBaseManagerService.GetAtuais(2024, incluirFechados: true).Count(x => x.IdHorario == "C" || x.IdHorario == "A"));
+            Assert.Single(HorarioBaseManagerService.GetAtuais(2024, fkProfessor: 8));
+        }
+
+        [Fact]
+        public void GetToExport_e_MarcarExportados_marcam_o_enviado_e_deixam_pendente_o_que_mudou_entretanto()
+        {
+            var semTurma = Linha("B", 8);
+            semTurma.IdTurma = "";
+            var linhas = Gravar(Linha("A", 7), Linha("A", 7, idDia: "3"), semTurma, Linha("C", 9));
+
+            var aExportar = HorarioBaseManagerService.GetToExport(2024);
+            Assert.Equal(new[] { "A", "A", "C" }, aExportar.Select(x => x.IdHorario).OrderBy(x => x));
+
+            // C muda durante o envio: a linha enviada é substituída por outra.
+            using (var db = IdentDataConnection.DBFactory.OpenDbConnection())
+                db.DeleteById<ManchaHoraria>(linhas[3].Id);
+            Gravar(Linha("C", 9, idDia: "6"));
+
+            var pendentes = HorarioBaseManagerService.MarcarExportados(aExportar.ToDictionary(x => x.Id, x => x.IdHorario), 5);
+
+            Assert.Equal(new[] { "C" }, pendentes);
+            Assert.Equal(new[] { "A#5", "B#", "C#" }, HorarioBaseManagerService.GetAtuais(2024).Select(x => x.IdHorario + "#" + x.IdExportacao).Distinct().OrderBy(x => x));
+            Assert.DoesNotContain(HorarioBaseManagerService.GetToExport(2024), x => x.IdHorario == "A");
+        }
+
+        [Fact]
+        public void RegistarEnvios_regista_as_semanas_e_GetEnvios_as_devolve()
+        {
+            var a = Gravar(Linha("A", 7))[0];
+            var registo = new List<ManchaHorariaEnvio>
+            {
+                new ManchaHorariaEnvio { AnoLetivo = 2024, IdHorario = "A", Semana = new DateTime(2024, 9, 16), Aceite = true },
+                new ManchaHorariaEnvio { AnoLetivo = 2024, IdHorario = "B", Semana = new DateTime(2024, 9, 16), Aceite = false }
+            };
+
+            Assert.Empty(HorarioBaseManagerService.RegistarEnvios(new Dictionary<int, string> { { a.Id, "A" } }, registo, 3, "admin"));
+
+            var envios = HorarioBaseManagerService.GetEnvios(2024, null);
+            Assert.Equal(2, envios.Count);
+            Assert.All(envios, e => Assert.Equal(3, e.IdExportacao));
+            Assert.True(HorarioBaseManagerService.GetEnvios(2024, new[] { "A" }).Single().Aceite);
+            Assert.Equal(new[] { "A" }, HorarioBaseManagerService.GetIdsHorarioConhecidosDaAgse(new List<string> { "A", "B" }));
+        }
+
+        [Fact]
+        public void AlocadorIdHorario_reusa_o_horario_do_docente_e_continua_a_numeracao_do_grupo()
+        {
+            Gravar(Linha("2425_1001_500_00007", 7, idExportacao: 1));
+            var existentes = new List<ManchaHoraria> { Linha("2425_1001_500_00003", 8) };
+
+            var alocador = new HorarioBaseManagerService.AlocadorIdHorario(2024, existentes);
+
+            Assert.Equal("2425_1001_500_00003", alocador.Resolve("1001", "500", 8, true, null));
+            Assert.Equal("2425_1001_500_00008", alocador.Resolve("1001", "500", 9, true, null));
+            Assert.Equal("2425_1001_500_00008", alocador.Resolve("1001", "500", 9, true, null));
+            Assert.Equal("2425_1001_500_00009", alocador.Resolve("1001", "500", 9, true, null, true, "3"));
+            Assert.Equal("2425_1001_110_00001", alocador.ResolveSemDocente("1001", "110", "N1"));
+            Assert.Equal("2425_1001_500_00003", alocador.TryResolve("1001", "500", 8, false, null));
+            Assert.Null(alocador.TryResolve("1001", "500", 10, false, null));
+        }
+
+        [Fact]
+        public void Compare_mantem_o_igual_substitui_o_que_mudou_e_apaga_o_que_falta()
+        {
+            var igual = Linha("A", 7, idDia: "2");
+            var mudou = Linha("A", 7, idDia: "3");
+            var falta = Linha("A", 7, idDia: "4");
+            igual.Id = 1; mudou.Id = 2; falta.Id = 3;
+            var novoIgual = Linha(null, 7, idDia: "2");
+            novoIgual.DocenteDataInicio = "2024-10-01"; // as datas do docente não contam
+            var novoMudou = Linha(null, 7, idDia: "3", fim: "2025-01-31");
+            var novo = Linha(null, 7, idDia: "6");
+
+            var r = HorarioBaseManagerService.Compare(new List<ManchaHoraria> { novoIgual, novoMudou, novo }, new List<ManchaHoraria> { igual, mudou, falta }, m => "NOVO");
+
+            Assert.Equal(new[] { "3", "6" }, r.Item1.Select(x => x.IdDia));
+            Assert.All(r.Item1, x => Assert.Equal("NOVO", x.IdHorario));
+            Assert.Equal(new[] { 2, 3 }, r.Item2.Select(x => x.Id).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void SemanaExportacao_semanas_dias_e_periodicidades()
+        {
+            var quarta = new DateTime(2024, 10, 2);
+            Assert.Equal(new DateTime(2024, 9, 30), SemanaExportacao.Segunda(quarta));
+            Assert.Equal(new DateTime(2024, 9, 30), SemanaExportacao.Segunda(new DateTime(2024, 9, 30)));
+            Assert.Equal(new DateTime(2024, 10, 6), SemanaExportacao.DiaDaSemana("1", quarta)); // 1 = domingo
+            Assert.Equal(new DateTime(2024, 10, 1), SemanaExportacao.DiaDaSemana("3", quarta));
+
+            var semanal = Linha("A", 7);
+            Assert.True(SemanaExportacao.NaSemana(semanal, quarta));
+            Assert.False(SemanaExportacao.NaSemana(semanal, new DateTime(2025, 6, 30)));
+
+            var quinzenal = Linha("A", 7, periodicidade: "Quinzenal", ocorrencias: "2024-09-17,2024-10-01");
+            Assert.True(SemanaExportacao.NaSemana(quinzenal, quarta));
+            Assert.False(SemanaExportacao.NaSemana(quinzenal, quarta.AddDays(-7)));
+            Assert.Equal(Tuple.Create("2024-10-01", "2024-10-01"), SemanaExportacao.DatasEnviadas(quinzenal, quarta));
+
+            var substituida = Linha("A", 7, periodicidade: "SemanalSubstituida", ocorrencias: "2024-09-30");
+            Assert.False(SemanaExportacao.NaSemana(substituida, quarta));
+            Assert.True(SemanaExportacao.NaSemana(substituida, quarta.AddDays(7)));
+
+            var comPausas = Linha("A", 7, periodicidade: "SemanalComPausas", ocorrencias: "2024-09-17,2024-09-24,2024-11-26");
+            Assert.False(SemanaExportacao.NaSemana(comPausas, new DateTime(2024, 10, 21)));
+            Assert.True(SemanaExportacao.NaSemana(comPausas, new DateTime(2024, 9, 24)));
+
+            Assert.True(SemanaExportacao.Acabou(Linha("A", 7, fim: "2024-09-27"), quarta));
+        }
+    }
+}
