@@ -230,3 +230,8 @@ CREATE TABLE D_MotivosSumarioNaoNumerado (
     EstadoNacionalAula varchar(5) NULL
 );
 GO
+CREATE TABLE D_NivelEnsino (
+    PK_NivelEnsino int NOT NULL PRIMARY KEY,
+    Designacao nvarchar(100) NULL
+);
+GO

@@ -102,7 +102,8 @@ GO
 CREATE TABLE C_MatrizCurricular (
     PK_MatrizCurricular int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_Disciplina int NOT NULL,
-    FK_Curso int NOT NULL
+    FK_Curso int NOT NULL,
+    CargaHorariaTotal int NULL
 );
 GO
 CREATE TABLE C_Disciplina (
@@ -176,5 +177,10 @@ CREATE TABLE D_AnoLectivo (
     P2DataFim datetime NULL,
     P3DataInicio datetime NULL,
     P3DataFim datetime NULL
+);
+GO
+CREATE TABLE Configuracao (
+    PK_Configuracao int NOT NULL PRIMARY KEY,
+    AnoCurricular123 bit NULL
 );
 GO

@@ -4,7 +4,8 @@ CREATE TABLE M_Turma (
     AnoLectivo int NOT NULL,
     Designacao varchar(50) NULL,
     FK_Escola int NULL,
-    DadosExtra nvarchar(max) NULL
+    DadosExtra nvarchar(max) NULL,
+    FK_Ano int NULL
 );
 GO
 CREATE TABLE M_Matricula (
@@ -85,14 +86,20 @@ GO
 CREATE TABLE M_OfertaProfessor (
     PK_OfertaProfessor int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_OfertaTurno int NOT NULL,
-    FK_Professor int NOT NULL
+    FK_Professor int NOT NULL,
+    Inicio datetime NULL,
+    Fim datetime NULL,
+    Fk_MotivoSubstituicao int NULL,
+    DataAtribuicao datetime NULL,
+    Activo bit NULL
 );
 GO
 CREATE TABLE C_MatrizCurricular (
     PK_MatrizCurricular int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_Disciplina int NOT NULL,
     FK_Curso int NOT NULL,
-    FK_GrupoOpcaoDisciplinar int NULL
+    FK_GrupoOpcaoDisciplinar int NULL,
+    CargaHorariaSemanal int NULL
 );
 GO
 CREATE TABLE C_Disciplina (
@@ -109,7 +116,8 @@ GO
 CREATE TABLE C_Curso (
     PK_Curso int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Nome nvarchar(200) NULL,
-    DecretoLei varchar(100) NULL
+    DecretoLei varchar(100) NULL,
+    FK_NivelEnsino int NULL
 );
 GO
 CREATE TABLE D_RegistoExames (

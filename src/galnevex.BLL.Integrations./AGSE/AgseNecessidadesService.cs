@@ -271,13 +271,14 @@ namespace galnevex.Integrations.AGSE
                 return new Dictionary<int, string>();
             }
 
-            var turmas = SQL.Q(profissional ? BdItem.Security : BdItem.Ident,
+            var turmas = SQL.Q(profissional ? BdItem.Security : BdItem.Est,
                     "SELECT PK_Turma, FK_Ano FROM M_Turma WHERE PK_Turma IN " + InovarServices.GLOBAL_.UtilService.BuildIN(idsTurma, ""),
                     SQL.EmptyParam)
                 .ToTypedList<TurmaAnoRow>();
             if (profissional)
             {
-                var anoCurricular123 = ProfisionalService.GetConfig(1).AnoCurricular123HasValue && ProfisionalService.GetConfig(1).AnoCurricular123; // = IGEFE.Menu.NomesTurmas.AnoCurricular123(), out of the build
+                var config = InovarServices.GLOBAL_.Profissional.ProfisionalService.GetConfig(1);
+                var anoCurricular123 = config.AnoCurricular123HasValue && config.AnoCurricular123; // = IGEFE.Menu.NomesTurmas.AnoCurricular123(), out of the build
                 return turmas.ToDictionary(x => x.PK_Turma,
                     x => InovarProfissionalDAL.DAL.UtilService.GetDescricaoAnoCurricular(x.FK_Ano, anoCurricular123));
             }

@@ -4,7 +4,6 @@ using galnevex.Integrations.AGSE.Models;
 using galnevex.Services.Extensions;
 using galnevex.Services.Models;
 using galnevex.Services.Responses;
-using InovarDal.DALENSINOBASICO;
 using InovarDal.IdentOrmModel;
 using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using InovarMais.Core;
@@ -52,16 +51,16 @@ namespace galnevex.Integrations.AGSE
                 var idsTurma = atuais.Select(x => x.FK_Turma).Distinct().ToList();
                 var idsDisciplina = atuais.Select(x => x.FK_Disciplina).Distinct().ToList();
 
-                var nomesTurmas = UtilService.HashNomesTurmas(idsTurma, true, " ", "");
-                var disciplinas = UtilService.HashDisciplinas(idsDisciplina);
-                var nomesProfessores = UtilService.HashNomesProfessores(new List<int> { cab.FK_Professor });
+                var nomesTurmas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmas(idsTurma, true, " ", "");
+                var disciplinas = InovarServices.EnsinoBasico.UtilService.HashDisciplinas(idsDisciplina);
+                var nomesProfessores = InovarServices.EnsinoBasico.UtilService.HashNomesProfessores(new List<int> { cab.FK_Professor });
 
                 // Cargos das atividades não-letivas, resolvidos para nome legível
                 var idsCargo = atuais
                     .Where(x => x.TipoEvento == "2" && x.FK_ProfessorActividadeNaoLectiva != null)
                     .Select(x => x.FK_ProfessorActividadeNaoLectiva.Value)
                     .Distinct();
-                var nomesCargos = UtilService.HashActividadesNaoLectivasProfessor(idsCargo);
+                var nomesCargos = InovarServices.EnsinoBasico.UtilService.HashActividadesNaoLectivasProfessor(idsCargo);
 
                 EscolaService escolaSrv = new();
                 var data = new ManchaHorariaCompleta
@@ -89,7 +88,7 @@ namespace galnevex.Integrations.AGSE
                     DocenteSubIdMotivo = cab.DocenteSubIdMotivo,
 
                     Eventos = (from r in atuais
-                               let disciplina = disciplinas.ContainsKey(r.FK_Disciplina) ? disciplinas[r.FK_Disciplina] : disciplinas[0]
+                               let disciplina = disciplinas.ContainsKey(r.FK_Disciplina) ? disciplinas[r.FK_Disciplina] : new InovarServices.EnsinoBasico.DisciplinaNomes()
                                // Na não-docência (tipo 2) o nome vem do cargo resolvido, não do catálogo da disciplina
                                let nomeDisciplina = (r.TipoEvento == "2" && r.FK_ProfessorActividadeNaoLectiva != null)
                                    ? nomesCargos.Try(r.FK_ProfessorActividadeNaoLectiva.Value, "")
@@ -310,7 +309,7 @@ namespace galnevex.Integrations.AGSE
                 }
 
                 // Resolução unificada de nomes de turma e disciplina
-                var nomesTurmas = UtilService.HashNomesTurmas(
+                var nomesTurmas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmas(
                     filtradas.Select(x => x.FkTurma).Distinct(), true, " ", "");
 
                 var opcoes = filtradas
@@ -523,9 +522,9 @@ namespace galnevex.Integrations.AGSE
 
                 var linhas = Q(BdItem.Ministerio, sql, EmptyParam).ToTypedList<OfertaTurmaDisciplinaRow>();
 
-                var idOfertaTurnoPorCombo = linhas.ToDictionary(
-                    x => Tuple.Create(x.FkTurma, x.FkDisciplina, x.Turno),
-                    x => x.IdOfertaTurno);
+                var idOfertaTurnoPorCombo = linhas.GroupBy(x => Tuple.Create(x.FkTurma, x.FkDisciplina, x.Turno)).ToDictionary(
+                    g => g.Key,
+                    g => g.First().IdOfertaTurno);
 
                 var lookupDisciplina = new DisciplinaCodeLookupByOfertaTurno(linhas.Select(x => x.IdOfertaTurno).Distinct(), new[] { app });
                 resultado.Disciplinas = combosTurmaDisciplinaTurno

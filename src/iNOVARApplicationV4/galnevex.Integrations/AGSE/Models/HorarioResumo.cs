@@ -87,6 +87,8 @@ namespace galnevex.Integrations.AGSE.Models
 
         public int AnoLetivo { get; set; }
 
+        public int AppItem { get; set; }
+
         public string IdEscola { get; set; }
 
         public string Escola { get; set; }
