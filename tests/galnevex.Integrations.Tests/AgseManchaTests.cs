@@ -8,6 +8,7 @@ using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using GrupoRecrutamentoDisciplina = galnevex.Integrations.AGSE.Models.GrupoRecrutamentoDisciplina;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
+using InovarServices.TransferenciaDeServico;
 using Xunit;
 using static galnevex.Integrations.Tests.AgseHorariosTests;
 
@@ -133,6 +134,30 @@ namespace galnevex.Integrations.Tests
             Assert.Equal(new[] { "500#3#0", "501#3#3" }, estado.Select(e => e.IdDisciplina + "#" + e.Previstas + "#" + e.SemEstadoNacional));
             Assert.Equal(2, new AGSE_EstadoAulasService().GetByTurma(semana, semana.AddDays(7), AppItem.Regular, 10, 501).Single().Previstas);
             Assert.Empty(new AGSE_EstadoAulasService().GetByTurma(semana, semana.AddDays(7), AppItem.Regular, 11, null));
+        }
+
+        [Fact]
+        public void TransferenciaServico_total_passa_o_horario_ao_substituto_e_parcial_so_a_turma_num_horario_novo()
+        {
+            Gravar(Linha("H1", 7, idDia: "2"), Linha("H1", 7, idDia: "3", disciplina: 501));
+            var servico = new ServicosTransferir
+            {
+                IDProfessorQueAssumeServico = 8, IDTurma = 10, IDAtividade = 500, NumeroDeTurno = 1, AplicacaoOrigem = AppItem.Regular, IDOfertaProfessor = 1,
+                ApartirDe = new DateTime(2024, 10, 1), Ate = new DateTime(2024, 12, 20), DataAtribuicao = new DateTime(2024, 9, 30), Motivo = 3,
+                Tipo = PedidoReagendamentoDestino.TipoDeServico.Aula
+            };
+
+            // Parcial: só a aula cuja oferta tem o período da linha.
+            SQL.X(BdItem.Regular, "UPDATE M_OfertaProfessor SET Inicio = '20240916', Fim = '20250620'");
+            Assert.True(TransferenciaServicoManchaHorariaService.Ajustar(7, 2024, true, false, new List<ServicosTransferir> { servico }, "admin", "10.0.0.1").Ok);
+            Assert.Equal(new[] { "H1#7#501#1#", "2425_1001_500_00001#8#500#2#3" },
+                HorarioBaseManagerService.GetAtuais(2024).OrderBy(x => x.FK_Professor).Select(x => string.Join("#", x.IdHorario, x.FK_Professor, x.FK_Disciplina, x.DocenteTipo, x.DocenteSubIdMotivo)));
+
+            // Total: o que resta do docente passa ao substituto, no mesmo horário.
+            Assert.True(TransferenciaServicoManchaHorariaService.Ajustar(7, 2024, false, true, new List<ServicosTransferir> { servico }, "admin", "10.0.0.1").Ok);
+            var h1 = HorarioBaseManagerService.GetAtuais(2024).Single(x => x.IdHorario == "H1");
+            Assert.Equal("8#210000008#2024-10-01#2024-12-20", string.Join("#", h1.FK_Professor, h1.DocenteId, h1.EventoDocenteInicio, h1.EventoDocenteFim));
+            Assert.True(TransferenciaServicoManchaHorariaService.Ajustar(7, 2024, false, true, new List<ServicosTransferir>(), "admin", null).Ok);
         }
     }
 }
