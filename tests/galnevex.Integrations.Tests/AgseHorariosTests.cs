@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using galnevex.Integrations.AGSE;
 using galnevex.Integrations.AGSE.Exportacao;
+using galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo;
 using InovarDal;
 using InovarDal.IdentOrmModel;
 using ServiceStack.OrmLite;
@@ -170,6 +171,54 @@ namespace galnevex.Integrations.Tests
             Assert.True(SemanaExportacao.NaSemana(comPausas, new DateTime(2024, 9, 24)));
 
             Assert.True(SemanaExportacao.Acabou(Linha("A", 7, fim: "2024-09-27"), quarta));
+        }
+
+        private static List<DateTime> Semanas(DateTime inicio, int n, int passo = 7) =>
+            Enumerable.Range(0, n).Select(i => inicio.AddDays(i * passo)).ToList();
+
+        [Fact]
+        public void Periodicidade_das_aulas_e_semestre()
+        {
+            var segunda = new DateTime(2024, 9, 16);
+            Func<DateTime, bool> letivo = d => true, ninguem = d => false;
+            Assert.Equal(Periodicidade.Unica, PeriodicidadeEvento.Classificar(Semanas(segunda, 1), letivo, ninguem));
+            Assert.Equal(Periodicidade.Semanal, PeriodicidadeEvento.Classificar(Semanas(segunda, 10), letivo, ninguem));
+            Assert.Equal(Periodicidade.Quinzenal, PeriodicidadeEvento.Classificar(Semanas(segunda, 5, 14), letivo, ninguem));
+            Assert.Equal(Periodicidade.Irregular, PeriodicidadeEvento.Classificar(Semanas(segunda, 4, 21), letivo, ninguem));
+
+            var comPausa = Semanas(segunda, 4).Concat(Semanas(segunda.AddDays(7 * 9), 4)).ToList();
+            Assert.Equal(Periodicidade.SemanalComPausas, PeriodicidadeEvento.Classificar(comPausa, letivo, ninguem));
+            Assert.Equal(Periodicidade.Semanal, PeriodicidadeEvento.Classificar(comPausa, letivo, d => true)); // outro docente deu as aulas
+            Assert.Equal(Periodicidade.Semanal, PeriodicidadeEvento.Classificar(comPausa, d => d < segunda.AddDays(7 * 5), ninguem)); // férias: sem semanas letivas sem aula
+
+            var semestres = new List<Tuple<DateTime, DateTime>> { Tuple.Create(segunda, new DateTime(2025, 1, 31)), Tuple.Create(new DateTime(2025, 2, 3), new DateTime(2025, 6, 20)) };
+            Assert.Equal(Periodicidade.Semestral, SemestreEvento.Classificar(Periodicidade.Semanal, segunda, new DateTime(2025, 1, 27), semestres));
+            Assert.Equal(Periodicidade.Semanal, SemestreEvento.Classificar(Periodicidade.Semanal, segunda, new DateTime(2025, 6, 16), semestres));
+            Assert.Equal(Periodicidade.Semanal, SemestreEvento.Classificar(Periodicidade.Semanal, segunda, new DateTime(2024, 10, 14), semestres));
+            Assert.Equal(Periodicidade.Semanal, SemestreEvento.Classificar(Periodicidade.Semanal, segunda, new DateTime(2025, 1, 27), null));
+        }
+
+        [Fact]
+        public void Substituicoes_regresso_do_titular_e_substituicao_total()
+        {
+            var regresso = Linha("A", 7);
+            regresso.DocenteTipo = "2";
+            regresso.DocenteSubIdMotivo = "3";
+            var substituto = Linha("B", 8);
+            substituto.DocenteTipo = "2";
+            var titular = Linha("C", 9, fim: "2024-09-30");
+            var registos = new List<ManchaHoraria> { regresso, substituto, titular };
+
+            SubstituicoesGeracao.MarcarRegressos(registos, m => 7);
+            Assert.Equal("1#", regresso.DocenteTipo + "#" + regresso.DocenteSubIdMotivo);
+
+            SubstituicoesGeracao.MarcarTotais(registos, m => m == substituto ? 9 : (int?)null);
+            Assert.Equal(9, substituto.FK_ProfessorTitular);
+
+            titular.IdDia = "5"; // o titular tem um tempo que o substituto não dá: não é total
+            substituto.FK_ProfessorTitular = null;
+            SubstituicoesGeracao.MarcarTotais(registos, m => m == substituto ? 9 : (int?)null);
+            Assert.Null(substituto.FK_ProfessorTitular);
         }
     }
 }

@@ -5,10 +5,10 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
 {
     internal static class SemestreEvento
     {
-        // Um evento de ocorrência única é semestral se ficar contido num só semestre e durar pelo menos metade dele
+        // Um evento semanal é semestral se ficar contido num só semestre e durar pelo menos metade dele
         internal static Periodicidade Classificar(Periodicidade periodicidade, DateTime inicio, DateTime fim, List<Tuple<DateTime, DateTime>> semestres)
         {
-            if (periodicidade != Periodicidade.Unica || semestres == null)
+            if (periodicidade != Periodicidade.Semanal || semestres == null)
                 return periodicidade;
 
             bool umSemestre = fim < semestres[1].Item1 && MetadeOuMais(inicio, fim, semestres[0]);
