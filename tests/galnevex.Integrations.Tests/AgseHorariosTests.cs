@@ -220,5 +220,22 @@ namespace galnevex.Integrations.Tests
             SubstituicoesGeracao.MarcarTotais(registos, m => m == substituto ? 9 : (int?)null);
             Assert.Null(substituto.FK_ProfessorTitular);
         }
+
+        [Fact]
+        public void ManchaHorariaEstadoService_guarda_e_devolve_o_resumo_da_ultima_geracao()
+        {
+            Assert.Null(ManchaHorariaEstadoService.Get(2024).Value);
+            var a = Linha("A", 7); a.Id = 1;
+            var b = Linha("B", 8); b.Id = 2;
+            var b2 = Linha("B", 8); b2.Id = 3;
+            var c = Linha("C", 9); c.Id = 4;
+
+            var totais = ManchaHorariaEstadoService.Calcular(new List<ManchaHoraria> { a, b }, new List<ManchaHoraria> { b2, c });
+            ManchaHorariaEstadoService.Gravar(2024, totais, new DateTime(2024, 9, 1), "admin", "10.0.0.1");
+            ManchaHorariaEstadoService.Gravar(2024, totais, new DateTime(2024, 9, 2), "admin", "10.0.0.1");
+
+            var estado = ManchaHorariaEstadoService.Get(2024).Value;
+            Assert.Equal(new object[] { new DateTime(2024, 9, 2), 2, 1, 1, 1 }, new object[] { estado.DataGeracao, estado.TotalHorarios, estado.TotalNovos, estado.TotalApagados, estado.TotalAlterados });
+        }
     }
 }
