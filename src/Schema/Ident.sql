@@ -25,6 +25,7 @@ CREATE TABLE I_IdentAluno (
 GO
 CREATE TABLE D_AnoLectivo (
     Ano int NOT NULL PRIMARY KEY,
+    P1DataInicio datetime NULL,
     P1DataFim datetime NULL,
     P2DataInicio datetime NULL,
     P2DataFim datetime NULL,
@@ -233,5 +234,32 @@ GO
 CREATE TABLE D_NivelEnsino (
     PK_NivelEnsino int NOT NULL PRIMARY KEY,
     Designacao nvarchar(100) NULL
+);
+GO
+-- AGSE year generation: the school calendar (holidays, evaluation organisations and their periods).
+CREATE TABLE D_Feriado (
+    PK_Feriado int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLectivo int NOT NULL,
+    Dia datetime NOT NULL,
+    Descricao nvarchar(200) NULL
+);
+GO
+CREATE TABLE C_Organizacao (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLetivo int NOT NULL,
+    Designacao nvarchar(100) NULL,
+    Disponivel bit NOT NULL
+);
+GO
+CREATE TABLE C_OrganizacaoPeriodo (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdOrganizacao int NOT NULL,
+    DesignacaoCurta nvarchar(50) NULL,
+    Intercalar bit NOT NULL,
+    IdOrganizacaoPeriodoBase int NULL,
+    PeriodoClassico int NOT NULL,
+    Inicio datetime NOT NULL,
+    Fim datetime NOT NULL,
+    Interrupcoes varchar(max) NULL
 );
 GO

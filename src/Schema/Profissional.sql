@@ -172,6 +172,7 @@ CREATE TABLE P_ProfessorSumario (
 GO
 CREATE TABLE D_AnoLectivo (
     Ano int NOT NULL PRIMARY KEY,
+    P1DataInicio datetime NULL,
     P1DataFim datetime NULL,
     P2DataInicio datetime NULL,
     P2DataFim datetime NULL,

@@ -91,7 +91,8 @@ CREATE TABLE M_OfertaProfessor (
     Fim datetime NULL,
     Fk_MotivoSubstituicao int NULL,
     DataAtribuicao datetime NULL,
-    Activo bit NULL
+    Activo bit NULL,
+    FK_OfertaProfessorSubstituido int NULL
 );
 GO
 CREATE TABLE C_MatrizCurricular (
@@ -254,5 +255,19 @@ CREATE TABLE P_HoraExtraSemanal (
     DataAprovacao datetime NULL,
     FK_ProfessorAprovador int NULL,
     PrimeiraHora bit NULL
+);
+GO
+-- AGSE year generation: the weekly timetable slots of a class's offer (lesson) or of a teacher's non-teaching activity (cargo).
+CREATE TABLE H_Horario (
+    PK_Horario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLectivo int NOT NULL,
+    FK_OfertaTurno int NULL,
+    FK_ProfessorActividadeNaoLectiva int NULL,
+    DiaSemana int NOT NULL,
+    HoraInicio varchar(5) NOT NULL,
+    HoraTermo varchar(5) NOT NULL,
+    Sala nvarchar(50) NULL,
+    Inicio datetime NULL,
+    Fim datetime NULL
 );
 GO

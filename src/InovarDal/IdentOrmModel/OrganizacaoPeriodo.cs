@@ -3,7 +3,7 @@ using System;
 namespace InovarDal.IdentOrmModel
 {
     /// <summary>A period (or intercalar moment, with its base period) of a class's evaluation organisation.</summary>
-    public class OrganizacaoPeriodo
+    public partial class OrganizacaoPeriodo
     {
         public int Id { get; set; }
         public string DesignacaoCurta { get; set; }

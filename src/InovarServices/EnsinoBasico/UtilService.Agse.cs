@@ -36,7 +36,7 @@ namespace InovarServices.EnsinoBasico
         }
 
         /// <summary>The text as an int; 0 when it is empty or not a number.</summary>
-        public static int CInteger(string value)
+        public static int CInteger(this string value)
         {
             int ret;
             return int.TryParse((value ?? "").Trim(), out ret) ? ret : 0;
