@@ -19,7 +19,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
         {
             return new AGSEExportApiConfig()
             {
-                BaseUrl = "https://apiqua.edu.gov.pt:4443/educonnect",
+                BaseUrl = System.Configuration.ConfigurationManager.AppSettings["AGSE:BaseUrl"] ?? "https://apiqua.edu.gov.pt:4443/educonnect",
                 Username = "",
                 Password = ""
             };
@@ -29,7 +29,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
         {
             return new AGSEExportApiConfig()
             {
-                BaseUrl = "https://api.edu.gov.pt:443/educonnect",
+                BaseUrl = System.Configuration.ConfigurationManager.AppSettings["AGSE:BaseUrl"] ?? "https://api.edu.gov.pt:443/educonnect",
                 Username = "",
                 Password = ""
             };
