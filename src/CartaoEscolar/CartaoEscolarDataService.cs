@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using InovarDal.DALIDENT;
 using SubSonic;
+using UtilService = InovarServices.EnsinoBasico.UtilService;
 
 namespace galnevex.Integrations.CartoesEscolares
 {

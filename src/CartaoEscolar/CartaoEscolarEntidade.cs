@@ -9,6 +9,8 @@ using InovarServices.GLOBAL_;
 using SubSonic;
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using galnevex.Integrations.Models;
 using InovarProfissionalDAL.DAL;
 using InovarRecorrenteDAL.DAL;
 
@@ -87,6 +89,13 @@ namespace galnevex.Integrations.CartoesEscolares
         public virtual List<string> ExtraValidations()
         {
             return new List<string>();
+        }
+
+        /// <summary>Validação da entidade para o cartão: as validações extra do tipo de cartão.</summary>
+        public virtual ValidationResult Validar()
+        {
+            var erros = ExtraValidations();
+            return new ValidationResult(!erros.Any(), string.Join(Environment.NewLine, erros));
         }
 
         #endregion

@@ -51,3 +51,22 @@ CREATE TABLE Ficheiros (
     Ficheiro varbinary(max) NULL
 );
 GO
+-- MISI districts, municipalities and parishes (BdItem DB_MISI): a parish's CodFreg starts with its municipality's CodConc, which starts with its district's CodDist.
+CREATE TABLE Distritos_MISI (
+    PK_DistritosMISI int NOT NULL PRIMARY KEY,
+    CodDist varchar(2) NULL,
+    Distrito nvarchar(100) NULL
+);
+GO
+CREATE TABLE Concelhos_MISI (
+    PK_ConcelhosMISI int NOT NULL PRIMARY KEY,
+    CodConc varchar(4) NULL,
+    Concelho nvarchar(100) NULL
+);
+GO
+CREATE TABLE freguesias_MISI (
+    PK_FreguesiasMISI int NOT NULL PRIMARY KEY,
+    CodFreg varchar(6) NULL,
+    Freguesia nvarchar(100) NULL
+);
+GO

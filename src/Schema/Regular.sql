@@ -152,7 +152,13 @@ CREATE TABLE D_EncarregadoEducacao (
     Telefone varchar(50) NULL,
     FK_FormacaoProfissional int NULL,
     FK_Profissao int NULL,
-    FK_SituacaoEmprego int NULL
+    FK_SituacaoEmprego int NULL,
+    Telemovel varchar(50) NULL,
+    DocIdent varchar(50) NULL,
+    IdTipoDoc int NULL,
+    FK_Distrito int NULL,
+    FK_Concelho int NULL,
+    FK_Freguesia int NULL
 );
 GO
 CREATE TABLE M_AvaliacaoMatriculaTurma (

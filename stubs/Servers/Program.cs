@@ -2,7 +2,10 @@
 using System;
 using System.Configuration;
 using System.Threading;
+using Servers.InovarSIGE;
 using Servers.MiddlewareAI;
+using Servers.MyBrivoza;
+using Servers.TML;
 
 namespace Servers
 {
@@ -12,8 +15,14 @@ namespace Servers
         {
             var settings = ConfigurationManager.AppSettings;
             using (var middlewareAI = new MiddlewareAIServer(int.Parse(settings["MiddlewareAI:Port"]), settings["MiddlewareAI:AccessKey"]))
+            using (var myBrivoza = new MyBrivozaServer(int.Parse(settings["MyBrivoza:Port"]), settings["MyBrivoza:AppKey"]))
+            using (var sige = new InovarSigeServer(int.Parse(settings["InovarSIGE:Port"]), settings["InovarSIGE:ApiKey"]))
+            using (var tml = new TmlServer(int.Parse(settings["TML:Port"]), settings["TML:ClientId"], settings["TML:ClientSecret"], settings["TML:Username"], settings["TML:Password"]))
             {
                 Console.WriteLine("MiddlewareAI: " + middlewareAI.BaseUrl);
+                Console.WriteLine("MyBrivoza: " + myBrivoza.BaseUrl);
+                Console.WriteLine("InovarSIGE: " + sige.BaseUrl);
+                Console.WriteLine("TML (PCGI and token server): " + tml.BaseUrl);
                 Console.WriteLine("HTTP stand-ins started; Ctrl+C stops them.");
                 var fim = new ManualResetEventSlim();
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; fim.Set(); };

@@ -1,7 +1,7 @@
 using galnevex.Integrations.Card4B.ApiModels;
 using galnevex.Integrations.CartoesEscolares;
 using galnevex.Integrations.TML;
-using i9.Services.Responses;
+using galnevex.Integrations.Models;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
 using System;

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using galnevex.Integrations.CartoesEscolares;
+using galnevex.Integrations.Models;
 using InovarDal;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Shared;
@@ -373,7 +374,7 @@ namespace galnevex.Integrations.MyBrivoza
 
         public static void UpdateBuscasBicas(int idAluno, bool buscas, bool bicas, System.Data.IDbConnection db, int anoLetivo, string user)
         {
-            if (db.GetScalar<MyBrivozaAutorizacao, int>(x => x.Id, w => w.IdAluno == idAluno) == 0)
+            if (db.GetScalar<MyBrivozaAutorizacao, int>(x => x.Id, w => w.IdAluno == idAluno && w.AnoLetivo == anoLetivo && w.DeletedOn == null) == 0)
             {
                 var save = new MyBrivozaAutorizacao
                 {
@@ -389,7 +390,15 @@ namespace galnevex.Integrations.MyBrivoza
             else
             {
                 var save = new MyBrivozaAutorizacao { Buscas = buscas, Bicas = bicas, AceitaResponsabilidade = true, AceitaTermosCondicoes = true };
-                db.UpdateOnly(save, f => new { f.Buscas, f.Bicas, f.AceitaResponsabilidade, f.AceitaTermosCondicoes }, w => w.IdAluno == idAluno);
+                db.UpdateOnly(save, f => new { f.Buscas, f.Bicas, f.AceitaResponsabilidade, f.AceitaTermosCondicoes }, w => w.IdAluno == idAluno && w.AnoLetivo == anoLetivo && w.DeletedOn == null);
+            }
+        }
+
+        public static IEnumerable<MyBrivozaAutorizacao> GetModelsAtivosFromDB(List<int> idsAlunos, int anoLetivo)
+        {
+            using (var db = DBFactory.OpenDbConnection())
+            {
+                return db.Select<MyBrivozaAutorizacao>(x => idsAlunos.Contains(x.IdAluno) && x.AnoLetivo == anoLetivo && x.DeletedOn == null);
             }
         }
 

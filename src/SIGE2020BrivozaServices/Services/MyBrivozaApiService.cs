@@ -7,7 +7,6 @@ using galnevex.Integrations.CartoesEscolares;
 using galnevex.Integrations.Models;
 using galnevex.Services.Encryption;
 using InovarDal.IdentOrmModel;
-using InovarFuncoesGerais;
 using InovarMais.Core.Shared;
 using InovarServices;
 using InovarServices.API;

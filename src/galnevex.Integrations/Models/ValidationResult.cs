@@ -75,6 +75,11 @@ namespace galnevex.Integrations.Models
             return new ValidationResult<T>(true,msg,result);
         }
 
+        public static ValidationResult<T> NotValidResult(string msg)
+        {
+            return new ValidationResult<T>(false, msg, default(T));
+        }
+
         public static ValidationResult<T> NotValidResult(string msg, T result)
         {
             return new ValidationResult<T>(false, msg, result);

@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DALPESSOAL = InovarDal.DALPESSOAL;
+using ImagensService = InovarServices.Pessoal.ImagensService;
 
 namespace galnevex.Integrations.MyBrivoza
 {

@@ -85,7 +85,7 @@ namespace galnevex.Integrations
         public static IRestRequest AddJsonBodyCustom(this IRestRequest request, object body)
         {
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(body);
-            request.AddParameter(new Parameter(){Type = ParameterType.RequestBody, ContentType = "", Name = "application/json", Value = json});
+            request.AddParameter(new Parameter("application/json", json, "", ParameterType.RequestBody));
             request.RequestFormat = DataFormat.Json;
             return request;
         }

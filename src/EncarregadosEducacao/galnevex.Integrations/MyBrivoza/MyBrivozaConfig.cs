@@ -1,5 +1,7 @@
 using InovarServices;
+using InovarDal.Utils;
 using System;
+using System.Configuration;
 
 namespace galnevex.Integrations.MyBrivoza
 {
@@ -9,7 +11,7 @@ namespace galnevex.Integrations.MyBrivoza
         public string Url { get; set; }
         public string AppKey { get; set; }
 
-        private const string DefaultUrl = "https://webapi.municipio.example/Education/";
+        private static string DefaultUrl => ConfigurationManager.AppSettings["MyBrivoza:BaseUrl"] ?? "https://webapi.municipio.example/Education/";
 
         private const string ModelPersistenceKey = "MyBrivoza_Config";
 

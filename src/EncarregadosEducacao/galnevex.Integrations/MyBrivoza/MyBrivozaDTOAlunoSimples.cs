@@ -36,7 +36,7 @@ namespace galnevex.Integrations.MyBrivoza
         public override ValidationResult Validar()
         {
             var emailRegex = new Regex(REGEX_EMAIL, RegexOptions.IgnorePatternWhitespace);
-            var tlfRegex = new Regex(REGEX_TLF, RegexOptions.IgnorePatternWhitespace);
+            var tlfRegex = new Regex(REGEX_TLF);
 
             var erros = new List<string>();
 

@@ -85,7 +85,7 @@ namespace galnevex.Integrations.MyBrivoza
 				var hashEntidades = GetHashEntidades((CartaoEscolarTipoEntidade)tipo, ids);
 				if (!ids.Any() || !hashEntidades.Any())
                 {
-					return result;
+					continue;
 				}
 				foreach (var log in grupo)
 				{
@@ -98,7 +98,7 @@ namespace galnevex.Integrations.MyBrivoza
 						dto.DataPedido = log.Data;
 						dto.Processo = entidade.Processo;
 						dto.Nome = entidade.Nome;
-						dto.TipoPedido = (MyBrivozaApiRequestType)log.TipoPedidoBrivoza;
+						dto.TipoPedido = (MyBrivozaApiRequestType)log.TipoPedido;
 						dto.ErroInovar = log.ErroInovar;
 						dto.EstadoPedidoDescricao = log.EstadoPedidoDescricao;
 						dto.EstadoPedido = (EstadoPedido)log.EstadoPedido;

@@ -18,6 +18,7 @@ namespace galnevex.Integrations.MyBrivoza
 		PedirCartao = 1,
 		AtualizacaoDados = 2,
 		SegundaVia = 3,
+		VerificarEstadoCartao = 4,
 	}
 
 	public enum MyBrivozaApiGenderType

@@ -6,7 +6,6 @@ using InovarMais.Core;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
-using InovarMais.Core.Utils;
 using InovarServices;
 using InovarServices.EnsinoBasico;
 using System.Collections.Generic;

@@ -1,11 +1,9 @@
 using galnevex.Integrations.CartoesEscolares;
-using galnevex.Integrations.Inovar;
 using galnevex.Integrations.Models;
 using galnevex.Services.Encryption;
 using InovarDal;
 using InovarDal.DataAcessFactorys;
 using InovarDal.IdentOrmModel;
-using InovarFuncoesGerais;
 using InovarMais.Core.Shared;
 using InovarServices;
 using InovarServices.API;
@@ -17,6 +15,7 @@ using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DALIDENT = InovarDal.DALIDENT;
 
 namespace galnevex.Integrations.MyBrivoza
 {

@@ -3,18 +3,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using galnevex.ExcelManager;
-using galnevex.Integrations.ApiModels;
-using galnevex.Integrations.BRV.ApiModels;
 using galnevex.Integrations.CartoesEscolares;
 using galnevex.Integrations.Models;
 using galnevex.Integrations.TML.ApiModels;
 using galnevex.Integrations.TML.ApiModels.ApiResponses;
 using galnevex.Integrations.TML.Models;
 using InovarDal.DALIDENT;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarDal;
-using InovarMais.Avaliacoes._Services;
 using InovarMais.Core;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Extensions.Collections;
@@ -25,6 +22,7 @@ using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using Newtonsoft.Json;
 using BD = InovarDal.DALMISI;
+using UtilService = InovarServices.EnsinoBasico.UtilService;
 
 namespace galnevex.Integrations.TML
 {
@@ -303,7 +301,7 @@ namespace galnevex.Integrations.TML
                 return new Address();
             }
             var d = hashfreguesias.Try(ee.IdFreguesia, new DadosFreguesia());
-            var res = BuildAddress(ee.Residencia, hashCPs.Try(ee.IdCodPostal, null), d.Concelho, d.Freguesia);
+            var res = BuildAddress(ee.Residencia, hashCPs.Try(ee.IdCodPostal, null), d.Freguesia, d.Concelho);
 
             return res;
         }

@@ -1,8 +1,3 @@
-using MilaLia.Core.Card;
-using MilaLia.Core.Card.Card_GESCARD;
-using MilaLia.Core.Card.Card_PAYMENTS;
-using MilaLia.Core.Card.Card_STUDENTCARD;
-using MilaLia.Core.Shared;
 
 namespace galnevex.Integrations.CartoesEscolares
 {

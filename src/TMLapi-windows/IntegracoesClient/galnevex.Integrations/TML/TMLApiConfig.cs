@@ -1,4 +1,5 @@
 using InovarServices;
+using System.Configuration;
 using galnevex.Services.CredentialManager;
 using CredentialService = galnevex.Services.CredentialManager.Service;
 
@@ -45,8 +46,8 @@ namespace galnevex.Integrations.TML
                 State = "ACCEPTED",
                 ClientId = apiKey?.Key,
                 ClientSecret = apiKey?.Secret,
-                BaseUrl = "https://pcgi.tmlmobilidade.pt/api/",
-                UrlToken = "https://idp.tmlmobilidade.pt/auth/realms/enterprise/protocol/openid-connect",
+                BaseUrl = ConfigurationManager.AppSettings["TML:BaseUrl"] ?? "https://pcgi.tmlmobilidade.pt/api/",
+                UrlToken = ConfigurationManager.AppSettings["TMLIdp:BaseUrl"] ?? "https://idp.tmlmobilidade.pt/auth/realms/enterprise/protocol/openid-connect",
                 Username = login?.Username,
                 UserPwd = login?.Password
             };

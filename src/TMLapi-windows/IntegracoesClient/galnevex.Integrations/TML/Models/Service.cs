@@ -1,7 +1,7 @@
 using InovarDal;
 using InovarDal.DALIDENT;
 using InovarDal.DataAcessFactorys;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarServices;
 using InovarServices.DALDTOs;
@@ -198,6 +198,7 @@ namespace galnevex.Integrations.TML
 
         public static void SaveLogEnvio(List<TMLRequisicao> logs)
         {
+            IdentDataConnection.SaveAll(logs, "");
         }
 
         public static void SaveLogGeral(string log, string user, string ip)
@@ -259,7 +260,7 @@ namespace galnevex.Integrations.TML
                     t.Processo = a.NumeroProcesso;
                     t.Erro = l.Erro;
                     if (l.Erro)
-                        t.ErroDescricao = l.RespostaJson;
+                        t.ErroDescricao = l.ErroDescricao;
                     res.Add(t);
                 }
             }
