@@ -4,7 +4,8 @@ CREATE TABLE M_Turma (
     AnoLectivo int NOT NULL,
     Designacao varchar(50) NULL,
     FK_Escola int NULL,
-    DadosExtra nvarchar(max) NULL
+    DadosExtra nvarchar(max) NULL,
+    FK_Ano int NULL
 );
 GO
 CREATE TABLE M_Matricula (
@@ -85,14 +86,20 @@ GO
 CREATE TABLE M_OfertaProfessor (
     PK_OfertaProfessor int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_OfertaTurno int NOT NULL,
-    FK_Professor int NOT NULL
+    FK_Professor int NOT NULL,
+    Inicio datetime NULL,
+    Fim datetime NULL,
+    Fk_MotivoSubstituicao int NULL,
+    DataAtribuicao datetime NULL,
+    Activo bit NULL
 );
 GO
 CREATE TABLE C_MatrizCurricular (
     PK_MatrizCurricular int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_Disciplina int NOT NULL,
     FK_Curso int NOT NULL,
-    FK_GrupoOpcaoDisciplinar int NULL
+    FK_GrupoOpcaoDisciplinar int NULL,
+    CargaHorariaSemanal int NULL
 );
 GO
 CREATE TABLE C_Disciplina (
@@ -109,7 +116,8 @@ GO
 CREATE TABLE C_Curso (
     PK_Curso int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Nome nvarchar(200) NULL,
-    DecretoLei varchar(100) NULL
+    DecretoLei varchar(100) NULL,
+    FK_NivelEnsino int NULL
 );
 GO
 CREATE TABLE D_RegistoExames (
@@ -197,5 +205,60 @@ CREATE TABLE Logs (
     IP varchar(50) NULL,
     Accao varchar(200) NULL,
     Descricao nvarchar(max) NULL
+);
+GO
+CREATE TABLE D_DisciplinaTurmaMISI (
+    PK_DisciplinaTurmaMISI int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_MatrizCurricular int NOT NULL,
+    FK_Turma int NOT NULL,
+    AppItem int NOT NULL,
+    FK_Nivel int NULL,
+    Igefe nvarchar(max) NULL,
+    CodigoMISI varchar(20) NULL,
+    ParametroDisciplinaMISI varchar(20) NULL,
+    ExportarParaMISI bit NULL
+);
+GO
+CREATE TABLE M_TurmaAgrupadaParaMISI (
+    PK_TurmaAgrupadaParaMISI int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_TurmaPrincipal int NULL,
+    FK_TurmaAgrupada int NOT NULL,
+    Regular bit NULL,
+    Profissional bit NULL
+);
+GO
+CREATE TABLE D_TurmaMISI (
+    FK_Turma int NOT NULL,
+    AppItem int NOT NULL,
+    CodigoDGEstE varchar(20) NULL
+);
+GO
+CREATE TABLE D_ActividadeNaoLectiva (
+    PK_ActividadeNaoLectiva int NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL
+);
+GO
+CREATE TABLE P_ProfessorActividadesNaoLectivas (
+    PK_ProfessorActividadeNaoLectiva int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Professor int NOT NULL,
+    FK_ActividadeNaoLectiva int NOT NULL,
+    FK_Turma int NULL,
+    AnoLectivo int NOT NULL,
+    Inicio datetime NOT NULL,
+    Termo datetime NOT NULL
+);
+GO
+CREATE TABLE P_HoraExtraSemanal (
+    PK_HoraExtraSemanal int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Professor int NOT NULL,
+    AppItem int NOT NULL,
+    FK_Turma int NOT NULL,
+    FK_Disciplina int NOT NULL,
+    NumeroTurno int NOT NULL,
+    IdDia varchar(2) NOT NULL,
+    HoraInicio varchar(10) NOT NULL,
+    DataAprovacao datetime NULL,
+    FK_ProfessorAprovador int NULL,
+    PrimeiraHora bit NULL
 );
 GO

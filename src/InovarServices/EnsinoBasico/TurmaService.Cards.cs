@@ -9,7 +9,7 @@ using InovarServices.DALDTOs;
 namespace InovarServices.EnsinoBasico
 {
     /// <summary>Enrolments by class: the regular applications' M_Matricula.FK_Turma, the profissional's through its class offers.</summary>
-    public static partial class TurmaService
+    public partial class TurmaService
     {
         public static List<DTOAlunoMatriculadoTurma> GetAlunosMatriculadosTurma(AppItem app, int idTurma)
         {

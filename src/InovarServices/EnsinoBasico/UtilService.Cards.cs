@@ -12,13 +12,6 @@ namespace InovarServices.EnsinoBasico
 {
     public static partial class UtilService
     {
-        /// <summary>"user (ip)" as the audit fields keep it, cut to the column's length.</summary>
-        public static string BuildBySubSonic(string user, string ip, int maxLen)
-        {
-            var texto = string.IsNullOrWhiteSpace(ip) ? (user ?? "") : $"{user} ({ip})";
-            return texto.Length <= maxLen ? texto : texto.Substring(0, maxLen);
-        }
-
         /// <summary>The IdentAluno of each pupil id found.</summary>
         public static Dictionary<int, IdentAluno> DaIdentAlunos(List<int> idsAlunos)
         {

@@ -7,11 +7,10 @@ namespace InovarMais.Core.Extensions.Collections
     /// <summary>Dictionary look-ups with a default.</summary>
     public static partial class Dictionaries
     {
-        /// <summary>The value of the key, or the default when the dictionary lacks it.</summary>
-        public static TValue Try<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
+        /// <summary>The value of the key, or the default when the dictionary lacks it (CollectionExtensions.Try).</summary>
+        public static TValue Try<TKey, TValue>(IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
         {
-            TValue value;
-            return dictionary != null && key != null && dictionary.TryGetValue(key, out value) ? value : defaultValue;
+            return dictionary.Try(key, defaultValue);
         }
     }
 
