@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace InovarServices.GLOBAL_
 {
-    public static partial class UtilService
+    public partial class UtilService
     {
         /// <summary>"('a','b')": the texts as an SQL IN list, quotes doubled.</summary>
         public static string BuildIN(IEnumerable<string> valores)
