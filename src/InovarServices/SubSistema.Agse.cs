@@ -13,6 +13,11 @@ namespace InovarServices
             return _temProfissional.Value;
         }
 
+        public static bool TemProfissional()
+        {
+            return TemProfissional(false);
+        }
+
         private static bool? _temProfissional;
     }
 }

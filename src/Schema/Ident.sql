@@ -91,7 +91,8 @@ CREATE TABLE Escola (
     Morada nvarchar(400) NULL,
     Fk_CodigoPostal int NULL,
     Fk_Concelho int NULL,
-    Fk_Freguesia int NULL
+    Fk_Freguesia int NULL,
+    NifAprovadorSubstituicoes varchar(20) NULL
 );
 GO
 CREATE TABLE Avaliacao (
@@ -343,22 +344,27 @@ CREATE TABLE D_Feriado (
     Descricao nvarchar(200) NULL
 );
 GO
-CREATE TABLE C_Organizacao (
+CREATE TABLE Organizacao (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AnoLetivo int NOT NULL,
-    Designacao nvarchar(100) NULL,
-    Disponivel bit NOT NULL
+    Tipo int NOT NULL
 );
 GO
-CREATE TABLE C_OrganizacaoPeriodo (
+CREATE TABLE OrganizacaoPeriodo (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     IdOrganizacao int NOT NULL,
-    DesignacaoCurta nvarchar(50) NULL,
+    DesignacaoCurta varchar(20) NULL,
     Intercalar bit NOT NULL,
     IdOrganizacaoPeriodoBase int NULL,
     PeriodoClassico int NOT NULL,
-    Inicio datetime NOT NULL,
-    Fim datetime NOT NULL,
-    Interrupcoes varchar(max) NULL
+    Inicio datetime NULL,
+    Fim datetime NULL
 );
+GO
+CREATE TABLE OrganizacaoPeriodoInterrupcao (
+    IdOrganizacaoPeriodo int NOT NULL,
+    Dia datetime NOT NULL
+);
+GO
+ALTER TABLE I_IdentAluno ADD ID_IGEFE varchar(50) NULL;
 GO

@@ -46,7 +46,9 @@ GO
 CREATE TABLE M_LinhaMatriculaFalta (
     PK_LinhaMatriculaFalta int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_LinhaMatricula int NOT NULL,
-    DataFalta datetime NULL
+    DataFalta datetime NULL,
+    HoraInicio varchar(5) NULL,
+    HoraTermo varchar(5) NULL
 );
 GO
 CREATE TABLE M_TempoTipoFalta (
@@ -190,4 +192,9 @@ CREATE TABLE Configuracao (
     PK_Configuracao int NOT NULL PRIMARY KEY,
     AnoCurricular123 bit NULL
 );
+GO
+-- AGSE lesson export (issue 4): the pupils' exits and the time of an absence.
+ALTER TABLE M_Matricula ADD ExportarMISI bit NULL;
+GO
+ALTER TABLE M_LinhaMatricula ADD DataSituacao datetime NULL;
 GO

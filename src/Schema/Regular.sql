@@ -137,7 +137,8 @@ CREATE TABLE M_MatriculaFalta (
     FK_LinhaMatricula int NOT NULL,
     DataFalta datetime NULL,
     HoraInicio varchar(5) NULL,
-    FK_TipoFalta int NULL
+    FK_TipoFalta int NULL,
+    HoraTermo varchar(5) NULL
 );
 GO
 CREATE TABLE P_ProfessorSumario (
@@ -145,7 +146,16 @@ CREATE TABLE P_ProfessorSumario (
     FK_OfertaTurno int NOT NULL,
     FK_Turma int NOT NULL,
     FK_Disciplina int NOT NULL,
-    DataSumario datetime NULL
+    DataSumario datetime NULL,
+    FK_Professor int NULL,
+    HoraInicio varchar(5) NULL,
+    HoraTermo varchar(5) NULL,
+    Descricao nvarchar(4000) NULL,
+    SemNumeracao bit NULL,
+    NumeracaoCanceladaPelaGestao bit NULL,
+    FK_MotivoSumarioNaoNumerado int NULL,
+    FK_ProfessorQueFoiSubstituido int NULL,
+    DataEscrita datetime NULL
 );
 GO
 CREATE TABLE D_EncarregadoEducacao (
@@ -275,5 +285,17 @@ CREATE TABLE H_Horario (
     Sala nvarchar(50) NULL,
     Inicio datetime NULL,
     Fim datetime NULL
+);
+GO
+-- AGSE lesson export (issue 4): the sumário of a lesson, the pupils' exits and the end of an absence.
+ALTER TABLE M_Matricula ADD ExportaAlunoMISI bit NULL;
+GO
+ALTER TABLE M_LinhaMatricula ADD FK_SituacaoMatricula int NULL;
+GO
+ALTER TABLE M_LinhaMatricula ADD DataSituacao datetime NULL;
+GO
+CREATE TABLE C_TipoDisciplinaSecundario (
+    Pk_TipoDisciplina int NOT NULL PRIMARY KEY,
+    Designacao varchar(100) NULL
 );
 GO

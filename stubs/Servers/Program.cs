@@ -2,6 +2,7 @@
 using System;
 using System.Configuration;
 using System.Threading;
+using Servers.AGSE;
 using Servers.InovarSIGE;
 using Servers.MiddlewareAI;
 using Servers.MyBrivoza;
@@ -18,7 +19,9 @@ namespace Servers
             using (var myBrivoza = new MyBrivozaServer(int.Parse(settings["MyBrivoza:Port"]), settings["MyBrivoza:AppKey"]))
             using (var sige = new InovarSigeServer(int.Parse(settings["InovarSIGE:Port"]), settings["InovarSIGE:ApiKey"]))
             using (var tml = new TmlServer(int.Parse(settings["TML:Port"]), settings["TML:ClientId"], settings["TML:ClientSecret"], settings["TML:Username"], settings["TML:Password"]))
+            using (var agse = new AgseEduConnectServer(int.Parse(settings["AGSE:Port"]), settings["AGSE:Username"], settings["AGSE:Password"]))
             {
+                Console.WriteLine("AGSE EduConnect: " + agse.ApiUrl);
                 Console.WriteLine("MiddlewareAI: " + middlewareAI.BaseUrl);
                 Console.WriteLine("MyBrivoza: " + myBrivoza.BaseUrl);
                 Console.WriteLine("InovarSIGE: " + sige.BaseUrl);

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using galnevex.Integrations.AGSE;
 using galnevex.Integrations.AGSE.Exportacao;
+using galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo;
 using galnevex.Integrations.Models;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
 using Newtonsoft.Json;
+using Servers.AGSE;
 using Xunit;
 using static galnevex.Integrations.Tests.AgseHorariosTests;
 
@@ -44,6 +47,66 @@ namespace galnevex.Integrations.Tests
             });
             Assert.Equal("A=scheduleId: inválido", string.Join(",", NasaScheduleExportService.EnviarSemana(pedido, p => recusa).Select(kv => kv.Key + "=" + kv.Value)));
             Assert.Empty(NasaScheduleExportService.EnviarSemana(pedido, p => new ValidationResult<AGSEExportApiResult>(true, "", null)));
+        }
+            /// <summary>Monday 08:30 Mathematics of 7.º A (Carla Mendes) in the timetable; the sumário of 7 October, with Ana absent.</summary>
+        private static void AulasDeOutubro()
+        {
+            SQL.X(BdItem.Regular, "INSERT INTO H_Horario (AnoLectivo, FK_OfertaTurno, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 300, 1, '08:30', '09:20', 'S1')");
+            SQL.X(BdItem.Regular, "UPDATE M_Turma SET FK_Ano = 7");
+            SQL.X(BdItem.Regular, "UPDATE M_Matricula SET ExportaAlunoMISI = 1");
+            SQL.X(BdItem.Regular, "UPDATE M_LinhaMatricula SET FK_SituacaoMatricula = 1");
+            SQL.X(BdItem.Regular, "INSERT INTO P_ProfessorSumario (FK_OfertaTurno, FK_Turma, FK_Disciplina, DataSumario, FK_Professor, HoraInicio, HoraTermo, Descricao, DataEscrita) VALUES (300, 10, 500, '20241007', 7, '08:30', '09:20', 'Equações', '20241007')");
+            SQL.X(BdItem.Regular, "INSERT INTO M_MatriculaFalta (FK_LinhaMatricula, DataFalta, HoraInicio, HoraTermo, FK_TipoFalta) VALUES (1000, '20241007', '08:30', '09:20', 1)");
+            SQL.X(BdItem.Regular, "INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ExportarParaMISI) VALUES (400, 10, 2, '{\"cod_disciplina\":\"410\"}', 1)");
+            SQL.X(BdItem.Regular, "INSERT INTO D_TurmaMISI (FK_Turma, AppItem, CodigoDGEstE) VALUES (10, 2, '7A')");
+            SQL.X(BdItem.Ident, "UPDATE I_IdentAluno SET ID_IGEFE = 'IG1' WHERE PK_IdentAluno = 1");
+            SQL.X(BdItem.Ident, "INSERT INTO C_GrupoRecrutamentoDisciplina (IdDisciplina, IdNivel, GrupoRecrutamento) VALUES (500, 3, '500')");
+            Assert.True(ManchaHorariaAnoLetivoService.Gerar(2024, "admin", null).Ok);
+        }
+
+        [Fact]
+        public void NasaLessonExportService_gera_as_aulas_do_mes_dadas_e_nao_dadas_com_os_horarios_da_mancha()
+        {
+            AulasDeOutubro();
+            var idHorario = HorarioBaseManagerService.GetAtuais(2024).Single().IdHorario;
+
+            var aulas = new NasaLessonExportService().Generate(PeriodoAulas.DoMes(2024, 10), 2024, null).Lessons.OrderBy(l => l.StartDateTime).ToList();
+
+            Assert.Equal(new[] { "7A_410_20241007_0830_50#A01", "7A_410_20241014_0830_50#N01", "7A_410_20241021_0830_50#N01", "7A_410_20241028_0830_50#N01" },
+                aulas.Select(a => a.LessonId + "#" + a.LessonRecord.Single().NationalLessonState));
+            Assert.All(aulas, a => Assert.Equal(idHorario + "#1001#210000007", a.ScheduleId + "#" + a.SchoolId + "#" + a.AssignedFacultyMember.Single().FacultyMemberId));
+            var dada = aulas[0].LessonRecord.Single();
+            Assert.Equal("Equações#50#IG1#False#1", string.Join("#", dada.Summary, dada.Duration, dada.LessonAttendance.Single().StudentId, dada.LessonAttendance.Single().Present, dada.LessonAttendance.Single().AbsenceType));
+            Assert.Null(aulas[1].LessonRecord.Single().LessonAttendance);
+        }
+
+        [Fact]
+        public void AGSEExportApiService_envia_horarios_e_aulas_ao_EduConnect_e_relata_aceitacao_ou_erros()
+        {
+            AulasDeOutubro();
+            using (var agse = new AgseEduConnectServer(0, "inovar", "segredo"))
+            {
+                Definir("AGSE:BaseUrl", agse.ApiUrl);
+                Definir("Credenciais:InovarWS_AGSE:UserName", "inovar");
+                Definir("Credenciais:InovarWS_AGSE:Password", "segredo");
+                var api = new AGSEExportApiService("1001", "InovarAlunos", "2.0");
+                Assert.True(api.TestConnectivity().IsValid);
+
+                Assert.True(api.SendSchedule(2024).IsValid);
+                Assert.True(api.SendSchedule(JsonConvert.SerializeObject(new NasaScheduleExportService().Generate(2024)), new DateTime(2024, 9, 16)).IsValid);
+                Assert.True(api.SendLessons(new DateTime(2024, 10, 1), 2024).IsValid);
+                Assert.True(api.SendLessons(JsonConvert.SerializeObject(new NasaLessonRequest { Lessons = new List<Lesson>() }), 2024, 10).IsValid);
+                Assert.Equal(new[] { 1, 1, 4, 0 }, agse.Recebidos.Select(r => r.Recurso == "nasa/lesson-data" ? r.Corpo["lessons"].AsArray().Count : r.Corpo["schoolSchedules"].AsArray().Count));
+
+                var recusa = api.SendLessons("{\"lessons\":[{\"lessonId\":\"X\",\"lessonDuration\":0}]}", 2024, 10);
+                Assert.False(recusa.IsValid);
+                Assert.StartsWith("Required field: lessons[X].schoolId", AGSEExportacaoService.BuildErrorMessage(recusa));
+                Assert.Contains("Invalid field: lessons[X].lessonDuration", AGSEExportacaoService.BuildErrorMessage(recusa));
+                var senhaErrada = new AGSEExportApiService("1001", "InovarAlunos", "2.0", new AGSEExportApiConfig { BaseUrl = agse.ApiUrl, Username = "inovar", Password = "x" });
+                Assert.Equal("Unauthorized: username/password", AGSEExportacaoService.BuildErrorMessage(senhaErrada.SendSchedule(2024)));
+                Assert.Equal(4, agse.Recebidos.Count);
+            }
+            Assert.False(new AGSEExportApiService("1001", "InovarAlunos", "2.0").TestConnectivity().IsValid);
         }
     }
 }

@@ -14,22 +14,22 @@ namespace InovarDal.DataAcessFactorys
         /// <summary>The organisations available in the school year.</summary>
         public static List<Organizacao> GetDisponiveisByAnoLetivo(int anoLetivo)
         {
-            return SQL.Q(BdItem.Ident, "SELECT Id, AnoLetivo, Designacao FROM C_Organizacao WHERE AnoLetivo = @ano AND Disponivel = 1", SQL.Parameter("ano", anoLetivo))
+            return SQL.Q(BdItem.Ident, "SELECT Id, AnoLetivo, Tipo FROM Organizacao WHERE AnoLetivo = @ano", SQL.Parameter("ano", anoLetivo))
                 .ToTypedList<Organizacao>();
         }
 
-        /// <summary>The periods of the organisations, with their interruptions (a comma list of yyyy-MM-dd days).</summary>
+        /// <summary>The periods of the organisations, with their interruptions (OrganizacaoPeriodoInterrupcao).</summary>
         public static List<OrganizacaoPeriodo> GetPeriodos(List<int> idsOrganizacao, bool recarregar)
         {
             if (idsOrganizacao == null || !idsOrganizacao.Any())
                 return new List<OrganizacaoPeriodo>();
-            var dt = SQL.Q(BdItem.Ident, "SELECT Id, IdOrganizacao, DesignacaoCurta, Intercalar, IdOrganizacaoPeriodoBase, PeriodoClassico, Inicio, Fim, Interrupcoes AS InterrupcoesTexto FROM C_OrganizacaoPeriodo WHERE IdOrganizacao IN (" + string.Join(",", idsOrganizacao.Distinct()) + ")");
-            var periodos = dt.ToTypedList<OrganizacaoPeriodo>();
-            for (int i = 0; i < periodos.Count; i++)
-            {
-                var texto = dt.Rows[i].IsNull("InterrupcoesTexto") ? "" : Convert.ToString(dt.Rows[i]["InterrupcoesTexto"]);
-                periodos[i].Interrupcoes = texto.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(d => DateTime.Parse(d.Trim(), System.Globalization.CultureInfo.InvariantCulture)).ToList();
-            }
+            var ids = string.Join(",", idsOrganizacao.Distinct());
+            var periodos = SQL.Q(BdItem.Ident, "SELECT Id, IdOrganizacao, DesignacaoCurta, Intercalar, IdOrganizacaoPeriodoBase, PeriodoClassico, Inicio, Fim FROM OrganizacaoPeriodo WHERE IdOrganizacao IN (" + ids + ")")
+                .ToTypedList<OrganizacaoPeriodo>();
+            var interrupcoes = SQL.Q(BdItem.Ident, "SELECT I.IdOrganizacaoPeriodo, I.Dia FROM OrganizacaoPeriodoInterrupcao I JOIN OrganizacaoPeriodo P ON P.Id = I.IdOrganizacaoPeriodo WHERE P.IdOrganizacao IN (" + ids + ")")
+                .Rows.Cast<DataRow>().ToLookup(r => Convert.ToInt32(r["IdOrganizacaoPeriodo"]), r => Convert.ToDateTime(r["Dia"]));
+            foreach (var p in periodos)
+                p.Interrupcoes = interrupcoes[p.Id].ToList();
             return periodos;
         }
     }

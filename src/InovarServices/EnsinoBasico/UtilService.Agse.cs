@@ -42,6 +42,13 @@ namespace InovarServices.EnsinoBasico
             return int.TryParse((value ?? "").Trim(), out ret) ? ret : 0;
         }
 
+        /// <summary>The NIF of who approves the substitutions (Escola.NifAprovadorSubstituicoes); 0 when unset.</summary>
+        public static int DaNifAprovadorSubstituicoes()
+        {
+            var dt = SQL.Q(BdItem.Ident, "SELECT NifAprovadorSubstituicoes FROM Escola WHERE PK_Escola = 1");
+            return dt.Rows.Count == 0 || dt.Rows[0].IsNull(0) ? 0 : CInteger(Convert.ToString(dt.Rows[0][0]));
+        }
+
         /// <summary>The teachers (D_Professor) of the ids.</summary>
         public static Dictionary<int, Professor> DaIdentProfs(List<int> ids)
         {

@@ -130,6 +130,7 @@ namespace Servers.SqlServer
             CreateTables(t);
             ThreePartNames(t, database);
             DropCollations(t);
+            TableValues(t);
             Concatenations(t);
             Functions(t);
             Tops(t);
@@ -390,6 +391,60 @@ namespace Servers.SqlServer
         private static Tok S(string text)
         {
             return new Tok(Kind.Symbol, text);
+        }
+
+        // ---- (VALUES (a, b), (c, d)) alias(x, y): the rows as SELECTs joined by UNION ALL (SQLite names no VALUES columns) ----
+
+        private static void TableValues(List<Tok> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!Is(t, i, "(") || !Is(t, Next(t, i), "VALUES"))
+                {
+                    continue;
+                }
+                int close = Match(t, i);
+                int alias = Next(t, close);
+                int open = Next(t, alias);
+                if (!IsName(t, alias) || !Is(t, open, "("))
+                {
+                    continue;
+                }
+                int end = Match(t, open);
+                List<string> columns = Slice(t, open + 1, end - 1).Where(x => x.Kind == Kind.Word || x.Kind == Kind.Quoted).Select(x => x.Text).ToList();
+                List<Tok> result = new List<Tok> { S("(") };
+                int row = Next(t, Next(t, i));
+                while (row < close && Is(t, row, "("))
+                {
+                    int rowEnd = Match(t, row);
+                    if (result.Count > 1)
+                    {
+                        result.Add(W(" UNION ALL "));
+                    }
+                    result.Add(W("SELECT "));
+                    int from = row + 1;
+                    List<int> commas = Commas(t, row, rowEnd);
+                    commas.Add(rowEnd);
+                    for (int c = 0; c < commas.Count; c++)
+                    {
+                        result.AddRange(Slice(t, from, commas[c] - 1));
+                        result.Add(W(" AS " + (c < columns.Count ? columns[c] : "column" + (c + 1))));
+                        if (c < commas.Count - 1)
+                        {
+                            result.Add(S(", "));
+                        }
+                        from = commas[c] + 1;
+                    }
+                    row = Next(t, rowEnd);
+                    if (Is(t, row, ","))
+                    {
+                        row = Next(t, row);
+                    }
+                }
+                result.Add(S(") "));
+                result.Add(t[alias]);
+                Replace(t, i, end, result);
+            }
         }
 
         // ---- CREATE TABLE: SQL Server column types to SQLite ----
@@ -1153,6 +1208,12 @@ namespace Servers.SqlServer
                 int p = Prev(t, i);
                 bool compared = IsComparison(t, p) || IsComparison(t, Next(t, i)) || Is(t, p, "BETWEEN")
                     || (Is(t, p, "AND") && Is(t, Prev(t, Prev(t, p)), "BETWEEN"));
+                // an item of an IN list
+                while (Is(t, p, ","))
+                {
+                    p = Prev(t, Prev(t, p));
+                }
+                compared = compared || (Is(t, p, "(") && Is(t, Prev(t, p), "IN"));
                 DateTime date;
                 if (compared && DateTime.TryParseExact(m.Groups[1].Value + m.Groups[2].Value + m.Groups[3].Value, "yyyyMMdd",
                     CultureInfo.InvariantCulture, DateTimeStyles.None, out date))

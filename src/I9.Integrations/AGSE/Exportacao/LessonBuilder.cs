@@ -77,8 +77,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var lookDisciplina = new LessonDisciplinaLookup();
 
             var lookGrupoRecrutamento = new DisciplinaGrupoRecrutamentoLookup(
-                distintosTurmas: sumarios.Select(x => x.Fk_Disciplina).Distinct(),
-                turmaEApp: sumarios
+                idsDisciplina: sumarios.Select(x => x.Fk_Disciplina).Distinct(),
+                idsTurmaPorApp: sumarios
                     .Select(x => Tuple.Create(x.Pk_Turma, x.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE))
                     .Distinct(),
                 anoLetivo: anoLetivo);
@@ -187,7 +187,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                         SubjectTraining = LessonMappingHelpers.GetFormacao(sumario.TipoDisciplinaSecundario),
 
                                         StartDateTime = startDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
-                                        NationalLessonState = estadoAulaMapper.GetEstadoAula(naoTemMotivo: false, foiDestoutro: true, comHoraExtraMasSemSumario: false),
+                                        NationalLessonState = estadoAulaMapper.GetEstadoAula(aulaFutura: false, semDocenteColocado: true, faltaRegistadaDocente: false),
                                         RemunerationRegimen = "1",
                                     }
                                 }
@@ -230,16 +230,16 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                 if (NifDocente.Docente(nifHorario, nifUnidadeOrganica))
                                 {
                                     var idHorario = alocadorIdHorario.TryResolveAula(
-                                        codigoEscolaMisi: codEscola,
-                                        codigoGrupoRecrutamento: grupoRecrutamento,
-                                        idProfessor: atribuicoesAula.Planeado.IdProfessor,
-                                        isSubstituicao: atribuicoesAula.Planeado.IsSubstituicao,
-                                        motivo: atribuicoesAula.Planeado.Motivo,
-                                        titular: DocenteAssignmentBuilder.TitularDoHorario(atribuicoesAula, id => helperDistribuicao.GetOfertaProfessorPorId(app, id)),
-                                        app: sumario.App,
+                                        idEscola: codEscola,
+                                        grupoRecrutamento: grupoRecrutamento,
+                                        fkProfessor: atribuicoesAula.Planeado.IdProfessor,
+                                        substituicao: atribuicoesAula.Planeado.IsSubstituicao,
+                                        motivoSubstituicao: atribuicoesAula.Planeado.Motivo,
+                                        fkTitular: DocenteAssignmentBuilder.TitularDoHorario(atribuicoesAula, id => helperDistribuicao.GetOfertaProfessorPorId(app, id)),
+                                        appItem: sumario.App,
                                         idTurma: sumario.Pk_Turma,
                                         idDisciplina: sumario.Fk_Disciplina,
-                                        startDateTime: sumario.DataSumario,
+                                        dia: sumario.DataSumario,
                                         horaInicio: sumario.HoraInicio);
 
                                     if (!string.IsNullOrWhiteSpace(idHorario))
@@ -328,8 +328,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 sumariosEmFalta.Select(x => Tuple.Create(x.TurmaId, x.AppItem)).Distinct().ToList());
 
             var lookGrupoRecrutamento = new DisciplinaGrupoRecrutamentoLookup(
-                distintosTurmas: sumariosEmFalta.Select(x => x.DisciplinaId).Distinct(),
-                turmaEApp: sumariosEmFalta.Select(x => Tuple.Create(x.TurmaId, x.AppItem)).Distinct(),
+                idsDisciplina: sumariosEmFalta.Select(x => x.DisciplinaId).Distinct(),
+                idsTurmaPorApp: sumariosEmFalta.Select(x => Tuple.Create(x.TurmaId, x.AppItem)).Distinct(),
                 anoLetivo: anoLetivo);
 
             var idsProfessoresEmFalta = sumariosEmFalta.Select(x => x.ProfessorId).Distinct().ToList();
@@ -415,14 +415,14 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                         idProfessor: p => p.Evento.ProfessorId,
                                         colocado: p => p.Atribuicao.Planeado.Info != null,
                                         horario: p => alocadorIdHorario.TryResolveAula(
-                                            codigoEscolaMisi: s.CodigoEscolaMISI,
-                                            codigoGrupoRecrutamento: grupoRecrutamento,
-                                            idProfessor: p.Atribuicao.Planeado.IdProfessor,
-                                            isSubstituicao: p.Atribuicao.Planeado.IsSubstituicao,
-                                            motivo: p.Atribuicao.Planeado.Motivo,
-                                            titular: DocenteAssignmentBuilder.TitularDoHorario(p.Atribuicao, id => helperDistribuicao.GetOfertaProfessorPorId(s.AppItem, id)),
-                                            app: (int)s.AppItem, idTurma: s.TurmaId, idDisciplina: s.DisciplinaId,
-                                            startDateTime: s.Dia, horaInicio: s.HoraInicio))
+                                            idEscola: s.CodigoEscolaMISI,
+                                            grupoRecrutamento: grupoRecrutamento,
+                                            fkProfessor: p.Atribuicao.Planeado.IdProfessor,
+                                            substituicao: p.Atribuicao.Planeado.IsSubstituicao,
+                                            motivoSubstituicao: p.Atribuicao.Planeado.Motivo,
+                                            fkTitular: DocenteAssignmentBuilder.TitularDoHorario(p.Atribuicao, id => helperDistribuicao.GetOfertaProfessorPorId(s.AppItem, id)),
+                                            appItem: (int)s.AppItem, idTurma: s.TurmaId, idDisciplina: s.DisciplinaId,
+                                            dia: s.Dia, horaInicio: s.HoraInicio))
                                         .Select(p => new { IdHorario = p.Key, Professores = p.Value, SemDocente = false })
                                         .ToList();
 
@@ -498,9 +498,9 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                                 subjectId: codDisciplina,
                                                 subjectParam: disciplinaInfo.ParametroDisciplinaMISI,
                                                 subjectTraining: LessonMappingHelpers.GetFormacao(codTipoDisciplinaSecundario),
-                                                dataInicio: s.DataInicio,
-                                                estadoAula: estadoAulaMapper.GetEstadoAula(aulaEstaALecionar, grupoHorario.SemDocente, esteslucaoTransitos),
-                                                remuneracao: remuneracao)
+                                                inicio: s.DataInicio,
+                                                estado: estadoAulaMapper.GetEstadoAula(aulaEstaALecionar, grupoHorario.SemDocente, esteslucaoTransitos),
+                                                regime: remuneracao)
                                         };
 
                                         lessons.Add(linha);

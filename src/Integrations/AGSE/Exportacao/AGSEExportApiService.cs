@@ -133,7 +133,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
         public ValidationResult<AGSEExportApiResult> SendLessons(DateTime referenceMonth, int anoLetivo)
         {
             PeriodoAulas periodo = PeriodoAulas.DoMes(referenceMonth.Year, referenceMonth.Month);
-            NasaLessonRequest lessonRequest = new NasaLessonExportService().Generate(periodo, anoLetivo, _organizationUnit, false, null);
+            NasaLessonRequest lessonRequest = new NasaLessonExportService().Generate(periodo, anoLetivo, null, false, null);
             return SendLessons(lessonRequest, anoLetivo, periodo.Mes);
         }
 

@@ -83,7 +83,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
  from M_MatriculaFalta 
  where DataFalta IN (" + wholeDates + ")";
 
-            var faltasProfissional = @"SELECT FK_LinhaMatricula, FK_tipofalta, DataFalta, HoraInicio, HoraTermo, 1 App FROM M_LinhaMatriculaFalta join m_tempotipofalta on PK_LinhaMatriculaFalta = FK_LinhaMatricula where DataFalta IN (" + wholeDates + ")";
+            var faltasProfissional = @"SELECT FK_LinhaMatricula, FK_tipofalta, DataFalta, HoraInicio, HoraTermo, 1 App FROM M_LinhaMatriculaFalta join m_tempotipofalta on FK_LinhaMatriculaFalta = PK_LinhaMatriculaFalta where DataFalta IN (" + wholeDates + ")";
 
             var faltasEse = SQL
                 .Q( BdItem.ESECEP, faltasRegular, SQL.EmptyParam )

@@ -1,5 +1,3 @@
-using galnevex.Integrations.Common.CodigoDisciplinaHelper;
-using galnevex.Integrations.Common.Lessons;
 using galnevex.Services.CredentialManager;
 using InovarDal;
 using InovarDal.IdentOrmModel;
@@ -24,7 +22,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var horarios = HorarioBaseManagerService.GetAtuais(anoLetivo, null, null, true);
             var alocadorIdHorario = new HorarioBaseManagerService.AlocadorIdHorario(anoLetivo, horarios);
 
-            var disciplinasDocentes = new MonitorizacaoSumarios.LookupDistribuicaoContainer(anoLetivo, 0);
+            var disciplinasDocentes = new InovarServices.GLOBAL_.MonitorizacaoSumarios.LookupDistribuicaoContainer(anoLetivo, 0);
 
             var lessons = new List<Lesson>();
             lessons.AddRange(new LessonBuilder().Build(periodo, anoLetivo, nifUnidadeOrganica, alocadorIdHorario, disciplinasDocentes));

@@ -1,3 +1,4 @@
+using ServiceStack;
 using System.Collections.Generic;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
