@@ -1,7 +1,8 @@
 using galnevex.Integrations.IGEFE.RCA.Common;
 using galnevex.Integrations.IGEFE.RCA.Models;
 using RestSharp;
-using ServiceStack.Text;
+using ServiceStack;
+using System.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,8 +22,8 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
           bool testes)
         {
             RestClient restClient = new RestClient(testes
-                ? "https://itetp24.igefe.mec.pt/"
-                : "https://ws.igefe.mec.pt/");
+                ? ConfigurationManager.AppSettings["IGEFETestes:BaseUrl"] ?? "https://itetp24.igefe.mec.pt/"
+                : ConfigurationManager.AppSettings["IGEFE:BaseUrl"] ?? "https://ws.igefe.mec.pt/");
             RestRequest restRequest = new RestRequest("ords/igefe/alunos/registo_aluno", Method.POST);
             restRequest.AddHeader("username", "<IGEFE_USERNAME>");
             restRequest.AddHeader("password", "<IGEFE_PASSWORD>");
@@ -34,7 +35,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 !SharedFunctions.IsValidJson<JS_PreExportacaoResposta.InClass>(restResponse.Content) &&
                 !SharedFunctions.IsValidJson<JS_PreExportacaoResposta.ErrorClass>(restResponse.Content) && !testes)
             {
-                RestClient restClient2 = new RestClient("https://services.proxy.example/");
+                RestClient restClient2 = new RestClient(ConfigurationManager.AppSettings["IGEFEProxy:BaseUrl"] ?? "https://services.proxy.example/");
                 restRequest = new RestRequest("igefe/registo_alunos", Method.POST);
                 restRequest.AddHeader("username", "<IGEFE_USERNAME>");
                 restRequest.AddHeader("password", "<IGEFE_PASSWORD>");
@@ -78,10 +79,10 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                     }
                     if (stringList.Any())
                     {
-                        foreach (List<string> sqlList in new TalroZo.GLOBAL_.UtilService()
+                        foreach (List<string> sqlList in new InovarServices.GLOBAL_.UtilService()
                                      .GetSplittedList<string>(stringList, 100))
-                            MilaLia.Core.SQL.X((MilaLia.Core.Shared.BdItem)9, string.Join(";", sqlList),
-                                MilaLia.Core.SQL.EmptyParam);
+                            InovarMais.Core.SQL.X(InovarMais.Core.Shared.BdItem.BdIdent, string.Join(";", sqlList),
+                                InovarMais.Core.SQL.EmptyParam);
                     }
                 }
                 else

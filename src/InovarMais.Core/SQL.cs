@@ -8,7 +8,7 @@ using InovarMais.Core.Shared;
 namespace InovarMais.Core
 {
     /// <summary>Data access of the framework: each BdItem is the &lt;connectionStrings&gt; entry of its name, opened through its provider.</summary>
-    public static class SQL
+    public static partial class SQL
     {
         public static readonly SqlParameter[] EmptyParam = new SqlParameter[0];
 

@@ -25,14 +25,14 @@ namespace galnevex.Integrations.IGEFE.RCA.Common
 
         public static ContextoExportacao Criar(int idEscola, string versaoSoftware, int codigoEscola, int anoEconomico, string sw)
         {
-            var escola = new DALIDENT.Escola(idEscola);
-            var anoLetivo = new DALIDENT.AnoLectivo(DALIDENT.AnoLectivo.Columns.Ano, anoEconomico);
+            var escola = new InovarDal.DALIDENT.Escola(idEscola);
+            var anoLetivo = new InovarDal.DALIDENT.AnoLectivo(InovarDal.DALIDENT.AnoLectivo.Columns.Ano, anoEconomico);
             bool semestres = escola.UsaSemestres && escola.AnoInicialSemestres > 0 && anoEconomico >= escola.AnoInicialSemestres;
 
             List<OrganizacaoPeriodo> listaMomentos = new List<OrganizacaoPeriodo>();
             if (semestres)
             {
-                listaMomentos = DataAcessFactorys.OrganizacaoFactory.GetAllPeriodosOrganizacoesDisponiveis(anoEconomico);
+                listaMomentos = InovarDal.DataAcessFactorys.OrganizacaoFactory.GetAllPeriodosOrganizacoesDisponiveis(anoEconomico);
                 listaMomentos.RemoveAll(x => x.Intercalar);
             }
 

@@ -93,3 +93,88 @@ CREATE TABLE ModelPersistence (
     Modelo nvarchar(max) NULL
 );
 GO
+-- IGEFE RCA export (issue 5)
+ALTER TABLE Escola ADD Email varchar(200) NULL;
+GO
+ALTER TABLE Escola ADD FK_Dre int NULL;
+GO
+ALTER TABLE Escola ADD EscolaE360 bit NULL;
+GO
+ALTER TABLE Escola ADD Privada bit NULL;
+GO
+ALTER TABLE Escola ADD IGEFE_ExportacaoAutomatica bit NULL;
+GO
+ALTER TABLE D_AnoLectivo ADD Fk_Escola int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_TipoDocIdent int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD OutroDocIdent varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_IGEFE varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD N_BENEF varchar(20) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ValidadeDocIdent datetime NULL;
+GO
+ALTER TABLE I_IdentAluno ADD Telemovel varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD AnonimizarIgefe bit NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_PaisEmissorDoc int NULL;
+GO
+CREATE TABLE M_ParametroMega (
+    IdLinhaMatricula int NOT NULL,
+    App int NOT NULL,
+    Parametro varchar(100) NULL
+);
+GO
+CREATE TABLE LogPermanente (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Data datetime NOT NULL,
+    Utilizador varchar(200) NULL,
+    Texto nvarchar(max) NULL,
+    Origem varchar(200) NULL
+);
+GO
+CREATE TABLE Organizacao (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLetivo int NOT NULL,
+    Tipo int NOT NULL
+);
+GO
+CREATE TABLE OrganizacaoPeriodo (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdOrganizacao int NOT NULL,
+    DesignacaoCurta varchar(20) NULL,
+    Intercalar bit NOT NULL,
+    IdOrganizacaoPeriodoBase int NULL,
+    PeriodoClassico int NOT NULL,
+    Inicio datetime NULL,
+    Fim datetime NULL
+);
+GO
+CREATE TABLE Consentimento (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdEE int NOT NULL,
+    App int NOT NULL,
+    CodigoConsentimento varchar(50) NULL
+);
+GO
+CREATE TABLE TurmasIgefe (
+    IdTurma int NOT NULL,
+    App int NOT NULL,
+    Codigo varchar(50) NULL
+);
+GO
+CREATE TABLE Preferencia (
+    Chave varchar(200) NOT NULL PRIMARY KEY,
+    Valor nvarchar(max) NULL
+);
+GO
+CREATE TABLE D_Utilizador (
+    PK_Utilizador int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL,
+    Email varchar(200) NULL,
+    Supervisor bit NULL
+);
+GO

@@ -178,3 +178,49 @@ CREATE TABLE D_AnoLectivo (
     P3DataFim datetime NULL
 );
 GO
+-- IGEFE RCA export (issue 5)
+ALTER TABLE M_Turma ADD ExportarTurmaParaMISI bit NULL;
+GO
+ALTER TABLE M_Matricula ADD ExportarMISI bit NULL;
+GO
+ALTER TABLE M_LinhaMatricula ADD DataSituacao datetime NULL;
+GO
+ALTER TABLE M_LinhaMatriculaModulo ADD FK_SituacaoModulo int NULL;
+GO
+ALTER TABLE C_MatrizCurricular ADD FK_GrupoOpcaoDisciplinar int NULL;
+GO
+ALTER TABLE C_MatrizCurricular ADD Ordem int NULL;
+GO
+ALTER TABLE C_Disciplina ADD Cod_MISI varchar(20) NULL;
+GO
+ALTER TABLE C_Disciplina ADD ParametroDisciplinaMISI varchar(100) NULL;
+GO
+ALTER TABLE C_Disciplina ADD FK_ComponenteFormacao int NULL;
+GO
+ALTER TABLE C_ModuloCurricular ADD DoTipoUC bit NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Telemovel varchar(50) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Sns varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Niss varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD CodigoEnquadramento varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD PlataformaConsentimento varchar(50) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD DataNascimento datetime NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Sexo char(1) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD FK_PaisEmissorDoc int NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD DocIdent varchar(50) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD TipoDocumentoIdentificacao int NULL;
+GO
+CREATE TABLE D_Escola (
+    PK_Escola int NOT NULL PRIMARY KEY,
+    FK_EscolaMISI int NULL
+);
+GO

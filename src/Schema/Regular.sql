@@ -193,3 +193,181 @@ CREATE TABLE Logs (
     Descricao nvarchar(max) NULL
 );
 GO
+-- IGEFE RCA export (issue 5)
+ALTER TABLE M_Turma ADD FK_Ano int NULL;
+GO
+ALTER TABLE M_Matricula ADD IDMatriculaMISI varchar(50) NULL;
+GO
+ALTER TABLE M_Matricula ADD ExportaAlunoMISI bit NULL;
+GO
+ALTER TABLE M_Matricula ADD NivelPIEF int NULL;
+GO
+ALTER TABLE M_Matricula ADD AlunoPIEF bit NULL;
+GO
+ALTER TABLE M_LinhaMatricula ADD FK_SituacaoMatricula int NULL;
+GO
+ALTER TABLE M_LinhaMatricula ADD DataSituacao datetime NULL;
+GO
+ALTER TABLE M_LinhaMatriculaNotas ADD NotaCF varchar(20) NULL;
+GO
+ALTER TABLE M_LinhaMatriculaNotasSecundario ADD FK_Avaliacao int NULL;
+GO
+ALTER TABLE C_Curso ADD Codigo_Interno int NULL;
+GO
+ALTER TABLE C_Curso ADD FK_NivelEnsino int NULL;
+GO
+ALTER TABLE Escolas_MISI ADD PK_EscolaMISI int NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Telemovel varchar(50) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Sns varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Niss varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD CodigoEnquadramento varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD PlataformaConsentimento varchar(50) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD DataNascimento datetime NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD Sexo char(1) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD FK_PaisEmissorDoc int NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD DocIdent varchar(50) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD IdTipoDoc int NULL;
+GO
+CREATE TABLE D_DisciplinaTurmaMISI (
+    PK_DisciplinaTurmaMISI int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_MatrizCurricular int NOT NULL,
+    FK_Turma int NOT NULL,
+    AppItem int NOT NULL,
+    fk_nivel int NULL,
+    Igefe nvarchar(max) NULL,
+    CodigoMISI varchar(20) NULL,
+    ParametroDisciplinaMISI varchar(100) NULL,
+    ExportarParaMISI bit NULL
+);
+GO
+CREATE TABLE D_DisciplinaTurmaMISIAluno (
+    FK_Turma int NOT NULL,
+    FK_Matricula int NOT NULL,
+    FK_MatrizCurricular int NOT NULL,
+    AppItem int NOT NULL,
+    NomeParametro varchar(100) NULL,
+    Igefe nvarchar(max) NULL
+);
+GO
+CREATE TABLE C_TipoDisciplinaSecundario (
+    Pk_TipoDisciplina int NOT NULL PRIMARY KEY,
+    Designacao varchar(100) NULL
+);
+GO
+CREATE TABLE Avaliacao (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Actividade varchar(20) NULL,
+    AnoLectivo int NULL,
+    AplicacaoOrigem int NULL,
+    Disciplina nvarchar(400) NULL,
+    Modulo varchar(20) NULL,
+    Aluno varchar(20) NULL,
+    Turma varchar(20) NULL,
+    Momento int NULL,
+    Data datetime NULL,
+    NotaId int NULL
+);
+GO
+CREATE TABLE AvaliacaoNotas (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Valor varchar(20) NULL
+);
+GO
+CREATE TABLE V_LinhaMatriculaModuloVocacional (
+    FK_LinhaMatricula int NOT NULL,
+    FK_MatrizModuloVocacional int NOT NULL
+);
+GO
+CREATE TABLE C_MatrizModuloVocacional (
+    PK_MatrizModuloVocacional int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_MatrizCurricular int NOT NULL,
+    Cod varchar(20) NULL,
+    DoTipoUC bit NULL
+);
+GO
+CREATE TABLE M_TurmaAgrupadaParaMISI (
+    PK_TurmaAgrupadaParaMISI int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_TurmaAgrupada int NOT NULL,
+    FK_TurmaPrincipal int NOT NULL,
+    Regular bit NULL,
+    Profissional bit NULL
+);
+GO
+CREATE TABLE D_ExportacaoIGEFE (
+    PK_ExportacaoIGEFE int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Escola int NOT NULL,
+    Ano int NOT NULL,
+    CodigoEscolaAgrupamento varchar(20) NULL,
+    CreatedOn datetime NULL,
+    CreatedBy varchar(200) NULL,
+    ModifiedOn datetime NULL,
+    ModifiedBy varchar(200) NULL
+);
+GO
+CREATE TABLE D_ExportacaoIGEFELog (
+    PK_ExportacaoIGEFELog int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_ExportacaoIGEFE int NOT NULL,
+    VersaoSoftware varchar(200) NULL,
+    EnviouFicheiro bit NULL,
+    EnvioComSucesso bit NULL,
+    RelatorioEnvioFicheiro nvarchar(max) NULL,
+    NomeFicheiro varchar(200) NULL,
+    EnderecoIP varchar(50) NULL,
+    Utilizador varchar(200) NULL,
+    RelatorioErros varbinary(max) NULL,
+    Ficheiro varbinary(max) NULL,
+    CreatedOn datetime NULL,
+    CreatedBy varchar(200) NULL,
+    ModifiedOn datetime NULL,
+    ModifiedBy varchar(200) NULL
+);
+GO
+CREATE TABLE Configuracao (
+    PK_Configuracao int NOT NULL PRIMARY KEY,
+    Smtp varchar(200) NULL,
+    LoginSMTP varchar(200) NULL,
+    PasswSMTP varchar(200) NULL,
+    SMTPEnableSSL bit NULL,
+    PortaSMTP int NULL,
+    NomeAmigavelEmail nvarchar(200) NULL,
+    EmailRespondPara varchar(200) NULL
+);
+GO
+CREATE TABLE p_professorteste (
+    PK_ProfessorTeste int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Turma int NOT NULL,
+    FK_Disciplina int NOT NULL,
+    FK_GrupoOpcaoDisciplinar int NULL,
+    FK_TipoDisciplina int NULL,
+    FK_Professor int NOT NULL,
+    Data datetime NULL,
+    DescricaoInstrumento nvarchar(200) NULL,
+    AplicacaoOrigem int NOT NULL
+);
+GO
+CREATE TABLE D_CriteriosAvalV2Avaliacao (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdTurma int NOT NULL,
+    IdDisciplina int NOT NULL,
+    IdGrupo int NULL,
+    IdTipo int NULL,
+    IdProfessor int NOT NULL,
+    Data datetime NULL,
+    IdInstrumento int NULL
+);
+GO
+CREATE TABLE D_CriteriosAvalV2Instrumento (
+    Id int NOT NULL PRIMARY KEY,
+    Instrumento nvarchar(200) NULL
+);
+GO

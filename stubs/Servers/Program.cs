@@ -2,7 +2,10 @@
 using System;
 using System.Configuration;
 using System.Threading;
+using Servers.Igefe;
+using Servers.Licencas;
 using Servers.MiddlewareAI;
+using Servers.Smtp;
 
 namespace Servers
 {
@@ -12,8 +15,14 @@ namespace Servers
         {
             var settings = ConfigurationManager.AppSettings;
             using (var middlewareAI = new MiddlewareAIServer(int.Parse(settings["MiddlewareAI:Port"]), settings["MiddlewareAI:AccessKey"]))
+            using (var igefe = new IgefeServer(int.Parse(settings["IGEFE:Port"]), settings["IGEFE:UserName"], settings["IGEFE:Password"]))
+            using (var licencas = new LicencasServer(int.Parse(settings["Licencas:Port"])))
+            using (var smtp = new SmtpSink(int.Parse(settings["Smtp:Port"])))
             {
                 Console.WriteLine("MiddlewareAI: " + middlewareAI.BaseUrl);
+                Console.WriteLine("IGEFE: " + igefe.BaseUrl);
+                Console.WriteLine("Licencas: " + licencas.BaseUrl);
+                Console.WriteLine("SMTP: 127.0.0.1:" + smtp.Port);
                 Console.WriteLine("HTTP stand-ins started; Ctrl+C stops them.");
                 var fim = new ManualResetEventSlim();
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; fim.Set(); };

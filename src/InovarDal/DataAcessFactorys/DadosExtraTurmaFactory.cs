@@ -9,7 +9,7 @@ namespace InovarDal.DataAcessFactorys
 {
     public interface IDadosExtraTurmaService
     {
-        Dictionary<int, T> GetMany<T>(List<int> idsTurmas) where T : class;
+        Dictionary<int, T> GetMany<T>(IEnumerable<int> idsTurmas) where T : class;
     }
 
     /// <summary>M_Turma.DadosExtra holds a JSON object: the name of each settings type and its JSON.</summary>
@@ -29,10 +29,10 @@ namespace InovarDal.DataAcessFactorys
                 _bd = bd;
             }
 
-            public Dictionary<int, T> GetMany<T>(List<int> idsTurmas) where T : class
+            public Dictionary<int, T> GetMany<T>(IEnumerable<int> idsTurmas) where T : class
             {
                 var ret = new Dictionary<int, T>();
-                if (idsTurmas == null || idsTurmas.Count == 0) return ret;
+                if (idsTurmas == null || !idsTurmas.Any()) return ret;
                 var dt = SQL.Q(_bd, "SELECT PK_Turma, DadosExtra FROM M_Turma WHERE PK_Turma IN (" + string.Join(",", idsTurmas.Distinct()) + ")");
                 foreach (DataRow row in dt.Rows)
                 {

@@ -5,7 +5,7 @@ using InovarDal.IdentOrmModel;
 namespace InovarDal.DataStructRegular
 {
     /// <summary>A class's semester organisation, kept in its DadosExtra.</summary>
-    public class ConfigTurmaAvaliacaoSemestres
+    public partial class ConfigTurmaAvaliacaoSemestres
     {
         public List<OrganizacaoPeriodo> Periodos { get; set; } = new List<OrganizacaoPeriodo>();
 

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace InovarMais.Core.Extensions.Data
 {
-    public static class DataExtensions
+    public static partial class DataExtensions
     {
         /// <summary>The column's value converted to T, or the default when it is missing, null or not convertible.</summary>
         public static T Try<T>(this DataRow row, string column, T defaultValue)

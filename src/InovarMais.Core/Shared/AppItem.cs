@@ -6,6 +6,7 @@ namespace InovarMais.Core.Shared
         Profissional = 1, PROFISSIONAL = 1, EnsinoProfissional = 1, MedioProfissional = 1, AppProfissional = 1, GABINETE = 1,
         Regular = 2, GD = 2, MedioRegular = 2, AppSecundario = 2, Ident = 2,
         Identificacao = 3, Recorrente = 4, E_Digital = 5, CopiaSeguranca = 6, BECNEE = 7, BE = 8, Ensino = 9,
-        EnsinoBasico = 10, SiGeEnsinoBasico = 11, OLMatrizPrincipal = 12, OLMatrizSecundaria = 13
+        EnsinoBasico = 10, SiGeEnsinoBasico = 11,
+        OLMatrizPrincipal = 2, OLMatrizSecundaria = 1
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using i9.Services.Validacao;
+using galnevex.Services.Validacao;
 
 namespace galnevex.Integrations.IGEFE.RCA.Common
 {

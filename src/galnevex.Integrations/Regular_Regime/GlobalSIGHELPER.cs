@@ -7,7 +7,7 @@ using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
 using InovarDal.DALENSINOBASICO;
-using ServiceStack.Text;
+using ServiceStack;
 
 namespace  galnevex.Integrations.IGEFE.RCA.Common
 {

@@ -23,7 +23,7 @@ using galnevex.Services.Extensions;
 using galnevex.Services.Validacao;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using ServiceStack.Text;
+using ServiceStack;
 using static InovarMais.Core.Extensions.Collections.Dictionaries;
 using static InovarServices.EnsinoBasico.UtilService;
 using Disciplina = IgefeLIB.Models.Disciplina;
@@ -381,10 +381,10 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 SharedFunctions.GetCCL(ae.PK_NivelEnsino),
                                 ano.ToString(), // ic_cur
                                 mdl,
-                                "", // med_ing
-                                "", // flg_advanced
-                                ae.tp_crs,
-                                "", // ocrrcs
+                                "", // tp_ens
+                                ae.tp_crs, // tp_crs
+                                ae.PK_Curso, // cod_crs
+                                "", // regime
                                 areaRch, //area_rch
                                 ListPrfPAlu,
                                 ListTrmPAlu

@@ -435,6 +435,25 @@ namespace Servers.SqlServer
                 body.RemoveAt(body.Count - 1);
                 Replace(t, open + 1, close - 1, body);
             }
+            // ALTER TABLE T ADD column definition (one column a statement): the same column types.
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!Is(t, i, "ALTER") || !Is(t, Next(t, i), "TABLE"))
+                {
+                    continue;
+                }
+                int add = Next(t, Next(t, Next(t, i)));
+                if (!Is(t, add, "ADD"))
+                {
+                    continue;
+                }
+                int end = add + 1;
+                while (end < t.Count && !Is(t, end, ";"))
+                {
+                    end++;
+                }
+                Replace(t, add + 1, end - 1, ColumnDefinition(Slice(t, add + 1, end - 1)));
+            }
         }
 
         private static List<Tok> ColumnDefinition(List<Tok> d)

@@ -1,15 +1,15 @@
 using InovarDal.DataAcessFactorys;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core;
-using InovarMais.Core.Exportacao;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
+using InovarServices;
 using InovarServices.EnsinoBasico;
 using galnevex.Integrations.IGEFE.RCA.Common;
 using galnevex.Integrations.IGEFE.RCA.Models;
 using IgefeLIB.Models;
-using ServiceStack.Text;
+using ServiceStack;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -302,7 +302,7 @@ join {SQL.GetBdName(BdItem.Default)}.dbo.p_professorteste c on
 
 where T.AnoLectivo = @AnoLetivo And dtmisi.ExportarParaMISI = 1 ";
 
-                l.AddRange(sqlProfissional.Q(BdItem.DataGeralEnsinoBasico, pProfissional).ToTypedList<registoBruto>());
+                l.AddRange(sqlProfissional.Q(BdItem.Profissional, pProfissional).ToTypedList<registoBruto>());
 
             }
 

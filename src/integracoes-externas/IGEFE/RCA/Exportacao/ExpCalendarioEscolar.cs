@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using galnevex.Integrations.IGEFE.RCA.Common;
 using galnevex.Integrations.IGEFE.RCA.Models;
+using InovarDal.DataAcessFactorys;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core;
 using InovarMais.Core.Extensions;
