@@ -9,23 +9,6 @@ using Newtonsoft.Json;
 
 namespace InovarServices
 {
-    public static partial class SubSistema
-    {
-        /// <summary>True when the school has the professional subsystem: its database is configured and holds classes.</summary>
-        public static bool TemProfissional(bool forcar)
-        {
-            if (ConfigurationManager.ConnectionStrings[BdItem.Profissional.ToString()] == null) return false;
-            try
-            {
-                return SQL.Q(BdItem.Profissional, "SELECT COUNT(*) FROM M_Turma").FirstCell(0) > 0;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-    }
-
     public static partial class LoaderHelpers
     {
         /// <summary>The MISI nationalities (countries): id → ISO code.</summary>

@@ -161,7 +161,8 @@ INSERT INTO D_AnoLectivo (Ano, Fk_Escola, P1DataFim, P2DataFim, P3DataFim) VALUE
 UPDATE I_IdentAluno SET ID_TipoDocIdent = 5, OutroDocIdent = '12345678', NFiscal = '123456789' WHERE PK_IdentAluno = 1;
 UPDATE I_IdentAluno SET ID_TipoDocIdent = 3, OutroDocIdent = 'P1234567', ID_PaisEmissorDoc = 76, SEXO = NULL WHERE PK_IdentAluno = 2;
 INSERT INTO I_IdentAluno (PK_IdentAluno, NumeroProcesso, NOME, SEXO, NASCIMENTO, ID_Nacionalidade, ID_TipoDocIdent) VALUES (3, 303, 'Carlos Sem Documento', 'M', '20130101', 620, 0);
-INSERT INTO TurmasIgefe (IdTurma, App, Codigo) VALUES (20, 2, 'T-ME-20');");
+");
+            SQL.X(BdItem.Regular, @"INSERT INTO D_TurmaMISI (FK_Turma, AppItem, CodigoDGEstE) VALUES (20, 2, 'T-ME-20');");
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InovarDal.AlunosOrmModel;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
@@ -43,16 +42,6 @@ namespace InovarDal.DataAcessFactorys
             if (idsEE == null || idsEE.Count == 0) return new List<ConsentimentoEE>();
             return SQL.Q(BdItem.Ident, "SELECT IdEE, CodigoConsentimento FROM Consentimento WHERE App = @app AND IdEE IN (" + string.Join(",", idsEE.Distinct()) + ")",
                 SQL.Parameter("app", app)).ToTypedList<ConsentimentoEE>();
-        }
-    }
-
-    public static partial class TurmasIgefeFactory
-    {
-        public static IEnumerable<TurmasIgefe> GetCodigosDGEstE(List<int> idsTurma, int app)
-        {
-            if (idsTurma == null || idsTurma.Count == 0) return new List<TurmasIgefe>();
-            return SQL.Q(BdItem.Ident, "SELECT IdTurma, App, Codigo FROM TurmasIgefe WHERE App = @app AND IdTurma IN (" + string.Join(",", idsTurma.Distinct()) + ")",
-                SQL.Parameter("app", app)).ToTypedList<TurmasIgefe>();
         }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Reflection;
 
 namespace InovarMais.Core.Extensions.Data
 {
@@ -27,32 +26,6 @@ namespace InovarMais.Core.Extensions.Data
                     result[key] = row.Try(valueColumn, default(TValue));
             }
             return result;
-        }
-
-        /// <summary>One T per row, its public properties filled from the columns of the same name (any case).</summary>
-        public static List<T> ToTypedList<T>(this DataTable dt) where T : new()
-        {
-            var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite).ToList();
-            var map = new List<Tuple<PropertyInfo, DataColumn>>();
-            foreach (var property in properties)
-            {
-                var column = dt.Columns.Cast<DataColumn>().FirstOrDefault(c => string.Equals(c.ColumnName, property.Name, StringComparison.OrdinalIgnoreCase));
-                if (column != null) map.Add(Tuple.Create(property, column));
-            }
-            var list = new List<T>();
-            foreach (DataRow row in dt.Rows)
-            {
-                var item = new T();
-                foreach (var m in map)
-                {
-                    if (row.IsNull(m.Item2)) continue;
-                    var type = Nullable.GetUnderlyingType(m.Item1.PropertyType) ?? m.Item1.PropertyType;
-                    var value = row[m.Item2];
-                    m.Item1.SetValue(item, type.IsInstanceOfType(value) ? value : Convert.ChangeType(value, type));
-                }
-                list.Add(item);
-            }
-            return list;
         }
     }
 }

@@ -58,12 +58,4 @@ namespace InovarServices.GLOBAL_
                 }).ToList();
         }
     }
-
-    public partial class UtilService
-    {
-        public IEnumerable<List<T>> GetSplittedList<T>(List<T> list, int size)
-        {
-            return InovarDal.Utils.UtilService.GetSplittedList(list, size);
-        }
-    }
 }

@@ -5,6 +5,7 @@ using galnevex.Integrations.AGSE.Exportacao.Lookups;
 using galnevex.Integrations.AGSE.Models;
 using galnevex.Services.Responses;
 using InovarDal.IdentOrmModel;
+using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Extensions.Data;
@@ -14,7 +15,6 @@ using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using static galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo.SubstituicoesGeracao;
 using static InovarServices.SubSistema;
-using static galnevex.Integrations.IGEFE.Menu.NomesTurmas;
 
 namespace galnevex.Integrations.AGSE
 {
@@ -271,13 +271,14 @@ namespace galnevex.Integrations.AGSE
                 return new Dictionary<int, string>();
             }
 
-            var turmas = SQL.Q(profissional ? BdItem.Security : BdItem.Ident,
+            var turmas = SQL.Q(profissional ? BdItem.Security : BdItem.Est,
                     "SELECT PK_Turma, FK_Ano FROM M_Turma WHERE PK_Turma IN " + InovarServices.GLOBAL_.UtilService.BuildIN(idsTurma, ""),
                     SQL.EmptyParam)
                 .ToTypedList<TurmaAnoRow>();
             if (profissional)
             {
-                var anoCurricular123 = AnoCurricular123();
+                var config = InovarServices.GLOBAL_.Profissional.ProfisionalService.GetConfig(1);
+                var anoCurricular123 = config.AnoCurricular123HasValue && config.AnoCurricular123; // = IGEFE.Menu.NomesTurmas.AnoCurricular123(), out of the build
                 return turmas.ToDictionary(x => x.PK_Turma,
                     x => InovarProfissionalDAL.DAL.UtilService.GetDescricaoAnoCurricular(x.FK_Ano, anoCurricular123));
             }

@@ -1,4 +1,4 @@
-using i9.Services.Models;
+using galnevex.Services.Models;
 using System.Collections.Generic;
 
 namespace galnevex.Integrations.AGSE.Models
@@ -86,6 +86,8 @@ namespace galnevex.Integrations.AGSE.Models
         public string IdHorario { get; set; }
 
         public int AnoLetivo { get; set; }
+
+        public int AppItem { get; set; }
 
         public string IdEscola { get; set; }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using InovarDal.AlunosOrmModel;
 using InovarDal.DataAcessFactorys;
 using InovarMais.Core.Extensions.Collections;
 using InovarMais.Core.Shared;
@@ -19,7 +18,7 @@ public class LookupCodigoTurmaME
         {
             var codigosTurma = TurmasIgefeFactory.GetCodigosDGEstE(grp.Select(x => x.Item1).ToList(), (int)grp.Key);
 
-            foreach (TurmasIgefe turmasIgefe in codigosTurma)
+            foreach (CodigoTurmaDGEstE turmasIgefe in codigosTurma)
                 _hash[GetKey(turmasIgefe.IdTurma, grp.Key)] = turmasIgefe.Codigo;
         }
     }
