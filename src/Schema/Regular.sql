@@ -410,3 +410,8 @@ CREATE TABLE D_CriteriosAvalV2Instrumento (
     Instrumento nvarchar(200) NULL
 );
 GO
+CREATE TABLE AnonimizacaoBD (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Data datetime NOT NULL
+);
+GO

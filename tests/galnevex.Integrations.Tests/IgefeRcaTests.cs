@@ -136,6 +136,103 @@ namespace galnevex.Integrations.Tests
             Assert.True(EscolaService.IGEFE_CheckExportacaoAutomaticamente(1));
         }
 
+        [Fact]
+        public void ExpAluno_exclui_quem_nao_tem_documento_e_omite_os_documentos_opcionais_invalidos()
+        {
+            SQL.X(BdItem.Ident, "UPDATE I_IdentAluno SET NFiscal = '123', SubsidioNumero = '00000000000' WHERE PK_IdentAluno = 2");
+
+            Tuple<JS_Aluno, JS_Matricula> dados = new ExpAluno(Contexto()).Generate();
+
+            AlunoExcluido excluido = Assert.Single(dados.Item1.GetExcluidos());
+            Assert.Equal("303", excluido.NumProcesso);
+            Assert.Equal(new[] { "101", "202" }, dados.Item1.p_alns.Select(a => a.num_al_ext).OrderBy(x => x));
+            JS_Aluno.PAln ana = dados.Item1.p_alns.Single(a => a.num_al_ext == "101");
+            Assert.Equal(("CAC", "12345678", "123456789", "PT"), (ana.p_dis[0].tp_di, ana.p_dis[0].n_di, ana.p_dis[0].nif, ana.p_dis[0].pais_emi_di));
+            Assert.Equal(("4700", "123", "Braga"), (ana.p_mor[0].cp4, ana.p_mor[0].cp3, ana.p_mor[0].local_mor));
+            JS_Aluno.PAln bruno = dados.Item1.p_alns.Single(a => a.num_al_ext == "202");
+            Assert.Equal(("PAS", "", "", "BR"), (bruno.p_dis[0].tp_di, bruno.p_dis[0].nif, bruno.p_dis[0].niss, bruno.p_dis[0].pais_emi_di));
+            JS_Matricula.PAln matriculaBruno = dados.Item2.p_esc.Single().p_alns.Single(m => m.GetNumAlExt() == "202");
+            Assert.Equal(new[] { "NIF: tamanho errado", "NISS: só zeros" }, matriculaBruno.GetContexto().CamposNaoEnviados.Select(c => c.Campo + ": " + c.Motivo));
+        }
+
+        [Fact]
+        public void ExpAluno_matricula_com_o_tipo_e_o_codigo_do_curso_a_turma_e_as_disciplinas()
+        {
+            JS_Matricula matriculas = new ExpAluno(Contexto()).Generate().Item2;
+
+            JS_Matricula.PEsc escola = Assert.Single(matriculas.p_esc);
+            Assert.Equal(("1001", "2627"), (escola.esc, matriculas.ano_let));
+            JS_Matricula.PAln ana = escola.p_alns.Single(m => m.GetNumAlExt() == "101");
+            Assert.Equal(("MA", "10-09-2026", "31-08-2027", "B3", "7", "BRG"), (ana.sit_esc, ana.dt_ini_al_esc, ana.dt_fim_al_esc, ana.ccl, ana.ae, ana.mdl));
+            Assert.Equal(("", "REG", "REG_CURSO_600"), (ana.tp_ens, ana.tp_crs, ana.cod_crs));
+            Assert.Equal(("ASE", "ASE_A"), (ana.prf_p_alu[0].tp_prf_alu, ana.prf_p_alu[0].val_prl_alu));
+            JS_Matricula.TrmPAlu turma = Assert.Single(ana.trm_p_alu);
+            Assert.Equal(("REG_20-7B", "T-ME-20", "B"), (turma.trm_cod, turma.trm_cod_me, turma.trm_des));
+            Assert.Equal(("REG", "REG_CURSO_600"), (turma.trm_p_crs[0].trm_tp_crs, turma.trm_p_crs[0].trm_cod_crs));
+            Assert.Equal(("MAT", "MA", "PAR"), (turma.dscpls_trm[0].cod_dscpl, turma.dscpls_trm[0].tp_avrb, turma.dscpls_trm[0].param_dscpl));
+        }
+
+        [Fact]
+        public void ExpAluno_deixa_de_fora_as_disciplinas_nao_exportadas_e_as_situacoes_que_nao_saem()
+        {
+            SQL.X(BdItem.Regular, "UPDATE M_LinhaMatricula SET FK_SituacaoMatricula = 5 WHERE PK_LinhaMatricula = 1200; UPDATE M_Matricula SET FK_SituacaoDaMatricula = 5 WHERE PK_Matricula = 120; UPDATE M_Matricula SET ExportaAlunoMISI = 0 WHERE PK_Matricula = 130");
+
+            JS_Matricula matriculas = new ExpAluno(Contexto()).Generate().Item2;
+
+            Assert.Equal(new[] { "101" }, matriculas.p_esc.Single().p_alns.Select(m => m.GetNumAlExt()));
+
+            SQL.X(BdItem.Regular, "UPDATE D_DisciplinaTurmaMISI SET ExportarParaMISI = 0");
+            Assert.Empty(new ExpAluno(Contexto()).Generate().Item2.p_esc);
+        }
+
+        [Fact]
+        public void ExpCalendarioEscolar_da_os_tres_periodos_das_turmas_exportadas()
+        {
+            JS_Calendario calendario = new ExpCalendarioEscolar(Contexto()).Generate();
+
+            JS_Calendario.pesc escola = Assert.Single(calendario.p_esc);
+            Assert.Equal(("1001", "PER"), (escola.esc, escola.tp_org_esc));
+            Assert.Equal(new[] { "1_PER 7 BRG 14-09-2026 16-12-2026", "2_PER 7 BRG 04-01-2027 26-03-2027", "3_PER 7 BRG 12-04-2027 18-06-2027" },
+                escola.p_cal.Select(c => c.tp_cal + " " + c.ae + " " + c.mdl + " " + c.dt_ini_cal + " " + c.dt_fim_cal));
+
+            SQL.X(BdItem.Regular, "UPDATE D_DisciplinaTurmaMISI SET ExportarParaMISI = 0");
+            Assert.Empty(new ExpCalendarioEscolar(Contexto()).Generate().p_esc);
+        }
+
+        [Fact]
+        public void ExpInstrumentos_da_o_tipo_de_cada_instrumento_e_deixa_de_fora_professores_sem_NIF()
+        {
+            SQL.X(BdItem.Ident, "INSERT INTO D_Professor (PK_Professor, Nome, NumeroContribuinte) VALUES (8, 'Sem NIF', NULL)");
+            SQL.X(BdItem.Regular, @"INSERT INTO p_professorteste (FK_Turma, FK_Disciplina, FK_GrupoOpcaoDisciplinar, FK_Professor, Data, DescricaoInstrumento, AplicacaoOrigem) VALUES
+(20, 500, 0, 7, '20261020', 'Apresentação oral', 2), (20, 500, 0, 8, '20261021', 'Teste', 2);
+INSERT INTO D_CriteriosAvalV2Instrumento (Id, Instrumento) VALUES (1, 'Teste');
+INSERT INTO D_CriteriosAvalV2Avaliacao (IdTurma, IdDisciplina, IdGrupo, IdProfessor, Data, IdInstrumento) VALUES (20, 500, 0, 7, '20261105', 1), (20, 500, 0, 7, '20261106', 2);");
+
+            JS_Instrumento instrumentos = new ExpInstrumentos(Contexto()).Generate();
+
+            JS_Instrumento.ptrm turma = Assert.Single(Assert.Single(instrumentos.p_esc).p_trm);
+            Assert.Equal(("REG_20-7B", "T-ME-20"), (turma.trm_cod, turma.trm_cod_me));
+            JS_Instrumento.pdscpl disciplina = Assert.Single(turma.p_dscpl);
+            Assert.Equal(("MAT", 210000007), (disciplina.cod_dscpl, disciplina.nif_doc));
+            Assert.Equal(new[] { "APR Apresentação oral 20-10-2026", "TES Teste 05-11-2026" },
+                disciplina.p_instr.Select(i => i.tp_instr + " " + i.des_instr + " " + i.dt_instr).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void DocumentosRca_regras_dos_numeros_de_documento()
+        {
+            Assert.Equal("só zeros", DocumentosRca.MotivoInvalido(DocumentosRca.Nif, "000000000"));
+            Assert.Equal("NIF genérico", DocumentosRca.MotivoInvalido(DocumentosRca.Nif, "999999990"));
+            Assert.Equal("dígito de controlo errado", DocumentosRca.MotivoInvalido(DocumentosRca.Nif, "123456780"));
+            Assert.Null(DocumentosRca.MotivoInvalido(DocumentosRca.Nif, "123456789"));
+            Assert.Equal("não começa por 1 ou 2", DocumentosRca.MotivoInvalido(DocumentosRca.Niss, "31234567890"));
+            Assert.Equal("igual ao NIF", DocumentosRca.MotivoInvalido(DocumentosRca.Sns, "123456789", "123456789"));
+            Assert.False(DocumentosRca.Opcional(DocumentosRca.Aluno, DocumentosRca.Nif, "CAC"));
+            Assert.True(DocumentosRca.Opcional(DocumentosRca.EE, DocumentosRca.Niss, "CAC"));
+            Assert.Equal("PT", DocumentosRca.PaisEmissor("CAC", "BR", "BR"));
+            Assert.Equal("BR", DocumentosRca.PaisEmissor("PAS", "", "BR"));
+        }
+
         public override void Dispose()
         {
             _igefe.Dispose();
@@ -154,7 +251,7 @@ INSERT INTO M_OfertaCurricular (PK_OfertaCurricular, FK_MatrizCurricular, FK_Tur
 INSERT INTO M_OfertaTurno (PK_OfertaTurno, FK_OfertaCurricular, Numero) VALUES (310, 210, 1);
 INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ParametroDisciplinaMISI, ExportarParaMISI) VALUES (400, 20, 2, '{""cod_disciplina"":""MAT""}', 'PAR', 1);
 UPDATE D_EncarregadoEducacao SET IdTipoDoc = 5, DocIdent = '11111111', Sexo = 'F', DataNascimento = '19800101', Telemovel = '930000050' WHERE PK_EncarregadoEducacao = 50;
-INSERT INTO M_Matricula (PK_Matricula, FK_Aluno, FK_Turma, FK_EncarregadoEducacao, FK_SituacaoDaMatricula, FK_Nivel, DataMatricula, EscalaoAse, ExportaAlunoMISI) VALUES (110, 1, 20, 50, 1, 7, '20260910', 'A', 1), (120, 2, 20, 50, 1, 7, '20260910', NULL, 1), (130, 3, 20, 50, 1, 7, '20260910', NULL, 1);
+INSERT INTO M_Matricula (PK_Matricula, FK_Aluno, FK_Turma, FK_EncarregadoEducacao, FK_SituacaoDaMatricula, FK_Nivel, DataMatricula, EscalaoAse, ExportaAlunoMISI) VALUES (110, 1, 20, 50, 1, 11, '20260910', 'A', 1), (120, 2, 20, 50, 1, 11, '20260910', NULL, 1), (130, 3, 20, 50, 1, 11, '20260910', NULL, 1);
 INSERT INTO M_LinhaMatricula (PK_LinhaMatricula, FK_Matricula, FK_OfertaTurno, FK_SituacaoMatricula) VALUES (1100, 110, 310, 1), (1200, 120, 310, 1), (1300, 130, 310, 1);");
             SQL.X(BdItem.Ident, @"INSERT INTO D_NomeAnoEscolar (PK_NomeAnoEscolar, NomeAbreviadoParaTurma, Designacao, FK_NivelEnsino) VALUES (11, '7.º', '7', 3);
 INSERT INTO D_AnoLectivo (Ano, Fk_Escola, P1DataFim, P2DataFim, P3DataFim) VALUES (2026, 1, '20261216', '20270326', '20270618');
