@@ -154,7 +154,13 @@ CREATE TABLE D_EncarregadoEducacao (
     Telefone varchar(50) NULL,
     FK_FormacaoProfissional int NULL,
     FK_Profissao int NULL,
-    FK_SituacaoEmprego int NULL
+    FK_SituacaoEmprego int NULL,
+    Telemovel varchar(50) NULL,
+    DocIdent varchar(50) NULL,
+    TipoDocumentoIdentificacao int NULL,
+    FK_Distrito int NULL,
+    FK_Concelho int NULL,
+    FK_Freguesia int NULL
 );
 GO
 CREATE TABLE D_ParentescoMISI (
@@ -205,8 +211,6 @@ ALTER TABLE C_Disciplina ADD FK_ComponenteFormacao int NULL;
 GO
 ALTER TABLE C_ModuloCurricular ADD DoTipoUC bit NULL;
 GO
-ALTER TABLE D_EncarregadoEducacao ADD Telemovel varchar(50) NULL;
-GO
 ALTER TABLE D_EncarregadoEducacao ADD Sns varchar(20) NULL;
 GO
 ALTER TABLE D_EncarregadoEducacao ADD Niss varchar(20) NULL;
@@ -220,10 +224,6 @@ GO
 ALTER TABLE D_EncarregadoEducacao ADD Sexo char(1) NULL;
 GO
 ALTER TABLE D_EncarregadoEducacao ADD FK_PaisEmissorDoc int NULL;
-GO
-ALTER TABLE D_EncarregadoEducacao ADD DocIdent varchar(50) NULL;
-GO
-ALTER TABLE D_EncarregadoEducacao ADD TipoDocumentoIdentificacao int NULL;
 GO
 CREATE TABLE D_Escola (
     PK_Escola int NOT NULL PRIMARY KEY,

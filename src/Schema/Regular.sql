@@ -160,7 +160,13 @@ CREATE TABLE D_EncarregadoEducacao (
     Telefone varchar(50) NULL,
     FK_FormacaoProfissional int NULL,
     FK_Profissao int NULL,
-    FK_SituacaoEmprego int NULL
+    FK_SituacaoEmprego int NULL,
+    Telemovel varchar(50) NULL,
+    DocIdent varchar(50) NULL,
+    IdTipoDoc int NULL,
+    FK_Distrito int NULL,
+    FK_Concelho int NULL,
+    FK_Freguesia int NULL
 );
 GO
 CREATE TABLE M_AvaliacaoMatriculaTurma (
@@ -277,8 +283,6 @@ ALTER TABLE C_Curso ADD Codigo_Interno int NULL;
 GO
 ALTER TABLE Escolas_MISI ADD PK_EscolaMISI int NULL;
 GO
-ALTER TABLE D_EncarregadoEducacao ADD Telemovel varchar(50) NULL;
-GO
 ALTER TABLE D_EncarregadoEducacao ADD Sns varchar(20) NULL;
 GO
 ALTER TABLE D_EncarregadoEducacao ADD Niss varchar(20) NULL;
@@ -292,10 +296,6 @@ GO
 ALTER TABLE D_EncarregadoEducacao ADD Sexo char(1) NULL;
 GO
 ALTER TABLE D_EncarregadoEducacao ADD FK_PaisEmissorDoc int NULL;
-GO
-ALTER TABLE D_EncarregadoEducacao ADD DocIdent varchar(50) NULL;
-GO
-ALTER TABLE D_EncarregadoEducacao ADD IdTipoDoc int NULL;
 GO
 CREATE TABLE D_DisciplinaTurmaMISIAluno (
     FK_Turma int NOT NULL,

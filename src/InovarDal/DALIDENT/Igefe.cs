@@ -194,6 +194,9 @@ namespace InovarDal.DALIDENT
             table.AddColumn(Columns.Sexo, DbType.AnsiString);
             table.AddColumn(Columns.Fk_PaisEmissorDoc, DbType.Int32);
             table.AddColumn(Columns.DocIdent, DbType.AnsiString);
+            table.AddColumn(Columns.Fk_Distrito, DbType.Int32);
+            table.AddColumn(Columns.Fk_Concelho, DbType.Int32);
+            table.AddColumn(Columns.Fk_Freguesia, DbType.Int32);
             table.AddColumn(Columns.IdTipoDoc, DbType.Int32);
             return table;
         }
@@ -218,6 +221,9 @@ namespace InovarDal.DALIDENT
         public int Fk_PaisEmissorDoc { get { return GetColumnValue<int>(Columns.Fk_PaisEmissorDoc); } set { SetColumnValue(Columns.Fk_PaisEmissorDoc, value); } }
         public bool Fk_PaisEmissorDocHasValue { get { return GetColumnValue<object>(Columns.Fk_PaisEmissorDoc) != null; } }
         public string DocIdent { get { return GetColumnValue<string>(Columns.DocIdent); } set { SetColumnValue(Columns.DocIdent, value); } }
+        public int Fk_Distrito { get { return GetColumnValue<int>(Columns.Fk_Distrito); } set { SetColumnValue(Columns.Fk_Distrito, value); } }
+        public int Fk_Concelho { get { return GetColumnValue<int>(Columns.Fk_Concelho); } set { SetColumnValue(Columns.Fk_Concelho, value); } }
+        public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public int IdTipoDoc { get { return GetColumnValue<int>(Columns.IdTipoDoc); } set { SetColumnValue(Columns.IdTipoDoc, value); } }
         public static TableSchema.TableColumn Pk_EncarregadoEducacaoColumn { get { return schema.GetColumn(Columns.Pk_EncarregadoEducacao); } }
         public static TableSchema.TableColumn NomeColumn { get { return schema.GetColumn(Columns.Nome); } }
@@ -238,6 +244,9 @@ namespace InovarDal.DALIDENT
         public static TableSchema.TableColumn SexoColumn { get { return schema.GetColumn(Columns.Sexo); } }
         public static TableSchema.TableColumn Fk_PaisEmissorDocColumn { get { return schema.GetColumn(Columns.Fk_PaisEmissorDoc); } }
         public static TableSchema.TableColumn DocIdentColumn { get { return schema.GetColumn(Columns.DocIdent); } }
+        public static TableSchema.TableColumn Fk_DistritoColumn { get { return schema.GetColumn(Columns.Fk_Distrito); } }
+        public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
+        public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
         public static TableSchema.TableColumn IdTipoDocColumn { get { return schema.GetColumn(Columns.IdTipoDoc); } }
         public struct Columns
         {
@@ -260,6 +269,9 @@ namespace InovarDal.DALIDENT
             public const string Sexo = "Sexo";
             public const string Fk_PaisEmissorDoc = "FK_PaisEmissorDoc";
             public const string DocIdent = "DocIdent";
+            public const string Fk_Distrito = "FK_Distrito";
+            public const string Fk_Concelho = "FK_Concelho";
+            public const string Fk_Freguesia = "FK_Freguesia";
             public const string IdTipoDoc = "IdTipoDoc";
         }
     }

@@ -29,7 +29,8 @@ namespace InovarMais.Core.Extensions
             return value >= from && value <= to;
         }
 
-        public static string ToCsv(this IEnumerable<int> values)
+        /// <summary>The values joined by commas (generic, so that CollectionExtensions.ToCsv wins where both are in scope).</summary>
+        public static string ToCsv<T>(this IEnumerable<T> values)
         {
             return string.Join(",", values);
         }

@@ -313,6 +313,9 @@ namespace InovarProfissionalDAL.DAL
             table.AddColumn(Columns.Sexo, DbType.AnsiString);
             table.AddColumn(Columns.Fk_PaisEmissorDoc, DbType.Int32);
             table.AddColumn(Columns.DocIdent, DbType.AnsiString);
+            table.AddColumn(Columns.Fk_Distrito, DbType.Int32);
+            table.AddColumn(Columns.Fk_Concelho, DbType.Int32);
+            table.AddColumn(Columns.Fk_Freguesia, DbType.Int32);
             table.AddColumn(Columns.TipoDocumentoIdentificacao, DbType.Int32);
             return table;
         }
@@ -337,6 +340,9 @@ namespace InovarProfissionalDAL.DAL
         public int Fk_PaisEmissorDoc { get { return GetColumnValue<int>(Columns.Fk_PaisEmissorDoc); } set { SetColumnValue(Columns.Fk_PaisEmissorDoc, value); } }
         public bool Fk_PaisEmissorDocHasValue { get { return GetColumnValue<object>(Columns.Fk_PaisEmissorDoc) != null; } }
         public string DocIdent { get { return GetColumnValue<string>(Columns.DocIdent); } set { SetColumnValue(Columns.DocIdent, value); } }
+        public int Fk_Distrito { get { return GetColumnValue<int>(Columns.Fk_Distrito); } set { SetColumnValue(Columns.Fk_Distrito, value); } }
+        public int Fk_Concelho { get { return GetColumnValue<int>(Columns.Fk_Concelho); } set { SetColumnValue(Columns.Fk_Concelho, value); } }
+        public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public int TipoDocumentoIdentificacao { get { return GetColumnValue<int>(Columns.TipoDocumentoIdentificacao); } set { SetColumnValue(Columns.TipoDocumentoIdentificacao, value); } }
         public static TableSchema.TableColumn Pk_EncarregadoEducacaoColumn { get { return schema.GetColumn(Columns.Pk_EncarregadoEducacao); } }
         public static TableSchema.TableColumn NomeColumn { get { return schema.GetColumn(Columns.Nome); } }
@@ -357,6 +363,9 @@ namespace InovarProfissionalDAL.DAL
         public static TableSchema.TableColumn SexoColumn { get { return schema.GetColumn(Columns.Sexo); } }
         public static TableSchema.TableColumn Fk_PaisEmissorDocColumn { get { return schema.GetColumn(Columns.Fk_PaisEmissorDoc); } }
         public static TableSchema.TableColumn DocIdentColumn { get { return schema.GetColumn(Columns.DocIdent); } }
+        public static TableSchema.TableColumn Fk_DistritoColumn { get { return schema.GetColumn(Columns.Fk_Distrito); } }
+        public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
+        public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
         public static TableSchema.TableColumn TipoDocumentoIdentificacaoColumn { get { return schema.GetColumn(Columns.TipoDocumentoIdentificacao); } }
         public struct Columns
         {
@@ -379,6 +388,9 @@ namespace InovarProfissionalDAL.DAL
             public const string Sexo = "Sexo";
             public const string Fk_PaisEmissorDoc = "FK_PaisEmissorDoc";
             public const string DocIdent = "DocIdent";
+            public const string Fk_Distrito = "FK_Distrito";
+            public const string Fk_Concelho = "FK_Concelho";
+            public const string Fk_Freguesia = "FK_Freguesia";
             public const string TipoDocumentoIdentificacao = "TipoDocumentoIdentificacao";
         }
     }

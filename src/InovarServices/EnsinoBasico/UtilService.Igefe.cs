@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using InovarDal.DALIDENT;
-using InovarDal.DALMISI;
 using SubSonic;
 using ProfDAL = InovarProfissionalDAL.DAL;
 
@@ -27,11 +26,6 @@ namespace InovarServices.EnsinoBasico
         public static Dictionary<int, ProfDAL.EncarregadoEducacao> HashEncEdcProfissional(List<int> ids)
         {
             return Carregar<ProfDAL.EncarregadoEducacao, ProfDAL.EncarregadoEducacaoCollection>(ids, ProfDAL.EncarregadoEducacao.Columns.Pk_EncarregadoEducacao, x => x.Pk_EncarregadoEducacao);
-        }
-
-        public static Dictionary<int, T_Codigos_Postai> HashCodigoPostal(List<int> ids)
-        {
-            return Carregar<T_Codigos_Postai, T_Codigos_PostaiCollection>(ids, T_Codigos_Postai.Columns.Id, x => x.Id);
         }
 
         private static Dictionary<int, T> Carregar<T, TList>(List<int> ids, string coluna, System.Func<T, int> chave)

@@ -1,4 +1,3 @@
-using InovarDal.DALIDENT;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
@@ -7,12 +6,6 @@ namespace InovarServices.GLOBAL_
 {
     public partial class EscolaService
     {
-        /// <summary>The school's data (table Escola of the identity database); a new, empty one when there is none.</summary>
-        public Escola TryGetDadosEscola(int idEscola)
-        {
-            return new Escola(idEscola);
-        }
-
         /// <summary>True when the school of that code is private (Escola.Privada).</summary>
         public bool VerificaEscolaPrivada(string codigoEscola)
         {

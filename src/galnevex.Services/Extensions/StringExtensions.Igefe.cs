@@ -4,12 +4,6 @@ namespace galnevex.Services.Extensions
 {
     public static partial class StringExtensions
     {
-        /// <summary>The text trimmed; "" for null.</summary>
-        public static string SafeTrim(this string text)
-        {
-            return text == null ? "" : text.Trim();
-        }
-
         public static bool IsValidEmail(this string email)
         {
             if (string.IsNullOrWhiteSpace(email)) return false;
