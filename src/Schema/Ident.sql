@@ -397,3 +397,8 @@ CREATE TABLE D_Utilizador (
     Supervisor bit NULL
 );
 GO
+CREATE TABLE TipoIdentificacao (
+    PKTipoIdent int NOT NULL PRIMARY KEY,
+    TipoIdent nvarchar(100) NULL
+);
+GO

@@ -415,3 +415,5 @@ CREATE TABLE AnonimizacaoBD (
     Data datetime NOT NULL
 );
 GO
+ALTER TABLE D_ExportacaoIGEFELog ADD DeletedOn datetime NULL;
+GO

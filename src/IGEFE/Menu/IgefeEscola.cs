@@ -19,9 +19,21 @@ namespace galnevex.Integrations.IGEFE.Menu
         /// </summary>
         public static string GetCodigoEscolaAgrupamento(int anoLetivo)
         {
+#if IGEFE_RCA_ENVIO
             return IGEFERcaAutoExportService.ResolveCodigoEscolaAgrupamento(IdEscola, anoLetivo);
+#else
+            // IGEFERcaAutoExportService (RCA) ainda fora da compilação: a mesma leitura.
+            System.Data.DataTable dt = InovarDal.DALENSINOBASICO.DB.Select(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Columns.CodigoEscolaAgrupamento)
+                .From(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Schema)
+                .Where(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Columns.Fk_Escola).IsEqualTo(IdEscola)
+                .And(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Columns.Ano).IsEqualTo(anoLetivo)
+                .ExecuteDataSet().Tables[0];
+            string codigo = dt.Rows.Count > 0 ? dt.Rows[0][0] as string : null;
+            return string.IsNullOrEmpty(codigo) || codigo == "0" ? new Escola(IdEscola).CodigoEscola : codigo;
+#endif
         }
 
+#if IGEFE_RCA_ENVIO
         /// <summary>
         /// Privada quando o tipo de contrato ME da escola é 1 ou quando o serviço de
         /// escolas a dá como privada.
@@ -33,6 +45,7 @@ namespace galnevex.Integrations.IGEFE.Menu
                 new EscolaService().VerificaEscolaPrivada(escola.CodigoEscola);
         }
 
+#endif
         /// <summary>Rótulo do ano lectivo como aparece no menu: 2026-27.</summary>
         public static string AnoLetivoTexto(int anoLetivo)
         {

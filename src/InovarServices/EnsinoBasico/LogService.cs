@@ -5,7 +5,7 @@ using InovarMais.Core.Shared;
 namespace InovarServices.EnsinoBasico
 {
     /// <summary>The users' action log (table Logs of the regular database).</summary>
-    public class LogService
+    public partial class LogService
     {
         private readonly string _utilizador;
         private readonly string _ip;

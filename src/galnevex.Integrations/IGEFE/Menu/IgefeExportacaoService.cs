@@ -4,14 +4,12 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
-using ExportacaoIGEFE;
 using InovarDal;
 using InovarDal.DataAcessFactorys;
 using InovarMais.Core;
 using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
 using InovarServices;
-using InovarServices.Credenciais;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using galnevex.Integrations.AGSE.Exportacao;
@@ -120,6 +118,7 @@ namespace galnevex.Integrations.IGEFE.Menu
             };
         }
 
+#if IGEFE_RCA_ENVIO
         /// <summary>Gera o RCA. Devolve a mensagem a apresentar e se teve sucesso.</summary>
         private static Tuple<string, bool> ExportarRca(PedidoExportacao p, ContextoUtilizador u, DateTime dataExp)
         {
@@ -169,6 +168,19 @@ namespace galnevex.Integrations.IGEFE.Menu
             return Tuple.Create("Ficheiro MEGA gerado. Pode descarregá-lo nas exportações anteriores.", true);
         }
 
+#else
+        // Sem o IGEFEAlunosService do RCA (à espera da exportação AGSE) não há envio nem geração.
+        private static Tuple<string, bool> ExportarRca(PedidoExportacao p, ContextoUtilizador u, DateTime dataExp)
+        {
+            throw new NotSupportedException("A exportação RCA ainda não está disponível nesta versão.");
+        }
+
+        private static Tuple<string, bool> ExportarMega(PedidoExportacao p, ContextoUtilizador u, DateTime dataExp)
+        {
+            throw new NotSupportedException("A exportação MEGA ainda não está disponível nesta versão.");
+        }
+#endif
+
         // =========================================================================== //
         //  Consulta / manutenção
         // =========================================================================== //
@@ -201,7 +213,7 @@ namespace galnevex.Integrations.IGEFE.Menu
 
             var log = new LogService(u.Utilizador, u.Ip);
             log.SetLog("DeleteIDIGEFE", "Apagou PKExportacaoIGEFELog: " + idLog, null, "");
-            SQL.X(BdItem.ADN, "UPDATE I_IdentAluno SET ID_IGEFE = '' WHERE NumeroProcesso in " + new UtilService().BuildIN(ids));
+            SQL.X(BdItem.ADN, "UPDATE I_IdentAluno SET ID_IGEFE = '' WHERE NumeroProcesso in " + InovarServices.GLOBAL_.UtilService.BuildIN(ids, ""));
             return Result<int>.FromOk("", ids.Count);
         }
 
@@ -255,7 +267,7 @@ namespace galnevex.Integrations.IGEFE.Menu
         /// <summary>Tipos de documento que o IGEFE aceita para Encarregados de Educação.</summary>
         private static List<TipoDocumento> GetTiposDocumento()
         {
-            var rs = new UtilService().DaTipoIdentificacao(true);
+            var rs = new InovarServices.GLOBAL_.UtilService().DaTipoIdentificacao(true);
             return rs.Rows.Cast<DataRow>()
                 .Select(r => new TipoDocumento { Id = r.Try("PKTipoIdent", 0), Nome = r.Try("TipoIdent", "") })
                 .Where(t => RegrasDocumentos.TiposAceitesEE.Contains(t.Id))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using ServiceStack;
 using ServiceStack.Text;
 using galnevex.Integrations.AGSE;
 using galnevex.Integrations.IGEFE.RCA.Models;
@@ -62,6 +63,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
         /// Faz o mesmo caminho que a geração: os alunos vêm do próprio IGEFEAlunosService.GerarDados.
         /// Assim o que aqui se vê é o que vai para o IGEFE.
         /// </summary>
+#if IGEFE_RCA_ENVIO
         public static ValidacaoIgefe Validar(int anoLetivo, string utilizadorLog) {
             var temProfissional = SubSistema.TemProfissional(false);
             var manchas = HorarioBaseManagerService.GetToExport(anoLetivo);
@@ -90,6 +92,13 @@ namespace galnevex.Integrations.IGEFE.Menu {
 				InovarServices.GLOBAL_.EscolaService.GetNIFEscolaComFallbackProfissional(1)));
         }
 
+#else
+        // Os alunos vêm do IGEFEAlunosService.GerarDados do RCA, que espera pela exportação AGSE.
+        public static ValidacaoIgefe Validar(int anoLetivo, string utilizadorLog) {
+            throw new NotSupportedException("A validação dos alunos ainda não está disponível nesta versão.");
+        }
+#endif
+
         /// <summary>Une o que é comum às duas vias (salta os alertas que vêm a null).</summary>
         internal static ValidacaoIgefe Montar(int anoLetivo, List<AlunoGerado> alunos, ErroGeral disciplinasSemCorrespondencia,
             ErroGeral nifAprovador = null, ErroGeral semManchas = null, ErroGeral gruposPorPreencher = null,
@@ -112,6 +121,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 Alunos = RegrasAlunos.Aplicar(alunos, excluidos)
             };
         }
+#if IGEFE_RCA_ENVIO
         /// <summary>
         /// ME-005: cria em D_Profissional_Disciplina as linhas em falta das turmas profissionais
         /// do ano, para que apareçam nos separadores próprios do ecrã de Correspondências.
@@ -128,6 +138,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 misi.CriaApagaRegistosTabelaDisciplinasTurmaMISI_Profissional(idColetiva, catalogo, log);
         }
 
+#endif
         static string Limitar(string s, int max) => s.Length <= max ? s : s.Substring(0, max);
     }
 }

@@ -7,7 +7,7 @@ using InovarProfissionalDAL.DAL;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_.Profissional;
 using galnevex.Integrations.IGEFE.RCA.Models;
-using galnevex.Integrations.IGEFE.RCA.Models.JS_Matricula;
+using static galnevex.Integrations.IGEFE.RCA.Models.JS_Matricula;
 
 namespace galnevex.Integrations.IGEFE.Menu
 {
@@ -64,11 +64,11 @@ namespace galnevex.Integrations.IGEFE.Menu
 				Dictionary<int, string> resolvidas;
 				if (porApp.Key == 2)
 				{
-					resolvidas = UtilService.HashNomesTurmas(ids, true, " ", "");
+					resolvidas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmas(ids, true, " ", "");
 				}
 				else if (porApp.Key == 1 && InovarServices.SubSistema.TemProfissional(false))
 				{
-					resolvidas = UtilService.HashNomesTurmasProfissional(ids, true, AnoCurricular123(), " ", "");
+					resolvidas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmasProfissional(ids, true, AnoCurricular123(), " ", "");
 				}
 				else
 				{

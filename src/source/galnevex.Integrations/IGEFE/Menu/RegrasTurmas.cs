@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using galnevex.Integrations.IGEFE.RCA.Models;
-using galnevex.Integrations.IGEFE.RCA.Models.JS_Matricula;
+using static galnevex.Integrations.IGEFE.RCA.Models.JS_Matricula;
 
 namespace galnevex.Integrations.IGEFE.Menu
 {
