@@ -186,6 +186,25 @@ namespace galnevex.Integrations.Tests
         }
 
         [Fact]
+        public void ExpAluno_inclui_os_alunos_do_profissional_com_as_notas_dos_modulos()
+        {
+            SQL.X(BdItem.Profissional, @"UPDATE M_Turma SET AnoLectivo = 2026, ExportarTurmaParaMISI = 1; UPDATE M_Matricula SET FK_Aluno = 4, ExportarMISI = 1, DataMatricula = '20260905';
+UPDATE C_ModuloCurricular SET Codigo = '0349', DoTipoUC = 0; UPDATE M_LinhaMatriculaModulo SET DataNota = '20261120'; UPDATE D_EncarregadoEducacao SET TipoDocumentoIdentificacao = 5, DocIdent = '22222222'");
+            SQL.X(BdItem.Regular, "INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ExportarParaMISI) VALUES (410, 20, 1, '{\"cod_disciplina\":\"PRG\"}', 1)");
+            SQL.X(BdItem.Ident, "INSERT INTO I_IdentAluno (PK_IdentAluno, NumeroProcesso, NOME, SEXO, NASCIMENTO, ID_Nacionalidade, ID_TipoDocIdent, OutroDocIdent) VALUES (4, 404, 'Diana Prof', 'F', '20090101', 620, 5, '33333333')");
+            IgefeLIB.Services.DisciplinasManager.LoadData();
+
+            JS_Matricula.PAln diana = new ExpAluno(Contexto()).Generate().Item2.p_esc.SelectMany(e => e.p_alns).Single(m => m.GetNumAlExt() == "404");
+
+            Assert.Equal(("CP", "CP", "PRO_CURSO_610", "S"), (diana.mdl, diana.tp_crs, diana.cod_crs, diana.ccl));
+            JS_Matricula.TrmPAlu turma = Assert.Single(diana.trm_p_alu);
+            Assert.Equal("PRO_20-10TI", turma.trm_cod);
+            JS_Matricula.DscplsTrm disciplina = Assert.Single(turma.dscpls_trm);
+            Assert.Equal(("UFCD0349", "FE"), (disciplina.cod_dscpl, disciplina.formacao));
+            Assert.Equal(new[] { "16 20-11-2026", "15 18-06-2027" }, disciplina.dscpls_trm_avl.Select(a => a.val_avl + " " + a.dt_avl));
+        }
+
+        [Fact]
         public void ExpCalendarioEscolar_da_os_tres_periodos_das_turmas_exportadas()
         {
             JS_Calendario calendario = new ExpCalendarioEscolar(Contexto()).Generate();
