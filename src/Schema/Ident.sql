@@ -336,6 +336,33 @@ CREATE TABLE D_NivelEnsino (
     Designacao nvarchar(100) NULL
 );
 GO
+-- IGEFE RCA export (issue 5)
+ALTER TABLE Escola ADD Email varchar(200) NULL;
+GO
+ALTER TABLE Escola ADD FK_Dre int NULL;
+GO
+ALTER TABLE Escola ADD EscolaE360 bit NULL;
+GO
+ALTER TABLE Escola ADD Privada bit NULL;
+GO
+ALTER TABLE Escola ADD IGEFE_ExportacaoAutomatica bit NULL;
+GO
+ALTER TABLE D_AnoLectivo ADD Fk_Escola int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_IGEFE varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD N_BENEF varchar(20) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD AnonimizarIgefe bit NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_PaisEmissorDoc int NULL;
+GO
+CREATE TABLE M_ParametroMega (
+    IdLinhaMatricula int NOT NULL,
+    App int NOT NULL,
+    Parametro varchar(100) NULL
+);
+GO
 -- AGSE year generation: the school calendar (holidays, evaluation organisations and their periods).
 CREATE TABLE D_Feriado (
     PK_Feriado int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -361,10 +388,32 @@ CREATE TABLE OrganizacaoPeriodo (
     Fim datetime NULL
 );
 GO
+CREATE TABLE Consentimento (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdEE int NOT NULL,
+    App int NOT NULL,
+    CodigoConsentimento varchar(50) NULL
+);
+GO
+CREATE TABLE Preferencia (
+    Chave varchar(200) NOT NULL PRIMARY KEY,
+    Valor nvarchar(max) NULL
+);
+GO
+CREATE TABLE D_Utilizador (
+    PK_Utilizador int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Nome nvarchar(200) NULL,
+    Email varchar(200) NULL,
+    Supervisor bit NULL
+);
+GO
+CREATE TABLE TipoIdentificacao (
+    PKTipoIdent int NOT NULL PRIMARY KEY,
+    TipoIdent nvarchar(100) NULL
+);
+GO
 CREATE TABLE OrganizacaoPeriodoInterrupcao (
     IdOrganizacaoPeriodo int NOT NULL,
     Dia datetime NOT NULL
 );
-GO
-ALTER TABLE I_IdentAluno ADD ID_IGEFE varchar(50) NULL;
 GO

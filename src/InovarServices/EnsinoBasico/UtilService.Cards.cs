@@ -38,17 +38,6 @@ namespace InovarServices.EnsinoBasico
             return cps.ToDictionary(x => x.Id);
         }
 
-        /// <summary>The guardians of the regular application, by id.</summary>
-        public static Dictionary<int, InovarDal.DataStructRegular.EncarregadoEducacao> HashEncEdc(List<int> idsEEs)
-        {
-            return DaEncarregados<InovarDal.DataStructRegular.EncarregadoEducacao>(BdItem.Regular, idsEEs, "IdTipoDoc").ToDictionary(x => x.Pk_EncarregadoEducacao);
-        }
-
-        public static Dictionary<int, InovarProfissionalDAL.DAL.EncarregadoEducacao> HashEncEdcProfissional(List<int> idsEEs)
-        {
-            return DaEncarregados<InovarProfissionalDAL.DAL.EncarregadoEducacao>(BdItem.Profissional, idsEEs, "TipoDocumentoIdentificacao").ToDictionary(x => x.Pk_EncarregadoEducacao);
-        }
-
         public static Dictionary<int, InovarRecorrenteDAL.DAL.EncarregadoEducacao> HashEncEdcRecorrente(List<int> idsEEs)
         {
             return DaEncarregados<InovarRecorrenteDAL.DAL.EncarregadoEducacao>(BdItem.Recorrente, idsEEs, "IdTipoDoc").ToDictionary(x => x.Pk_EncarregadoEducacao);

@@ -120,8 +120,7 @@ namespace InovarServices.GLOBAL_.Aulas
                 var e = a.Evento;
                 InovarDal.DALIDENT.Professor p;
                 professores.TryGetValue(e.FK_Professor, out p);
-                EnsinoBasico.EscolaAgrupamento escola;
-                escolas.TryGetValue(a.EscolaId, out escola);
+                escolas.TryGetValue(a.EscolaId, out var escola);
                 return new EventoEmFalta
                 {
                     Estado = a.Sumarios.Any() ? EstadoEventoEmFalta.Dado : EstadoEventoEmFalta.Indefinido,
