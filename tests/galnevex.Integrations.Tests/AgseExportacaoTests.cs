@@ -4,6 +4,9 @@ using System.Linq;
 using galnevex.Integrations.AGSE;
 using galnevex.Integrations.AGSE.Exportacao;
 using galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo;
+using galnevex.Integrations.AGSE.Mappers;
+using galnevex.Integrations.AGSE.Exportacao.Lookups;
+using InovarServices.GLOBAL_.MonitorizacaoSumarios;
 using galnevex.Integrations.Models;
 using InovarMais.Core;
 using InovarMais.Core.Shared;
@@ -107,6 +110,54 @@ namespace galnevex.Integrations.Tests
                 Assert.Equal(4, agse.Recebidos.Count);
             }
             Assert.False(new AGSEExportApiService("1001", "InovarAlunos", "2.0").TestConnectivity().IsValid);
+        }
+            [Fact]
+        public void Estado_nacional_da_aula_presencas_e_id_da_aula()
+        {
+            SQL.X(BdItem.Ident, "INSERT INTO D_MotivosSumarioNaoNumerado (Pk_MotivosSumarioNaoNumerado, Descricao, EstadoNacionalAula) VALUES (5, 'Visita de estudo', 'V01')");
+            var mapa = new EstadoNacionalAulaMapper();
+            Assert.Equal(new[] { "V01", "", "A02", "A03", "A01" }, new[] { mapa.GetEstadoAula(5, false, false), mapa.GetEstadoAula(9, false, false), mapa.GetEstadoAula(null, true, true), mapa.GetEstadoAula(null, true, false), mapa.GetEstadoAula(null, false, false) });
+            Assert.Equal(new[] { "P99", "N02", "P01", "N01" }, new[] { mapa.GetEstadoAula(true, false, false), mapa.GetEstadoAula(false, true, false), mapa.GetEstadoAula(false, false, false), mapa.GetEstadoAula(false, false, true) });
+
+            var dia = new DateTime(2024, 10, 7);
+            var turno = new[]
+            {
+                new StudentTurnoRow { FK_Aluno = 1, pk_linhamatricula = 11, DataMatricula = dia.AddDays(-30) },
+                new StudentTurnoRow { FK_Aluno = 2, pk_linhamatricula = 12, DataSaida = dia },
+                new StudentTurnoRow { FK_Aluno = 3, pk_linhamatricula = 13 },
+                new StudentTurnoRow { FK_Aluno = 4, pk_linhamatricula = 14, DataMatricula = dia.AddDays(1) },
+                new StudentTurnoRow { FK_Aluno = 5, pk_linhamatricula = 15 }
+            };
+            var faltas = new Dictionary<int, int> { { 11, 4 }, { 15, 6 } };
+            var presencas = LessonBuilder.Presencas(turno, dia, a => a == 3 ? null : "IG" + a, l => faltas.ContainsKey(l) ? faltas[l] : 0);
+            Assert.Equal(new[] { "IG1#False#" + LessonMappingHelpers.GetTipoFalta(4) + "#14", "IG5#True##" },
+                presencas.Select(p => string.Join("#", p.StudentId, p.Present, p.AbsenceType, p.AbsenceJustification)));
+
+            Assert.Equal("7A_410_20241007_0830_50", LessonMappingHelpers.BuildLessonId("7A", "410", LessonMappingHelpers.CombineDateAndTime(dia, "08:30"), 50));
+        }
+
+        [Fact]
+        public void Substituicao_da_aula_da_o_titular_atribuido_e_o_substituto_temporario()
+        {
+            SQL.X(BdItem.Ident, "INSERT INTO D_Professor (PK_Professor, Nome, NumeroContribuinte) VALUES (8, 'Rui Dias', '210000008')");
+            SQL.X(BdItem.Regular, "UPDATE M_OfertaProfessor SET Inicio = '20240912', Fim = '20250620', DataAtribuicao = '20240905'");
+            SQL.X(BdItem.Regular, "INSERT INTO M_OfertaProfessor (FK_OfertaTurno, FK_Professor, Inicio, Fim, Fk_MotivoSubstituicao, DataAtribuicao, FK_OfertaProfessorSubstituido) VALUES (300, 8, '20241001', '20241031', 3, '20240930', 1)");
+            var distribuicao = new LookupDistribuicaoContainer(2024, 0);
+
+            var substituida = distribuicao.GetAtribuicaoAula(AppItem.Regular, 8, new DateTime(2024, 10, 14), 10, 500, 0, 0, 1, 0, 0);
+            Assert.Equal("True#3#2#7#8", string.Join("#", substituida.Planeado.IsSubstituicao, substituida.Planeado.Motivo, substituida.TipoLecionou, substituida.Titular.IdProfessor, substituida.Temporario.IdProfessor));
+            Assert.Equal(7, DocenteAssignmentBuilder.TitularDoHorario(substituida, id => distribuicao.GetOfertaProfessorPorId(AppItem.Regular, id)));
+            Assert.Equal(7, LookupDistribuicaoContainer.ResolverTitular(substituida.Planeado.Info, id => distribuicao.GetOfertaProfessorPorId(AppItem.Regular, id)).IdProfessor);
+
+            var docentes = DocenteAssignmentBuilder.BuildAula(substituida, InovarServices.EnsinoBasico.UtilService.DaIdentProfs(new List<int> { 7, 8 }), "600000001", 123456789);
+            Assert.Equal("210000007#2024-09-05#2024-09-12", string.Join("#", docentes.Atribuido.FacultyMemberId, docentes.Atribuido.AssignmentDate, docentes.Atribuido.StartDate));
+            Assert.Equal("210000008#3#123456789#2024-09-30#2024-10-31", string.Join("#", docentes.Temporario.FacultyMemberId, docentes.Temporario.ReplacementReasonId, docentes.Temporario.ApproverId, docentes.Temporario.AssignmentDate, docentes.Temporario.EndDate));
+            Assert.Equal("210000008#2", docentes.NifLecionou + "#" + docentes.TipoLecionou);
+
+            var normal = distribuicao.GetAtribuicaoAula(AppItem.Regular, 7, new DateTime(2024, 11, 4), 10, 500, 0, 0, 1, 0, 0);
+            Assert.Equal("False#1#7", string.Join("#", normal.Planeado.IsSubstituicao, normal.TipoLecionou, normal.Titular.IdProfessor));
+            Assert.Null(normal.Temporario);
+            Assert.Equal(7, DocenteAssignmentBuilder.TitularDoHorario(normal, id => distribuicao.GetOfertaProfessorPorId(AppItem.Regular, id)));
         }
     }
 }
