@@ -17,15 +17,6 @@ namespace InovarServices.EnsinoBasico
         public string NomeExtenso { get; set; }
     }
 
-    /// <summary>A school of the group (D_EscolasAgrupamento).</summary>
-    public partial class EscolaAgrupamento
-    {
-        public int PK_EscolaAgrupamento { get; set; }
-        public string CodigoEscolaMISI { get; set; }
-        public string NomeEscola { get; set; }
-        public string Sigla { get; set; }
-    }
-
     public static partial class UtilService
     {
         /// <summary>"user (ip)", cut to the column's size: who changed a row.</summary>
@@ -107,15 +98,6 @@ namespace InovarServices.EnsinoBasico
             if (!lista.Any()) return new Dictionary<int, string>();
             return SQL.Q(BdItem.Regular, "SELECT p.PK_ProfessorActividadeNaoLectiva, a.Nome FROM P_ProfessorActividadesNaoLectivas p JOIN D_ActividadeNaoLectiva a ON a.PK_ActividadeNaoLectiva = p.FK_ActividadeNaoLectiva WHERE p.PK_ProfessorActividadeNaoLectiva IN (" + string.Join(",", lista) + ")")
                 .ToDictionary("PK_ProfessorActividadeNaoLectiva", "Nome");
-        }
-
-        /// <summary>The schools of the group by PK_EscolaAgrupamento.</summary>
-        public static Dictionary<int, EscolaAgrupamento> HashEscolaAgrupamento(IEnumerable<int> ids)
-        {
-            var lista = ids.Distinct().ToList();
-            if (!lista.Any()) return new Dictionary<int, EscolaAgrupamento>();
-            return SQL.Q(BdItem.Ident, "SELECT PK_EscolaAgrupamento, CodigoEscolaMISI, NomeEscola, Sigla FROM D_EscolasAgrupamento WHERE PK_EscolaAgrupamento IN (" + string.Join(",", lista) + ")")
-                .ToTypedList<EscolaAgrupamento>().ToDictionary(e => e.PK_EscolaAgrupamento, e => e);
         }
     }
 }

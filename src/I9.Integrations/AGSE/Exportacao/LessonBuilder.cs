@@ -119,7 +119,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var titularesDaquelaEscola = UtilService.DaIdentProfs(titularesNaoDocentesReais);
 
             var escolasDeste = sumarios.Select(x => x.FK_Escola).Distinct();
-            var hashEscolas = UtilService.HashEscolaAgrupamento(escolasDeste);
+            var hashEscolas = UtilService.HashEscolaAgrupamento(escolasDeste.ToList());
 
             var nifAprovadorSubstituicao = UtilService.DaNifAprovadorSubstituicoes();
 

@@ -37,7 +37,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
                 // O codigo MISI vem de CodigoEscolaMISI da escola de agrupamento da turma.
                 var escolasAgrupamento = UtilService.HashEscolaAgrupamento(
-                    turmas.Select(r => r.FK_Escola).Distinct());
+                    turmas.Select(r => r.FK_Escola).Distinct().ToList());
 
                 foreach (var turma in turmas)
                 {
