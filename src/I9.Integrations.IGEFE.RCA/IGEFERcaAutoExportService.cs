@@ -49,7 +49,7 @@ namespace galnevex.Integrations.IGEFE.RCA
         internal const bool JanelaDesdeSetembro = true;
         internal static bool EnvioPorJanela = true;
         internal const int DiasEntreEnvios = 1;
-        internal static readonly TimeSpan PrimeiroTick = TimeSpan.FromMinutes(1);
+        internal static TimeSpan PrimeiroTick = TimeSpan.FromMinutes(1);
         internal static readonly TimeSpan IntervaloTicks = TimeSpan.FromHours(1);
 
         private static System.Threading.Timer _timer;
@@ -63,6 +63,7 @@ namespace galnevex.Integrations.IGEFE.RCA
         internal static Func<LoteAutomatico, EstadoAutomaticaRca, bool, System.Collections.Generic.List<string>> CorrerLote = Correr;
         internal static Action<EstadoAutomaticaRca> CorrerOutubro = EnviarOutubro;
         internal static Func<System.Collections.Generic.List<string>> CorrerJanela = EnviarJanela;
+        internal static Func<DateTime> Agora = () => DateTime.Now;
 
         public static void Iniciar(string urlBase)
         {
@@ -100,7 +101,7 @@ namespace galnevex.Integrations.IGEFE.RCA
                     System.Threading.Thread.CurrentThread.CurrentCulture = _cultura;
                     System.Threading.Thread.CurrentThread.CurrentUICulture = _cultura;
                 }
-                Verificar(DateTime.Now);
+                Verificar(Agora());
             }
             catch (Exception ex)
             {

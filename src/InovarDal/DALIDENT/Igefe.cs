@@ -29,6 +29,11 @@ namespace InovarDal.DALIDENT
             table.AddColumn(Columns.Email, DbType.AnsiString);
             table.AddColumn(Columns.Fk_Dre, DbType.Int32);
             table.AddColumn(Columns.EscolaE360, DbType.Boolean);
+            table.AddColumn(Columns.NomeImpressao, DbType.AnsiString);
+            table.AddColumn(Columns.Morada, DbType.AnsiString);
+            table.AddColumn(Columns.Fk_CodigoPostal, DbType.Int32);
+            table.AddColumn(Columns.Fk_Concelho, DbType.Int32);
+            table.AddColumn(Columns.Fk_Freguesia, DbType.Int32);
             return table;
         }
         public int Pk_Escola { get { return GetColumnValue<int>(Columns.Pk_Escola); } set { SetColumnValue(Columns.Pk_Escola, value); } }
@@ -39,6 +44,11 @@ namespace InovarDal.DALIDENT
         public string Email { get { return GetColumnValue<string>(Columns.Email); } set { SetColumnValue(Columns.Email, value); } }
         public int Fk_Dre { get { return GetColumnValue<int>(Columns.Fk_Dre); } set { SetColumnValue(Columns.Fk_Dre, value); } }
         public bool EscolaE360 { get { return GetColumnValue<bool>(Columns.EscolaE360); } set { SetColumnValue(Columns.EscolaE360, value); } }
+        public string NomeImpressao { get { return GetColumnValue<string>(Columns.NomeImpressao); } set { SetColumnValue(Columns.NomeImpressao, value); } }
+        public string Morada { get { return GetColumnValue<string>(Columns.Morada); } set { SetColumnValue(Columns.Morada, value); } }
+        public int Fk_CodigoPostal { get { return GetColumnValue<int>(Columns.Fk_CodigoPostal); } set { SetColumnValue(Columns.Fk_CodigoPostal, value); } }
+        public int Fk_Concelho { get { return GetColumnValue<int>(Columns.Fk_Concelho); } set { SetColumnValue(Columns.Fk_Concelho, value); } }
+        public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public static TableSchema.TableColumn Pk_EscolaColumn { get { return schema.GetColumn(Columns.Pk_Escola); } }
         public static TableSchema.TableColumn CodigoEscolaColumn { get { return schema.GetColumn(Columns.CodigoEscola); } }
         public static TableSchema.TableColumn NifColumn { get { return schema.GetColumn(Columns.Nif); } }
@@ -47,6 +57,11 @@ namespace InovarDal.DALIDENT
         public static TableSchema.TableColumn EmailColumn { get { return schema.GetColumn(Columns.Email); } }
         public static TableSchema.TableColumn Fk_DreColumn { get { return schema.GetColumn(Columns.Fk_Dre); } }
         public static TableSchema.TableColumn EscolaE360Column { get { return schema.GetColumn(Columns.EscolaE360); } }
+        public static TableSchema.TableColumn NomeImpressaoColumn { get { return schema.GetColumn(Columns.NomeImpressao); } }
+        public static TableSchema.TableColumn MoradaColumn { get { return schema.GetColumn(Columns.Morada); } }
+        public static TableSchema.TableColumn Fk_CodigoPostalColumn { get { return schema.GetColumn(Columns.Fk_CodigoPostal); } }
+        public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
+        public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
         public struct Columns
         {
             public const string Pk_Escola = "PK_Escola";
@@ -57,6 +72,11 @@ namespace InovarDal.DALIDENT
             public const string Email = "Email";
             public const string Fk_Dre = "FK_Dre";
             public const string EscolaE360 = "EscolaE360";
+            public const string NomeImpressao = "NomeImpressao";
+            public const string Morada = "Morada";
+            public const string Fk_CodigoPostal = "Fk_CodigoPostal";
+            public const string Fk_Concelho = "Fk_Concelho";
+            public const string Fk_Freguesia = "Fk_Freguesia";
         }
     }
 

@@ -2,15 +2,6 @@ using InovarMais.Core.Shared;
 
 namespace InovarServices.DALDTOs
 {
-    public class DTODadosEscola
-    {
-        public string NomeImpressao { get; set; }
-        public string Morada { get; set; }
-        public int Fk_CodigoPostal { get; set; }
-        public int Fk_Concelho { get; set; }
-        public int Fk_Freguesia { get; set; }
-    }
-
     /// <summary>A class of an application, as the site lists it.</summary>
     public class DTOTurmas
     {

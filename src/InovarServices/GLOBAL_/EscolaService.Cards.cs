@@ -16,12 +16,10 @@ namespace InovarServices.GLOBAL_
             return dt.Rows.Count == 0 ? "" : dt.Rows[0].Try("Nif");
         }
 
-        /// <summary>The school's name and address (an empty one when the school is not found).</summary>
-        public DTODadosEscola TryGetDadosEscola(int idEscola)
+        /// <summary>The school's data (its name, address, codes); an empty one when the school is not found.</summary>
+        public InovarDal.DALIDENT.Escola TryGetDadosEscola(int idEscola)
         {
-            var dt = SQL.Q(BdItem.Ident, "SELECT NomeImpressao, Morada, Fk_CodigoPostal, Fk_Concelho, Fk_Freguesia FROM Escola WHERE PK_Escola = @id", SQL.Parameter("id", idEscola));
-            var lista = dt.ToTypedList<DTODadosEscola>();
-            return lista.Count == 0 ? new DTODadosEscola() : lista[0];
+            return new InovarDal.DALIDENT.Escola(idEscola);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace galnevex.Integrations.IGEFE.RCA
             return Enum.TryParse(estado, out http) && ((int)http == 0 || (int)http >= 500);
         }
 
-        internal static RespostaServico DaAgse(Models.ValidationResult<AGSE.Exportacao.AGSEExportApiResult> v)
+        internal static RespostaServico DaAgse(galnevex.Integrations.Models.ValidationResult<AGSE.Exportacao.AGSEExportApiResult> v)
         {
             if (v.IsValid)
             {

@@ -15,7 +15,7 @@ using InovarDal.DataAcessFactorys;
 using InovarDal.IdentOrmModel;
 using InovarMais.Core.Extensions;
 using ICSharpCode.SharpZipLib.Zip;
-using ServiceStack.Text;
+using ServiceStack;
 using galnevex.Integrations.Models;
 
 namespace galnevex.Integrations.IGEFE.RCA
