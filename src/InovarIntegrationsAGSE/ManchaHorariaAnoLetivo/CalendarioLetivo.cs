@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InovarDal.DAL;
 using InovarDal.DataStructRegular;
 using InovarDal.DataAcessFactorys;
 using InovarDal.IdentOrmModel;

@@ -6,7 +6,6 @@ using galnevex.Integrations.AGSE.Mappers;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_.Aulas;
 using InovarServices.GLOBAL_.MonitorizacaoSumarios;
-using InovarServices.GLOBAL_.SumariosService;
 using InovarServices.HorasExtras;
 using static InovarServices.GLOBAL_.Aulas.AulasService;
 

@@ -140,5 +140,3 @@ namespace InovarServices.GLOBAL_.Aulas
         }
     }
 }
-
-namespace InovarServices.GLOBAL_.SumariosService { }

@@ -1,5 +1,4 @@
 using galnevex.Integrations.Models;
-using galnevex.Integrations.Tools;
 using IgefeLIB.Models;
 using IgefeLIB.Services;
 using Newtonsoft.Json;

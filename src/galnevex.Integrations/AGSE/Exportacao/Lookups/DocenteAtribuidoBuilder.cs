@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using InovarDal.DALIDENT;
 using InovarMais.Core.Shared;
 using InovarServices.EnsinoBasico;
-using InovarServices.FileExtractors;
 using InovarServices.GLOBAL_.MonitorizacaoSumarios;
 
 namespace galnevex.Integrations.AGSE.Exportacao.Lookups

@@ -1,4 +1,3 @@
-using ExportacaoIGEFE;
 using galnevex.Integrations.Models;
 using InovarDal;
 using InovarDal.DALIDENT;
