@@ -347,6 +347,8 @@ ALTER TABLE Escola ADD Privada bit NULL;
 GO
 ALTER TABLE Escola ADD IGEFE_ExportacaoAutomatica bit NULL;
 GO
+ALTER TABLE Escola ADD Fk_TipoContratoME int NULL;
+GO
 ALTER TABLE D_AnoLectivo ADD Fk_Escola int NULL;
 GO
 ALTER TABLE I_IdentAluno ADD ID_IGEFE varchar(50) NULL;

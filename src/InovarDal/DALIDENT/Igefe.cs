@@ -34,6 +34,7 @@ namespace InovarDal.DALIDENT
             table.AddColumn(Columns.Fk_CodigoPostal, DbType.Int32);
             table.AddColumn(Columns.Fk_Concelho, DbType.Int32);
             table.AddColumn(Columns.Fk_Freguesia, DbType.Int32);
+            table.AddColumn(Columns.Fk_TipoContratoME, DbType.Int32);
             return table;
         }
         public int Pk_Escola { get { return GetColumnValue<int>(Columns.Pk_Escola); } set { SetColumnValue(Columns.Pk_Escola, value); } }
@@ -49,6 +50,8 @@ namespace InovarDal.DALIDENT
         public int Fk_CodigoPostal { get { return GetColumnValue<int>(Columns.Fk_CodigoPostal); } set { SetColumnValue(Columns.Fk_CodigoPostal, value); } }
         public int Fk_Concelho { get { return GetColumnValue<int>(Columns.Fk_Concelho); } set { SetColumnValue(Columns.Fk_Concelho, value); } }
         public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
+        public int Fk_TipoContratoME { get { return GetColumnValue<int>(Columns.Fk_TipoContratoME); } set { SetColumnValue(Columns.Fk_TipoContratoME, value); } }
+        public bool Fk_TipoContratoMEHasValue { get { return GetColumnValue<object>(Columns.Fk_TipoContratoME) != null; } }
         public static TableSchema.TableColumn Pk_EscolaColumn { get { return schema.GetColumn(Columns.Pk_Escola); } }
         public static TableSchema.TableColumn CodigoEscolaColumn { get { return schema.GetColumn(Columns.CodigoEscola); } }
         public static TableSchema.TableColumn NifColumn { get { return schema.GetColumn(Columns.Nif); } }
@@ -62,6 +65,7 @@ namespace InovarDal.DALIDENT
         public static TableSchema.TableColumn Fk_CodigoPostalColumn { get { return schema.GetColumn(Columns.Fk_CodigoPostal); } }
         public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
         public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
+        public static TableSchema.TableColumn Fk_TipoContratoMEColumn { get { return schema.GetColumn(Columns.Fk_TipoContratoME); } }
         public struct Columns
         {
             public const string Pk_Escola = "PK_Escola";
@@ -77,6 +81,7 @@ namespace InovarDal.DALIDENT
             public const string Fk_CodigoPostal = "Fk_CodigoPostal";
             public const string Fk_Concelho = "Fk_Concelho";
             public const string Fk_Freguesia = "Fk_Freguesia";
+            public const string Fk_TipoContratoME = "Fk_TipoContratoME";
         }
     }
 

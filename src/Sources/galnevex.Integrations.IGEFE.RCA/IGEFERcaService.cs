@@ -40,7 +40,7 @@ namespace galnevex.Integrations.IGEFE.RCA
             return GravaExportacaoIGEFELOG(GravaExportacaoIGEFE(idEscola, anoLetivo, codigoEscolaAgrupamento, utilizador), versaoSoftwareLog, false, false, null, "", ficheiro, nomeFicheiro, enderecoIp, utilizador, utilizador);
         }
 
-        private static int GravaExportacaoIGEFE(int idEscola, int ano, string codigoEscolaAgrup, string logUtilizadorIP)
+        internal static int GravaExportacaoIGEFE(int idEscola, int ano, string codigoEscolaAgrup, string logUtilizadorIP)
         {
             var escolaIGEFE = new ExportacaoIGEFE(DaIdExportacaoIGEFE(idEscola, ano));
             escolaIGEFE.Fk_Escola = idEscola;
@@ -86,7 +86,7 @@ namespace galnevex.Integrations.IGEFE.RCA
             }
         }
 
-        private static int GravaExportacaoIGEFELOG(int idExportacao, string versaoSoftware, bool enviouFicheiro, bool ficheiroEnviadoComSucesso, byte[] pdfErros, string relatorioEnvioFicheiro, byte[] ficheiroZip, string nomeFicheiroZip, string enderecoIp, string utilizador, string logUtilizadorIP)
+        internal static int GravaExportacaoIGEFELOG(int idExportacao, string versaoSoftware, bool enviouFicheiro, bool ficheiroEnviadoComSucesso, byte[] pdfErros, string relatorioEnvioFicheiro, byte[] ficheiroZip, string nomeFicheiroZip, string enderecoIp, string utilizador, string logUtilizadorIP)
         {
             var exportacaoIGEFELog = new ExportacaoIGEFELog(0);
 
