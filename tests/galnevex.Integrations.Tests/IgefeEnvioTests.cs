@@ -57,16 +57,37 @@ namespace galnevex.Integrations.Tests
             Assert.Equal(r.Item3, log.Rows[0]["Ficheiro"]);
         }
 
-        [Fact]
-        public void EnviarFicheiros_de_uma_escola_publica_manda_os_horarios_e_as_aulas_ao_AGSE_EduConnect()
+        /// <summary>2024: Mathematics of 7.º A on Mondays at 08:30 (Carla Mendes), its sumário of 7 October.</summary>
+        private static void HorarioESumarioDeOutubro()
         {
-            SQL.X(BdItem.Ident, "UPDATE Escola SET Privada = 0 WHERE PK_Escola = 1; UPDATE D_AnoLectivo SET P1DataInicio = '20240912' WHERE Ano = 2024");
+            SQL.X(BdItem.Ident, "UPDATE D_AnoLectivo SET P1DataInicio = '20240912' WHERE Ano = 2024; INSERT INTO C_GrupoRecrutamentoDisciplina (IdDisciplina, IdNivel, GrupoRecrutamento) VALUES (500, 3, '500')");
             SQL.X(BdItem.Regular, @"INSERT INTO H_Horario (AnoLectivo, FK_OfertaTurno, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 300, 1, '08:30', '09:20', 'S1');
 UPDATE M_Turma SET FK_Ano = 7 WHERE PK_Turma = 10; UPDATE M_Matricula SET ExportaAlunoMISI = 1; UPDATE M_LinhaMatricula SET FK_SituacaoMatricula = 1;
 INSERT INTO P_ProfessorSumario (FK_OfertaTurno, FK_Turma, FK_Disciplina, DataSumario, FK_Professor, HoraInicio, HoraTermo, Descricao, DataEscrita) VALUES (300, 10, 500, '20241007', 7, '08:30', '09:20', 'Equações', '20241007');
 INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ExportarParaMISI) VALUES (400, 10, 2, '{""cod_disciplina"":""410""}', 1);
 INSERT INTO D_TurmaMISI (FK_Turma, AppItem, CodigoDGEstE) VALUES (10, 2, '7A')");
-            SQL.X(BdItem.Ident, "INSERT INTO C_GrupoRecrutamentoDisciplina (IdDisciplina, IdNivel, GrupoRecrutamento) VALUES (500, 3, '500')");
+        }
+
+        [Fact]
+        public void EnviarFicheiros_de_uma_escola_privada_manda_os_horarios_e_as_aulas_ao_IGEFE()
+        {
+            HorarioESumarioDeOutubro();
+
+            Tuple<string, bool, byte[]> r = IGEFEAlunosService.EnviarFicheiros(1, DateTime.Now, "1.0", 1001, 2024, "2024-25",
+                false, false, true, false, false, true, PeriodoAulas.DoMes(2024, 10), "A.zip", "admin", "InovarAlunos 2.0");
+
+            Assert.Contains("Ficheiro de horários gerado e enviado com 1 registos.", r.Item1);
+            Assert.Matches("Ficheiro de aulas gerado e enviado com [1-9][0-9]* registos.", r.Item1);
+            Assert.True(r.Item2, r.Item1);
+            Assert.Equal(new[] { "aulas", "horarios" }, _igefe.Recebidos.Keys.OrderBy(x => x));
+            Assert.Equal(new[] { "HorariosEscolaV25.json", "AulasEscolaV25.json" }, Entradas(r.Item3));
+        }
+
+        [Fact]
+        public void EnviarFicheiros_de_uma_escola_publica_manda_os_horarios_e_as_aulas_ao_AGSE_EduConnect()
+        {
+            SQL.X(BdItem.Ident, "UPDATE Escola SET Privada = 0 WHERE PK_Escola = 1");
+            HorarioESumarioDeOutubro();
             using (var agse = new AgseEduConnectServer(0, "inovar", "segredo"))
             {
                 Definir("AGSE:BaseUrl", agse.ApiUrl);

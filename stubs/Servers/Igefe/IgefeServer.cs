@@ -1,5 +1,5 @@
 // Stand-in for the IGEFE web services (ws.igefe.mec.pt, ords/igefe): the pupil registry (alunos/registo_aluno) and the
-// RCA services (rca/calendario, matriculas, instrumentos, horarios, aulas; rca/disciplinas, the subject catalogue).
+// RCA services (rca/calendario, matriculas, instrumentos, horarios, aulas: each record checked; rca/disciplinas, the subject catalogue).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -86,8 +86,11 @@ namespace Servers.Igefe
                     return (200, Resposta(servico, Registos(pedido, "p_dscpl", d => Texto(d, "cod_dscpl") + " " + Texto(d, "nif_doc"),
                         d => Faltam(d, "cod_dscpl", "nif_doc"))));
                 case "horarios":
+                    return (200, Resposta(servico, Registos(pedido, "p_hor", h => Texto(h, "id_horario"),
+                        h => Faltam(h, "id_horario", "est_hor", "dt_ini_hor"))));
                 case "aulas":
-                    return (200, Resposta(servico, new List<JsonObject>()));
+                    return (200, Resposta(servico, Registos(pedido, "p_aula", a => Texto(a, "id_aula"),
+                        a => Faltam(a, "id_aula", "est_aula", "dt_aula"))));
                 default:
                     return (404, Erro("404", "Serviço inexistente"));
             }
