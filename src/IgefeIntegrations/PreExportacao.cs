@@ -79,7 +79,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                     }
                     if (stringList.Any())
                     {
-                        foreach (List<string> sqlList in InovarDal.Utils.UtilService
+                        foreach (List<string> sqlList in new InovarServices.GLOBAL_.UtilService()
                                      .GetSplittedList<string>(stringList, 100))
                             InovarMais.Core.SQL.X(InovarMais.Core.Shared.BdItem.BdIdent, string.Join(";", sqlList),
                                 InovarMais.Core.SQL.EmptyParam);

@@ -22,10 +22,7 @@ namespace InovarServices.GLOBAL_
         /// <summary>The list in consecutive parts of at most <paramref name="tamanho"/> items.</summary>
         public IEnumerable<List<T>> GetSplittedList<T>(List<T> lista, int tamanho)
         {
-            for (int i = 0; i < lista.Count; i += tamanho)
-            {
-                yield return lista.Skip(i).Take(tamanho).ToList();
-            }
+            return InovarDal.Utils.UtilService.GetSplittedList(lista, tamanho);
         }
     }
 }
