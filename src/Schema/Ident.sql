@@ -402,3 +402,67 @@ CREATE TABLE TipoIdentificacao (
     TipoIdent nvarchar(100) NULL
 );
 GO
+-- IGEFE menu (issue 6): the parents' details the corrections write
+ALTER TABLE I_IdentAluno ADD Pai nvarchar(200) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD Mae nvarchar(200) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD NFiscalPAI varchar(20) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD NFiscalMAE varchar(20) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD NissPai varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD NissMae varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD SnsPai varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD SnsMae varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_PaisEmissorDoc_Pai int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_PaisEmissorDoc_Mae int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD DataNascimento_Pai datetime NULL;
+GO
+ALTER TABLE I_IdentAluno ADD DataNascimento_Mae datetime NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_Nacionalidade_Pai int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD ID_Nacionalidade_Mae int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD IdTipoDocPai int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD IdTipoDocMae int NULL;
+GO
+ALTER TABLE I_IdentAluno ADD DocIdent_Pai varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD DocIdent_Mae varchar(50) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD MoradaPai nvarchar(400) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD MoradaMae nvarchar(400) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD CP4Pai varchar(4) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD CP3Pai varchar(3) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD CPLocalidadePai nvarchar(100) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD CP4Mae varchar(4) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD CP3Mae varchar(3) NULL;
+GO
+ALTER TABLE I_IdentAluno ADD CPLocalidadeMae nvarchar(100) NULL;
+GO
+CREATE TABLE LogIdentificacao (
+    PK_LogIdentificacao int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Data datetime NOT NULL,
+    FK_Utilizador int NULL,
+    IP varchar(50) NULL,
+    FK_Aluno int NOT NULL,
+    Campo varchar(100) NOT NULL,
+    ValorAntigo nvarchar(max) NULL,
+    ValorNovo nvarchar(max) NULL
+);
+GO

@@ -230,3 +230,6 @@ CREATE TABLE D_Escola (
     FK_EscolaMISI int NULL
 );
 GO
+-- IGEFE menu (issue 6): the guardian's opt-out of the name sync
+ALTER TABLE D_EncarregadoEducacao ADD IgnoraSincronizacao bit NULL;
+GO

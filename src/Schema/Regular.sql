@@ -371,7 +371,7 @@ CREATE TABLE D_ExportacaoIGEFELog (
     ModifiedBy varchar(200) NULL
 );
 GO
-CREATE TABLE Configuracao (
+CREATE TABLE D_Configuracao (
     PK_Configuracao int NOT NULL PRIMARY KEY,
     Smtp varchar(200) NULL,
     LoginSMTP varchar(200) NULL,
@@ -416,4 +416,11 @@ CREATE TABLE AnonimizacaoBD (
 );
 GO
 ALTER TABLE D_ExportacaoIGEFELog ADD DeletedOn datetime NULL;
+GO
+-- IGEFE menu (issue 6): the school's row and the NIF of who approves substitutions; the guardian's opt-out of the name sync
+ALTER TABLE D_Configuracao ADD FK_Escola int NULL;
+GO
+ALTER TABLE D_Configuracao ADD SubstituicoesAprovadorNIF varchar(20) NULL;
+GO
+ALTER TABLE D_EncarregadoEducacao ADD IgnoraSincronizacao bit NULL;
 GO

@@ -99,7 +99,7 @@ namespace galnevex.Integrations.Tests
         {
             using (var smtp = new SmtpSink(0))
             {
-                SQL.X(BdItem.Regular, "INSERT INTO Configuracao (PK_Configuracao, Smtp, PortaSMTP, SMTPEnableSSL, NomeAmigavelEmail) VALUES (1, '127.0.0.1', " + smtp.Port + ", 0, 'Escola do Exemplo')");
+                SQL.X(BdItem.Regular, "INSERT INTO D_Configuracao (PK_Configuracao, Smtp, PortaSMTP, SMTPEnableSSL, NomeAmigavelEmail) VALUES (1, '127.0.0.1', " + smtp.Port + ", 0, 'Escola do Exemplo')");
                 SQL.X(BdItem.Ident, "UPDATE Escola SET Email = 'escola@exemplo.pt' WHERE PK_Escola = 1");
                 SQL.X(BdItem.Ident, "INSERT INTO D_Utilizador (Nome, Email, Supervisor) VALUES ('Diretor', 'diretor@exemplo.pt', 1), ('Sem email valido', 'nao-e-email', 1), ('Professor', 'prof@exemplo.pt', 0)");
 
@@ -116,11 +116,11 @@ namespace galnevex.Integrations.Tests
         public void NotificarErros_sem_SMTP_configurado_nao_envia_e_um_SMTP_que_falha_fica_no_log_permanente()
         {
             SQL.X(BdItem.Ident, "INSERT INTO D_Utilizador (Nome, Email, Supervisor) VALUES ('Diretor', 'diretor@exemplo.pt', 1)");
-            SQL.X(BdItem.Regular, "INSERT INTO Configuracao (PK_Configuracao, Smtp) VALUES (1, '')");
+            SQL.X(BdItem.Regular, "INSERT INTO D_Configuracao (PK_Configuracao, Smtp) VALUES (1, '')");
             IGEFERcaNotificacaoService.NotificarErros(new DateTime(2026, 10, 5), "2026/2027");
             Assert.Equal("0", Valor(BdItem.Ident, "SELECT COUNT(*) FROM LogPermanente"));
 
-            SQL.X(BdItem.Regular, "UPDATE Configuracao SET Smtp = '127.0.0.1', PortaSMTP = 1");
+            SQL.X(BdItem.Regular, "UPDATE D_Configuracao SET Smtp = '127.0.0.1', PortaSMTP = 1");
             SQL.X(BdItem.Ident, "UPDATE Escola SET Email = 'escola@exemplo.pt' WHERE PK_Escola = 1");
             IGEFERcaNotificacaoService.NotificarErros(new DateTime(2026, 10, 5), "2026/2027");
             Assert.Equal("IGEFERcaNotificacaoService.NotificarErros", Valor(BdItem.Ident, "SELECT Origem FROM LogPermanente"));

@@ -276,6 +276,92 @@ namespace galnevex.Integrations.Tests
             Assert.True(erros[5].Aviso);
         }
 
+        private static PedidoCorrecao Pedido(string alvo, string campo, string valor, int idAluno = 1, int idEE = 0, int app = 2)
+        {
+            return new PedidoCorrecao { Alvo = alvo, Campo = campo, Valor = valor, IdAluno = idAluno, NumProcesso = (idAluno * 101).ToString(), IdEE = idEE, App = app, AnoLetivo = 2024 };
+        }
+
+        private static object Valor(BdItem bd, string sql)
+        {
+            return SQL.Q(bd, sql).Rows[0][0];
+        }
+
+        [Fact]
+        public void Corrigir_grava_o_aluno_com_log_e_o_EE_que_e_o_proprio()
+        {
+            SQL.X(BdItem.Ident, "INSERT INTO D_Utilizador (PK_Utilizador, Nome) VALUES (1, 'Secretária Escolar')");
+            SQL.X(BdItem.Geral, "INSERT INTO T_CODIGOS_POSTAIS (ID, Codigo, CP3, Localidade) VALUES (2, '4710', '456', 'Braga')");
+            SQL.X(BdItem.Regular, "UPDATE D_EncarregadoEducacao SET Tipo = 9 WHERE PK_EncarregadoEducacao = 50");
+
+            Result r = IgefeCorrecaoService.Corrigir(Pedido("Aluno", "CP", "4710 456"), Secretaria);
+
+            Assert.True(r.Ok, r.Message);
+            Assert.Equal((2, "Secretária Escolar (127.0.0.1)"), ((int)Valor(BdItem.Ident, "SELECT ID_Codigo_Postal FROM I_IdentAluno WHERE PK_IdentAluno = 1"),
+                (string)Valor(BdItem.Ident, "SELECT ModifiedBy FROM I_IdentAluno WHERE PK_IdentAluno = 1")));
+            Assert.Equal("ID_Codigo_Postal 1 2", string.Join(" ", SQL.Q(BdItem.Ident, "SELECT Campo, ValorAntigo, ValorNovo FROM LogIdentificacao WHERE FK_Aluno = 1").Rows[0].ItemArray));
+            Assert.Equal(1, Valor(BdItem.Regular, "SELECT COUNT(*) FROM Logs WHERE Accao = '6f3c2a1e-9b4d-4c7a-8e5f-1a2b3c4d5e6f'"));
+            Assert.Equal(2, Valor(BdItem.Regular, "SELECT FK_CodigoPostal FROM D_EncarregadoEducacao WHERE PK_EncarregadoEducacao = 50"));
+        }
+
+        [Fact]
+        public void Corrigir_grava_o_EE_na_ficha_e_na_filiacao_e_CorrigirVarios_da_os_que_falharam()
+        {
+            Assert.True(IgefeCorrecaoService.Corrigir(Pedido("EE", "NIF", " 123 456 789 ", 1, 50), Secretaria).Ok);
+            Assert.Equal("123456789", Valor(BdItem.Regular, "SELECT NIF FROM D_EncarregadoEducacao WHERE PK_EncarregadoEducacao = 50"));
+            Assert.Equal("123456789", Valor(BdItem.Ident, "SELECT NFiscalMAE FROM I_IdentAluno WHERE PK_IdentAluno = 1"));
+
+            // profissional: o pai do Bruno; o mesmo pedido repetido conta uma vez; o de 2025 não tem matrícula
+            var pedidos = new List<PedidoCorrecao> { Pedido("EE", "NOME", "José da Costa", 2, 60, 1), Pedido("EE", "NOME", "José da Costa", 2, 60, 1), null, Pedido("EE", "NOME", "X", 2, 61, 1) };
+            Result<List<int>> r = IgefeCorrecaoService.CorrigirVarios(pedidos, Secretaria);
+
+            Assert.True(r.Ok);
+            Assert.Equal(new[] { 2, 3 }, r.Value);
+            Assert.Equal("1 correção gravada. 1 com erro: 202: Não foi encontrada a matrícula deste encarregado de educação.", r.Message);
+            Assert.Equal("José da Costa", Valor(BdItem.Profissional, "SELECT Nome FROM D_EncarregadoEducacao WHERE PK_EncarregadoEducacao = 60"));
+            Assert.Equal("José da Costa", Valor(BdItem.Ident, "SELECT Pai FROM I_IdentAluno WHERE PK_IdentAluno = 2"));
+            Assert.False(IgefeCorrecaoService.CorrigirVarios(new List<PedidoCorrecao> { pedidos[3] }, Secretaria).Ok);
+        }
+
+        [Fact]
+        public void Corrigir_grava_o_NIF_de_quem_aprova_as_substituicoes()
+        {
+            SQL.X(BdItem.Regular, "INSERT INTO D_Configuracao (PK_Configuracao, FK_Escola) VALUES (1, 1)");
+
+            Result r = IgefeCorrecaoService.Corrigir(new PedidoCorrecao { Alvo = "Configuracao", Campo = "NIF", Valor = "123456789" }, Secretaria);
+            Assert.True(r.Ok, r.Message);
+
+            Assert.Equal("123456789", RegrasConfiguracao.LerNifAprovadorSubstituicoes());
+        }
+
+        [Fact]
+        public void Corrigir_recusa_o_invalido_com_a_sua_mensagem()
+        {
+            SQL.X(BdItem.Ident, "UPDATE I_IdentAluno SET NFiscal = '123456789' WHERE PK_IdentAluno = 2");
+            Func<PedidoCorrecao, string> erro = p => IgefeCorrecaoService.Corrigir(p, Secretaria).Message;
+
+            Assert.Equal("Sem permissão para corrigir dados no menu IGEFE.", IgefeCorrecaoService.Corrigir(Pedido("Aluno", "NOME", "Ana"), new ContextoUtilizador()).Message);
+            Assert.Equal("O NIF já existe no(a) aluno(a) Bruno Costa.", erro(Pedido("Aluno", "NIF", "123456789")));
+            Assert.Equal("O código postal 9999-999 não existe na tabela de códigos postais.", erro(Pedido("Aluno", "CP", "9999-999")));
+            Assert.Equal("O país escolhido não existe na tabela de nacionalidades.", erro(Pedido("Aluno", "NACIONALIDADE", "999")));
+            Assert.Equal("NIF inválido.", erro(Pedido("Aluno", "NIF", "245000002")));
+            Assert.Equal("Código postal inválido (formato 0000-000).", erro(Pedido("Aluno", "CP", "47001")));
+            Assert.Equal("A data de nascimento não pode ser no futuro.", erro(Pedido("Aluno", "NASCIMENTO", DateTime.Today.AddDays(1).ToString("dd-MM-yyyy"))));
+            Assert.Equal("Tipo de documento não aceite pelo RCA.", erro(Pedido("Aluno", "NID", "123", 1)));
+            Assert.Equal("Campo inválido.", erro(Pedido("EE", "SEXO", "M", 1, 50)));
+            Assert.Equal("Campo inválido.", erro(new PedidoCorrecao { Alvo = "Configuracao", Campo = "NOME", Valor = "A" }));
+            Assert.Equal("Indique o valor.", erro(Pedido("Aluno", "NOME", "  ")));
+            Assert.Equal("Falta o ano letivo da validação.", erro(new PedidoCorrecao { Alvo = "EE", IdEE = 50, Campo = "NOME", Valor = "A" }));
+            Assert.Equal("O EE é o próprio aluno: corrige-se na ficha do aluno.", ProprioNascimento());
+            Assert.Equal(("4700-123", "123456789", "AB12", "Ana", ""), (IgefeCorrecaoService.Normalizar("CP", " 4700 123"), IgefeCorrecaoService.Normalizar("NIF", "123 456 789"),
+                IgefeCorrecaoService.Normalizar("NID", "ab 12"), IgefeCorrecaoService.Normalizar("NOME", " Ana "), IgefeCorrecaoService.Normalizar("EMAIL", null)));
+        }
+
+        private static string ProprioNascimento()
+        {
+            SQL.X(BdItem.Regular, "UPDATE D_EncarregadoEducacao SET Tipo = 9 WHERE PK_EncarregadoEducacao = 50");
+            return IgefeCorrecaoService.Corrigir(Pedido("EE", "NASCIMENTO", "01-01-2000", 1, 50), Secretaria).Message;
+        }
+
         private static EstadoTarefa Esperar()
         {
             for (int i = 0; i < 200; i++)

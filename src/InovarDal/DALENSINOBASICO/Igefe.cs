@@ -247,13 +247,14 @@ namespace InovarDal.DALENSINOBASICO
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
-            TableSchema.Table table = new TableSchema.Table("Configuracao", "Regular");
+            TableSchema.Table table = new TableSchema.Table("D_Configuracao", "Regular");
             table.AddColumn(Columns.Pk_Configuracao, DbType.Int32, true, false);
             table.AddColumn(Columns.Smtp, DbType.AnsiString);
             table.AddColumn(Columns.LoginSMTP, DbType.AnsiString);
             table.AddColumn(Columns.PasswSMTP, DbType.AnsiString);
             table.AddColumn(Columns.SMTPEnableSSL, DbType.Boolean);
             table.AddColumn(Columns.PortaSMTP, DbType.Int32);
+            AddColunasMenu(table);
             return table;
         }
         public int Pk_Configuracao { get { return GetColumnValue<int>(Columns.Pk_Configuracao); } set { SetColumnValue(Columns.Pk_Configuracao, value); } }
@@ -268,7 +269,7 @@ namespace InovarDal.DALENSINOBASICO
         public static TableSchema.TableColumn PasswSMTPColumn { get { return schema.GetColumn(Columns.PasswSMTP); } }
         public static TableSchema.TableColumn SMTPEnableSSLColumn { get { return schema.GetColumn(Columns.SMTPEnableSSL); } }
         public static TableSchema.TableColumn PortaSMTPColumn { get { return schema.GetColumn(Columns.PortaSMTP); } }
-        public struct Columns
+        public partial struct Columns
         {
             public const string Pk_Configuracao = "PK_Configuracao";
             public const string Smtp = "Smtp";

@@ -36,6 +36,7 @@ namespace InovarDal.DALIDENT
             table.AddColumn(Columns.MyBrivozaID, DbType.AnsiString);
             table.AddColumn(Columns.ModifiedBy, DbType.AnsiString);
             table.AddColumn(Columns.ModifiedOn, DbType.DateTime);
+            AddColunasMenu(table);
             return table;
         }
         public int Pk_IdentAluno { get { return GetColumnValue<int>(Columns.Pk_IdentAluno); } set { SetColumnValue(Columns.Pk_IdentAluno, value); } }
@@ -57,7 +58,7 @@ namespace InovarDal.DALIDENT
         public bool ValidadeDocIdentHasValue { get { return GetColumnValue<DateTime?>(Columns.ValidadeDocIdent).HasValue; } }
         public DateTime Data_Bi { get { return GetColumnValue<DateTime>(Columns.Data_Bi); } set { SetColumnValue(Columns.Data_Bi, value); } }
         public string MyBrivozaID { get { return GetColumnValue<string>(Columns.MyBrivozaID); } set { SetColumnValue(Columns.MyBrivozaID, value); } }
-        public struct Columns
+        public partial struct Columns
         {
             public const string Pk_IdentAluno = "PK_IdentAluno";
             public const string NumeroProcesso = "NumeroProcesso";

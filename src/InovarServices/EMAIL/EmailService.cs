@@ -15,7 +15,7 @@ namespace InovarServices.EMAIL
         /// <summary>The sender's friendly name and the reply-to address (Configuracao NomeAmigavelEmail, EmailRespondPara).</summary>
         public Tuple<string, string> Get_EmailNomeAmigavel_EmailRespondPara()
         {
-            var dt = SQL.Q(BdItem.Regular, "SELECT NomeAmigavelEmail, EmailRespondPara FROM Configuracao WHERE PK_Configuracao = 1");
+            var dt = SQL.Q(BdItem.Regular, "SELECT NomeAmigavelEmail, EmailRespondPara FROM D_Configuracao WHERE PK_Configuracao = 1");
             if (dt.Rows.Count == 0) return Tuple.Create("", "");
             return Tuple.Create(dt.Rows[0].Try("NomeAmigavelEmail", ""), dt.Rows[0].Try("EmailRespondPara", ""));
         }

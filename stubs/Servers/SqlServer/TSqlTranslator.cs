@@ -89,6 +89,8 @@ namespace Servers.SqlServer
 
         private static readonly Regex GoLine = new Regex(@"^\s*GO\s*;?\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex IdentityInsert = new Regex(@"\bSET\s+IDENTITY_INSERT\s+[\w.\[\]]+\s+(ON|OFF)\b\s*;?", RegexOptions.IgnoreCase);
+        // COL_LENGTH('table', 'column'): not NULL (1) when the column exists, as the callers test it, else NULL.
+        private static readonly Regex ColLength = new Regex(@"\bCOL_LENGTH\s*\(\s*'(?:dbo\.)?([\w]+)'\s*,\s*'([\w]+)'\s*\)", RegexOptions.IgnoreCase);
         private static readonly Regex CompactDate = new Regex(@"^'(\d{4})(\d{2})(\d{2})'$");
         private static readonly Regex IsoDate = new Regex(@"^'(\d{4})-(\d{2})-(\d{2})'$");
 
@@ -126,6 +128,8 @@ namespace Servers.SqlServer
 
         private static string Rewrite(string sql, string database)
         {
+            sql = ColLength.Replace(sql, m => "(SELECT CASE WHEN COUNT(*) = 0 THEN NULL ELSE 1 END FROM pragma_table_info('" + m.Groups[1].Value
+                + "') WHERE lower(name) = lower('" + m.Groups[2].Value + "'))");
             List<Tok> t = Tokenize(IdentityInsert.Replace(GoLine.Replace(sql, ";"), ""));
             CreateTables(t);
             ThreePartNames(t, database);
