@@ -35,6 +35,7 @@ CREATE TABLE I_IdentAluno (
 GO
 CREATE TABLE D_AnoLectivo (
     Ano int NOT NULL PRIMARY KEY,
+    P1DataInicio datetime NULL,
     P1DataFim datetime NULL,
     P2DataInicio datetime NULL,
     P2DataFim datetime NULL,
@@ -90,7 +91,8 @@ CREATE TABLE Escola (
     Morada nvarchar(400) NULL,
     Fk_CodigoPostal int NULL,
     Fk_Concelho int NULL,
-    Fk_Freguesia int NULL
+    Fk_Freguesia int NULL,
+    NifAprovadorSubstituicoes varchar(20) NULL
 );
 GO
 CREATE TABLE Avaliacao (
@@ -361,6 +363,14 @@ CREATE TABLE M_ParametroMega (
     Parametro varchar(100) NULL
 );
 GO
+-- AGSE year generation: the school calendar (holidays, evaluation organisations and their periods).
+CREATE TABLE D_Feriado (
+    PK_Feriado int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLectivo int NOT NULL,
+    Dia datetime NOT NULL,
+    Descricao nvarchar(200) NULL
+);
+GO
 CREATE TABLE Organizacao (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AnoLetivo int NOT NULL,
@@ -400,6 +410,11 @@ GO
 CREATE TABLE TipoIdentificacao (
     PKTipoIdent int NOT NULL PRIMARY KEY,
     TipoIdent nvarchar(100) NULL
+);
+GO
+CREATE TABLE OrganizacaoPeriodoInterrupcao (
+    IdOrganizacaoPeriodo int NOT NULL,
+    Dia datetime NOT NULL
 );
 GO
 -- IGEFE menu (issue 6): the parents' details the corrections write

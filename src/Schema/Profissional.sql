@@ -46,7 +46,9 @@ GO
 CREATE TABLE M_LinhaMatriculaFalta (
     PK_LinhaMatriculaFalta int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FK_LinhaMatricula int NOT NULL,
-    DataFalta datetime NULL
+    DataFalta datetime NULL,
+    HoraInicio varchar(5) NULL,
+    HoraTermo varchar(5) NULL
 );
 GO
 CREATE TABLE M_TempoTipoFalta (
@@ -178,6 +180,7 @@ CREATE TABLE P_ProfessorSumario (
 GO
 CREATE TABLE D_AnoLectivo (
     Ano int NOT NULL PRIMARY KEY,
+    P1DataInicio datetime NULL,
     P1DataFim datetime NULL,
     P2DataInicio datetime NULL,
     P2DataFim datetime NULL,

@@ -91,7 +91,8 @@ CREATE TABLE M_OfertaProfessor (
     Fim datetime NULL,
     Fk_MotivoSubstituicao int NULL,
     DataAtribuicao datetime NULL,
-    Activo bit NULL
+    Activo bit NULL,
+    FK_OfertaProfessorSubstituido int NULL
 );
 GO
 CREATE TABLE C_MatrizCurricular (
@@ -136,7 +137,8 @@ CREATE TABLE M_MatriculaFalta (
     FK_LinhaMatricula int NOT NULL,
     DataFalta datetime NULL,
     HoraInicio varchar(5) NULL,
-    FK_TipoFalta int NULL
+    FK_TipoFalta int NULL,
+    HoraTermo varchar(5) NULL
 );
 GO
 CREATE TABLE P_ProfessorSumario (
@@ -144,7 +146,16 @@ CREATE TABLE P_ProfessorSumario (
     FK_OfertaTurno int NOT NULL,
     FK_Turma int NOT NULL,
     FK_Disciplina int NOT NULL,
-    DataSumario datetime NULL
+    DataSumario datetime NULL,
+    FK_Professor int NULL,
+    HoraInicio varchar(5) NULL,
+    HoraTermo varchar(5) NULL,
+    Descricao nvarchar(4000) NULL,
+    SemNumeracao bit NULL,
+    NumeracaoCanceladaPelaGestao bit NULL,
+    FK_MotivoSumarioNaoNumerado int NULL,
+    FK_ProfessorQueFoiSubstituido int NULL,
+    DataEscrita datetime NULL
 );
 GO
 CREATE TABLE D_EncarregadoEducacao (
@@ -260,6 +271,20 @@ CREATE TABLE P_HoraExtraSemanal (
     DataAprovacao datetime NULL,
     FK_ProfessorAprovador int NULL,
     PrimeiraHora bit NULL
+);
+GO
+-- AGSE year generation: the weekly timetable slots of a class's offer (lesson) or of a teacher's non-teaching activity (cargo).
+CREATE TABLE H_Horario (
+    PK_Horario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLectivo int NOT NULL,
+    FK_OfertaTurno int NULL,
+    FK_ProfessorActividadeNaoLectiva int NULL,
+    DiaSemana int NOT NULL,
+    HoraInicio varchar(5) NOT NULL,
+    HoraTermo varchar(5) NOT NULL,
+    Sala nvarchar(50) NULL,
+    Inicio datetime NULL,
+    Fim datetime NULL
 );
 GO
 -- IGEFE RCA export (issue 5)

@@ -2,6 +2,7 @@
 using System;
 using System.Configuration;
 using System.Threading;
+using Servers.AGSE;
 using Servers.Igefe;
 using Servers.InovarSIGE;
 using Servers.Licencas;
@@ -24,7 +25,9 @@ namespace Servers
             using (var igefe = new IgefeServer(int.Parse(settings["IGEFE:Port"]), settings["IGEFE:UserName"], settings["IGEFE:Password"]))
             using (var licencas = new LicencasServer(int.Parse(settings["Licencas:Port"])))
             using (var smtp = new SmtpSink(int.Parse(settings["Smtp:Port"])))
+            using (var agse = new AgseEduConnectServer(int.Parse(settings["AGSE:Port"]), settings["AGSE:Username"], settings["AGSE:Password"]))
             {
+                Console.WriteLine("AGSE EduConnect: " + agse.ApiUrl);
                 Console.WriteLine("MiddlewareAI: " + middlewareAI.BaseUrl);
                 Console.WriteLine("MyBrivoza: " + myBrivoza.BaseUrl);
                 Console.WriteLine("InovarSIGE: " + sige.BaseUrl);
