@@ -417,7 +417,11 @@ CREATE TABLE OrganizacaoPeriodoInterrupcao (
     Dia datetime NOT NULL
 );
 GO
--- IGEFE menu (issue 6): the parents' details the corrections write
+-- IGEFE menu (issue 6): the parents' details the corrections write; the school's contract type; the school of each school of the group
+ALTER TABLE D_EscolasAgrupamento ADD FK_Escola int NULL;
+GO
+ALTER TABLE Escola ADD FK_TipoContratoME int NULL;
+GO
 ALTER TABLE I_IdentAluno ADD Pai nvarchar(200) NULL;
 GO
 ALTER TABLE I_IdentAluno ADD Mae nvarchar(200) NULL;

@@ -236,3 +236,5 @@ GO
 -- IGEFE menu (issue 6): the guardian's opt-out of the name sync
 ALTER TABLE D_EncarregadoEducacao ADD IgnoraSincronizacao bit NULL;
 GO
+ALTER TABLE M_OfertaCurricular ADD CargaHoraria int NULL;
+GO

@@ -449,3 +449,5 @@ ALTER TABLE D_Configuracao ADD SubstituicoesAprovadorNIF varchar(20) NULL;
 GO
 ALTER TABLE D_EncarregadoEducacao ADD IgnoraSincronizacao bit NULL;
 GO
+ALTER TABLE D_DisciplinaTurmaMISI ADD ModifiedBy varchar(50) NULL;
+GO

@@ -362,6 +362,26 @@ namespace galnevex.Integrations.Tests
             return IgefeCorrecaoService.Corrigir(Pedido("EE", "NASCIMENTO", "01-01-2000", 1, 50), Secretaria).Message;
         }
 
+        [Fact]
+        public void Turmas_profissionais_sem_linhas_ganham_as_das_suas_disciplinas_com_horas()
+        {
+            SQL.X(BdItem.Ident, "UPDATE D_EscolasAgrupamento SET FK_Escola = 1");
+            SQL.X(BdItem.Profissional, "UPDATE M_OfertaCurricular SET CargaHoraria = 100");
+            SQL.X(BdItem.Profissional, "UPDATE C_Disciplina SET Cod_MISI = '123', ParametroDisciplinaMISI = 'P'");
+            SQL.X(BdItem.Geral, "INSERT INTO DisciplinasMISI (PK_DisciplinaMISI, Codigo, Disciplina) VALUES (1, '123', 'Programação')");
+            SQL.X(BdItem.Regular, "INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem) VALUES (999, 21, 1)");
+            var misi = new InovarServices.GLOBAL_.MISIService();
+
+            Assert.Equal(new[] { 20 }, CorrespondenciasService.TurmasProfissionalSemLinhas(1, 2024));
+            misi.CriaApagaRegistosTabelaDisciplinasTurmaMISI_Profissional(20, misi.DaListaDisciplinasMISI_Collection().Load().GetList(), "Menu IGEFE - secretaria");
+            misi.CriaApagaRegistosTabelaDisciplinasTurmaMISI_Profissional(21, new List<InovarDal.DALMISI.DisciplinasMISI>(), "Menu IGEFE - secretaria");
+
+            Assert.Equal("410 20 123 P True Menu IGEFE - secretaria", string.Join(" ", SQL.Q(BdItem.Regular,
+                "SELECT FK_MatrizCurricular, FK_Turma, CodigoMISI, ParametroDisciplinaMISI, ExportarParaMISI, ModifiedBy FROM D_DisciplinaTurmaMISI").Rows[0].ItemArray));
+            Assert.Equal(1, Valor(BdItem.Regular, "SELECT COUNT(*) FROM D_DisciplinaTurmaMISI"));
+            Assert.Empty(CorrespondenciasService.TurmasProfissionalSemLinhas(1, 2024));
+        }
+
         private static EstadoTarefa Esperar()
         {
             for (int i = 0; i < 200; i++)

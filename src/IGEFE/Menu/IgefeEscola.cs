@@ -33,7 +33,6 @@ namespace galnevex.Integrations.IGEFE.Menu
 #endif
         }
 
-#if IGEFE_RCA_ENVIO
         /// <summary>
         /// Privada quando o tipo de contrato ME da escola é 1 ou quando o serviço de
         /// escolas a dá como privada.
@@ -45,7 +44,6 @@ namespace galnevex.Integrations.IGEFE.Menu
                 new EscolaService().VerificaEscolaPrivada(escola.CodigoEscola);
         }
 
-#endif
         /// <summary>Rótulo do ano lectivo como aparece no menu: 2026-27.</summary>
         public static string AnoLetivoTexto(int anoLetivo)
         {

@@ -29,6 +29,7 @@ namespace InovarDal.DALIDENT
             table.AddColumn(Columns.Email, DbType.AnsiString);
             table.AddColumn(Columns.Fk_Dre, DbType.Int32);
             table.AddColumn(Columns.EscolaE360, DbType.Boolean);
+            AddColunasMenu(table);
             return table;
         }
         public int Pk_Escola { get { return GetColumnValue<int>(Columns.Pk_Escola); } set { SetColumnValue(Columns.Pk_Escola, value); } }
@@ -47,7 +48,7 @@ namespace InovarDal.DALIDENT
         public static TableSchema.TableColumn EmailColumn { get { return schema.GetColumn(Columns.Email); } }
         public static TableSchema.TableColumn Fk_DreColumn { get { return schema.GetColumn(Columns.Fk_Dre); } }
         public static TableSchema.TableColumn EscolaE360Column { get { return schema.GetColumn(Columns.EscolaE360); } }
-        public struct Columns
+        public partial struct Columns
         {
             public const string Pk_Escola = "PK_Escola";
             public const string CodigoEscola = "CodigoEscola";

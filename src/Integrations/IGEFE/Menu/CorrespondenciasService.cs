@@ -37,7 +37,7 @@ namespace galnevex.Integrations.IGEFE.Menu
      join C_Disciplina d on mc.FK_Disciplina = d.PK_Disciplina
      where oc.FK_Turma = t.PK_Turma and oc.CargaHoraria <> 0) order by t.PK_Turma";
 
-        return SQL.Q(BdItem.INOVAR, sql, SQL.Parameter("AnoLetivo", anoLetivo), SQL.Parameter("IdEscola", idEscola), SQL.Parameter("AppItem", (int)AppItem.Profissional)).Rows.Cast<DataRow>().Select(r => r.Try("PK_Turma", 0)).ToList();
+        return SQL.Q(BdItem.InovarProfissional, sql, SQL.Parameter("AnoLetivo", anoLetivo), SQL.Parameter("IdEscola", idEscola), SQL.Parameter("AppItem", (int)AppItem.Profissional)).Rows.Cast<DataRow>().Select(r => r.Try("PK_Turma", 0)).ToList();
         }
 
         public static ErroGeral DisciplinasSemCorrespondencia(int anoLetivo, bool temProfissional)
@@ -193,7 +193,7 @@ where t.AnoLectivo = @AnoLetivo and m.ExportaAlunoMISI = 1";
 where t.AnoLectivo = @AnoLetivo and m.ExportarMISI = 1 and t.ExportarTurmaParaMISI = 1
  and oc.CargaHoraria <> 0";
 
-            return Mapear(SQL.Q(BdItem.INOVAR, sql, SQL.Parameter("AnoLetivo", anoLetivo), SQL.Parameter("AppItem", (int)AppItem.Profissional)), (int)AppItem.Profissional);
+            return Mapear(SQL.Q(BdItem.InovarProfissional, sql, SQL.Parameter("AnoLetivo", anoLetivo), SQL.Parameter("AppItem", (int)AppItem.Profissional)), (int)AppItem.Profissional);
         }
 
         private static List<LinhaDisciplina> Mapear(DataTable dt, int app)

@@ -121,7 +121,6 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 Alunos = RegrasAlunos.Aplicar(alunos, excluidos)
             };
         }
-#if IGEFE_RCA_ENVIO
         /// <summary>
         /// ME-005: cria em D_Profissional_Disciplina as linhas em falta das turmas profissionais
         /// do ano, para que apareçam nos separadores próprios do ecrã de Correspondências.
@@ -138,7 +137,6 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 misi.CriaApagaRegistosTabelaDisciplinasTurmaMISI_Profissional(idColetiva, catalogo, log);
         }
 
-#endif
         static string Limitar(string s, int max) => s.Length <= max ? s : s.Substring(0, max);
     }
 }

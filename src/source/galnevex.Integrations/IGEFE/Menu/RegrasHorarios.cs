@@ -82,7 +82,6 @@ namespace galnevex.Integrations.IGEFE.Menu
 			};
 		}
 
-#if IGEFE_RCA_ENVIO
 		public static ErroGeral DocentesNifInvalido(List<ManchaHoraria> aExportar, Func<List<int>, Dictionary<int, Tuple<string, string>>> professores, string nifAgrupamento)
 		{
 			List<ManchaHoraria> horarios = aExportar
@@ -120,6 +119,5 @@ namespace galnevex.Integrations.IGEFE.Menu
 				Docentes = docentes
 			};
 		}
-#endif
 	}
 }
