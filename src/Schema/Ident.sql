@@ -347,6 +347,8 @@ ALTER TABLE Escola ADD Privada bit NULL;
 GO
 ALTER TABLE Escola ADD IGEFE_ExportacaoAutomatica bit NULL;
 GO
+ALTER TABLE Escola ADD Fk_TipoContratoME int NULL;
+GO
 ALTER TABLE D_AnoLectivo ADD Fk_Escola int NULL;
 GO
 ALTER TABLE I_IdentAluno ADD ID_IGEFE varchar(50) NULL;
@@ -417,10 +419,8 @@ CREATE TABLE OrganizacaoPeriodoInterrupcao (
     Dia datetime NOT NULL
 );
 GO
--- IGEFE menu (issue 6): the parents' details the corrections write; the school's contract type; the school of each school of the group
+-- IGEFE menu (issue 6): the parents' details the corrections write; the school of each school of the group
 ALTER TABLE D_EscolasAgrupamento ADD FK_Escola int NULL;
-GO
-ALTER TABLE Escola ADD FK_TipoContratoME int NULL;
 GO
 ALTER TABLE I_IdentAluno ADD Pai nvarchar(200) NULL;
 GO
