@@ -82,18 +82,38 @@ namespace galnevex.Integrations.Tests
         }
 
         [Fact]
-        public void IniciarExportacao_corre_em_segundo_plano_e_Consultar_mostra_o_resultado()
+        public void IniciarExportacao_envia_em_segundo_plano_o_MEGA_e_o_RCA_e_Consultar_mostra_o_resultado()
         {
-            var pedido = new PedidoExportacao { AnoLetivo = 2026, Mes = 10, CodigoEscola = " 170000 ", VersaoSoftware = "1.0", Alunos = true };
+            using (var igefe = new Servers.Igefe.IgefeServer(0, IgefeRcaTests.Utilizador, IgefeRcaTests.Password))
+            {
+                Definir("IGEFE:BaseUrl", igefe.BaseUrl);
+                Definir("IGEFEProxy:BaseUrl", igefe.BaseUrl);
+                Definir("Credenciais:InovarWS_IGEFE:UserName", IgefeRcaTests.Utilizador);
+                Definir("Credenciais:InovarWS_IGEFE:Password", IgefeRcaTests.Password);
+                DadosRca.Inserir();
+                SQL.X(BdItem.Ident, "UPDATE Escola SET Privada = 1 WHERE PK_Escola = 1");
+                var pedido = new PedidoExportacao { AnoLetivo = 2026, Mes = 10, CodigoEscola = " 1001 ", VersaoSoftware = "1.0", Alunos = true, MegaAlunos = true, Enviar = true };
 
-            Result<EstadoTarefa> r = IgefeExportacaoService.IniciarExportacao(pedido, Secretaria);
+                Result<EstadoTarefa> r = IgefeExportacaoService.IniciarExportacao(pedido, Secretaria);
 
-            Assert.True(r.Ok, r.Message);
-            Assert.Equal(("Gerar", 2026, "secretaria"), (r.Value.Tipo, r.Value.AnoLetivo, r.Value.Utilizador));
-            EstadoTarefa fim = Esperar();
-            // o envio e a geração vêm do IGEFEAlunosService do RCA, ainda fora da compilação
-            Assert.False(fim.Sucesso);
-            Assert.StartsWith("Ocorreu um erro: A exportação RCA ainda não está disponível", fim.Mensagem);
+                Assert.True(r.Ok, r.Message);
+                Assert.Equal(("Exportar", 2026, "secretaria", true), (r.Value.Tipo, r.Value.AnoLetivo, r.Value.Utilizador, r.Value.EmCurso));
+                EstadoTarefa fim = Esperar();
+                Assert.False(fim.Sucesso); // o aluno sem documento é recusado pelo IGEFE
+                Assert.Contains("202 - Bruno Costa", fim.Mensagem);
+                Assert.Contains(Environment.NewLine + "RCA" + Environment.NewLine, fim.Mensagem);
+                Assert.Equal(2, igefe.Recebidos["registo_aluno"].Count);
+                Assert.Equal(new object[] { "1.0", "1.0 (RCA - outubro)" }, SQL.Q(BdItem.ADN, "SELECT VersaoSoftware FROM D_ExportacaoIGEFELog ORDER BY PK_ExportacaoIGEFELog").Rows.Cast<System.Data.DataRow>().Skip(3).Select(x => x[0]));
+                Assert.Equal(true, Valor(BdItem.Ident, "SELECT IGEFE_ExportacaoAutomatica FROM Escola WHERE PK_Escola = 1"));
+
+                // só gerar: o ZIP fica nas exportações anteriores
+                pedido.Enviar = false;
+                IgefeExportacaoService.IniciarExportacao(pedido, Secretaria);
+                Assert.Equal((true, "MEGA" + Environment.NewLine + "Ficheiro MEGA gerado. Pode descarregá-lo nas exportações anteriores." + Environment.NewLine + Environment.NewLine
+                    + "RCA" + Environment.NewLine + "Ficheiro RCA gerado. Pode descarregá-lo nas exportações anteriores."), (Esperar().Sucesso, Esperar().Mensagem));
+                Assert.Equal(2, igefe.Recebidos["registo_aluno"].Count);
+                Assert.Equal(2, Valor(BdItem.ADN, "SELECT COUNT(*) FROM D_ExportacaoIGEFELog WHERE EnviouFicheiro = 0 AND Ficheiro IS NOT NULL AND VersaoSoftware LIKE '1.0%'"));
+            }
         }
 
         [Fact]
@@ -159,15 +179,22 @@ namespace galnevex.Integrations.Tests
         }
 
         [Fact]
-        public void IniciarValidacao_so_a_partir_de_2026_e_a_validacao_espera_pelos_alunos_do_RCA()
+        public void IniciarValidacao_da_em_segundo_plano_os_erros_gerais_de_turma_e_dos_alunos()
         {
             Assert.False(IgefeValidacaoService.IniciarValidacao(2025, Secretaria).Ok);
+            DadosRca.Inserir();
+            SQL.X(BdItem.Regular, "DELETE FROM D_TurmaMISI; INSERT INTO D_Configuracao (PK_Configuracao, FK_Escola, SubstituicoesAprovadorNIF) VALUES (1, 1, '123')");
 
             Assert.True(IgefeValidacaoService.IniciarValidacao(2026, Secretaria).Ok);
 
             EstadoTarefa fim = Esperar();
-            Assert.False(fim.Sucesso);
-            Assert.Contains("validação dos alunos ainda não está disponível", fim.Mensagem);
+            Assert.True(fim.Sucesso, fim.Mensagem);
+            ValidacaoIgefe v = fim.Validacao;
+            Assert.Equal(2, v.TotalAlunos);
+            Assert.Equal(new[] { "TurmaSemCodigoME", "SemManchasHorarias", "NifAprovadorSubstituicoes" }, v.Gerais.Select(g => g.Tipo));
+            Assert.Equal("B", v.Gerais[0].Turmas.Single().Turma);
+            Assert.Contains(TiposErro.SexoAluno, v.Alunos.Select(g => g.Tipo));
+            Assert.Equal("303", v.Alunos.Single(g => g.Tipo == TiposErro.TipoDocAluno).Alunos.Single().NumProcesso);
         }
 
         [Fact]

@@ -19,18 +19,7 @@ namespace galnevex.Integrations.IGEFE.Menu
         /// </summary>
         public static string GetCodigoEscolaAgrupamento(int anoLetivo)
         {
-#if IGEFE_RCA_ENVIO
             return IGEFERcaAutoExportService.ResolveCodigoEscolaAgrupamento(IdEscola, anoLetivo);
-#else
-            // IGEFERcaAutoExportService (RCA) ainda fora da compilação: a mesma leitura.
-            System.Data.DataTable dt = InovarDal.DALENSINOBASICO.DB.Select(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Columns.CodigoEscolaAgrupamento)
-                .From(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Schema)
-                .Where(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Columns.Fk_Escola).IsEqualTo(IdEscola)
-                .And(InovarDal.DALENSINOBASICO.ExportacaoIGEFE.Columns.Ano).IsEqualTo(anoLetivo)
-                .ExecuteDataSet().Tables[0];
-            string codigo = dt.Rows.Count > 0 ? dt.Rows[0][0] as string : null;
-            return string.IsNullOrEmpty(codigo) || codigo == "0" ? new Escola(IdEscola).CodigoEscola : codigo;
-#endif
         }
 
         /// <summary>

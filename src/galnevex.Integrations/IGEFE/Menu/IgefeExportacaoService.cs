@@ -118,7 +118,6 @@ namespace galnevex.Integrations.IGEFE.Menu
             };
         }
 
-#if IGEFE_RCA_ENVIO
         /// <summary>Gera o RCA. Devolve a mensagem a apresentar e se teve sucesso.</summary>
         private static Tuple<string, bool> ExportarRca(PedidoExportacao p, ContextoUtilizador u, DateTime dataExp)
         {
@@ -150,36 +149,22 @@ namespace galnevex.Integrations.IGEFE.Menu
             var codigo = IgefeEscola.EscolaPrivada() ? 0 : int.Parse(p.CodigoEscola);
             var nome = NomeFicheiro("MEGA", p.AnoLetivo, p.CodigoEscola);
             var anoLetivoTexto = IgefeEscola.AnoLetivoTexto(p.AnoLetivo);
-            var idExportacao = ExportacaoIGEFE.IGEFEAlunosService.GravaExportacaoIGEFE(1, p.AnoLetivo, p.CodigoEscola, u.UtilizadorLog);
+            var idExportacao = IGEFERcaService.GravaExportacaoIGEFE(1, p.AnoLetivo, p.CodigoEscola, u.UtilizadorLog);
 
             if (p.Enviar)
             {
-                var r = ExportacaoIGEFE.IGEFEAlunosService.EnviarFicheiros(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
-                    anoLetivoTexto, true, false, false, false, false, nome, u.UtilizadorLog, Software);
-                ExportacaoIGEFE.IGEFEAlunosService.GravaExportacaoIGEFELOG(idExportacao, p.VersaoSoftware, true, r.Item2,
-                    null, r.Item1, r.Item3, nome, u.Ip, u.UtilizadorLog, u.UtilizadorLog);
+                // o envio do RCA regista-se a si próprio (relatório e ZIP) no log das exportações
+                var r = RCA.IGEFEAlunosService.EnviarFicheiros(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
+                    anoLetivoTexto, true, false, false, false, false, false, null, nome, u.UtilizadorLog, Software, u.Ip);
                 return Tuple.Create(r.Item1, r.Item2);
             }
 
-            var bytes = ExportacaoIGEFE.IGEFEAlunosService.GerarZip(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
-                anoLetivoTexto, true, false, false, false, false, u.UtilizadorLog, Software);
-            ExportacaoIGEFE.IGEFEAlunosService.GravaExportacaoIGEFELOG(idExportacao, p.VersaoSoftware, false, false, null, "",
+            var bytes = RCA.IGEFEAlunosService.GerarZip(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
+                anoLetivoTexto, true, false, false, false, false, null, u.UtilizadorLog, Software);
+            IGEFERcaService.GravaExportacaoIGEFELOG(idExportacao, p.VersaoSoftware, false, false, null, "",
                 bytes, nome, u.Ip, u.UtilizadorLog, u.UtilizadorLog);
             return Tuple.Create("Ficheiro MEGA gerado. Pode descarregá-lo nas exportações anteriores.", true);
         }
-
-#else
-        // Sem o IGEFEAlunosService do RCA (à espera da exportação AGSE) não há envio nem geração.
-        private static Tuple<string, bool> ExportarRca(PedidoExportacao p, ContextoUtilizador u, DateTime dataExp)
-        {
-            throw new NotSupportedException("A exportação RCA ainda não está disponível nesta versão.");
-        }
-
-        private static Tuple<string, bool> ExportarMega(PedidoExportacao p, ContextoUtilizador u, DateTime dataExp)
-        {
-            throw new NotSupportedException("A exportação MEGA ainda não está disponível nesta versão.");
-        }
-#endif
 
         // =========================================================================== //
         //  Consulta / manutenção

@@ -63,7 +63,6 @@ namespace galnevex.Integrations.IGEFE.Menu {
         /// Faz o mesmo caminho que a geração: os alunos vêm do próprio IGEFEAlunosService.GerarDados.
         /// Assim o que aqui se vê é o que vai para o IGEFE.
         /// </summary>
-#if IGEFE_RCA_ENVIO
         public static ValidacaoIgefe Validar(int anoLetivo, string utilizadorLog) {
             var temProfissional = SubSistema.TemProfissional(false);
             var manchas = HorarioBaseManagerService.GetToExport(anoLetivo);
@@ -91,13 +90,6 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 comNomesTurmas: true, excluidos: excluidos, docentesNifInvalido: RegrasHorarios.DocentesNifInvalido(manchas, ids => UtilService.DaIdentProfs(ids).ToDictionary(x => x.Key, x => Tuple.Create(x.Value.Nome, x.Value.NumeroContribuinte)),
 				InovarServices.GLOBAL_.EscolaService.GetNIFEscolaComFallbackProfissional(1)));
         }
-
-#else
-        // Os alunos vêm do IGEFEAlunosService.GerarDados do RCA, que espera pela exportação AGSE.
-        public static ValidacaoIgefe Validar(int anoLetivo, string utilizadorLog) {
-            throw new NotSupportedException("A validação dos alunos ainda não está disponível nesta versão.");
-        }
-#endif
 
         /// <summary>Une o que é comum às duas vias (salta os alertas que vêm a null).</summary>
         internal static ValidacaoIgefe Montar(int anoLetivo, List<AlunoGerado> alunos, ErroGeral disciplinasSemCorrespondencia,
