@@ -15,6 +15,7 @@ using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using static galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo.SubstituicoesGeracao;
 using static InovarServices.SubSistema;
+using static galnevex.Integrations.IGEFE.Menu.NomesTurmas;
 
 namespace galnevex.Integrations.AGSE
 {
@@ -277,8 +278,7 @@ namespace galnevex.Integrations.AGSE
                 .ToTypedList<TurmaAnoRow>();
             if (profissional)
             {
-                var config = InovarServices.GLOBAL_.Profissional.ProfisionalService.GetConfig(1);
-                var anoCurricular123 = config.AnoCurricular123HasValue && config.AnoCurricular123; // = IGEFE.Menu.NomesTurmas.AnoCurricular123(), out of the build
+                var anoCurricular123 = AnoCurricular123();
                 return turmas.ToDictionary(x => x.PK_Turma,
                     x => InovarProfissionalDAL.DAL.UtilService.GetDescricaoAnoCurricular(x.FK_Ano, anoCurricular123));
             }
