@@ -90,7 +90,7 @@ namespace galnevex.Integrations.Tests
             Assert.Equal("Escola Básica do Exemplo", mancha.Escola);
             Assert.False(mancha.JaExportada);
             Assert.Equal(2, mancha.Eventos.Count);
-            Assert.All(mancha.Eventos, e => Assert.Equal("Matemática#A", e.NomeDisciplina + "#" + e.NomeTurma));
+            Assert.All(mancha.Eventos, e => Assert.Equal("Matemática#7.º A", e.NomeDisciplina + "#" + e.NomeTurma));
 
             var pedido = new GuardarManchaHorariaRequest { IdHorario = "H1", AnoLetivo = 2024, AppItem = 2, EventosRemovidosIds = new List<int> { linhas[1].Id } };
             Assert.True(ManchaHorariaEdicaoService.Guardar(pedido, "admin", "10.0.0.1").Ok);

@@ -192,7 +192,7 @@ namespace galnevex.Integrations.Tests
             ValidacaoIgefe v = fim.Validacao;
             Assert.Equal(2, v.TotalAlunos);
             Assert.Equal(new[] { "TurmaSemCodigoME", "SemManchasHorarias", "NifAprovadorSubstituicoes" }, v.Gerais.Select(g => g.Tipo));
-            Assert.Equal("B", v.Gerais[0].Turmas.Single().Turma);
+            Assert.Equal("7.º B", v.Gerais[0].Turmas.Single().Turma);
             Assert.Contains(TiposErro.SexoAluno, v.Alunos.Select(g => g.Tipo));
             Assert.Equal("303", v.Alunos.Single(g => g.Tipo == TiposErro.TipoDocAluno).Alunos.Single().NumProcesso);
         }

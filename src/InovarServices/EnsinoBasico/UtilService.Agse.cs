@@ -55,22 +55,27 @@ namespace InovarServices.EnsinoBasico
         }
 
         /// <summary>The names of regular classes: the year's short name (when known), the separator and the designation, then the suffix.</summary>
+        /// <summary>The classes' names; with the year (e.g. "7.º" + separador + "B") when asked.</summary>
         public static Dictionary<int, string> HashNomesTurmas(IEnumerable<int> ids, bool comAno, string separador, string sufixo)
         {
-            return NomesTurmas(BdItem.Regular, ids, comAno, separador, sufixo);
+            return NomesTurmas(BdItem.Regular, ids, comAno ? "A.NomeAbreviadoParaTurma" : null, SQL.GetBdName(BdItem.Ident) + ".dbo.D_NomeAnoEscolar", separador, sufixo);
         }
 
+        /// <summary>The professional classes' names; with the year ("10º Ano", or "1º Ano" for the curricular year) when asked.</summary>
         public static Dictionary<int, string> HashNomesTurmasProfissional(List<int> ids, bool comAno, bool anoCurricular123, string separador, string sufixo)
         {
-            return NomesTurmas(BdItem.Profissional, ids, comAno, separador, sufixo);
+            string ano = anoCurricular123 ? "CAST(T.FK_Ano - 13 AS varchar) + 'º Ano'" : "A.Designacao + 'º Ano'";
+            return NomesTurmas(BdItem.Profissional, ids, comAno ? ano : null, "D_NomeAnoEscolar", separador, sufixo);
         }
 
-        private static Dictionary<int, string> NomesTurmas(BdItem bd, IEnumerable<int> ids, bool comAno, string separador, string sufixo)
+        private static Dictionary<int, string> NomesTurmas(BdItem bd, IEnumerable<int> ids, string ano, string tabelaAnos, string separador, string sufixo)
         {
             var lista = ids.Where(i => i > 0).Distinct().ToList();
             if (!lista.Any()) return new Dictionary<int, string>();
-            return SQL.Q(bd, "SELECT PK_Turma, Designacao FROM M_Turma WHERE PK_Turma IN (" + string.Join(",", lista) + ")").Rows.Cast<DataRow>()
-                .ToDictionary(r => Convert.ToInt32(r["PK_Turma"]), r => Convert.ToString(r["Designacao"]) + (sufixo ?? ""));
+            string sql = "SELECT T.PK_Turma, T.Designacao, " + (ano ?? "''") + " Ano FROM M_Turma T LEFT JOIN " + tabelaAnos
+                + " A ON A.PK_NomeAnoEscolar = T.FK_Ano WHERE T.PK_Turma IN (" + string.Join(",", lista) + ")";
+            return SQL.Q(bd, sql).Rows.Cast<DataRow>().ToDictionary(r => Convert.ToInt32(r["PK_Turma"]),
+                r => (string.IsNullOrEmpty(r["Ano"] as string) ? "" : r["Ano"] + separador) + Convert.ToString(r["Designacao"]) + (sufixo ?? ""));
         }
 
         public static Dictionary<int, DisciplinaNomes> HashDisciplinas(List<int> ids)
