@@ -34,10 +34,8 @@ namespace InovarDal.DALENSINOBASICO
         public string CreatedBy { get { return GetColumnValue<string>(Columns.CreatedBy); } set { SetColumnValue(Columns.CreatedBy, value); } }
         public DateTime ModifiedOn { get { return GetColumnValue<DateTime>(Columns.ModifiedOn); } set { SetColumnValue(Columns.ModifiedOn, value); } }
         public string ModifiedBy { get { return GetColumnValue<string>(Columns.ModifiedBy); } set { SetColumnValue(Columns.ModifiedBy, value); } }
-        public static TableSchema.TableColumn Pk_ExportacaoIGEFEColumn { get { return schema.GetColumn(Columns.Pk_ExportacaoIGEFE); } }
         public static TableSchema.TableColumn Fk_EscolaColumn { get { return schema.GetColumn(Columns.Fk_Escola); } }
         public static TableSchema.TableColumn AnoColumn { get { return schema.GetColumn(Columns.Ano); } }
-        public static TableSchema.TableColumn CodigoEscolaAgrupamentoColumn { get { return schema.GetColumn(Columns.CodigoEscolaAgrupamento); } }
         public static TableSchema.TableColumn CreatedOnColumn { get { return schema.GetColumn(Columns.CreatedOn); } }
         public static TableSchema.TableColumn CreatedByColumn { get { return schema.GetColumn(Columns.CreatedBy); } }
         public static TableSchema.TableColumn ModifiedOnColumn { get { return schema.GetColumn(Columns.ModifiedOn); } }
@@ -98,17 +96,6 @@ namespace InovarDal.DALENSINOBASICO
         public string CreatedBy { get { return GetColumnValue<string>(Columns.CreatedBy); } set { SetColumnValue(Columns.CreatedBy, value); } }
         public DateTime ModifiedOn { get { return GetColumnValue<DateTime>(Columns.ModifiedOn); } set { SetColumnValue(Columns.ModifiedOn, value); } }
         public string ModifiedBy { get { return GetColumnValue<string>(Columns.ModifiedBy); } set { SetColumnValue(Columns.ModifiedBy, value); } }
-        public static TableSchema.TableColumn Pk_ExportacaoIGEFELogColumn { get { return schema.GetColumn(Columns.Pk_ExportacaoIGEFELog); } }
-        public static TableSchema.TableColumn Fk_ExportacaoIGEFEColumn { get { return schema.GetColumn(Columns.Fk_ExportacaoIGEFE); } }
-        public static TableSchema.TableColumn VersaoSoftwareColumn { get { return schema.GetColumn(Columns.VersaoSoftware); } }
-        public static TableSchema.TableColumn EnviouFicheiroColumn { get { return schema.GetColumn(Columns.EnviouFicheiro); } }
-        public static TableSchema.TableColumn EnvioComSucessoColumn { get { return schema.GetColumn(Columns.EnvioComSucesso); } }
-        public static TableSchema.TableColumn RelatorioEnvioFicheiroColumn { get { return schema.GetColumn(Columns.RelatorioEnvioFicheiro); } }
-        public static TableSchema.TableColumn NomeFicheiroColumn { get { return schema.GetColumn(Columns.NomeFicheiro); } }
-        public static TableSchema.TableColumn EnderecoIPColumn { get { return schema.GetColumn(Columns.EnderecoIP); } }
-        public static TableSchema.TableColumn UtilizadorColumn { get { return schema.GetColumn(Columns.Utilizador); } }
-        public static TableSchema.TableColumn RelatorioErrosColumn { get { return schema.GetColumn(Columns.RelatorioErros); } }
-        public static TableSchema.TableColumn FicheiroColumn { get { return schema.GetColumn(Columns.Ficheiro); } }
         public static TableSchema.TableColumn CreatedOnColumn { get { return schema.GetColumn(Columns.CreatedOn); } }
         public static TableSchema.TableColumn CreatedByColumn { get { return schema.GetColumn(Columns.CreatedBy); } }
         public static TableSchema.TableColumn ModifiedOnColumn { get { return schema.GetColumn(Columns.ModifiedOn); } }
@@ -152,9 +139,7 @@ namespace InovarDal.DALENSINOBASICO
         public int Pk_Turma { get { return GetColumnValue<int>(Columns.Pk_Turma); } set { SetColumnValue(Columns.Pk_Turma, value); } }
         public string Designacao { get { return GetColumnValue<string>(Columns.Designacao); } set { SetColumnValue(Columns.Designacao, value); } }
         public int AnoLectivo { get { return GetColumnValue<int>(Columns.AnoLectivo); } set { SetColumnValue(Columns.AnoLectivo, value); } }
-        public static TableSchema.TableColumn Pk_TurmaColumn { get { return schema.GetColumn(Columns.Pk_Turma); } }
         public static TableSchema.TableColumn DesignacaoColumn { get { return schema.GetColumn(Columns.Designacao); } }
-        public static TableSchema.TableColumn AnoLectivoColumn { get { return schema.GetColumn(Columns.AnoLectivo); } }
         public struct Columns
         {
             public const string Pk_Turma = "PK_Turma";
@@ -186,11 +171,6 @@ namespace InovarDal.DALENSINOBASICO
         public int Fk_TurmaPrincipal { get { return GetColumnValue<int>(Columns.Fk_TurmaPrincipal); } set { SetColumnValue(Columns.Fk_TurmaPrincipal, value); } }
         public bool Regular { get { return GetColumnValue<bool>(Columns.Regular); } set { SetColumnValue(Columns.Regular, value); } }
         public bool Profissional { get { return GetColumnValue<bool>(Columns.Profissional); } set { SetColumnValue(Columns.Profissional, value); } }
-        public static TableSchema.TableColumn Pk_TurmaAgrupadaParaMISIColumn { get { return schema.GetColumn(Columns.Pk_TurmaAgrupadaParaMISI); } }
-        public static TableSchema.TableColumn Fk_TurmaAgrupadaColumn { get { return schema.GetColumn(Columns.Fk_TurmaAgrupada); } }
-        public static TableSchema.TableColumn Fk_TurmaPrincipalColumn { get { return schema.GetColumn(Columns.Fk_TurmaPrincipal); } }
-        public static TableSchema.TableColumn RegularColumn { get { return schema.GetColumn(Columns.Regular); } }
-        public static TableSchema.TableColumn ProfissionalColumn { get { return schema.GetColumn(Columns.Profissional); } }
         public struct Columns
         {
             public const string Pk_TurmaAgrupadaParaMISI = "PK_TurmaAgrupadaParaMISI";
@@ -223,7 +203,6 @@ namespace InovarDal.DALENSINOBASICO
         public int Fk_MatrizCurricular { get { return GetColumnValue<int>(Columns.Fk_MatrizCurricular); } set { SetColumnValue(Columns.Fk_MatrizCurricular, value); } }
         public string Cod { get { return GetColumnValue<string>(Columns.Cod); } set { SetColumnValue(Columns.Cod, value); } }
         public bool DoTipoUC { get { return GetColumnValue<bool>(Columns.DoTipoUC); } set { SetColumnValue(Columns.DoTipoUC, value); } }
-        public static TableSchema.TableColumn Pk_MatrizModuloVocacionalColumn { get { return schema.GetColumn(Columns.Pk_MatrizModuloVocacional); } }
         public static TableSchema.TableColumn Fk_MatrizCurricularColumn { get { return schema.GetColumn(Columns.Fk_MatrizCurricular); } }
         public static TableSchema.TableColumn CodColumn { get { return schema.GetColumn(Columns.Cod); } }
         public static TableSchema.TableColumn DoTipoUCColumn { get { return schema.GetColumn(Columns.DoTipoUC); } }
@@ -263,12 +242,6 @@ namespace InovarDal.DALENSINOBASICO
         public string PasswSMTP { get { return GetColumnValue<string>(Columns.PasswSMTP); } set { SetColumnValue(Columns.PasswSMTP, value); } }
         public bool SMTPEnableSSL { get { return GetColumnValue<bool>(Columns.SMTPEnableSSL); } set { SetColumnValue(Columns.SMTPEnableSSL, value); } }
         public int PortaSMTP { get { return GetColumnValue<int>(Columns.PortaSMTP); } set { SetColumnValue(Columns.PortaSMTP, value); } }
-        public static TableSchema.TableColumn Pk_ConfiguracaoColumn { get { return schema.GetColumn(Columns.Pk_Configuracao); } }
-        public static TableSchema.TableColumn SmtpColumn { get { return schema.GetColumn(Columns.Smtp); } }
-        public static TableSchema.TableColumn LoginSMTPColumn { get { return schema.GetColumn(Columns.LoginSMTP); } }
-        public static TableSchema.TableColumn PasswSMTPColumn { get { return schema.GetColumn(Columns.PasswSMTP); } }
-        public static TableSchema.TableColumn SMTPEnableSSLColumn { get { return schema.GetColumn(Columns.SMTPEnableSSL); } }
-        public static TableSchema.TableColumn PortaSMTPColumn { get { return schema.GetColumn(Columns.PortaSMTP); } }
         public partial struct Columns
         {
             public const string Pk_Configuracao = "PK_Configuracao";

@@ -52,20 +52,13 @@ namespace InovarDal.DALIDENT
         public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public int Fk_TipoContratoME { get { return GetColumnValue<int>(Columns.Fk_TipoContratoME); } set { SetColumnValue(Columns.Fk_TipoContratoME, value); } }
         public bool Fk_TipoContratoMEHasValue { get { return GetColumnValue<object>(Columns.Fk_TipoContratoME) != null; } }
-        public static TableSchema.TableColumn Pk_EscolaColumn { get { return schema.GetColumn(Columns.Pk_Escola); } }
         public static TableSchema.TableColumn CodigoEscolaColumn { get { return schema.GetColumn(Columns.CodigoEscola); } }
         public static TableSchema.TableColumn NifColumn { get { return schema.GetColumn(Columns.Nif); } }
-        public static TableSchema.TableColumn UsaSemestresColumn { get { return schema.GetColumn(Columns.UsaSemestres); } }
-        public static TableSchema.TableColumn AnoInicialSemestresColumn { get { return schema.GetColumn(Columns.AnoInicialSemestres); } }
         public static TableSchema.TableColumn EmailColumn { get { return schema.GetColumn(Columns.Email); } }
-        public static TableSchema.TableColumn Fk_DreColumn { get { return schema.GetColumn(Columns.Fk_Dre); } }
-        public static TableSchema.TableColumn EscolaE360Column { get { return schema.GetColumn(Columns.EscolaE360); } }
-        public static TableSchema.TableColumn NomeImpressaoColumn { get { return schema.GetColumn(Columns.NomeImpressao); } }
         public static TableSchema.TableColumn MoradaColumn { get { return schema.GetColumn(Columns.Morada); } }
         public static TableSchema.TableColumn Fk_CodigoPostalColumn { get { return schema.GetColumn(Columns.Fk_CodigoPostal); } }
         public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
         public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
-        public static TableSchema.TableColumn Fk_TipoContratoMEColumn { get { return schema.GetColumn(Columns.Fk_TipoContratoME); } }
         public struct Columns
         {
             public const string Pk_Escola = "PK_Escola";
@@ -106,10 +99,7 @@ namespace InovarDal.DALIDENT
         public string CodigoEscolaMISI { get { return GetColumnValue<string>(Columns.CodigoEscolaMISI); } set { SetColumnValue(Columns.CodigoEscolaMISI, value); } }
         public string CodigoEscola { get { return GetColumnValue<string>(Columns.CodigoEscola); } set { SetColumnValue(Columns.CodigoEscola, value); } }
         public string NomeEscola { get { return GetColumnValue<string>(Columns.NomeEscola); } set { SetColumnValue(Columns.NomeEscola, value); } }
-        public static TableSchema.TableColumn Pk_EscolaAgrupamentoColumn { get { return schema.GetColumn(Columns.Pk_EscolaAgrupamento); } }
-        public static TableSchema.TableColumn CodigoEscolaMISIColumn { get { return schema.GetColumn(Columns.CodigoEscolaMISI); } }
         public static TableSchema.TableColumn CodigoEscolaColumn { get { return schema.GetColumn(Columns.CodigoEscola); } }
-        public static TableSchema.TableColumn NomeEscolaColumn { get { return schema.GetColumn(Columns.NomeEscola); } }
         public struct Columns
         {
             public const string Pk_EscolaAgrupamento = "PK_EscolaAgrupamento";
@@ -145,9 +135,6 @@ namespace InovarDal.DALIDENT
         public DateTime P3DataFim { get { return GetColumnValue<DateTime>(Columns.P3DataFim); } set { SetColumnValue(Columns.P3DataFim, value); } }
         public static TableSchema.TableColumn AnoColumn { get { return schema.GetColumn(Columns.Ano); } }
         public static TableSchema.TableColumn Fk_EscolaColumn { get { return schema.GetColumn(Columns.Fk_Escola); } }
-        public static TableSchema.TableColumn P1DataFimColumn { get { return schema.GetColumn(Columns.P1DataFim); } }
-        public static TableSchema.TableColumn P2DataFimColumn { get { return schema.GetColumn(Columns.P2DataFim); } }
-        public static TableSchema.TableColumn P3DataFimColumn { get { return schema.GetColumn(Columns.P3DataFim); } }
         public struct Columns
         {
             public const string Ano = "Ano";
@@ -177,8 +164,6 @@ namespace InovarDal.DALIDENT
         public int Pk_NomeAnoEscolar { get { return GetColumnValue<int>(Columns.Pk_NomeAnoEscolar); } set { SetColumnValue(Columns.Pk_NomeAnoEscolar, value); } }
         public string NomeAbreviadoParaTurma { get { return GetColumnValue<string>(Columns.NomeAbreviadoParaTurma); } set { SetColumnValue(Columns.NomeAbreviadoParaTurma, value); } }
         public string Designacao { get { return GetColumnValue<string>(Columns.Designacao); } set { SetColumnValue(Columns.Designacao, value); } }
-        public static TableSchema.TableColumn Pk_NomeAnoEscolarColumn { get { return schema.GetColumn(Columns.Pk_NomeAnoEscolar); } }
-        public static TableSchema.TableColumn NomeAbreviadoParaTurmaColumn { get { return schema.GetColumn(Columns.NomeAbreviadoParaTurma); } }
         public static TableSchema.TableColumn DesignacaoColumn { get { return schema.GetColumn(Columns.Designacao); } }
         public struct Columns
         {
@@ -272,7 +257,6 @@ namespace InovarDal.DALIDENT
         public static TableSchema.TableColumn Fk_DistritoColumn { get { return schema.GetColumn(Columns.Fk_Distrito); } }
         public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
         public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
-        public static TableSchema.TableColumn IdTipoDocColumn { get { return schema.GetColumn(Columns.IdTipoDoc); } }
         public struct Columns
         {
             public const string Pk_EncarregadoEducacao = "PK_EncarregadoEducacao";

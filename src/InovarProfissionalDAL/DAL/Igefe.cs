@@ -120,7 +120,6 @@ namespace InovarProfissionalDAL.DAL
         public string Nota { get { return GetColumnValue<string>(Columns.Nota); } set { SetColumnValue(Columns.Nota, value); } }
         public DateTime DataNota { get { return GetColumnValue<DateTime>(Columns.DataNota); } set { SetColumnValue(Columns.DataNota, value); } }
         public int Fk_SituacaoModulo { get { return GetColumnValue<int>(Columns.Fk_SituacaoModulo); } set { SetColumnValue(Columns.Fk_SituacaoModulo, value); } }
-        public static TableSchema.TableColumn Pk_LinhaMatriculaModuloColumn { get { return schema.GetColumn(Columns.Pk_LinhaMatriculaModulo); } }
         public static TableSchema.TableColumn Fk_LinhaMatriculaColumn { get { return schema.GetColumn(Columns.Fk_LinhaMatricula); } }
         public static TableSchema.TableColumn Fk_DistribuicaoModuloColumn { get { return schema.GetColumn(Columns.Fk_DistribuicaoModulo); } }
         public static TableSchema.TableColumn NotaColumn { get { return schema.GetColumn(Columns.Nota); } }
@@ -366,7 +365,6 @@ namespace InovarProfissionalDAL.DAL
         public static TableSchema.TableColumn Fk_DistritoColumn { get { return schema.GetColumn(Columns.Fk_Distrito); } }
         public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
         public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
-        public static TableSchema.TableColumn TipoDocumentoIdentificacaoColumn { get { return schema.GetColumn(Columns.TipoDocumentoIdentificacao); } }
         public struct Columns
         {
             public const string Pk_EncarregadoEducacao = "PK_EncarregadoEducacao";

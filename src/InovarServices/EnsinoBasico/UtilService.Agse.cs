@@ -90,10 +90,14 @@ namespace InovarServices.EnsinoBasico
 
         private static Dictionary<int, DisciplinaNomes> Disciplinas(BdItem bd, IEnumerable<int> ids)
         {
+            // Id 0 (no discipline: the non-teaching rows) has empty names
+            var ret = new Dictionary<int, DisciplinaNomes>();
+            if (ids.Contains(0)) ret[0] = new DisciplinaNomes();
             var lista = ids.Where(i => i > 0).Distinct().ToList();
-            if (!lista.Any()) return new Dictionary<int, DisciplinaNomes>();
-            return SQL.Q(bd, "SELECT PK_Disciplina, NomeExtenso NomeReduzido, NomeExtenso FROM C_Disciplina WHERE PK_Disciplina IN (" + string.Join(",", lista) + ")")
-                .ToTypedList<DisciplinaNomes>().ToDictionary(d => d.PK_Disciplina, d => d);
+            if (!lista.Any()) return ret;
+            foreach (var d in SQL.Q(bd, "SELECT PK_Disciplina, NomeExtenso NomeReduzido, NomeExtenso FROM C_Disciplina WHERE PK_Disciplina IN (" + string.Join(",", lista) + ")").ToTypedList<DisciplinaNomes>())
+                ret[d.PK_Disciplina] = d;
+            return ret;
         }
 
         /// <summary>The names of the teachers' cargos (P_ProfessorActividadesNaoLectivas → D_ActividadeNaoLectiva).</summary>

@@ -1,9 +1,9 @@
+using InovarDal.DALENSINOBASICO;
+using InovarServices.GLOBAL_;
+using System;
+
 namespace galnevex.Integrations.IGEFE.RCA
 {
-    using InovarDal.DALENSINOBASICO;
-    using InovarServices.GLOBAL_;
-    using System;
-
     public static class IGEFERcaService
     {
         public static bool UsaEduConnect(string codigoEscola)

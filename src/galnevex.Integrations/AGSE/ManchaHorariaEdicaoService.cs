@@ -88,7 +88,7 @@ namespace galnevex.Integrations.AGSE
                     DocenteSubIdMotivo = cab.DocenteSubIdMotivo,
 
                     Eventos = (from r in atuais
-                               let disciplina = disciplinas.ContainsKey(r.FK_Disciplina) ? disciplinas[r.FK_Disciplina] : new InovarServices.EnsinoBasico.DisciplinaNomes()
+                               let disciplina = disciplinas.ContainsKey(r.FK_Disciplina) ? disciplinas[r.FK_Disciplina] : disciplinas[0]
                                // Na não-docência (tipo 2) o nome vem do cargo resolvido, não do catálogo da disciplina
                                let nomeDisciplina = (r.TipoEvento == "2" && r.FK_ProfessorActividadeNaoLectiva != null)
                                    ? nomesCargos.Try(r.FK_ProfessorActividadeNaoLectiva.Value, "")
@@ -522,9 +522,9 @@ namespace galnevex.Integrations.AGSE
 
                 var linhas = Q(BdItem.Ministerio, sql, EmptyParam).ToTypedList<OfertaTurmaDisciplinaRow>();
 
-                var idOfertaTurnoPorCombo = linhas.GroupBy(x => Tuple.Create(x.FkTurma, x.FkDisciplina, x.Turno)).ToDictionary(
-                    g => g.Key,
-                    g => g.First().IdOfertaTurno);
+                var idOfertaTurnoPorCombo = linhas.ToDictionary(
+                    x => Tuple.Create(x.FkTurma, x.FkDisciplina, x.Turno),
+                    x => x.IdOfertaTurno);
 
                 var lookupDisciplina = new DisciplinaCodeLookupByOfertaTurno(linhas.Select(x => x.IdOfertaTurno).Distinct(), new[] { app });
                 resultado.Disciplinas = combosTurmaDisciplinaTurno

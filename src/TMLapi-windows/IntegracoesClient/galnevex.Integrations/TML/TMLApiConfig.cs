@@ -99,8 +99,8 @@ namespace galnevex.Integrations.TML
                 State = "ACCEPTED",
                 ClientId = apiKey?.Key,
                 ClientSecret = apiKey?.Secret,
-                BaseUrl = "https://pcgi-stg.tmlmobilidade.pt/api/",
-                UrlToken = "https://idp.tmlmobilidade.pt:8845/auth/realms/enterprise/protocol/openid-connect",
+                BaseUrl = ConfigurationManager.AppSettings["TMLDev:BaseUrl"] ?? "https://pcgi-stg.tmlmobilidade.pt/api/",
+                UrlToken = ConfigurationManager.AppSettings["TMLDevIdp:BaseUrl"] ?? "https://idp.tmlmobilidade.pt:8845/auth/realms/enterprise/protocol/openid-connect",
                 Username = login?.Username,
                 UserPwd = login?.Password
             };
