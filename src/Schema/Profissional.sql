@@ -238,3 +238,43 @@ ALTER TABLE D_EncarregadoEducacao ADD IgnoraSincronizacao bit NULL;
 GO
 ALTER TABLE M_OfertaCurricular ADD CargaHoraria int NULL;
 GO
+-- AGSE (issues 3 and 4): the professional school's timetable, its teachers' non-teaching activities and the sumários' columns
+CREATE TABLE H_Horario (
+    PK_Horario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    AnoLectivo int NOT NULL,
+    FK_OfertaTurno int NULL,
+    FK_ProfessorActividadeNaoLectiva int NULL,
+    DiaSemana int NOT NULL,
+    HoraInicio varchar(5) NOT NULL,
+    HoraTermo varchar(5) NOT NULL,
+    Sala nvarchar(50) NULL,
+    Inicio datetime NULL,
+    Fim datetime NULL
+);
+GO
+CREATE TABLE P_ProfessorActividadesNaoLectivas (
+    PK_ProfessorActividadeNaoLectiva int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    FK_Professor int NOT NULL,
+    FK_ActividadeNaoLectiva int NOT NULL,
+    FK_Turma int NULL,
+    AnoLectivo int NOT NULL,
+    Inicio datetime NOT NULL,
+    Termo datetime NOT NULL
+);
+GO
+ALTER TABLE P_ProfessorSumario ADD FK_Professor int NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD HoraInicio varchar(5) NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD HoraTermo varchar(5) NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD Descricao nvarchar(4000) NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD SemNumeracao bit NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD NumeracaoCanceladaPelaGestao bit NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD FK_ProfessorQueFoiSubstituido int NULL;
+GO
+ALTER TABLE P_ProfessorSumario ADD DataEscrita datetime NULL;
+GO

@@ -84,6 +84,29 @@ namespace galnevex.Integrations.Tests
         }
 
         [Fact]
+        public void Gerar_e_NasaLessonExportService_levam_o_horario_e_os_sumarios_da_escola_profissional()
+        {
+            // Sexta 14:00 de Programação da TI (profissional: AppItem 1), o 1.º período a começar a 19/9; o sumário de 11 de outubro
+            SQL.X(BdItem.Profissional, "UPDATE D_AnoLectivo SET P1DataInicio = '20240919' WHERE Ano = 2024");
+            SQL.X(BdItem.Profissional, "INSERT INTO H_Horario (AnoLectivo, FK_OfertaTurno, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 310, 5, '14:00', '14:50', 'L1')");
+            SQL.X(BdItem.Profissional, "UPDATE P_ProfessorSumario SET FK_Professor = 7, HoraInicio = '14:00', HoraTermo = '14:50', Descricao = 'Ciclos', DataEscrita = '20241011'");
+            SQL.X(BdItem.Regular, "INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ExportarParaMISI) VALUES (410, 20, 1, '{\"cod_disciplina\":\"481\"}', 1)");
+            SQL.X(BdItem.Regular, "INSERT INTO D_TurmaMISI (FK_Turma, AppItem, CodigoDGEstE) VALUES (20, 1, 'TI')");
+            SQL.X(BdItem.Ident, "INSERT INTO C_GrupoRecrutamentoDisciplina (IdDisciplina, IdNivel, GrupoRecrutamento) VALUES (510, 46, '550')");
+            SQL.X(BdItem.Profissional, "UPDATE M_Matricula SET ExportarMISI = 1");
+            SQL.X(BdItem.Ident, "UPDATE I_IdentAluno SET ID_IGEFE = 'IG2' WHERE PK_IdentAluno = 2");
+            Assert.True(ManchaHorariaAnoLetivoService.Gerar(2024, "admin", null).Ok);
+
+            var mancha = HorarioBaseManagerService.GetAtuais(2024).Single();
+            Assert.Equal("1#20#510#6#14:00#L1#210000007#Semanal#2024-09-20#2025-06-20", string.Join("#", mancha.AppItem, mancha.FK_Turma, mancha.FK_Disciplina, mancha.IdDia, mancha.HoraInicio, mancha.Local, mancha.DocenteId, mancha.Periodicidade, mancha.EventoDocenteInicio, mancha.EventoDocenteFim));
+            var aulas = new NasaLessonExportService().Generate(PeriodoAulas.DoMes(2024, 10), 2024, null).Lessons.OrderBy(l => l.StartDateTime).ToList();
+            Assert.Equal(new[] { "TI_481_20241004_1400_50#N01", "TI_481_20241011_1400_50#A01", "TI_481_20241018_1400_50#N01", "TI_481_20241025_1400_50#N01" },
+                aulas.Select(a => a.LessonId + "#" + a.LessonRecord.Single().NationalLessonState));
+            var dada = aulas[1].LessonRecord.Single();
+            Assert.Equal("Ciclos#IG2#True#" + mancha.IdHorario, string.Join("#", dada.Summary, dada.LessonAttendance.Single().StudentId, dada.LessonAttendance.Single().Present, aulas[1].ScheduleId));
+        }
+
+        [Fact]
         public void AGSEExportApiService_envia_horarios_e_aulas_ao_EduConnect_e_relata_aceitacao_ou_erros()
         {
             AulasDeOutubro();

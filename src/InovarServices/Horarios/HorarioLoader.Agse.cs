@@ -6,12 +6,14 @@ using InovarMais.Core.Extensions.Data;
 using InovarMais.Core.Shared;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
+using InovarServices.GLOBAL_.Profissional;
 
 namespace InovarServices.Horarios
 {
     /// <summary>
     /// The dated occurrences of the school's timetable (H_Horario: weekly slots of an offer-turno or of a teacher's
-    /// non-teaching activity), on the school days of the year's periods, without holidays.
+    /// non-teaching activity), on the school days of the year's periods, without holidays: the regular school's and,
+    /// where its database answers, the professional school's (its own H_Horario and calendar).
     /// </summary>
     public partial class HorarioLoader
     {
@@ -21,7 +23,12 @@ namespace InovarServices.Horarios
         /// </summary>
         public List<HorarioEvento> GetHorarios(DateTime inicio, DateTime fim, int anoLetivo, bool comSubstituicoes)
         {
-            var linhas = SQL.Q(BdItem.Regular, @"SELECT H.PK_Horario, H.DiaSemana, H.HoraInicio, H.HoraTermo, H.Sala, H.Inicio SlotInicio, H.Fim SlotFim,
+            return Aplicacoes().SelectMany(app => GetHorarios(app, inicio, fim, anoLetivo)).ToList();
+        }
+
+        private static List<HorarioEvento> GetHorarios(AppItem app, DateTime inicio, DateTime fim, int anoLetivo)
+        {
+            var linhas = Q(app, @"SELECT H.PK_Horario, H.DiaSemana, H.HoraInicio, H.HoraTermo, H.Sala, H.Inicio SlotInicio, H.Fim SlotFim,
                     OC.FK_Turma, MC.FK_Disciplina, MC.PK_MatrizCurricular IdMatrizCurricular, ISNULL(OT.Numero, 0) NumeroTurno, ISNULL(MC.FK_GrupoOpcaoDisciplinar, 0) FK_GrupoOpcaoDisciplinar,
                     OP.PK_OfertaProfessor, OP.FK_Professor, OP.Inicio DocenteInicio, OP.Fim DocenteFim, OP.Fk_MotivoSubstituicao, OP.FK_OfertaProfessorSubstituido
                 FROM H_Horario H JOIN M_OfertaTurno OT ON OT.PK_OfertaTurno = H.FK_OfertaTurno JOIN M_OfertaCurricular OC ON OC.PK_OfertaCurricular = OT.FK_OfertaCurricular
@@ -29,14 +36,14 @@ namespace InovarServices.Horarios
                 WHERE H.AnoLectivo = @ano", SQL.Parameter("ano", anoLetivo)).ToTypedList<Slot>();
             var substituidos = linhas.Where(l => l.Fk_MotivoSubstituicao > 0 && l.FK_OfertaProfessorSubstituido > 0).ToLookup(l => l.PK_Horario + "#" + l.FK_OfertaProfessorSubstituido);
             var nifs = EnsinoBasico.UtilService.DaIdentProfs(linhas.Select(l => l.FK_Professor).ToList());
-            var letivo = DiasLetivos(anoLetivo);
+            var letivo = DiasLetivos(app, anoLetivo);
             var ret = new List<HorarioEvento>();
             foreach (var l in linhas)
                 foreach (var dia in Dias(l, inicio, fim, anoLetivo, letivo))
                 {
                     if (substituidos[l.PK_Horario + "#" + l.PK_OfertaProfessor].Any(s => s.Cobre(dia, anoLetivo)))
                         continue;
-                    var e = Evento(l, dia, nifs, anoLetivo);
+                    var e = Evento(app, l, dia, nifs, anoLetivo);
                     e.FK_Turma = l.FK_Turma;
                     e.FK_Disciplina = l.FK_Disciplina;
                     e.IdMatrizCurricular = l.IdMatrizCurricular;
@@ -51,17 +58,22 @@ namespace InovarServices.Horarios
         /// <summary>The cargos (non-teaching activities with a slot) between the dates, within the activity's period.</summary>
         public List<HorarioEvento> GetCargos(DateTime inicio, DateTime fim, int anoLetivo)
         {
-            var linhas = SQL.Q(BdItem.Regular, @"SELECT H.PK_Horario, H.DiaSemana, H.HoraInicio, H.HoraTermo, H.Sala, H.Inicio SlotInicio, H.Fim SlotFim,
+            return Aplicacoes().SelectMany(app => GetCargos(app, inicio, fim, anoLetivo)).ToList();
+        }
+
+        private static List<HorarioEvento> GetCargos(AppItem app, DateTime inicio, DateTime fim, int anoLetivo)
+        {
+            var linhas = Q(app, @"SELECT H.PK_Horario, H.DiaSemana, H.HoraInicio, H.HoraTermo, H.Sala, H.Inicio SlotInicio, H.Fim SlotFim,
                     ISNULL(A.FK_Turma, 0) FK_Turma, A.PK_ProfessorActividadeNaoLectiva FK_ProfessorActividadeNaoLectiva, A.FK_Professor, A.Inicio DocenteInicio, A.Termo DocenteFim
                 FROM H_Horario H JOIN P_ProfessorActividadesNaoLectivas A ON A.PK_ProfessorActividadeNaoLectiva = H.FK_ProfessorActividadeNaoLectiva
                 WHERE H.AnoLectivo = @ano", SQL.Parameter("ano", anoLetivo)).ToTypedList<Slot>();
             var nifs = EnsinoBasico.UtilService.DaIdentProfs(linhas.Select(l => l.FK_Professor).ToList());
-            var letivo = DiasLetivos(anoLetivo);
+            var letivo = DiasLetivos(app, anoLetivo);
             var ret = new List<HorarioEvento>();
             foreach (var l in linhas)
                 foreach (var dia in Dias(l, inicio, fim, anoLetivo, letivo))
                 {
-                    var e = Evento(l, dia, nifs, anoLetivo);
+                    var e = Evento(app, l, dia, nifs, anoLetivo);
                     e.FK_Turma = l.FK_Turma;
                     e.FK_ProfessorActividadeNaoLectiva = l.FK_ProfessorActividadeNaoLectiva;
                     ret.Add(e);
@@ -69,11 +81,32 @@ namespace InovarServices.Horarios
             return ret;
         }
 
-        private static HorarioEvento Evento(Slot l, DateTime dia, Dictionary<int, InovarDal.DALIDENT.Professor> nifs, int anoLetivo)
+        /// <summary>The applications whose timetable and sumários are loaded: the regular school and, where its database answers, the professional one.</summary>
+        internal static AppItem[] Aplicacoes()
+        {
+            return SQL.CanConnectTo(BdItem.Profissional) ? new[] { AppItem.Regular, AppItem.Profissional } : new[] { AppItem.Regular };
+        }
+
+        /// <summary>
+        /// The query on the application's database, written for the regular school's schema; for the professional school the
+        /// offer's matrix is reached through its C_DistribuicaoCurricular, the teachers are in M_ProfessorTurno (no substitutions)
+        /// and the class's school is FK_EscolaAgrupamento.
+        /// </summary>
+        internal static System.Data.DataTable Q(AppItem app, string sql, params System.Data.SqlClient.SqlParameter[] parameters)
+        {
+            if (app != AppItem.Profissional)
+                return SQL.Q(BdItem.Regular, sql, parameters);
+            return SQL.Q(BdItem.Profissional, sql
+                .Replace("JOIN C_MatrizCurricular MC ON MC.PK_MatrizCurricular = OC.FK_MatrizCurricular", "JOIN C_DistribuicaoCurricular DC ON DC.PK_DistribuicaoCurricular = OC.FK_DistribuicaoCurricular JOIN C_MatrizCurricular MC ON MC.PK_MatrizCurricular = DC.FK_MatrizCurricular")
+                .Replace("JOIN M_OfertaProfessor OP", "JOIN (SELECT PK_ProfessorTurno PK_OfertaProfessor, FK_OfertaTurno, FK_Professor, Inicio, Fim, NULL Fk_MotivoSubstituicao, NULL FK_OfertaProfessorSubstituido FROM M_ProfessorTurno) OP")
+                .Replace("T.FK_Escola", "T.FK_EscolaAgrupamento"), parameters);
+        }
+
+        private static HorarioEvento Evento(AppItem app, Slot l, DateTime dia, Dictionary<int, InovarDal.DALIDENT.Professor> nifs, int anoLetivo)
         {
             return new HorarioEvento
             {
-                PK_Horario = l.PK_Horario, AplicacaoOrigem = AppItem.Regular, FK_Professor = l.FK_Professor, Dia = dia,
+                PK_Horario = l.PK_Horario, AplicacaoOrigem = app, FK_Professor = l.FK_Professor, Dia = dia,
                 HoraInicio = l.HoraInicio, HoraTermo = l.HoraTermo, Sala = l.Sala,
                 Docente = new DocenteEvento
                 {
@@ -83,10 +116,10 @@ namespace InovarServices.Horarios
             };
         }
 
-        /// <summary>The school days: inside the year's three periods, without Sundays and holidays.</summary>
-        private static Func<DateTime, bool> DiasLetivos(int anoLetivo)
+        /// <summary>The school days: inside the three periods of the application's year, without Sundays and holidays.</summary>
+        private static Func<DateTime, bool> DiasLetivos(AppItem app, int anoLetivo)
         {
-            var periodos = new AnoLectivoService().DaDatasPeriodosAnoLectivo(anoLetivo, false).Values.ToList();
+            var periodos = (app == AppItem.Profissional ? ProfissionalAnoLectivoService.DaDatasPeriodosAnoLectivo(anoLetivo) : new AnoLectivoService().DaDatasPeriodosAnoLectivo(anoLetivo, false)).Values.ToList();
             var feriados = new HashSet<DateTime>(FeriadosService.DaFeriadosAnoLetivoGuardados(anoLetivo).Select(f => f.Dia.Date));
             return d => d.DayOfWeek != DayOfWeek.Sunday && !feriados.Contains(d) && periodos.Any(p => d >= p.Item1.Date && d <= p.Item2.Date);
         }

@@ -79,33 +79,33 @@ namespace InovarServices.GLOBAL_.Aulas
     public partial class AulasService
     {
         /// <summary>
-        /// The lessons between the dates: each occurrence of the regular timetable with the sumários written for it
-        /// (same class, discipline, turno, day and start), and the sumários outside the timetable on their own.
+        /// The lessons between the dates: each occurrence of the timetable (regular and professional school) with the sumários
+        /// written for it (same application, class, discipline, turno, day and start), and the sumários outside the timetable on their own.
         /// </summary>
         public static IEnumerable<Aula> GetAulas(DateTime inicio, DateTime fimIntervalo, int anoLetivo, DateTime hoje, string nif)
         {
-            var sumarios = SQL.Q(BdItem.Regular, @"SELECT S.PK_ProfessorSumario Id, S.DataSumario, T.FK_Escola EscolaId, OC.FK_MatrizCurricular MatrizCurricularId, S.Descricao, S.HoraInicio, S.HoraTermo,
+            var sumarios = HorarioLoader.Aplicacoes().SelectMany(app => HorarioLoader.Q(app, @"SELECT S.PK_ProfessorSumario Id, S.DataSumario, T.FK_Escola EscolaId, MC.PK_MatrizCurricular MatrizCurricularId, S.Descricao, S.HoraInicio, S.HoraTermo,
                     OC.FK_Turma TurmaId, ISNULL(T.FK_Ano, 0) AnoId, S.FK_Professor ProfessorId, MC.FK_Disciplina DisciplinaId, ISNULL(MC.FK_GrupoOpcaoDisciplinar, 0) GrupoOpcaoId, ISNULL(OT.Numero, 0) Turno,
                     S.SemNumeracao, S.NumeracaoCanceladaPelaGestao, ISNULL(S.FK_ProfessorQueFoiSubstituido, 0) ProfessorQueFoiSubstituidoId, S.FK_OfertaTurno OfertaTurnoId, S.DataEscrita
                 FROM P_ProfessorSumario S JOIN M_OfertaTurno OT ON OT.PK_OfertaTurno = S.FK_OfertaTurno JOIN M_OfertaCurricular OC ON OC.PK_OfertaCurricular = OT.FK_OfertaCurricular
                 JOIN C_MatrizCurricular MC ON MC.PK_MatrizCurricular = OC.FK_MatrizCurricular JOIN M_Turma T ON T.PK_Turma = OC.FK_Turma
                 WHERE T.AnoLectivo = @ano AND S.DataSumario >= @inicio AND S.DataSumario <= @fim",
-                SQL.Parameter("ano", anoLetivo), SQL.Parameter("inicio", inicio.Date), SQL.Parameter("fim", fimIntervalo)).ToTypedList<Sumario>();
+                SQL.Parameter("ano", anoLetivo), SQL.Parameter("inicio", inicio.Date), SQL.Parameter("fim", fimIntervalo)).ToTypedList<Sumario>().Select(s => { s.App = app; return s; })).ToList();
             var eventos = new HorarioLoader().GetHorarios(inicio.Date, fimIntervalo.Date, anoLetivo, true);
-            var turmas = SQL.Q(BdItem.Regular, "SELECT PK_Turma, ISNULL(FK_Escola, 0) FK_Escola, ISNULL(FK_Ano, 0) FK_Ano FROM M_Turma WHERE AnoLectivo = @ano", SQL.Parameter("ano", anoLetivo))
-                .Rows.Cast<System.Data.DataRow>().ToDictionary(r => Convert.ToInt32(r["PK_Turma"]), r => Tuple.Create(Convert.ToInt32(r["FK_Escola"]), Convert.ToInt32(r["FK_Ano"])));
-            Func<int, int, int, DateTime, string, string> chave = (turma, disciplina, turno, dia, hora) => string.Join("#", turma, disciplina, turno, dia.ToString("yyyyMMdd"), hora);
-            var porAula = sumarios.ToLookup(s => chave(s.TurmaId, s.DisciplinaId, s.Turno, s.DataSumario.Date, s.HoraInicio));
-            var usados = new HashSet<int>();
+            var turmas = HorarioLoader.Aplicacoes().SelectMany(app => HorarioLoader.Q(app, "SELECT PK_Turma, ISNULL(T.FK_Escola, 0) FK_Escola, ISNULL(FK_Ano, 0) FK_Ano FROM M_Turma T WHERE AnoLectivo = @ano", SQL.Parameter("ano", anoLetivo))
+                .Rows.Cast<System.Data.DataRow>().Select(r => Tuple.Create(app, r))).ToDictionary(r => (int)r.Item1 + "#" + r.Item2["PK_Turma"], r => Tuple.Create(Convert.ToInt32(r.Item2["FK_Escola"]), Convert.ToInt32(r.Item2["FK_Ano"])));
+            Func<AppItem, int, int, int, DateTime, string, string> chave = (app, turma, disciplina, turno, dia, hora) => string.Join("#", (int)app, turma, disciplina, turno, dia.ToString("yyyyMMdd"), hora);
+            var porAula = sumarios.ToLookup(s => chave(s.App, s.TurmaId, s.DisciplinaId, s.Turno, s.DataSumario.Date, s.HoraInicio));
+            var usados = new HashSet<Sumario>();
             var aulas = new List<Aula>();
             foreach (var e in eventos)
             {
-                var turma = turmas.ContainsKey(e.FK_Turma) ? turmas[e.FK_Turma] : Tuple.Create(0, 0);
-                var doEvento = porAula[chave(e.FK_Turma, e.FK_Disciplina, e.NumeroTurno, e.Dia.Date, e.HoraInicio)].ToList();
-                usados.UnionWith(doEvento.Select(s => s.Id));
+                var turma = turmas.ContainsKey((int)e.AplicacaoOrigem + "#" + e.FK_Turma) ? turmas[(int)e.AplicacaoOrigem + "#" + e.FK_Turma] : Tuple.Create(0, 0);
+                var doEvento = porAula[chave(e.AplicacaoOrigem, e.FK_Turma, e.FK_Disciplina, e.NumeroTurno, e.Dia.Date, e.HoraInicio)].ToList();
+                usados.UnionWith(doEvento);
                 aulas.Add(new Aula { Evento = e, EscolaId = turma.Item1, AnoId = turma.Item2, Sumarios = doEvento });
             }
-            aulas.AddRange(sumarios.Where(s => !usados.Contains(s.Id)).Select(s => new Aula { EscolaId = s.EscolaId, AnoId = s.AnoId, Sumarios = new List<Sumario> { s } }));
+            aulas.AddRange(sumarios.Where(s => !usados.Contains(s)).Select(s => new Aula { EscolaId = s.EscolaId, AnoId = s.AnoId, Sumarios = new List<Sumario> { s } }));
             return aulas;
         }
 
