@@ -369,8 +369,7 @@ GO
 CREATE TABLE D_Feriado (
     PK_Feriado int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AnoLectivo int NOT NULL,
-    Dia datetime NOT NULL,
-    Descricao nvarchar(200) NULL
+    Dia datetime NOT NULL
 );
 GO
 CREATE TABLE Organizacao (

@@ -17,7 +17,7 @@ namespace galnevex.Integrations.Tests
         {
             SQL.X(BdItem.Ident, "UPDATE D_AnoLectivo SET P1DataInicio = '20240912' WHERE Ano = 2024");
             SQL.X(BdItem.Ident, "INSERT INTO D_Professor (PK_Professor, Nome, NumeroContribuinte) VALUES (8, 'Rui Dias', '210000008')");
-            SQL.X(BdItem.Ident, "INSERT INTO D_Feriado (AnoLectivo, Dia, Descricao) VALUES (2024, '20241007', 'Feriado municipal')");
+            SQL.X(BdItem.Ident, "INSERT INTO D_Feriado (AnoLectivo, Dia) VALUES (2024, '20241007')");
             // Segunda 08:30 de Matemática do 7.º A; terça 10:00 a direção de turma (cargo) da mesma docente
             SQL.X(BdItem.Regular, "INSERT INTO H_Horario (AnoLectivo, FK_OfertaTurno, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 300, 1, '08:30', '09:20', 'S1')");
             SQL.X(BdItem.Regular, "INSERT INTO P_ProfessorActividadesNaoLectivas (PK_ProfessorActividadeNaoLectiva, FK_Professor, FK_ActividadeNaoLectiva, FK_Turma, AnoLectivo, Inicio, Termo) VALUES (40, 7, 1, 10, 2024, '20240912', '20250620')");

@@ -27,16 +27,11 @@ namespace IgefeLIB.Models
     /// <summary>The answer of an IGEFE RCA service: one line a record, res 200 when accepted; or the error messages.</summary>
     public partial class RespostaEnvio
     {
-        public string ws_id { get; set; }
-        public string ws_name { get; set; }
-        public string ws_version { get; set; }
-        public string ws_date_stamp { get; set; }
         public List<Registo> registos { get; set; }
         public List<Mensagem> messages { get; set; }
 
         public partial class Registo
         {
-            public int seq { get; set; }
             public string chave { get; set; }
             public int res { get; set; }
             public string msg { get; set; }

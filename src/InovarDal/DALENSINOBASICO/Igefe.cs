@@ -10,7 +10,6 @@ namespace InovarDal.DALENSINOBASICO
         private static readonly TableSchema.Table schema = BuildSchema();
         public ExportacaoIGEFE() { }
         public ExportacaoIGEFE(object keyID) { LoadByKey(keyID); }
-        public ExportacaoIGEFE(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
         public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
@@ -34,12 +33,6 @@ namespace InovarDal.DALENSINOBASICO
         public string CreatedBy { get { return GetColumnValue<string>(Columns.CreatedBy); } set { SetColumnValue(Columns.CreatedBy, value); } }
         public DateTime ModifiedOn { get { return GetColumnValue<DateTime>(Columns.ModifiedOn); } set { SetColumnValue(Columns.ModifiedOn, value); } }
         public string ModifiedBy { get { return GetColumnValue<string>(Columns.ModifiedBy); } set { SetColumnValue(Columns.ModifiedBy, value); } }
-        public static TableSchema.TableColumn Fk_EscolaColumn { get { return schema.GetColumn(Columns.Fk_Escola); } }
-        public static TableSchema.TableColumn AnoColumn { get { return schema.GetColumn(Columns.Ano); } }
-        public static TableSchema.TableColumn CreatedOnColumn { get { return schema.GetColumn(Columns.CreatedOn); } }
-        public static TableSchema.TableColumn CreatedByColumn { get { return schema.GetColumn(Columns.CreatedBy); } }
-        public static TableSchema.TableColumn ModifiedOnColumn { get { return schema.GetColumn(Columns.ModifiedOn); } }
-        public static TableSchema.TableColumn ModifiedByColumn { get { return schema.GetColumn(Columns.ModifiedBy); } }
         public struct Columns
         {
             public const string Pk_ExportacaoIGEFE = "PK_ExportacaoIGEFE";
@@ -58,8 +51,6 @@ namespace InovarDal.DALENSINOBASICO
         private static readonly TableSchema.Table schema = BuildSchema();
         public ExportacaoIGEFELog() { }
         public ExportacaoIGEFELog(object keyID) { LoadByKey(keyID); }
-        public ExportacaoIGEFELog(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -96,10 +87,6 @@ namespace InovarDal.DALENSINOBASICO
         public string CreatedBy { get { return GetColumnValue<string>(Columns.CreatedBy); } set { SetColumnValue(Columns.CreatedBy, value); } }
         public DateTime ModifiedOn { get { return GetColumnValue<DateTime>(Columns.ModifiedOn); } set { SetColumnValue(Columns.ModifiedOn, value); } }
         public string ModifiedBy { get { return GetColumnValue<string>(Columns.ModifiedBy); } set { SetColumnValue(Columns.ModifiedBy, value); } }
-        public static TableSchema.TableColumn CreatedOnColumn { get { return schema.GetColumn(Columns.CreatedOn); } }
-        public static TableSchema.TableColumn CreatedByColumn { get { return schema.GetColumn(Columns.CreatedBy); } }
-        public static TableSchema.TableColumn ModifiedOnColumn { get { return schema.GetColumn(Columns.ModifiedOn); } }
-        public static TableSchema.TableColumn ModifiedByColumn { get { return schema.GetColumn(Columns.ModifiedBy); } }
         public struct Columns
         {
             public const string Pk_ExportacaoIGEFELog = "PK_ExportacaoIGEFELog";
@@ -124,8 +111,6 @@ namespace InovarDal.DALENSINOBASICO
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public Turma() { }
-        public Turma(object keyID) { LoadByKey(keyID); }
-        public Turma(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
         public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
@@ -139,7 +124,6 @@ namespace InovarDal.DALENSINOBASICO
         public int Pk_Turma { get { return GetColumnValue<int>(Columns.Pk_Turma); } set { SetColumnValue(Columns.Pk_Turma, value); } }
         public string Designacao { get { return GetColumnValue<string>(Columns.Designacao); } set { SetColumnValue(Columns.Designacao, value); } }
         public int AnoLectivo { get { return GetColumnValue<int>(Columns.AnoLectivo); } set { SetColumnValue(Columns.AnoLectivo, value); } }
-        public static TableSchema.TableColumn DesignacaoColumn { get { return schema.GetColumn(Columns.Designacao); } }
         public struct Columns
         {
             public const string Pk_Turma = "PK_Turma";
@@ -152,8 +136,6 @@ namespace InovarDal.DALENSINOBASICO
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public TurmaAgrupadaParaMISI() { }
-        public TurmaAgrupadaParaMISI(object keyID) { LoadByKey(keyID); }
-        public TurmaAgrupadaParaMISI(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
         public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
@@ -186,9 +168,6 @@ namespace InovarDal.DALENSINOBASICO
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public MatrizModuloVocacional() { }
-        public MatrizModuloVocacional(object keyID) { LoadByKey(keyID); }
-        public MatrizModuloVocacional(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -203,9 +182,6 @@ namespace InovarDal.DALENSINOBASICO
         public int Fk_MatrizCurricular { get { return GetColumnValue<int>(Columns.Fk_MatrizCurricular); } set { SetColumnValue(Columns.Fk_MatrizCurricular, value); } }
         public string Cod { get { return GetColumnValue<string>(Columns.Cod); } set { SetColumnValue(Columns.Cod, value); } }
         public bool DoTipoUC { get { return GetColumnValue<bool>(Columns.DoTipoUC); } set { SetColumnValue(Columns.DoTipoUC, value); } }
-        public static TableSchema.TableColumn Fk_MatrizCurricularColumn { get { return schema.GetColumn(Columns.Fk_MatrizCurricular); } }
-        public static TableSchema.TableColumn CodColumn { get { return schema.GetColumn(Columns.Cod); } }
-        public static TableSchema.TableColumn DoTipoUCColumn { get { return schema.GetColumn(Columns.DoTipoUC); } }
         public struct Columns
         {
             public const string Pk_MatrizModuloVocacional = "PK_MatrizModuloVocacional";
@@ -222,7 +198,6 @@ namespace InovarDal.DALENSINOBASICO
         public Configuracao() { }
         public Configuracao(object keyID) { LoadByKey(keyID); }
         public Configuracao(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {

@@ -10,7 +10,6 @@ namespace InovarDal.DALIDENT
         private static readonly TableSchema.Table schema = BuildSchema();
         public IdentAluno() { }
         public IdentAluno(object keyID) { LoadByKey(keyID); }
-        public IdentAluno(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
         public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()

@@ -15,8 +15,6 @@ namespace InovarDal.DALIDENT
         private static readonly TableSchema.Table schema = BuildSchema();
         public Escola() { }
         public Escola(object keyID) { LoadByKey(keyID); }
-        public Escola(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -52,13 +50,6 @@ namespace InovarDal.DALIDENT
         public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public int Fk_TipoContratoME { get { return GetColumnValue<int>(Columns.Fk_TipoContratoME); } set { SetColumnValue(Columns.Fk_TipoContratoME, value); } }
         public bool Fk_TipoContratoMEHasValue { get { return GetColumnValue<object>(Columns.Fk_TipoContratoME) != null; } }
-        public static TableSchema.TableColumn CodigoEscolaColumn { get { return schema.GetColumn(Columns.CodigoEscola); } }
-        public static TableSchema.TableColumn NifColumn { get { return schema.GetColumn(Columns.Nif); } }
-        public static TableSchema.TableColumn EmailColumn { get { return schema.GetColumn(Columns.Email); } }
-        public static TableSchema.TableColumn MoradaColumn { get { return schema.GetColumn(Columns.Morada); } }
-        public static TableSchema.TableColumn Fk_CodigoPostalColumn { get { return schema.GetColumn(Columns.Fk_CodigoPostal); } }
-        public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
-        public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
         public struct Columns
         {
             public const string Pk_Escola = "PK_Escola";
@@ -82,9 +73,6 @@ namespace InovarDal.DALIDENT
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public EscolasAgrupamento() { }
-        public EscolasAgrupamento(object keyID) { LoadByKey(keyID); }
-        public EscolasAgrupamento(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -99,7 +87,6 @@ namespace InovarDal.DALIDENT
         public string CodigoEscolaMISI { get { return GetColumnValue<string>(Columns.CodigoEscolaMISI); } set { SetColumnValue(Columns.CodigoEscolaMISI, value); } }
         public string CodigoEscola { get { return GetColumnValue<string>(Columns.CodigoEscola); } set { SetColumnValue(Columns.CodigoEscola, value); } }
         public string NomeEscola { get { return GetColumnValue<string>(Columns.NomeEscola); } set { SetColumnValue(Columns.NomeEscola, value); } }
-        public static TableSchema.TableColumn CodigoEscolaColumn { get { return schema.GetColumn(Columns.CodigoEscola); } }
         public struct Columns
         {
             public const string Pk_EscolaAgrupamento = "PK_EscolaAgrupamento";
@@ -114,9 +101,7 @@ namespace InovarDal.DALIDENT
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public AnoLectivo() { }
-        public AnoLectivo(object keyID) { LoadByKey(keyID); }
         public AnoLectivo(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -133,8 +118,6 @@ namespace InovarDal.DALIDENT
         public DateTime P1DataFim { get { return GetColumnValue<DateTime>(Columns.P1DataFim); } set { SetColumnValue(Columns.P1DataFim, value); } }
         public DateTime P2DataFim { get { return GetColumnValue<DateTime>(Columns.P2DataFim); } set { SetColumnValue(Columns.P2DataFim, value); } }
         public DateTime P3DataFim { get { return GetColumnValue<DateTime>(Columns.P3DataFim); } set { SetColumnValue(Columns.P3DataFim, value); } }
-        public static TableSchema.TableColumn AnoColumn { get { return schema.GetColumn(Columns.Ano); } }
-        public static TableSchema.TableColumn Fk_EscolaColumn { get { return schema.GetColumn(Columns.Fk_Escola); } }
         public struct Columns
         {
             public const string Ano = "Ano";
@@ -149,9 +132,6 @@ namespace InovarDal.DALIDENT
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public NomeAnoEscolar() { }
-        public NomeAnoEscolar(object keyID) { LoadByKey(keyID); }
-        public NomeAnoEscolar(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -164,7 +144,6 @@ namespace InovarDal.DALIDENT
         public int Pk_NomeAnoEscolar { get { return GetColumnValue<int>(Columns.Pk_NomeAnoEscolar); } set { SetColumnValue(Columns.Pk_NomeAnoEscolar, value); } }
         public string NomeAbreviadoParaTurma { get { return GetColumnValue<string>(Columns.NomeAbreviadoParaTurma); } set { SetColumnValue(Columns.NomeAbreviadoParaTurma, value); } }
         public string Designacao { get { return GetColumnValue<string>(Columns.Designacao); } set { SetColumnValue(Columns.Designacao, value); } }
-        public static TableSchema.TableColumn DesignacaoColumn { get { return schema.GetColumn(Columns.Designacao); } }
         public struct Columns
         {
             public const string Pk_NomeAnoEscolar = "PK_NomeAnoEscolar";
@@ -179,8 +158,6 @@ namespace InovarDal.DALIDENT
         private static readonly TableSchema.Table schema = BuildSchema();
         public EncarregadoEducacao() { }
         public EncarregadoEducacao(object keyID) { LoadByKey(keyID); }
-        public EncarregadoEducacao(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -235,28 +212,6 @@ namespace InovarDal.DALIDENT
         public int Fk_Concelho { get { return GetColumnValue<int>(Columns.Fk_Concelho); } set { SetColumnValue(Columns.Fk_Concelho, value); } }
         public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public int IdTipoDoc { get { return GetColumnValue<int>(Columns.IdTipoDoc); } set { SetColumnValue(Columns.IdTipoDoc, value); } }
-        public static TableSchema.TableColumn Pk_EncarregadoEducacaoColumn { get { return schema.GetColumn(Columns.Pk_EncarregadoEducacao); } }
-        public static TableSchema.TableColumn NomeColumn { get { return schema.GetColumn(Columns.Nome); } }
-        public static TableSchema.TableColumn NifColumn { get { return schema.GetColumn(Columns.Nif); } }
-        public static TableSchema.TableColumn TipoColumn { get { return schema.GetColumn(Columns.Tipo); } }
-        public static TableSchema.TableColumn Fk_NaturalidadeColumn { get { return schema.GetColumn(Columns.Fk_Naturalidade); } }
-        public static TableSchema.TableColumn Fk_NacionalidadeColumn { get { return schema.GetColumn(Columns.Fk_Nacionalidade); } }
-        public static TableSchema.TableColumn ResidenciaColumn { get { return schema.GetColumn(Columns.Residencia); } }
-        public static TableSchema.TableColumn Fk_CodigoPostalColumn { get { return schema.GetColumn(Columns.Fk_CodigoPostal); } }
-        public static TableSchema.TableColumn EmailColumn { get { return schema.GetColumn(Columns.Email); } }
-        public static TableSchema.TableColumn TelefoneColumn { get { return schema.GetColumn(Columns.Telefone); } }
-        public static TableSchema.TableColumn TelemovelColumn { get { return schema.GetColumn(Columns.Telemovel); } }
-        public static TableSchema.TableColumn SnsColumn { get { return schema.GetColumn(Columns.Sns); } }
-        public static TableSchema.TableColumn NissColumn { get { return schema.GetColumn(Columns.Niss); } }
-        public static TableSchema.TableColumn CodigoEnquadramentoColumn { get { return schema.GetColumn(Columns.CodigoEnquadramento); } }
-        public static TableSchema.TableColumn PlataformaConsentimentoColumn { get { return schema.GetColumn(Columns.PlataformaConsentimento); } }
-        public static TableSchema.TableColumn DataNascimentoColumn { get { return schema.GetColumn(Columns.DataNascimento); } }
-        public static TableSchema.TableColumn SexoColumn { get { return schema.GetColumn(Columns.Sexo); } }
-        public static TableSchema.TableColumn Fk_PaisEmissorDocColumn { get { return schema.GetColumn(Columns.Fk_PaisEmissorDoc); } }
-        public static TableSchema.TableColumn DocIdentColumn { get { return schema.GetColumn(Columns.DocIdent); } }
-        public static TableSchema.TableColumn Fk_DistritoColumn { get { return schema.GetColumn(Columns.Fk_Distrito); } }
-        public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
-        public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
         public struct Columns
         {
             public const string Pk_EncarregadoEducacao = "PK_EncarregadoEducacao";

@@ -8,8 +8,6 @@ namespace InovarDal.DALMISI
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public DisciplinasMISI() { }
-        public DisciplinasMISI(object keyID) { LoadByKey(keyID); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {

@@ -40,7 +40,6 @@ namespace InovarDal.DALMISI
         private static readonly TableSchema.Table schema = BuildSchema();
         public Freguesias_Misi() { }
         public Freguesias_Misi(object keyID) { LoadByKey(keyID); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -59,7 +58,6 @@ namespace InovarDal.DALMISI
         private static readonly TableSchema.Table schema = BuildSchema();
         public Concelhos_Misi() { }
         public Concelhos_Misi(object keyID) { LoadByKey(keyID); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {

@@ -24,7 +24,6 @@ namespace InovarDal.DALPESSOAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public Pessoal() { }
-        public Pessoal(object keyID) { LoadByKey(keyID); }
         public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()

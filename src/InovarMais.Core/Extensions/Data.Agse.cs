@@ -27,18 +27,10 @@ namespace InovarMais.Core.Extensions.Data
             return ret;
         }
 
-        /// <summary>The rows as a dictionary of one column to another (the first row of a repeated key wins).</summary>
+        /// <summary>The rows as a dictionary of an int column to a text one (ToDictionary&lt;int, string&gt;).</summary>
         public static Dictionary<int, string> ToDictionary(this DataTable dt, string keyColumn, string valueColumn)
         {
-            var ret = new Dictionary<int, string>();
-            foreach (DataRow row in dt.Rows)
-            {
-                if (row.IsNull(keyColumn)) continue;
-                var key = Convert.ToInt32(row[keyColumn]);
-                if (!ret.ContainsKey(key))
-                    ret[key] = row.IsNull(valueColumn) ? null : Convert.ToString(row[valueColumn]);
-            }
-            return ret;
+            return dt.ToDictionary<int, string>(keyColumn, valueColumn);
         }
 
         private static object ConvertTo(object value, Type type)

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 
 namespace InovarMais.Core.Extensions
@@ -13,12 +11,6 @@ namespace InovarMais.Core.Extensions
         {
             return date.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
         }
-
-        /// <summary>dd-MM-yyyy, or "" without a date.</summary>
-        public static string To_ddmmyyyy_ZeroPadded(this DateTime? date)
-        {
-            return date.HasValue ? date.Value.To_ddmmyyyy_ZeroPadded() : "";
-        }
     }
 
     public static partial class NumberExtensions
@@ -27,12 +19,6 @@ namespace InovarMais.Core.Extensions
         public static bool Between(this int value, int from, int to)
         {
             return value >= from && value <= to;
-        }
-
-        /// <summary>The values joined by commas (generic, so that CollectionExtensions.ToCsv wins where both are in scope).</summary>
-        public static string ToCsv<T>(this IEnumerable<T> values)
-        {
-            return string.Join(",", values);
         }
     }
 

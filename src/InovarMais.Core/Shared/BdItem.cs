@@ -4,9 +4,9 @@ namespace InovarMais.Core.Shared
     public enum BdItem
     {
         ADN, Administracao, Aluno, Avaliacao2, BdIdent, BdMISI, BdProfissional, BdSecundario, Config, D, DadosUnicos,
-        DataGeralEnsinoBasico, DB_MISI, DBs, Default, E_Digital, Ensino, ESECEP, Est, Executar, GESTAO_ESCOLAR, Gestao,
+        DB_MISI, DBs, Default, E_Digital, Ensino, ESECEP, Est, Executar, GESTAO_ESCOLAR, Gestao,
         GestaoEscolar, Geral, GLOB, Global, Gops, I9, I9Global, IDENT, Ident, Identificacao, Identificadores, IGEFES,
-        INOVAR, INOVAR_MAIS, Inovar, InovarDAL, InovarGlobal, InovarPlus, InovarProfissional, InovarRecorrente,
+        INOVAR_MAIS, Inovar, InovarDAL, InovarGlobal, InovarPlus, InovarProfissional, InovarRecorrente,
         Ministerio, Oferta, Pessoal, Predefinida, Professional, Profissional, ProfissionalGeral, Recorrente,
         RecorrenteGeral, Regular, RepositorioFicheiros, Security, UsrGlobal
     }

@@ -9,10 +9,5 @@ namespace InovarProfissionalDAL.DAL
         {
             return new Select(columns);
         }
-
-        public static Update Update<T>() where T : ActiveRecord<T>, new()
-        {
-            return new Update(new T().GetSchema());
-        }
     }
 }

@@ -9,8 +9,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public Matricula() { }
-        public Matricula(object keyID) { LoadByKey(keyID); }
-        public Matricula(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
         public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
@@ -31,9 +29,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public LinhaMatricula() { }
-        public LinhaMatricula(object keyID) { LoadByKey(keyID); }
-        public LinhaMatricula(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -65,9 +60,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public MatrizCurricular() { }
-        public MatrizCurricular(object keyID) { LoadByKey(keyID); }
-        public MatrizCurricular(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -99,9 +91,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public LinhaMatriculaModulo() { }
-        public LinhaMatriculaModulo(object keyID) { LoadByKey(keyID); }
-        public LinhaMatriculaModulo(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -140,9 +129,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public ModuloCurricular() { }
-        public ModuloCurricular(object keyID) { LoadByKey(keyID); }
-        public ModuloCurricular(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -174,9 +160,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public OfertaCurricular() { }
-        public OfertaCurricular(object keyID) { LoadByKey(keyID); }
-        public OfertaCurricular(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -204,9 +187,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public OfertaTurno() { }
-        public OfertaTurno(object keyID) { LoadByKey(keyID); }
-        public OfertaTurno(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -230,9 +210,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public DistribuicaoCurricular() { }
-        public DistribuicaoCurricular(object keyID) { LoadByKey(keyID); }
-        public DistribuicaoCurricular(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -256,9 +233,6 @@ namespace InovarProfissionalDAL.DAL
     {
         private static readonly TableSchema.Table schema = BuildSchema();
         public DistribuicaoModulo() { }
-        public DistribuicaoModulo(object keyID) { LoadByKey(keyID); }
-        public DistribuicaoModulo(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -287,8 +261,6 @@ namespace InovarProfissionalDAL.DAL
         private static readonly TableSchema.Table schema = BuildSchema();
         public EncarregadoEducacao() { }
         public EncarregadoEducacao(object keyID) { LoadByKey(keyID); }
-        public EncarregadoEducacao(string columnName, object columnValue) { LoadByParam(columnName, columnValue); }
-        public static TableSchema.Table Schema { get { return schema; } }
         public override TableSchema.Table GetSchema() { return schema; }
         private static TableSchema.Table BuildSchema()
         {
@@ -343,28 +315,6 @@ namespace InovarProfissionalDAL.DAL
         public int Fk_Concelho { get { return GetColumnValue<int>(Columns.Fk_Concelho); } set { SetColumnValue(Columns.Fk_Concelho, value); } }
         public int Fk_Freguesia { get { return GetColumnValue<int>(Columns.Fk_Freguesia); } set { SetColumnValue(Columns.Fk_Freguesia, value); } }
         public int TipoDocumentoIdentificacao { get { return GetColumnValue<int>(Columns.TipoDocumentoIdentificacao); } set { SetColumnValue(Columns.TipoDocumentoIdentificacao, value); } }
-        public static TableSchema.TableColumn Pk_EncarregadoEducacaoColumn { get { return schema.GetColumn(Columns.Pk_EncarregadoEducacao); } }
-        public static TableSchema.TableColumn NomeColumn { get { return schema.GetColumn(Columns.Nome); } }
-        public static TableSchema.TableColumn NifColumn { get { return schema.GetColumn(Columns.Nif); } }
-        public static TableSchema.TableColumn TipoColumn { get { return schema.GetColumn(Columns.Tipo); } }
-        public static TableSchema.TableColumn Fk_NaturalidadeColumn { get { return schema.GetColumn(Columns.Fk_Naturalidade); } }
-        public static TableSchema.TableColumn Fk_NacionalidadeColumn { get { return schema.GetColumn(Columns.Fk_Nacionalidade); } }
-        public static TableSchema.TableColumn ResidenciaColumn { get { return schema.GetColumn(Columns.Residencia); } }
-        public static TableSchema.TableColumn Fk_CodigoPostalColumn { get { return schema.GetColumn(Columns.Fk_CodigoPostal); } }
-        public static TableSchema.TableColumn EmailColumn { get { return schema.GetColumn(Columns.Email); } }
-        public static TableSchema.TableColumn TelefoneColumn { get { return schema.GetColumn(Columns.Telefone); } }
-        public static TableSchema.TableColumn TelemovelColumn { get { return schema.GetColumn(Columns.Telemovel); } }
-        public static TableSchema.TableColumn SnsColumn { get { return schema.GetColumn(Columns.Sns); } }
-        public static TableSchema.TableColumn NissColumn { get { return schema.GetColumn(Columns.Niss); } }
-        public static TableSchema.TableColumn CodigoEnquadramentoColumn { get { return schema.GetColumn(Columns.CodigoEnquadramento); } }
-        public static TableSchema.TableColumn PlataformaConsentimentoColumn { get { return schema.GetColumn(Columns.PlataformaConsentimento); } }
-        public static TableSchema.TableColumn DataNascimentoColumn { get { return schema.GetColumn(Columns.DataNascimento); } }
-        public static TableSchema.TableColumn SexoColumn { get { return schema.GetColumn(Columns.Sexo); } }
-        public static TableSchema.TableColumn Fk_PaisEmissorDocColumn { get { return schema.GetColumn(Columns.Fk_PaisEmissorDoc); } }
-        public static TableSchema.TableColumn DocIdentColumn { get { return schema.GetColumn(Columns.DocIdent); } }
-        public static TableSchema.TableColumn Fk_DistritoColumn { get { return schema.GetColumn(Columns.Fk_Distrito); } }
-        public static TableSchema.TableColumn Fk_ConcelhoColumn { get { return schema.GetColumn(Columns.Fk_Concelho); } }
-        public static TableSchema.TableColumn Fk_FreguesiaColumn { get { return schema.GetColumn(Columns.Fk_Freguesia); } }
         public struct Columns
         {
             public const string Pk_EncarregadoEducacao = "PK_EncarregadoEducacao";

@@ -10,7 +10,6 @@ namespace InovarServices.GLOBAL_
     public partial class Feriado
     {
         public DateTime Dia { get; set; }
-        public string Descricao { get; set; }
     }
 
     public static partial class FeriadosService
@@ -18,7 +17,7 @@ namespace InovarServices.GLOBAL_
         /// <summary>The holidays saved for the school year.</summary>
         public static List<Feriado> DaFeriadosAnoLetivoGuardados(int anoLetivo)
         {
-            return SQL.Q(BdItem.Ident, "SELECT Dia, Descricao FROM D_Feriado WHERE AnoLectivo = @ano", SQL.Parameter("ano", anoLetivo)).ToTypedList<Feriado>();
+            return SQL.Q(BdItem.Ident, "SELECT Dia FROM D_Feriado WHERE AnoLectivo = @ano", SQL.Parameter("ano", anoLetivo)).ToTypedList<Feriado>();
         }
     }
 }

@@ -36,7 +36,6 @@ namespace InovarServices.GLOBAL_.MonitorizacaoSumarios
         {
             public int Id { get; set; }
             public int IdProfessor { get; set; }
-            public int IdOfertaTurno { get; set; }
             public int IdTurma { get; set; }
             public int IdDisciplina { get; set; }
             public int Turno { get; set; }
@@ -56,11 +55,11 @@ namespace InovarServices.GLOBAL_.MonitorizacaoSumarios
         public LookupDistribuicaoRegular(int anoLetivo, AppItem app)
         {
             var sql = app == AppItem.Profissional
-                ? @"SELECT PT.PK_ProfessorTurno Id, PT.FK_Professor IdProfessor, OT.PK_OfertaTurno IdOfertaTurno, OC.FK_Turma IdTurma, MC.FK_Disciplina IdDisciplina, ISNULL(OT.Numero, 0) Turno, PT.Inicio, PT.Fim
+                ? @"SELECT PT.PK_ProfessorTurno Id, PT.FK_Professor IdProfessor, OC.FK_Turma IdTurma, MC.FK_Disciplina IdDisciplina, ISNULL(OT.Numero, 0) Turno, PT.Inicio, PT.Fim
                     FROM M_ProfessorTurno PT JOIN M_OfertaTurno OT ON OT.PK_OfertaTurno = PT.FK_OfertaTurno JOIN M_OfertaCurricular OC ON OC.PK_OfertaCurricular = OT.FK_OfertaCurricular
                     JOIN C_DistribuicaoCurricular DC ON DC.PK_DistribuicaoCurricular = OC.FK_DistribuicaoCurricular JOIN C_MatrizCurricular MC ON MC.PK_MatrizCurricular = DC.FK_MatrizCurricular
                     JOIN M_Turma T ON T.PK_Turma = OC.FK_Turma WHERE T.AnoLectivo = @ano"
-                : @"SELECT OP.PK_OfertaProfessor Id, OP.FK_Professor IdProfessor, OT.PK_OfertaTurno IdOfertaTurno, OC.FK_Turma IdTurma, MC.FK_Disciplina IdDisciplina, ISNULL(OT.Numero, 0) Turno, OP.Inicio, OP.Fim,
+                : @"SELECT OP.PK_OfertaProfessor Id, OP.FK_Professor IdProfessor, OC.FK_Turma IdTurma, MC.FK_Disciplina IdDisciplina, ISNULL(OT.Numero, 0) Turno, OP.Inicio, OP.Fim,
                     OP.DataAtribuicao, OP.Fk_MotivoSubstituicao, OP.FK_OfertaProfessorSubstituido IdSubstituido
                     FROM M_OfertaProfessor OP JOIN M_OfertaTurno OT ON OT.PK_OfertaTurno = OP.FK_OfertaTurno JOIN M_OfertaCurricular OC ON OC.PK_OfertaCurricular = OT.FK_OfertaCurricular
                     JOIN C_MatrizCurricular MC ON MC.PK_MatrizCurricular = OC.FK_MatrizCurricular JOIN M_Turma T ON T.PK_Turma = OC.FK_Turma WHERE T.AnoLectivo = @ano";
