@@ -44,16 +44,6 @@ namespace galnevex.Integrations.TML.ApiModels
         }
     }
 
-    public class Card
-    {
-        [JsonProperty("cardholderName")]
-        public string CardholderName { get; set; }
-        [JsonProperty("customerType")]
-        public int CustomerType { get; set; }
-        [JsonProperty("type")]
-        public string Type { get; set; }
-    }
-
     public class Customer
     {
         [JsonProperty("address")]
@@ -81,106 +71,15 @@ namespace galnevex.Integrations.TML.ApiModels
 
     }
 
-    public class Address
-    {
-        [JsonProperty("city")]
-        public string City { get; set; }
-        [JsonProperty("county")]
-        public string County { get; set; }
-        [JsonProperty("district")]
-        public string District { get; set; }
-        [JsonProperty("floorLetter")]
-        public string FloorLetter { get; set; }
-        [JsonProperty("floorNumber")]
-        public string FloorNumber { get; set; }
-        [JsonProperty("locality")]
-        public string Locality { get; set; }
-        [JsonProperty("number")]
-        public string Number { get; set; }
-        [JsonProperty("parish")]
-        public string Parish { get; set; }
-        [JsonProperty("postalCode")]
-        public string PostalCode { get; set; }
-        [JsonProperty("street")]
-        public string Street { get; set; }
-    }
-
-    public class IdDocument
-    {
-        [JsonProperty("expirationDate")]
-        public string ExpirationDate { get; set; }
-        [JsonProperty("issueDate")]
-        public string IssueDate { get; set; }
-        [JsonProperty("issueLocation")]
-        public string IssueLocation { get; set; }
-        [JsonProperty("number")]
-        public string Number { get; set; }
-        [JsonProperty("type")]
-        public string Type { get; set; }
-        [JsonProperty("source")]
-        public string Source { get; set; }
-    }
-
-    public class Photo
-    {
-        [JsonProperty("data")]
-        public string Data { get; set; }
-        [JsonProperty("description")]
-        public string Description { get; set; }
-        [JsonProperty("format")]
-        public string Format { get; set; }
-        [JsonProperty("source")]
-        public string Source { get; set; }
-        [JsonProperty("state")]
-        public string State { get; set; }
-        [JsonProperty("type")]
-        public string Type { get; set; }
-    }
-
-    public class LegalRepresentative
-    {
-        [JsonProperty("name")]
-        public string Name { get; set; }
-        [JsonProperty("email")]
-        public string Email { get; set; }
-        [JsonProperty("phone")]
-        public string Phone { get; set; }
-        [JsonProperty("idDocument")]
-        public IdDocument IdDocument { get; set; }
-    }
-
-    public class Delivery
-    {
-        [JsonProperty("address")]
-        public Address Address { get; set; }
-        [JsonProperty("type")]
-        public string Type { get; set; }
-        [JsonProperty("entityStation")]
-        public int EntityStation { get; set; }
-
-    }
-
-    public class Institution
-    {
-        [JsonProperty("address")]
-        public Address Address { get; set; }
-        [JsonProperty("type")]
-        public string Type { get; set; }
-        [JsonProperty("name")]
-        public string Name { get; set; }
-    }
-
-    public class Consent
-    {
-        [JsonProperty("serviceInformation")]
-        public bool ServiceInformation { get; set; }
-        [JsonProperty("profileAnalysis")]
-        public bool ProfileAnalysis { get; set; }
-        [JsonProperty("surveys")]
-        public bool Surveys { get; set; }
-        [JsonProperty("newsletter")]
-        public bool Newsletter { get; set; }
-    }
+    // The parts that are the same in both models are the Card4B classes.
+    public class Card : Card4B.ApiModels.Card { }
+    public class Address : Card4B.ApiModels.Address { }
+    public class IdDocument : Card4B.ApiModels.IdDocument { }
+    public class Photo : Card4B.ApiModels.Photo { }
+    public class LegalRepresentative : Card4B.ApiModels.LegalRepresentative { }
+    public class Delivery : Card4B.ApiModels.Delivery { }
+    public class Institution : Card4B.ApiModels.Institution { }
+    public class Consent : Card4B.ApiModels.Consent { }
 
     /// <summary>The PCGI's answer to an accepted requisition.</summary>
     public class RequisitionResponseDTO
