@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using galnevex.Integrations.AGSE;
+using galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo;
 using galnevex.Integrations.AGSE.Models;
 using InovarDal.IdentOrmModel;
 using ManchaHoraria = InovarDal.IdentOrmModel.ManchaHoraria;
@@ -139,7 +140,13 @@ namespace galnevex.Integrations.Tests
         [Fact]
         public void TransferenciaServico_total_passa_o_horario_ao_substituto_e_parcial_so_a_turma_num_horario_novo()
         {
-            Gravar(Linha("H1", 7, idDia: "2"), Linha("H1", 7, idDia: "3", disciplina: 501));
+            // A titular dá Matemática ao 7.º A às segundas e quartas e tem a direção de turma às terças; o ano é gerado do horário.
+            SQL.X(BdItem.Ident, "UPDATE D_AnoLectivo SET P1DataInicio = '20240912' WHERE Ano = 2024");
+            SQL.X(BdItem.Regular, "UPDATE M_OfertaProfessor SET Inicio = '20240916', Fim = '20250613'");
+            SQL.X(BdItem.Regular, "INSERT INTO H_Horario (AnoLectivo, FK_OfertaTurno, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 300, 1, '08:30', '09:20', 'S1'), (2024, 300, 3, '08:30', '09:20', 'S1')");
+            SQL.X(BdItem.Regular, "INSERT INTO P_ProfessorActividadesNaoLectivas (PK_ProfessorActividadeNaoLectiva, FK_Professor, FK_ActividadeNaoLectiva, FK_Turma, AnoLectivo, Inicio, Termo) VALUES (40, 7, 1, 10, 2024, '20240912', '20250620')");
+            SQL.X(BdItem.Regular, "INSERT INTO H_Horario (AnoLectivo, FK_ProfessorActividadeNaoLectiva, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 40, 2, '10:00', '10:50', 'S2')");
+            Assert.True(ManchaHorariaAnoLetivoService.Gerar(2024, "admin", null).Ok);
             var servico = new ServicosTransferir
             {
                 IDProfessorQueAssumeServico = 8, IDTurma = 10, IDAtividade = 500, NumeroDeTurno = 1, AplicacaoOrigem = AppItem.Regular, IDOfertaProfessor = 1,
@@ -147,16 +154,16 @@ namespace galnevex.Integrations.Tests
                 Tipo = PedidoReagendamentoDestino.TipoDeServico.Aula
             };
 
-            // Parcial: só a aula cuja oferta tem o período da linha.
-            SQL.X(BdItem.Regular, "UPDATE M_OfertaProfessor SET Inicio = '20240916', Fim = '20250620'");
+            // Parcial: só as aulas da oferta passam, num horário novo.
             Assert.True(TransferenciaServicoManchaHorariaService.Ajustar(7, 2024, true, false, new List<ServicosTransferir> { servico }, "admin", "10.0.0.1").Ok);
-            Assert.Equal(new[] { "H1#7#501#1#", "2425_1001_500_00001#8#500#2#3" },
-                HorarioBaseManagerService.GetAtuais(2024).OrderBy(x => x.FK_Professor).Select(x => string.Join("#", x.IdHorario, x.FK_Professor, x.FK_Disciplina, x.DocenteTipo, x.DocenteSubIdMotivo)));
+            Assert.Equal(new[] { "2425_1001_500_00001#7#2#3#210000007#1#", "2425_1001_500_00002#8#1#2#210000008#2#3@2024-10-01@2024-12-20", "2425_1001_500_00002#8#1#4#210000008#2#3@2024-10-01@2024-12-20" },
+                HorarioBaseManagerService.GetAtuais(2024).OrderBy(x => x.FK_Professor).ThenBy(x => x.IdDia)
+                    .Select(x => string.Join("#", x.IdHorario, x.FK_Professor, x.TipoEvento, x.IdDia, x.DocenteId, x.DocenteTipo, x.DocenteSubIdMotivo) + (x.FK_Professor == 8 ? "@" + x.EventoDocenteInicio + "@" + x.EventoDocenteFim : "")));
 
-            // Total: o que resta do docente passa ao substituto, no mesmo horário.
+            // Total: o que resta do docente (o cargo) passa ao substituto, no mesmo horário.
             Assert.True(TransferenciaServicoManchaHorariaService.Ajustar(7, 2024, false, true, new List<ServicosTransferir> { servico }, "admin", "10.0.0.1").Ok);
-            var h1 = HorarioBaseManagerService.GetAtuais(2024).Single(x => x.IdHorario == "H1");
-            Assert.Equal("8#210000008#2024-10-01#2024-12-20", string.Join("#", h1.FK_Professor, h1.DocenteId, h1.EventoDocenteInicio, h1.EventoDocenteFim));
+            var cargo = HorarioBaseManagerService.GetAtuais(2024).Single(x => x.IdHorario == "2425_1001_500_00001");
+            Assert.Equal("8#210000008#2024-10-01#2024-12-20", string.Join("#", cargo.FK_Professor, cargo.DocenteId, cargo.EventoDocenteInicio, cargo.EventoDocenteFim));
             Assert.True(TransferenciaServicoManchaHorariaService.Ajustar(7, 2024, false, true, new List<ServicosTransferir>(), "admin", null).Ok);
         }
     }

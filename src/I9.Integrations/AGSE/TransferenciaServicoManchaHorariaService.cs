@@ -199,8 +199,8 @@ namespace galnevex.Integrations.AGSE
                 && x.FK_Disciplina == servico.IDAtividade
                 && x.Turno == servico.NumeroDeTurno
                 && x.AppItem == (int)servico.AplicacaoOrigem
-                && x.EventoDocenteInicio == periodo.Inicio
-                && x.EventoDocenteFim == periodo.Fim).ToList();
+                && string.CompareOrdinal(x.DocenteDataInicio, periodo.Inicio) <= 0
+                && string.CompareOrdinal(x.DocenteDataFim, periodo.Fim) >= 0).ToList();
         }
 
         private static List<ManchaHoraria> EncontrarManchasCargo(List<ManchaHoraria> atuais, int idProfessorAntigo, ServicosTransferir servico)
