@@ -86,7 +86,7 @@ namespace galnevex.Integrations.Kstk
     inner join " + dbAluno + @"M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     inner join " + dbAluno + @"C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     inner join " + dbAluno + @"C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    left join " + dbAluno + @"M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from " + dbAluno + @"M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
     inner join " + dbIdent + @"D_AnoLectivo AL on t.AnoLectivo = AL.Ano
   where t.AnoLectivo = " + anoLetivo + " and ln.Nota" + npPeriodo + @" is not null and ln.Nota" + npPeriodo + @" not like '%)' and ln.Nota" + npPeriodo + @" <> ''";
 
@@ -115,8 +115,8 @@ select
     OP.FK_Professor 'ERPPK_PROF_AVALIACAO',
     'N' 'AVALIACAO_OFICIAL',
     '' 'OBS_AVALIACAO',
-    '1' 'NOTA_POSITIVA',
-    '0' 'NOTA_NEGATIVA'
+    case when cast(LMNS.Nota_CIF as int) > 9 then '1' else '0' end 'NOTA_POSITIVA',
+    case when cast(LMNS.Nota_CIF as int) > 9 then '0' else '1' end 'NOTA_NEGATIVA'
 from M_Matricula M
     join M_LinhaMatricula LM on LM.FK_Matricula = M.PK_Matricula
     join M_OfertaTurno OT on OT.PK_OfertaTurno = lm.FK_OfertaTurno
@@ -130,7 +130,7 @@ from M_Matricula M
     join M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {0}", anoLetivo);
 
             return sql;
@@ -158,8 +158,8 @@ select
     OP.FK_Professor 'ERPPK_PROF_AVALIACAO',
     'N' 'AVALIACAO_OFICIAL',
     '' 'OBS_AVALIACAO',
-    '1' 'NOTA_POSITIVA',
-    '0' 'NOTA_NEGATIVA'
+    case when cast(LMNS.Nota_CFD as int) > 9 then '1' else '0' end 'NOTA_POSITIVA',
+    case when cast(LMNS.Nota_CFD as int) > 9 then '0' else '1' end 'NOTA_NEGATIVA'
 from {0}M_Matricula M
     join {0}M_LinhaMatricula LM on LM.FK_Matricula = M.PK_Matricula
     join {0}M_OfertaTurno OT on OT.PK_OfertaTurno = lm.FK_OfertaTurno
@@ -173,7 +173,7 @@ from {0}M_Matricula M
     join {0}M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     join {0}C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     join {0}C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    join {0}M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from {0}M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {1}", dbAluno, anoLetivo);
 
             return sql;
@@ -212,7 +212,7 @@ from M_Matricula M
     join M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular 
     join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular 
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina                     
-    join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno            
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno            
 where t.AnoLectivo = {0} and ISNULL(Nota_CE_1_1, 0) > 0
 
 union all
@@ -247,7 +247,7 @@ from M_Matricula M
     join M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular 
     join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular 
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina                     
-    join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno            
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno            
 where t.AnoLectivo = {0} and ISNULL(Nota_CE_2, 0) > 0", anoLetivo);
 
             return sql;

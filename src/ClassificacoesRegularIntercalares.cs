@@ -74,7 +74,7 @@ namespace galnevex.Integrations.Kstk
     inner join " + dbAluno + @"M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     inner join " + dbAluno + @"C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     inner join " + dbAluno + @"C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    left join " + dbAluno + @"M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from " + dbAluno + @"M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
     inner join " + dbIdent + @"D_AnoLectivo AL on t.AnoLectivo = AL.Ano
   where t.AnoLectivo = " + anoLetivo + " and ln.Nota" + npPeriodo + @" is not null and ln.Nota" + npPeriodo + @" not like '%)' and ln.Nota" + npPeriodo + @" <> ''";
 

@@ -51,7 +51,7 @@ namespace galnevex.Integrations.Kstk
                     }
                     else
                     {
-                        _sb.Append(itemArray[j]?.ToString().Trim());
+                        _sb.Append(itemArray[j]?.ToString().Trim().Replace("\"", "\"\""));
                     }
 
                     _sb.Append('"');

@@ -101,7 +101,7 @@ namespace galnevex.Integrations.Tests
             Assert.Contains(avaliacoes, l => l.StartsWith("\"3P_700\",") && l.Contains("\"1\",\"Passou\""));
             Assert.Contains(avaliacoes, l => l.StartsWith("\"1P_710\",") && l.Contains("\"Suficiente\""));
             Assert.Contains(avaliacoes, l => l.StartsWith("\"NF_1100\",\"2\",\"2024\"") && l.Contains("\"15\""));
-            Assert.Contains("\"PAP_1400\",\"2\",\"2024\",\"\",\"\",\"CI\",\"Classificação Interna\",\"PAP\",\"PAP\",\"2025-07-15\",\"\",\"\",\"17\",\"1\",\"Passou\",\"\",\"N\",\"\",\"\"", avaliacoes);
+            Assert.Contains("\"PAP_1400\",\"2\",\"2024\",\"\",\"\",\"CI\",\"Classificação Interna\",\"PAP\",\"PAP\",\"2025-07-15\",\"\",\"\",\"17\",\"1\",\"Passou\",\"\",\"N\",\"\",\"1\"", avaliacoes);
             Assert.All(avaliacoes, l => Assert.Equal(19, l.Split("\",\"").Length));
         }
 
@@ -119,10 +119,14 @@ namespace galnevex.Integrations.Tests
             foreach (var (momento, nota) in new[] { ("1", "3"), ("2", "4"), ("3", "2") })
                 SQL.X(BdItem.Ident, "INSERT INTO Avaliacao (Origem, AppItem, AnoLetivo, Tipo, Aluno, Momento, Disciplina, Actividade, NotaValor, NotaPositiva) VALUES ('DWH', 2, 2024, 'AI', '1', @momento, @disciplina, 'AI', @nota, @positiva)",
                     SQL.Parameter("momento", momento), SQL.Parameter("disciplina", disciplina), SQL.Parameter("nota", nota), SQL.Parameter("positiva", nota != "2"));
+            Secundario_e_segundo_professor();
 
             string[] avaliacoes = Linhas(GenerateFile.GenerateAllInfoCSV(2024).Avaliacoes);
 
-            Assert.Contains(avaliacoes, l => l.StartsWith("\"1\",\"1\",\"2024\",\"S1\",\"1.º S\",\"CI\"") && l.Contains("\"REG_500\",\"Matemática\",\"3\",\"\",\"\",\"7\""));
+            Assert.Contains("\"REG_500\",\"Matemática\",\"3\",\"\",\"\",\"7\"", Assert.Single(avaliacoes, l => l.StartsWith("\"1\",\"1\",\"2024\",\"S1\",\"1.º S\",\"CI\"")));
+            foreach (var chave in new[] { "EX1F_1", "EX2F_1", "CF_700" })
+                Assert.Single(avaliacoes, l => l.StartsWith("\"" + chave + "\","));
+            Assert.EndsWith("\"7\",\"N\",\"\",\"0\"", Assert.Single(avaliacoes, l => l.StartsWith("\"CIF_700\",")));
             Assert.Contains(avaliacoes, l => l.StartsWith("\"2\",\"1\",\"2024\",\"S2\",\"2.º S\",\"CI\"") && l.Contains("\"4\",\"1\",\"Passou\""));
             Assert.Contains(avaliacoes, l => l.StartsWith("\"3\",\"1\",\"2024\",\"S1I1\",\"1.º S Intercalar 1\",\"CII\"") && l.EndsWith("\"2\",\"\",\"\",\"7\",\"N\",\"\",\"0\""));
             Assert.DoesNotContain(avaliacoes, l => l.StartsWith("\"1P_700\""));
@@ -144,6 +148,32 @@ namespace galnevex.Integrations.Tests
             Assert.Equal("", resultado.AvaliacoesPorModuloProfissional);
             Assert.Equal("", resultado.OfertasProfissional);
             Assert.DoesNotContain("PROF_", resultado.Assiduidade + resultado.Avaliacoes + resultado.ProfessoresDisciplinas);
+        }
+
+        private static void Secundario_e_segundo_professor()
+        {
+            SQL.X(BdItem.Regular, "INSERT INTO M_LinhaMatriculaNotasSecundario (FK_LinhaMatriculaNotas, Nota_CIF, Nota_CFD, Nota_CE_1_1, Nota_CE_2) VALUES (700, '8', '12', 14, 12)");
+            SQL.X(BdItem.Regular, "INSERT INTO M_OfertaProfessor (FK_OfertaTurno, FK_Professor) VALUES (300, 8)");
+            SQL.X(BdItem.Profissional, "INSERT INTO M_ProfessorTurno (FK_OfertaTurno, FK_Professor) VALUES (310, 8)");
+        }
+
+        [Fact]
+        public void Turnos_com_dois_professores_ou_nenhum_dao_uma_linha_por_avaliacao_e_por_falta()
+        {
+            Secundario_e_segundo_professor();
+            for (int vez = 0; vez < 2; vez++) // dois professores no turno, depois nenhum
+            {
+                var resultado = GenerateFile.GenerateAllInfoCSV(2024);
+                string[] avaliacoes = Linhas(resultado.Avaliacoes);
+
+                foreach (var chave in new[] { "1P_700", "1P_710", "CIF_700", "CF_700", "EX1F_1", "EX2F_1", "NF_1100" })
+                    Assert.Single(avaliacoes, l => l.StartsWith("\"" + chave + "\","));
+                Assert.EndsWith("\"0\"", avaliacoes.First(l => l.StartsWith("\"CIF_700\",")));
+                Assert.EndsWith("\"1\"", avaliacoes.First(l => l.StartsWith("\"CF_700\",")));
+                Assert.Equal(2, Linhas(resultado.Assiduidade).Length);
+                SQL.X(BdItem.Regular, "DELETE FROM M_OfertaProfessor");
+                SQL.X(BdItem.Profissional, "DELETE FROM M_ProfessorTurno");
+            }
         }
 
         [Fact]
@@ -177,9 +207,9 @@ namespace galnevex.Integrations.Tests
                 return dt;
             }
 
-            string csv = new CsvBuilder().GetString(true, Tabela(), null, Tabela(new object[] { " x ", new DateTime(2024, 3, 5, 10, 0, 0) }), Tabela(new object[] { 1.5m, DBNull.Value }));
+            string csv = new CsvBuilder().GetString(true, Tabela(), null, Tabela(new object[] { " \"x\" ", new DateTime(2024, 3, 5, 10, 0, 0) }), Tabela(new object[] { 1.5m, DBNull.Value }));
 
-            Assert.Equal(new[] { "\"A\",\"B\"", "\"x\",\"2024-03-05\"", "\"1,5\",\"\"" }, Linhas(csv));
+            Assert.Equal(new[] { "\"A\",\"B\"", "\"\"\"x\"\"\",\"2024-03-05\"", "\"1,5\",\"\"" }, Linhas(csv));
         }
 
         [Theory]

@@ -69,7 +69,7 @@ from {dbProf}M_Matricula M
     join {dbProf}C_DistribuicaoCurricular DC on OC.FK_DistribuicaoCurricular = PK_DistribuicaoCurricular 
     join {dbProf}C_MatrizCurricular MC on MC.PK_MatrizCurricular = DC.FK_MatrizCurricular  
     join {dbProf}C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina  
-    left join {dbProf}M_ProfessorTurno PT on PT.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from {dbProf}M_ProfessorTurno group by FK_OfertaTurno) PT on PT.FK_OfertaTurno = OT.PK_OfertaTurno
     join (
         select FK_Disciplina, fk_aluno, min(PK_LinhaMatricula) pk_linhamatricula
         from {dbProf}M_Matricula M  
@@ -134,7 +134,7 @@ where DataCartaCurso is not null AND AnoLectivoConclusao = {anoLetivo} ";
             lines.Add("\"\"");
             lines.Add("\"N\"");
             lines.Add("\"\"");
-            lines.Add("\"\"");
+            lines.Add("\"1\"");
             return string.Join(",", lines.ToArray());
         }
     }

@@ -71,7 +71,7 @@ from {strBDProfissional}M_LinhaMatriculaFalta
     join {strBDProfissional}C_MatrizCurricular on PK_MatrizCurricular = FK_MatrizCurricular 
     join {strBDProfissional}M_Turma T on OC.FK_Turma = PK_Turma 
     join {strBDProfissional}C_Disciplina D on PK_Disciplina = FK_Disciplina  
-    join {strBDProfissional}M_ProfessorTurno PT on PK_OfertaTurno = PT.FK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from {strBDProfissional}M_ProfessorTurno group by FK_OfertaTurno) PT on PK_OfertaTurno = PT.FK_OfertaTurno
 where AnoLectivo = {ano} ";
 
             return sql; 

@@ -70,8 +70,8 @@ select
     OP.FK_Professor 'ERPPK_PROF_AVALIACAO',
     'N' 'AVALIACAO_OFICIAL',
     '' 'OBS_AVALIACAO',
-    '1' 'NOTA_POSITIVA',
-    '0' 'NOTA_NEGATIVA'
+    case when cast(LMNS.Nota_CIF as int) > 9 then '1' else '0' end 'NOTA_POSITIVA',
+    case when cast(LMNS.Nota_CIF as int) > 9 then '0' else '1' end 'NOTA_NEGATIVA'
 from M_Matricula M
     join M_LinhaMatricula LM on LM.FK_Matricula = M.PK_Matricula
     join M_OfertaTurno OT on OT.PK_OfertaTurno = lm.FK_OfertaTurno
@@ -85,7 +85,7 @@ from M_Matricula M
     join M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {anoLetivo}";
         }
 
@@ -126,7 +126,7 @@ from M_Matricula M
     inner join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     left join C_CorrespondenciaTipoDisciplinasSecundario C on MC.PK_MatrizCurricular = C.FK_MatrizCurricular
     inner join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    left join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = @anoLetivo";
 
             var tabela = SQL.Q(BdItem.Aluno, sql, SQL.Parameter("anoLetivo", anoLetivo));
@@ -297,8 +297,8 @@ select
     OP.FK_Professor 'ERPPK_PROF_AVALIACAO',
     'N' 'AVALIACAO_OFICIAL',
     '' 'OBS_AVALIACAO',
-    '1' 'NOTA_POSITIVA',
-    '0' 'NOTA_NEGATIVA'
+    case when cast(LMNS.Nota_CFD as int) > 9 then '1' else '0' end 'NOTA_POSITIVA',
+    case when cast(LMNS.Nota_CFD as int) > 9 then '0' else '1' end 'NOTA_NEGATIVA'
 from {dbAluno}M_Matricula M
     join {dbAluno}M_LinhaMatricula LM on LM.FK_Matricula = M.PK_Matricula
     join {dbAluno}M_OfertaTurno OT on OT.PK_OfertaTurno = lm.FK_OfertaTurno
@@ -312,7 +312,7 @@ from {dbAluno}M_Matricula M
     join {dbAluno}M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     join {dbAluno}C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     join {dbAluno}C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    join {dbAluno}M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from {dbAluno}M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {anoLetivo}";
         }
 
@@ -349,7 +349,7 @@ from M_Matricula M
     join M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {0} and ISNULL(Nota_CE_1_1, 0) > 0
 
 union all
@@ -384,7 +384,7 @@ from M_Matricula M
     join M_OfertaCurricular OC on Oc.PK_OfertaCurricular = OT.FK_OfertaCurricular
     join C_MatrizCurricular MC on MC.PK_MatrizCurricular = OC.FK_MatrizCurricular
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
-    join M_OfertaProfessor OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
+    left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {0} and ISNULL(Nota_CE_2, 0) > 0";
 
             return string.Format(sql, anoLetivo);

@@ -77,7 +77,7 @@ namespace galnevex.Integrations.Kstk
                     }
                     else
                     {
-                        lin.Add($"\"{values[i].ToString().Trim()}\"");
+                        lin.Add($"\"{values[i].ToString().Trim().Replace("\"", "\"\"")}\"");
                     }
                 }
                 if (lin.Count > 0) retorno.Add(string.Join(",", lin.ToArray()));
