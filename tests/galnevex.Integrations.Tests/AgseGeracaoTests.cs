@@ -51,6 +51,8 @@ namespace galnevex.Integrations.Tests
             // Rui Dias substitui a titular de 1 a 31 de outubro (motivo 3)
             SQL.X(BdItem.Regular, "UPDATE M_OfertaProfessor SET Inicio = '20240912', Fim = '20250620'");
             SQL.X(BdItem.Regular, "INSERT INTO M_OfertaProfessor (FK_OfertaTurno, FK_Professor, Inicio, Fim, Fk_MotivoSubstituicao, FK_OfertaProfessorSubstituido) VALUES (300, 8, '20241001', '20241031', 3, 1)");
+            // Sem substituições, a aula da titular fica ao lado da do substituto
+            Assert.Equal(new[] { 7, 8 }, new HorarioLoader().GetHorarios(new DateTime(2024, 10, 14), new DateTime(2024, 10, 14), 2024, false).Select(e => e.FK_Professor).OrderBy(x => x));
             Assert.True(ManchaHorariaAnoLetivoService.Gerar(2024, "admin", null).Ok);
 
             var aulas = HorarioBaseManagerService.GetAtuais(2024).Where(x => x.TipoEvento == "1").OrderBy(x => x.FK_Professor).ToList();

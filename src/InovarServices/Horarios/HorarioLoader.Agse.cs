@@ -19,14 +19,14 @@ namespace InovarServices.Horarios
     {
         /// <summary>
         /// The lessons between the dates: one occurrence per day of each slot and each teacher assigned to its offer that day;
-        /// the assignment a substitution replaces gives no lessons while the substitute covers it.
+        /// with substitutions, the assignment a substitution replaces gives no lessons while the substitute covers it.
         /// </summary>
         public List<HorarioEvento> GetHorarios(DateTime inicio, DateTime fim, int anoLetivo, bool comSubstituicoes)
         {
-            return Aplicacoes().SelectMany(app => GetHorarios(app, inicio, fim, anoLetivo)).ToList();
+            return Aplicacoes().SelectMany(app => GetHorarios(app, inicio, fim, anoLetivo, comSubstituicoes)).ToList();
         }
 
-        private static List<HorarioEvento> GetHorarios(AppItem app, DateTime inicio, DateTime fim, int anoLetivo)
+        private static List<HorarioEvento> GetHorarios(AppItem app, DateTime inicio, DateTime fim, int anoLetivo, bool comSubstituicoes)
         {
             var linhas = Q(app, @"SELECT H.PK_Horario, H.DiaSemana, H.HoraInicio, H.HoraTermo, H.Sala, H.Inicio SlotInicio, H.Fim SlotFim,
                     OC.FK_Turma, MC.FK_Disciplina, MC.PK_MatrizCurricular IdMatrizCurricular, ISNULL(OT.Numero, 0) NumeroTurno, ISNULL(MC.FK_GrupoOpcaoDisciplinar, 0) FK_GrupoOpcaoDisciplinar,
@@ -41,7 +41,7 @@ namespace InovarServices.Horarios
             foreach (var l in linhas)
                 foreach (var dia in Dias(l, inicio, fim, anoLetivo, letivo))
                 {
-                    if (substituidos[l.PK_Horario + "#" + l.PK_OfertaProfessor].Any(s => s.Cobre(dia, anoLetivo)))
+                    if (comSubstituicoes && substituidos[l.PK_Horario + "#" + l.PK_OfertaProfessor].Any(s => s.Cobre(dia, anoLetivo)))
                         continue;
                     var e = Evento(app, l, dia, nifs, anoLetivo);
                     e.FK_Turma = l.FK_Turma;

@@ -166,7 +166,7 @@ namespace galnevex.Integrations.AGSE
                     var registosIniciais = new List<ManchaHoraria>();
                     foreach (var alteracao in alteracoes)
                     {
-                        var idHorarioFinalDoGrupo = idsHorarioFinal[alteracao.NovoGrupoNecessidade];
+                        var idHorarioFinalDoGrupo = idsHorarioFinal[alteracao.NovoGrupoNecessidade ?? ""];
                         foreach (var row in alteracao.Rows)
                         {
                             var copiaFinal = HorarioBaseManagerService.PrepararComoPendente(row.Clone());
@@ -198,7 +198,7 @@ namespace galnevex.Integrations.AGSE
             foreach (var novoGrupo in alterados.Select(x => x.NovoGrupoNecessidade).Distinct())
             {
                 var idEscola = alterados.First(x => x.NovoGrupoNecessidade == novoGrupo).IdEscola;
-                idHorarioFinal[novoGrupo] = alocador.ResolveSemDocente(idEscola, grupo, novoGrupo);
+                idHorarioFinal[novoGrupo ?? ""] = alocador.ResolveSemDocente(idEscola, grupo, novoGrupo);
             }
 
             return idHorarioFinal;

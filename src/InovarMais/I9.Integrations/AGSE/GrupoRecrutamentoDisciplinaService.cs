@@ -391,6 +391,7 @@ namespace galnevex.Integrations.AGSE
             try
             {
                 using (var c = DBFactory.OpenDbConnection())
+                using (var trans = c.OpenTransaction())
                 {
                     foreach (var registo in registos)
                     {
@@ -415,6 +416,7 @@ namespace galnevex.Integrations.AGSE
 
                         c.Save(mancha, currentUserID);
                     }
+                    trans.Commit();
                 }
 
                 return Result.FromOk();
