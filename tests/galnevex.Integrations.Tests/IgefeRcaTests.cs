@@ -158,6 +158,7 @@ namespace galnevex.Integrations.Tests
         [Fact]
         public void ExpAluno_matricula_com_o_tipo_e_o_codigo_do_curso_a_turma_e_as_disciplinas()
         {
+            SQL.X(BdItem.Regular, "UPDATE M_Matricula SET DataSituacaoDaMatricula = '20270115' WHERE PK_Matricula = 110; UPDATE M_LinhaMatricula SET DataSituacao = '20261105' WHERE PK_LinhaMatricula = 1100");
             JS_Matricula matriculas = new ExpAluno(Contexto()).Generate().Item2;
 
             JS_Matricula.PEsc escola = Assert.Single(matriculas.p_esc);
@@ -167,7 +168,7 @@ namespace galnevex.Integrations.Tests
             Assert.Equal(("", "REG", "REG_CURSO_600"), (ana.tp_ens, ana.tp_crs, ana.cod_crs));
             Assert.Equal(("ASE", "ASE_A"), (ana.prf_p_alu[0].tp_prf_alu, ana.prf_p_alu[0].val_prl_alu));
             JS_Matricula.TrmPAlu turma = Assert.Single(ana.trm_p_alu);
-            Assert.Equal(("REG_20-7B", "T-ME-20", "B"), (turma.trm_cod, turma.trm_cod_me, turma.trm_des));
+            Assert.Equal(("REG_20-7B", "T-ME-20", "B", "15-01-2027"), (turma.trm_cod, turma.trm_cod_me, turma.trm_des, turma.dt_fim_trm));
             Assert.Equal(("REG", "REG_CURSO_600"), (turma.trm_p_crs[0].trm_tp_crs, turma.trm_p_crs[0].trm_cod_crs));
             Assert.Equal(("MAT", "MA", "PAR"), (turma.dscpls_trm[0].cod_dscpl, turma.dscpls_trm[0].tp_avrb, turma.dscpls_trm[0].param_dscpl));
         }
@@ -189,8 +190,11 @@ namespace galnevex.Integrations.Tests
         public void ExpAluno_inclui_os_alunos_do_profissional_com_as_notas_dos_modulos()
         {
             SQL.X(BdItem.Profissional, @"UPDATE M_Turma SET AnoLectivo = 2026, ExportarTurmaParaMISI = 1; UPDATE M_Matricula SET FK_Aluno = 4, ExportarMISI = 1, DataMatricula = '20260905';
-UPDATE C_ModuloCurricular SET Codigo = '0349', DoTipoUC = 0; UPDATE M_LinhaMatriculaModulo SET DataNota = '20261120'; UPDATE D_EncarregadoEducacao SET TipoDocumentoIdentificacao = 5, DocIdent = '22222222'");
-            SQL.X(BdItem.Regular, "INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ExportarParaMISI) VALUES (410, 20, 1, '{\"cod_disciplina\":\"PRG\"}', 1)");
+UPDATE C_ModuloCurricular SET Codigo = '0349', DoTipoUC = 0; UPDATE M_LinhaMatriculaModulo SET DataNota = '20261120'; UPDATE D_EncarregadoEducacao SET TipoDocumentoIdentificacao = 5, DocIdent = '22222222';
+INSERT INTO M_Turma (PK_Turma, AnoLectivo, FK_Ano, Designacao) VALUES (21, 2026, 14, 'TJ')");
+            SQL.X(BdItem.Regular, @"INSERT INTO D_DisciplinaTurmaMISI (FK_MatrizCurricular, FK_Turma, AppItem, Igefe, ExportarParaMISI) VALUES (410, 20, 1, '{""cod_disciplina"":""PRG""}', 1);
+INSERT INTO M_TurmaAgrupadaParaMISI (FK_TurmaPrincipal, FK_TurmaAgrupada, Profissional) VALUES (21, 20, 1);
+INSERT INTO D_DisciplinaTurmaMISIAluno (FK_Turma, FK_Matricula, FK_MatrizCurricular, AppItem, NomeParametro) VALUES (20, 110, 410, 1, 'OPCAO')");
             SQL.X(BdItem.Ident, "INSERT INTO I_IdentAluno (PK_IdentAluno, NumeroProcesso, NOME, SEXO, NASCIMENTO, ID_Nacionalidade, ID_TipoDocIdent, OutroDocIdent) VALUES (4, 404, 'Diana Prof', 'F', '20090101', 620, 5, '33333333')");
             IgefeLIB.Services.DisciplinasManager.LoadData();
 
@@ -198,9 +202,9 @@ UPDATE C_ModuloCurricular SET Codigo = '0349', DoTipoUC = 0; UPDATE M_LinhaMatri
 
             Assert.Equal(("CP", "CP", "PRO_CURSO_610", "S"), (diana.mdl, diana.tp_crs, diana.cod_crs, diana.ccl));
             JS_Matricula.TrmPAlu turma = Assert.Single(diana.trm_p_alu);
-            Assert.Equal("PRO_20-10TI", turma.trm_cod);
+            Assert.Equal("PRO_21-10TJ", turma.trm_cod);
             JS_Matricula.DscplsTrm disciplina = Assert.Single(turma.dscpls_trm);
-            Assert.Equal(("UFCD0349", "FE"), (disciplina.cod_dscpl, disciplina.formacao));
+            Assert.Equal(("UFCD0349", "FE", "OPCAO"), (disciplina.cod_dscpl, disciplina.formacao, disciplina.param_dscpl));
             Assert.Equal(new[] { "16 20-11-2026", "15 18-06-2027" }, disciplina.dscpls_trm_avl.Select(a => a.val_avl + " " + a.dt_avl));
         }
 

@@ -303,6 +303,20 @@ namespace galnevex.Integrations.Tests
             Assert.True(erros[5].Aviso);
         }
 
+        [Fact]
+        public void RegrasAlunos_documento_repetido_por_um_aluno_sem_contexto()
+        {
+            AlunoGerado ana = Gerado(1, "101", "Ana", "F"), bruno = Gerado(2, "202", "Bruno", "M");
+            ana.Aluno.p_dis[0].sns = bruno.Aluno.p_dis[0].sns = "111222333";
+            bruno.Contexto = null;
+
+            ErroAlunoAgrupado repetido = RegrasAlunos.Aplicar(new List<AlunoGerado> { ana, bruno }, null).Single(g => g.Tipo == TiposErro.SnsRepetido);
+
+            Assert.Equal(new[] { "101", "202" }, repetido.Alunos.Select(x => x.NumProcesso));
+            Assert.Equal("EscolherNome", repetido.Alunos[0].Correcao.Acao);
+            Assert.Null(repetido.Alunos[1].Correcao);
+        }
+
         private static PedidoCorrecao Pedido(string alvo, string campo, string valor, int idAluno = 1, int idEE = 0, int app = 2)
         {
             return new PedidoCorrecao { Alvo = alvo, Campo = campo, Valor = valor, IdAluno = idAluno, NumProcesso = (idAluno * 101).ToString(), IdEE = idEE, App = app, AnoLetivo = 2024 };

@@ -80,7 +80,7 @@ namespace IgefeLIB.Services
                 if (resultado.Dados.registos != null)
                     mensagens.AddRange(resultado.Dados.registos.Where(r => r.res != 200).Select(r => r.chave + " - " + r.msg));
             }
-            else if (!resultado.Success)
+            else
             {
                 mensagens.Add(response.Content ?? "");
             }

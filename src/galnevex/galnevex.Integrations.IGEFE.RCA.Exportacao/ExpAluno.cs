@@ -959,7 +959,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                         novo.DataMatriculaSituacaoGlobal = dataMatricula;
                         if (dataSituacaoMatricula.Year > 1900)
-                            novo.DataSituacaoGlobal = dataSituacao;
+                            novo.DataSituacaoGlobal = dataSituacaoMatricula;
 
                         if (secundario)
                             novo.FormacaoSecundario = SharedFunctions.GetFormacaoSecundario(designacaoTipo, 0);
@@ -1258,7 +1258,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.ParametroDisciplinaMISI = row.Try("ParametroDisciplinaMISI", "");
 
                             var idMatriz = row.Try("PK_MatrizCurricular", 0);
-                            parametrosAlunosProf.TryGetValue(Tuple.Create(agrupacao.Item1, idMatricula, idMatriz), out var dto);
+                            parametrosAlunosProf.TryGetValue(Tuple.Create(idTurma, idMatricula, idMatriz), out var dto);
                             if ((dto?._NomeParametro ?? "").Trim().Length > 3)
                                 novo.ParametroDisciplinaMISI = dto._NomeParametro;
                             if (!string.IsNullOrEmpty(dto?._Igefe))

@@ -270,8 +270,11 @@ namespace galnevex.Integrations.IGEFE.Menu
                 {
                     var erro = Erro(u.Aluno, tipo, u.Valor, campo, u.DoEE ? AlvosCorrecao.EE : AlvosCorrecao.Aluno);
                     erro.Descricao = campo + " " + u.Valor + (u.DoEE ? " (EE " + u.Aluno.EE.nome_ee + ")" : "");
-                    erro.Correcao.Acao = AcoesCorrecao.EscolherNome;
-                    erro.Correcao.Opcoes = opcoes;
+                    if (erro.Correcao != null)
+                    {
+                        erro.Correcao.Acao = AcoesCorrecao.EscolherNome;
+                        erro.Correcao.Opcoes = opcoes;
+                    }
                     yield return erro;
                 }
             }
