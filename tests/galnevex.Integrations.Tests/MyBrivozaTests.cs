@@ -75,6 +75,7 @@ namespace galnevex.Integrations.Tests
             Assert.Equal(("Maria Silva", "maria@exemplo.pt", "930000050", 5), (ana.EE.Nome, ana.EE.Email, ana.EE.Tlf, ana.EE.IdTipoDocIdent));
             Assert.False(CartaoEscolarDataServiceAlunos.GetAlunos(AppItem.Profissional, 20, "TI", true).Single().TemFoto);
 
+            SQL.X(BdItem.Regular, "INSERT INTO M_Matricula (FK_Aluno, FK_Turma, FK_EncarregadoEducacao, FK_SituacaoDaMatricula) VALUES (2, 10, 50, 7)"); // anulada
             var lista = CartaoEscolarDataServiceAlunos.GetAlunos(2024, new List<int> { 1, 2, 99 }).ToDictionary(x => x.IdEntidade);
 
             Assert.Equal(new[] { 1, 2 }, lista.Keys.OrderBy(x => x));
@@ -137,6 +138,7 @@ namespace galnevex.Integrations.Tests
         public void SendInfoAlunos_envia_em_lotes_de_cinco_guarda_ids_e_logs_e_avisa_o_SIGE()
         {
             var alunos = Alunos(6, true);
+            SQL.X(BdItem.Ident, "UPDATE I_IdentAluno SET Id_TipoDocIdent = 9 WHERE PK_IdentAluno = 16"); // Outro
             _sige.Utilizadores["11"] = null;
             var progresso = new ProgressReporter();
 
@@ -150,7 +152,7 @@ namespace galnevex.Integrations.Tests
             Assert.Equal((1, "MB000001", "Pedido registado com sucesso", "MyBrivozaID atualizado"), (logs[11].EstadoPedido, logs[11].MyBrivozaID, logs[11].EstadoPedidoDescricao, logs[11].ResultadoSige));
             Assert.Equal("Utilizador não encontrado", logs[12].ResultadoSige);
             Assert.Equal((3, null), (logs[16].EstadoPedido, logs[16].MyBrivozaID));
-            Assert.Contains("CardPhoto", logs[16].EstadoPedidoDescricao);
+            Assert.Contains("IdentificationDocument.TypeID, CardPhoto", logs[16].EstadoPedidoDescricao);
             Assert.Equal("admin (10.0.0.1)", logs[11].CreatedBy);
             Assert.Equal("MB000001", _sige.Utilizadores["11"]);
             Assert.Equal("MB000001", MyBrivozaService.GetMyBrivozaID(CartaoEscolarTipoEntidade.Aluno, 11));

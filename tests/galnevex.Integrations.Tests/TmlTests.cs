@@ -108,6 +108,20 @@ namespace galnevex.Integrations.Tests
         }
 
         [Fact]
+        public void Depois_de_o_token_expirar_o_cliente_pede_outro()
+        {
+            _tml.Validade = 1;
+            var ana = Turmas().Where(x => x.Aluno.IdEntidade == 1).Select(x => x.Aluno).ToList();
+            using (var servico = new ApiService(NifEscola, "admin", ""))
+            {
+                Assert.False(servico.Send(2024, ana, null).ResultObject.Single().Erro);
+                System.Threading.Thread.Sleep(1100);
+                Assert.Equal("unauthorized - Invalid or missing bearer token", servico.Send(2024, ana, null).ResultObject.Single().ErroDescricao);
+                Assert.False(servico.Send(2024, ana, null).ResultObject.Single().Erro);
+            }
+        }
+
+        [Fact]
         public void BuildModels_nomes_documento_morada_foto_e_tipo_de_cartao_da_escola()
         {
             SQL.X(BdItem.Ident, "UPDATE I_IdentAluno SET NFiscal = NULL WHERE PK_IdentAluno = 2");

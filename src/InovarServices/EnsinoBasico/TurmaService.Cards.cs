@@ -39,7 +39,8 @@ namespace InovarServices.EnsinoBasico
     /// <summary>The classes of pupils in a school year, looked up in the regular application and then in the profissional one.</summary>
     public static partial class AlunoTurmaService
     {
-        /// <summary>The pupil's class, application and guardian, by pupil id (pupils with no class that year are left out).</summary>
+        /// <summary>The pupil's class, application and guardian, by pupil id (pupils with no class that year are left out; annulled
+        /// enrolments too unless incluiAnulados: situation 7 of the regular enrolment, 6 of the profissional's lines).</summary>
         public static Dictionary<int, DTOAlunoTurma> GetTurmasAlunos(List<int> idsAlunos, int anoLetivo, bool incluiAnulados, bool incluiRegular, bool incluiProfissional)
         {
             var result = new Dictionary<int, DTOAlunoTurma>();
@@ -52,14 +53,15 @@ namespace InovarServices.EnsinoBasico
             if (incluiRegular)
             {
                 consultas.Add((BdItem.Regular, AppItem.EnsinoBasico, "SELECT m.FK_Aluno AS IdAluno, m.FK_EncarregadoEducacao AS IdEncarregadoEducacao, t.Designacao AS Turma " +
-                    "FROM M_Matricula m INNER JOIN M_Turma t ON t.PK_Turma = m.FK_Turma WHERE t.AnoLectivo = @ano AND m.FK_Aluno IN (" + ids.ToCsv() + ")"));
+                    "FROM M_Matricula m INNER JOIN M_Turma t ON t.PK_Turma = m.FK_Turma WHERE t.AnoLectivo = @ano AND m.FK_Aluno IN (" + ids.ToCsv() + ")" +
+                    (incluiAnulados ? "" : " AND ISNULL(m.FK_SituacaoDaMatricula, 0) <> 7")));
             }
             if (incluiProfissional)
             {
                 consultas.Add((BdItem.Profissional, AppItem.Profissional, "SELECT DISTINCT m.FK_Aluno AS IdAluno, m.EncarregadoEducacao AS IdEncarregadoEducacao, t.Designacao AS Turma " +
                     "FROM M_Matricula m INNER JOIN M_LinhaMatricula l ON l.FK_Matricula = m.PK_Matricula INNER JOIN M_OfertaTurno ot ON ot.PK_OfertaTurno = l.FK_OfertaTurno " +
                     "INNER JOIN M_OfertaCurricular oc ON oc.PK_OfertaCurricular = ot.FK_OfertaCurricular INNER JOIN M_Turma t ON t.PK_Turma = oc.FK_Turma " +
-                    "WHERE t.AnoLectivo = @ano AND m.FK_Aluno IN (" + ids.ToCsv() + ")"));
+                    "WHERE t.AnoLectivo = @ano AND m.FK_Aluno IN (" + ids.ToCsv() + ")" + (incluiAnulados ? "" : " AND ISNULL(l.FK_SituacaoMatricula, 0) <> 6")));
             }
             foreach (var consulta in consultas)
             {

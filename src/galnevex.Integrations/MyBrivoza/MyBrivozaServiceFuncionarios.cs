@@ -213,7 +213,7 @@ namespace galnevex.Integrations.MyBrivoza
 
                 objC.IdentificationDocument = new MyBrivozaApiDocIdent();
                 objC.IdentificationDocument.Number = pessoal.NumeroIdentificacao;
-                objC.IdentificationDocument.TypeID = (int)GetTipoDocumentoBrivoza(pessoal.CodTipoIdentificacao).Value;
+                objC.IdentificationDocument.TypeID = (int)GetTipoDocumentoBrivoza(pessoal.CodTipoIdentificacao).GetValueOrDefault();
 
                 if (pessoal.Data_Val.Year > 1900)
                 {

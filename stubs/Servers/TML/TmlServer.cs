@@ -1,6 +1,6 @@
 // Stand-in for the TML PCGI API and its OpenID Connect server: POST .../token (password grant: client id/secret and the
-// service account) issues a bearer token; POST .../requisitions checks the token and the required fields of the
-// requisition and answers with its id, or {error, cause}.
+// service account) issues a bearer token that lasts expires_in seconds; POST .../requisitions checks the token and the
+// required fields of the requisition and answers with its id, or {error, cause}.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,8 +16,11 @@ namespace Servers.TML
     public sealed class TmlServer : HttpStandIn
     {
         private readonly (string ClientId, string ClientSecret, string Username, string Password) _credenciais;
-        private readonly ConcurrentDictionary<string, bool> _tokens = new ConcurrentDictionary<string, bool>();
+        private readonly ConcurrentDictionary<string, DateTime> _tokens = new ConcurrentDictionary<string, DateTime>();
         private int _ultima;
+
+        /// <summary>The seconds a token lasts (expires_in).</summary>
+        public int Validade { get; set; } = 300;
 
         /// <summary>The requisitions accepted, by id.</summary>
         public ConcurrentDictionary<string, JsonObject> Requisicoes { get; } = new ConcurrentDictionary<string, JsonObject>();
@@ -46,13 +49,13 @@ namespace Servers.TML
             if (Campo("grant_type") != "password" || Campo("username") != _credenciais.Username || Campo("password") != _credenciais.Password)
                 return (401, new JsonObject { ["error"] = "invalid_grant", ["error_description"] = "Invalid user credentials" }.ToJsonString());
             string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            _tokens[token] = true;
-            return (200, new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 300 }.ToJsonString());
+            _tokens[token] = DateTime.UtcNow.AddSeconds(Validade);
+            return (200, new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = Validade }.ToJsonString());
         }
 
         private (int, string) Requisitar(string autorizacao, string body)
         {
-            if (autorizacao == null || !autorizacao.StartsWith("Bearer ") || !_tokens.ContainsKey(autorizacao.Substring(7)))
+            if (autorizacao == null || !autorizacao.StartsWith("Bearer ") || !_tokens.TryGetValue(autorizacao.Substring(7), out DateTime expira) || expira <= DateTime.UtcNow)
                 return (401, Erro("unauthorized", "Invalid or missing bearer token"));
             JsonNode pedido;
             try

@@ -168,7 +168,7 @@ namespace galnevex.Integrations.MyBrivoza
 
                 api.IdentificationDocument = new MyBrivozaApiDocIdent();
                 api.IdentificationDocument.Number = aluno.OutroDocIdent;
-                api.IdentificationDocument.TypeID = (int)GetTipoDocumentoBrivoza(aluno.Id_TipoDocIdent).Value;
+                api.IdentificationDocument.TypeID = (int)GetTipoDocumentoBrivoza(aluno.Id_TipoDocIdent).GetValueOrDefault();
                 api.IdentificationDocument.ExpiryDate = aluno.ValidadeDocIdent;
                 if (aluno.Data_Bi.Year > 1900)
                     api.IdentificationDocument.IssueDate = aluno.Data_Bi; //pediram para enviar mesmo que não tenha o código do BI que quem sabe o IGEFE manda

@@ -188,7 +188,7 @@ namespace galnevex.Integrations.TML
             var inst = new Institution();
             inst.Name = escola.NomeImpressao;
             inst.Type = "_418";
-            inst.Address = BuildAddress(escola.Morada, hashCodsPostais.Try(escola.Fk_CodigoPostal, null), freguesia.Freguesia, "");
+            inst.Address = BuildAddress(escola.Morada, hashCodsPostais.Try(escola.Fk_CodigoPostal, null), freguesia.Freguesia, concelho.Concelho);
 
             foreach (var item in alunos)
             {

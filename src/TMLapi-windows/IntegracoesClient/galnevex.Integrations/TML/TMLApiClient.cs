@@ -46,6 +46,10 @@ namespace galnevex.Integrations.TML
                         {
                             return new ApiResult<RequisitionResponseDTO> { Value = JsonConvert.DeserializeObject<RequisitionResponseDTO>(texto) };
                         }
+                        if (resposta.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                        {
+                            _token = null; // expired or revoked: the next requisition asks for a new one
+                        }
                         return new ApiResult<RequisitionResponseDTO> { Error = LerErro(resposta, texto) };
                     }
                 }

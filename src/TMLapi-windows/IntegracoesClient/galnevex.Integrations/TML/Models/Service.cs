@@ -297,10 +297,11 @@ namespace galnevex.Integrations.TML
                 dTable.Rows.Add(r1);
             }
 
-            PrettyXLSX pxlsx = new PrettyXLSX();
-            pxlsx.AddShet(dTable, 31, 9, "TML_Logs");
-
-            return pxlsx.AsStream();
+            using (PrettyXLSX pxlsx = new PrettyXLSX())
+            {
+                pxlsx.AddShet(dTable, 31, 9, "TML_Logs");
+                return pxlsx.AsStream();
+            }
         }
 
         public static Stream GetExcelFromLogs(List<TMLRequisicaoLog> l)
