@@ -39,10 +39,10 @@ namespace galnevex.Integrations.IGEFE.RCA.Models
 
         public class ErrorClass
         {
-            public int ws_id { get; set; }
-            public int ws_name { get; set; }
-            public int ws_version { get; set; }
-            public int ws_date_stamp { get; set; }
+            public string ws_id { get; set; }
+            public string ws_name { get; set; }
+            public string ws_version { get; set; }
+            public string ws_date_stamp { get; set; }
             public System.Collections.Generic.List<ErrorType> messages { get; set; }
 
             public class ErrorType
