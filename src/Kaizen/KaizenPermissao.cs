@@ -16,14 +16,13 @@ namespace galnevex.Integrations.Kaizen
         }
         public static string GenerateKey()
         {
-            string str1 =
+            return
                  System.Guid.NewGuid().ToString("N").ToLower() +
                  System.Guid.NewGuid().ToString("N").ToLower();
-            return str1;
         }
         public static string GenerateFilePwd()
         {
-            return System.Guid.NewGuid().ToString("N").ToLower(); ;
+            return System.Guid.NewGuid().ToString("N").ToLower();
         }
 
         public static string GetApiKeyIfAtivo(string UtilizadorLOG, string IP)

@@ -17,7 +17,7 @@ namespace galnevex.Integrations.Kaizen
         static string BuildKey(int anoLetivo)
         {
             return $"Kaizen#{anoLetivo}#{Versao}" +
-                $"#v13";
+                $"#{Kstk.GenerateFile.Versao}";
         }
         static string BuildOldKey(int anoLetivo)
         {
@@ -29,37 +29,37 @@ namespace galnevex.Integrations.Kaizen
             try
             {
                 var sql = @"DELETE from Ficheiros Where ID <> @key AND ID Like @oldKey AND nome ='Kaizen'";
-                var p2 = SQL.Parameter<string>("key", BuildKey(anoLetivo));
-                var p1 = SQL.Parameter<string>("oldKey", BuildOldKey(anoLetivo) + "%");
+                var pKey = SQL.Parameter<string>("key", BuildKey(anoLetivo));
+                var pOldKey = SQL.Parameter<string>("oldKey", BuildOldKey(anoLetivo) + "%");
 
-                SQL.X(InovarMais.Core.Shared.BdItem.RepositorioFicheiros, sql, p2, p1);
+                SQL.X(InovarMais.Core.Shared.BdItem.RepositorioFicheiros, sql, pKey, pOldKey);
             }
             catch { }
         }
 
         public static byte[] GetFile(int anoLetivo)
         {
-            var t = KaizenPermissao.GetConfig("", "");
-            if (!t.Ativo) return null;
-            if (string.IsNullOrWhiteSpace(t.FilePwd)) return null;
+            var config = KaizenPermissao.GetConfig("", "");
+            if (!config.Ativo) return null;
+            if (string.IsNullOrWhiteSpace(config.FilePwd)) return null;
 
 
             var file = FilesService.GetFile(BuildKey(anoLetivo));
 
             if (string.IsNullOrEmpty(file.ID))
             {
-                BuildAndSaveZipFile(anoLetivo, t);
+                BuildAndSaveZipFile(anoLetivo, config);
                 file = FilesService.GetFile(BuildKey(anoLetivo));
             }
             return file.File;
         }
         public static void GenerateKaizenFiles(int anoLetivo)
         {
-            var t = KaizenPermissao.GetConfig("", "");
-            if (!t.Ativo) return;
-            if (string.IsNullOrWhiteSpace(t.FilePwd)) return;
+            var config = KaizenPermissao.GetConfig("", "");
+            if (!config.Ativo) return;
+            if (string.IsNullOrWhiteSpace(config.FilePwd)) return;
             DeleteOldFiles(anoLetivo);
-            BuildAndSaveZipFile(anoLetivo, t);
+            BuildAndSaveZipFile(anoLetivo, config);
         }
 
         static void BuildAndSaveZipFile(int anoLetivo, KaizenPermissao.KaizenConfig conf)
