@@ -25,7 +25,7 @@ namespace galnevex.Integrations.Kstk
             if (!SQL.CanConnectTo(InovarMais.Core.Shared.BdItem.Profissional))
                 return csv;
 
-            var csvit = Utils.GetCSV2(InovarMais.Core.Shared.BdItem.Profissional, GetSQL(anoLetivo));
+            var csvit = Utils.GetCSV(InovarMais.Core.Shared.BdItem.Profissional, GetSQL(anoLetivo));
             var csvit_avaliacaoPAP_FCT = GetCSV_AvaliacoesPAP_FCT_NC(anoLetivo);
 
             if (csvit != null && csvit.Any())

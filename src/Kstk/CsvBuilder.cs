@@ -108,8 +108,7 @@ namespace galnevex.Integrations.Kstk
         {
             try
             {
-                DataTable juncDT = InovarMais.Core.SQL.Q(bd, query, InovarMais.Core.SQL.EmptyParam);
-                return juncDT;
+                return InovarMais.Core.SQL.Q(bd, query, InovarMais.Core.SQL.EmptyParam);
             }
             catch
             {

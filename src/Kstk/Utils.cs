@@ -61,7 +61,7 @@ namespace galnevex.Integrations.Kstk
             for (int col = 0; col < columnCount; col++) arrHeader.Add("\"" + dt.Columns[col].ColumnName + "\"");
             return string.Join(",", arrHeader.ToArray());
         }
-        public static List<string> CriaCVS2(DataTable dt, int ind = 0)
+        public static List<string> CriaCSV(DataTable dt, int ind = 0)
         {
             List<string> retorno = new List<string>();
             if (dt.Rows.Count == 0) return new List<string>();
@@ -162,14 +162,14 @@ namespace galnevex.Integrations.Kstk
             }
             return lstColumnsNamesThatContains;
         }
-        public static List<string> GetCSV2(BdItem bd, string _sql)
+        public static List<string> GetCSV(BdItem bd, string _sql)
         {
             try
             {
 
                 DataTable dt = SQL.Q(bd, _sql, SQL.EmptyParam);
                 if (dt.Rows.Count == 0) return new List<string>();
-                return CriaCVS2(dt);
+                return CriaCSV(dt);
             }
             catch { return new List<string>(); }
         }
@@ -177,16 +177,15 @@ namespace galnevex.Integrations.Kstk
         public static string DaDataParaFicheiro()
         {
             DateTime dt_agora = DateTime.Now;
-            string str = dt_agora.Year +
-                xx(dt_agora.Month) +
-                xx(dt_agora.Day) +
-                xx(dt_agora.Hour) +
-                xx(dt_agora.Minute) +
-                xx(dt_agora.Second);
-            return str;
+            return dt_agora.Year +
+                DoisDigitos(dt_agora.Month) +
+                DoisDigitos(dt_agora.Day) +
+                DoisDigitos(dt_agora.Hour) +
+                DoisDigitos(dt_agora.Minute) +
+                DoisDigitos(dt_agora.Second);
         }
 
-        static string xx(int num)
+        static string DoisDigitos(int num)
         {
             if (num < 10) return "0" + num;
             return num.ToString();
