@@ -36,15 +36,15 @@ namespace galnevex.Integrations.Kstk
 
             foreach (DataRow dr in dt.Rows)
             {
-                int anoNaTurma = 0;
-                int.TryParse(dr[Constants.COD_NIVEL_ESCOLAR_GRUPO].ToString(), out anoNaTurma);
+                int nivel = 0;
+                int.TryParse(dr[Constants.COD_NIVEL_ESCOLAR_GRUPO].ToString(), out nivel);
 
                 string resultado = dr[Constants.NOME_RESULTADO_MATRICULA].ToString().Trim();
 
                 if (string.IsNullOrEmpty(resultado))
                     resultado = "N/A";
 
-                Situacao s = Utils.CalculaSituacao(resultado, anoNaTurma);
+                Situacao s = Utils.CalculaSituacao(resultado, nivel);
 
                 dr[Constants.COD_RESULTADO_MATRICULA] = s.Codigo;
                 dr[Constants.NOME_RESULTADO_MATRICULA] = s.Descricao;
@@ -80,7 +80,7 @@ namespace galnevex.Integrations.Kstk
         {
             string DataBase = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9) + ".dbo.";
             string DataBaseI9 = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9Global) + ".dbo.";
-            string DataBaseDeskFeniz = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.Regular) + ".dbo.";
+            string DataBaseRegular = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.Regular) + ".dbo.";
 
             return $@"
 select distinct 
@@ -127,10 +127,10 @@ select distinct
     'N' as {Constants.TURMA_PIEF}
 from {DataBase}M_Matricula M 
     join {DataBase}m_turma t on PK_Turma = FK_Turma 
-    join {DataBaseDeskFeniz}[SituacaoMatricula] s on FK_SituacaoDaMatricula = PK_SituacaoMatricula 
+    join {DataBaseRegular}[SituacaoMatricula] s on FK_SituacaoDaMatricula = PK_SituacaoMatricula 
     join {DataBaseI9}D_EscolasAgrupamento escAgrp on PK_EscolaAgrupamento = T.FK_Escola 
-    left join {DataBaseDeskFeniz}Escolas_MISI escMisi on escMisi.Cod_Escola = escAgrp.CodigoEscolaMISI 
-    left join {DataBaseDeskFeniz}Agrupamentos_MISI agrpMisi on agrpMisi.Cod_Agrupamento = escMisi.Agrup_ID 
+    left join {DataBaseRegular}Escolas_MISI escMisi on escMisi.Cod_Escola = escAgrp.CodigoEscolaMISI 
+    left join {DataBaseRegular}Agrupamentos_MISI agrpMisi on agrpMisi.Cod_Agrupamento = escMisi.Agrup_ID 
     join {DataBaseI9}D_NomeAnoEscolar anEsc on anEsc.PK_NomeAnoEscolar = M.FK_AnoNaTurma 
     join {DataBase}M_LinhaMatricula on PK_Matricula = FK_Matricula 
     join {DataBase}M_OfertaTurno on PK_OfertaTurno = FK_OfertaTurno 
