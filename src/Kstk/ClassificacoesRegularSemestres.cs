@@ -37,7 +37,7 @@ namespace galnevex.Integrations.Kstk
             tabelas.Add(SQL.Q(BdItem.Aluno, GetSQLExamesSecundario(anoLetivo)));
             tabelas.Add(SQL.Q(BdItem.Aluno, GetSQLAvalicaoInternaFinal(anoLetivo)));
             tabelas.Add(SQL.Q(BdItem.Aluno, GetSQLAvalicaoFinal(anoLetivo)));
-            tabelas.Add(GetSQLPeriodos(anoLetivo));
+            tabelas.Add(GetPeriodos(anoLetivo));
 
             // Remover a coluna NOTA_NEGATIVA de todas as tabelas de forma a que todos os resultados tenham exatamente as mesmas colunas
             Utils.RemoveColumn("NOTA_NEGATIVA", tabelas);
@@ -93,7 +93,7 @@ where t.AnoLectivo = {anoLetivo}";
         /// <summary>
         /// Obtém a query para trazer as avaliações dos momento de avaliação
         /// </summary>
-        private DataTable GetSQLPeriodos(int anoLetivo)
+        private DataTable GetPeriodos(int anoLetivo)
         {
             const string sql = @"
 select distinct
@@ -192,9 +192,8 @@ where t.AnoLectivo = @anoLetivo";
                             tabelaExpandida.Rows.Add(novaRow);
                         }
 
-                        var midd = periodo.Id;
                         var intercalares = momentos
-                            .FindAll(x => x.IdOrganizacaoPeriodoBase == midd)
+                            .FindAll(x => x.IdOrganizacaoPeriodoBase == periodo.Id)
                             .OrderBy(x => x.Fim);
 
                         var i = 1;
