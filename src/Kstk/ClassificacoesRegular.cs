@@ -24,8 +24,8 @@ namespace galnevex.Integrations.Kstk
             var dtExames = SQL.Q(InovarMais.Core.Shared.BdItem.Aluno, GetSQLExames(anoLetivo));
             dts.Add(dtExames);
 
-            var dtExames2 = SQL.Q(InovarMais.Core.Shared.BdItem.Aluno, GetSQLExamesSecundario(anoLetivo));
-            dts.Add(dtExames2);
+            var dtExamesSecundario = SQL.Q(InovarMais.Core.Shared.BdItem.Aluno, GetSQLExamesSecundario(anoLetivo));
+            dts.Add(dtExamesSecundario);
 
             var dtClassificacaoInternaFinal = SQL.Q(InovarMais.Core.Shared.BdItem.Aluno, GetSQLAvalicaoInternaFinal(anoLetivo));
             dts.Add(dtClassificacaoInternaFinal);

@@ -62,17 +62,17 @@ namespace galnevex.Integrations.Kstk
                 );
             
             lPKAluno.AddRange(matriculasRegulares.lPkAlunos.Distinct());
-            var lPKEE_1                         = matriculasRegulares.lPKEE.Distinct().ToList();
+            var lPKEERegular                    = matriculasRegulares.lPKEE.Distinct().ToList();
             
             lPKAluno.AddRange(matriculasProfissionais.lPkAlunos.Distinct());
-            var lPKEE_2 = matriculasProfissionais.lPKEE.Distinct().ToList();
+            var lPKEEProfissional = matriculasProfissionais.lPKEE.Distinct().ToList();
 
             var alun = new Alunos(lPKAluno.Distinct().ToList());
             ret.Alunos = csvBuilder.GetString(withColumnHeaders, alun.GetDatatable());
 
-            var EE1 = new EncarregadosEducacao(lPKEE_1);
-            var EE2 = new EncarregadosEducacaoPro(lPKEE_2);
-            ret.EncarregadosEducacao = csvBuilder.GetString(withColumnHeaders, EE1.GetDatatable(), EE2.GetDatatable());
+            var eeRegular = new EncarregadosEducacao(lPKEERegular);
+            var eeProfissional = new EncarregadosEducacaoPro(lPKEEProfissional);
+            ret.EncarregadosEducacao = csvBuilder.GetString(withColumnHeaders, eeRegular.GetDatatable(), eeProfissional.GetDatatable());
 
             var prof = new Professores();
             ret.Professores = csvBuilder.GetString(withColumnHeaders, prof.GetDatatable());
@@ -103,8 +103,8 @@ namespace galnevex.Integrations.Kstk
             ret.OfertasProfissional = csvBuilder.GetString(withColumnHeaders, oferta.GetDatatable(anoLetivo));
 
             var profDisciR = new ProfessorDisciplinaRegular();
-            var profDiscitPro = new ProfessorDisciplinaProfissional();
-            ret.ProfessoresDisciplinas = csvBuilder.GetString(withColumnHeaders, profDisciR.GetDatatable(anoLetivo), profDiscitPro.GetDatatable(anoLetivo));
+            var profDisciP = new ProfessorDisciplinaProfissional();
+            ret.ProfessoresDisciplinas = csvBuilder.GetString(withColumnHeaders, profDisciR.GetDatatable(anoLetivo), profDisciP.GetDatatable(anoLetivo));
 
             var assiduidadeRelR = new AssiduidadeRelativaRegular();
             var assiduidadeRelP = new AssiduidadeRelativaProfissional();
