@@ -4,8 +4,6 @@ namespace galnevex.Integrations.Kstk
 {
     public class Config
     {
-        static Config() { }
-
         public static bool AddHeadersToCSV { get; set; }
         public static Func<System.Data.DataTable, string, System.Data.DataTable> DataTransformer { get; set; }
     }
