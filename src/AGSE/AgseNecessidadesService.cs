@@ -236,7 +236,7 @@ namespace galnevex.Integrations.AGSE
             // o lookup de turma conforme o AppItem (1 = Profissional)
             foreach (var grupo in atuais.GroupBy(x => x.AppItem))
             {
-                var profissional = grupo.Key == 1;
+                var profissional = grupo.Key == (int)AppItem.Profissional;
                 var idsTurma = grupo.Select(x => x.FK_Turma).Distinct().ToList();
                 var nomesTurma = profissional
                     ? InovarServices.EnsinoBasico.UtilService.HashNomesTurmasProfissional(idsTurma, false, false, " - ", "")

@@ -38,7 +38,7 @@ namespace galnevex.Integrations.AGSE
                     from r in registos where !r.IdTurma.HasValue select ChaveDisciplinaNivel(r.IdDisciplina, r.IdNivel));
 
                 var ofertaProfissional = GetOfertaProfissional(anoLetivo);
-                var semConfiguracao = GetDisciplinaNivelSemConfiguracao(anoLetivo, (HashSet<string>)existentes, ofertaProfissional);
+                var semConfiguracao = GetDisciplinaNivelSemConfiguracao(anoLetivo, existentes, ofertaProfissional);
 
                 var lista = registos.Concat(semConfiguracao).ToList();
 

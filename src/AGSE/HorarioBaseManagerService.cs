@@ -263,7 +263,7 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
                         continue;
                     // DocenteTipo = 2: substituicao.
                     var ehSubstituicao = linha.DocenteAtribuido && linha.DocenteTipo == "2";
-                    var fkTitularLinha = linha.DocenteAtribuido ? linha.FK_ProfessorTitular : (int?)null;
+                    var fkTitularLinha = linha.DocenteAtribuido ? linha.FK_ProfessorTitular : null;
                     _porProfessor[GetChave(linha.IdEscola, linha.GrupoRecrutamento, linha.FK_Professor, linha.DocenteAtribuido, linha.GrupoNecessidade, ehSubstituicao, linha.DocenteSubIdMotivo, fkTitularLinha)] = linha.IdHorario;
                     // Linha com titular: regista tambem a chave do titular, se ainda livre.
                     if (fkTitularLinha.HasValue)

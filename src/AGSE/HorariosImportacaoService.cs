@@ -497,7 +497,7 @@ namespace galnevex.Integrations.AGSE {
 
     //(Para docentes com cargo atribuido na sede que não está ligados a turmas ou subconjunto de turmas)
     static string GetCodigoEscolaSede() {
-      var escolas = SQL.Q((BdItem)9, "select CodigoEscolaMISI, case when isnull(Fk_EscolaSede, 0) <> 0 then 1 else 0 end Sede, case when Activa = 1 then 1 else 0 end Ativa from D_EscolasAgrupamento", SQL.EmptyParam).Rows.Cast<DataRow>()
+      var escolas = SQL.Q(BdItem.D, "select CodigoEscolaMISI, case when isnull(Fk_EscolaSede, 0) <> 0 then 1 else 0 end Sede, case when Activa = 1 then 1 else 0 end Ativa from D_EscolasAgrupamento", SQL.EmptyParam).Rows.Cast<DataRow>()
         .Select(r => Tuple.Create(Convert.ToString(r["CodigoEscolaMISI"]), Convert.ToInt32(r["Sede"]) == 1, Convert.ToInt32(r["Ativa"]) == 1));
       return EscolaSede(escolas);
     }

@@ -117,8 +117,7 @@ namespace galnevex.Integrations.AGSE
                                    HoraExtraPrimeiraHora = r.HoraExtraPrimeiraHora
                                }).ToList()
                 };
-                var result = Result<ManchaHorariaCompleta>.FromOk(data);
-                return result;
+                return Result<ManchaHorariaCompleta>.FromOk(data);
             }
             catch
             {

@@ -147,7 +147,7 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                 MarcarSemanasSubstituidas(registos[i], SemanasDadasPorOutro(Datas(ocorrencias), registos[i].IdDia, outroDocente));
             }
             // O titular provém da distribuição de serviço das ocorrências da mancha
-            var distribuicao = (LookupDistribuicaoContainer)null;
+            LookupDistribuicaoContainer distribuicao = null;
             var ocorrenciasDaMancha = Enumerable.Range(0, registos.Count).ToDictionary(i => registos[i], i => eventosPorChave[i]);
             var titulares = new Dictionary<ManchaHoraria, int?>();
             Func<ManchaHoraria, int?> titularLetivo = m =>

@@ -223,7 +223,7 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                 .ToDictionary(g => g.Key, g => g.OrderBy(x => Inicio(x.Key)).First().Key);
 
             var grupoParaAAulaJaPlaneada = continuacoes
-                .Where(x => !x.Value.DocenteAtribuido && (object)primeiroDaVaga[x.Value] == (object)x.Key)
+                .Where(x => !x.Value.DocenteAtribuido && primeiroDaVaga[x.Value] == x.Key)
                 .GroupBy(x => EscolaGrupo(x.Key) + "#" + x.Key.FK_Professor)
                 .ToDictionary(g => g.Key, g => g.Select(x => x.Value.FK_Professor + "#" + x.Value.GrupoNecessidade).Distinct().Count());
 
