@@ -256,10 +256,10 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
                 _porProfessorETurma = new Dictionary<Tuple<int, int>, string>();
 
                 // Linha sem docente de um horario que tem docente atribuido nao conta: e a do docente que resolve.
-                var docenteAtribuido = new HashSet<string>(existentes.Where(x => x.DocenteAtribuido).Select(x => x.IdHorario));
+                var comDocente = new HashSet<string>(existentes.Where(x => x.DocenteAtribuido).Select(x => x.IdHorario));
                 foreach (var linha in existentes.OrderBy(x => x.IdHorario))
                 {
-                    if (!linha.DocenteAtribuido && docenteAtribuido.Contains(linha.IdHorario))
+                    if (!linha.DocenteAtribuido && comDocente.Contains(linha.IdHorario))
                         continue;
                     // DocenteTipo = 2: substituicao.
                     var ehSubstituicao = linha.DocenteAtribuido && linha.DocenteTipo == "2";
@@ -355,8 +355,8 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
                         _porProfessor[chaveDoTitular] = idHorarioDoTitular;
                     return _porProfessor[chaveDoPar] = idHorarioDoTitular;
                 }
-                if (_porProfessor.TryGetValue(chaveDoPar, out var daRegra))
-                    return daRegra;
+                if (_porProfessor.TryGetValue(chaveDoPar, out var doPar))
+                    return doPar;
                 var primeiroDoTitular = ResolvePorChave(GetChave(idEscola, grupoRecrutamento, fkTitular, true, null), idEscola, grupoRecrutamento);
                 _porProfessor[chaveDoPar] = primeiroDoTitular;
                 return primeiroDoTitular;
@@ -401,9 +401,9 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
             {
                 if (!substituicao)
                 {
-                    var daSubstituta = TryResolveContinuacao(idEscola, grupoRecrutamento, fkProfessor, appItem, idTurma, idDisciplina, dia, horaInicio);
-                    if (daSubstituta != null)
-                        return daSubstituta;
+                    var daContinuacao = TryResolveContinuacao(idEscola, grupoRecrutamento, fkProfessor, appItem, idTurma, idDisciplina, dia, horaInicio);
+                    if (daContinuacao != null)
+                        return daContinuacao;
                 }
                 return TryResolve(idEscola, grupoRecrutamento, fkProfessor, substituicao, motivoSubstituicao, fkTitular);
             }
@@ -419,10 +419,10 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
                 if (!daTurma.Any())
                 {
                     // Sem aula na turma: so liga se todas as outras continuam um titular e levam a um so horario.
-                    var daRegra = _aulasDeQuemContinua[chaveEscola].Where(m => m.Estado != "2").ToList();
-                    var titulaUmaDestasTurmas = daRegra.All(m => m.FK_ProfessorTitular.HasValue);
-                    var donosDaRegra = daRegra.Select(m => m.IdHorario).Distinct().ToList();
-                    return titulaUmaDestasTurmas && donosDaRegra.Count == 1 ? donosDaRegra[0] : null;
+                    var outras = _aulasDeQuemContinua[chaveEscola].Where(m => m.Estado != "2").ToList();
+                    var todasContinuamTitular = outras.All(m => m.FK_ProfessorTitular.HasValue);
+                    var donosDasOutras = outras.Select(m => m.IdHorario).Distinct().ToList();
+                    return todasContinuamTitular && donosDasOutras.Count == 1 ? donosDasOutras[0] : null;
                 }
 
                 var donosDaTurma = daTurma.Select(m => m.IdHorario).Distinct().ToList();
@@ -430,19 +430,19 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
                     return donosDaTurma.FirstOrDefault();
 
                 // Varias atribuicoes na mesma turma e disciplina: e dona a que estava em vigor nesse dia.
-                var daSubstituicao = daTurma.Where(m =>
+                var emVigor = daTurma.Where(m =>
                         (HorarioBaseManagerService.ParseData(m.EventoDocenteInicio) ?? DateTime.MinValue) <= dia.Date
                         && dia.Date <= (HorarioBaseManagerService.ParseData(m.EventoDocenteFim) ?? DateTime.MaxValue)).ToList();
-                if (daSubstituicao.Any())
-                    daTurma = daSubstituicao;
+                if (emVigor.Any())
+                    daTurma = emVigor;
                 donosDaTurma = daTurma.Select(m => m.IdHorario).Distinct().ToList();
                 if (donosDaTurma.Count == 1)
                     return donosDaTurma[0];
 
                 // Linhas nao fechadas vencem as fechadas.
-                var daCorrida = daTurma.Where(m => m.Estado != "2").ToList();
-                if (daCorrida.Any())
-                    daTurma = daCorrida;
+                var naoFechadas = daTurma.Where(m => m.Estado != "2").ToList();
+                if (naoFechadas.Any())
+                    daTurma = naoFechadas;
                 donosDaTurma = daTurma.Select(m => m.IdHorario).Distinct().ToList();
                 if (donosDaTurma.Count == 1)
                     return donosDaTurma[0];
