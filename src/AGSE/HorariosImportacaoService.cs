@@ -92,21 +92,21 @@ namespace galnevex.Integrations.AGSE {
       var referenciaPorTurmaDisciplina = referencia.ToLookup(GetChaveNecessidadeTurmaDisciplina);
       var referenciaSemTurno = referencia.ToLookup(GetChaveNecessidadeSemTurno);
 
-      foreach (var atual in registosAulas.Where(x => !x.DocenteAtribuido)) {
-        var mesmoSlot = referenciaPorTurmaDisciplina[GetChaveNecessidadeTurmaDisciplina(atual)].ToList();
+      foreach (var registo in registosAulas.Where(x => !x.DocenteAtribuido)) {
+        var mesmoSlot = referenciaPorTurmaDisciplina[GetChaveNecessidadeTurmaDisciplina(registo)].ToList();
         if (!mesmoSlot.Any()) {
-          var chave = GetChaveNecessidadeSemTurno(atual);
+          var chave = GetChaveNecessidadeSemTurno(registo);
           if (TryGrupoNecessidadeUnico(referenciaSemTurno[chave], out var soParaTurma))
-            atual.GrupoNecessidade = soParaTurma;
+            registo.GrupoNecessidade = soParaTurma;
           continue;
         }
 
         if (!TryGrupoNecessidadeUnico(mesmoSlot, out var unico)) {
-          var chaveSlot = HorarioBaseManagerService.GetChaveIdentidade(atual);
+          var chaveSlot = HorarioBaseManagerService.GetChaveIdentidade(registo);
           TryGrupoNecessidadeUnico(mesmoSlot.Where(x => HorarioBaseManagerService.GetChaveIdentidade(x) == chaveSlot), out unico);
         }
 
-        atual.GrupoNecessidade = unico;
+        registo.GrupoNecessidade = unico;
       }
     }
 
@@ -130,10 +130,10 @@ namespace galnevex.Integrations.AGSE {
 
     //Untis não diz mas quais são as opções das turmas que SEM opção e por isso obter esta informação deve ser feita artificialmente
     internal static void AplicarNecessidadesUntis(List<ManchaHoraria> registosAulas, Func<ManchaHoraria, string> necessidadeUntis) {
-      foreach (var atual in registosAulas.Where(x => !x.DocenteAtribuido)) {
-        var necessidade = necessidadeUntis(atual);
+      foreach (var registo in registosAulas.Where(x => !x.DocenteAtribuido)) {
+        var necessidade = necessidadeUntis(registo);
         if (necessidade != null)
-          atual.GrupoNecessidade = necessidade;
+          registo.GrupoNecessidade = necessidade;
       }
     }
 
@@ -454,10 +454,10 @@ namespace galnevex.Integrations.AGSE {
             continue;
 
           lookupGrupoRecrutamentoDocente = lookupGrupoRecrutamentoDocente ?? new GrupoRecrutamentoLookup(cargosCrus.Select(x => x.FK_Professor).Distinct());
-          var primeiroDocente = lookupGrupoRecrutamentoDocente.GetPrimeiroGrupo(cru.FK_Professor);
-          if (primeiroDocente == "")
+          var primeiroGrupo = lookupGrupoRecrutamentoDocente.GetPrimeiroGrupo(cru.FK_Professor);
+          if (primeiroGrupo == "")
             continue;
-          cru.GrupoRecrutamento = primeiroDocente;
+          cru.GrupoRecrutamento = primeiroGrupo;
 
           idHorario = alocador.Resolve(cru.IdEscola, cru.GrupoRecrutamento, cru.FK_Professor, true, null, false, null);
         }
