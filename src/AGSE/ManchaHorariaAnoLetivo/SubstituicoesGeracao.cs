@@ -32,14 +32,14 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
             var fim = Fim(vaga);
             if (fim == DateTime.MaxValue) return Enumerable.Empty<IdentOrmModel.ManchaHoraria>();
 
-            var aPraticarNessaTurma = porTurma[TurmaDisciplinaTurno(vaga)]
+            var outrosNaTurma = porTurma[TurmaDisciplinaTurno(vaga)]
                 .Where(c => c.FK_Professor != vaga.FK_Professor).ToList();
 
-            var emParalelo = new HashSet<int>(aPraticarNessaTurma
+            var emParalelo = new HashSet<int>(outrosNaTurma
                 .Where(c => AGSE.Exportacao.SemanaExportacao.NaSemana(c, fim))
                 .Select(c => c.FK_Professor));
 
-            return aPraticarNessaTurma.Where(c => ContinuaDepois(c, fim, emParalelo.Contains(c.FK_Professor)));
+            return outrosNaTurma.Where(c => ContinuaDepois(c, fim, emParalelo.Contains(c.FK_Professor)));
         }
 
         internal static List<IdentOrmModel.ManchaHoraria> VagasPorColocar(List<IdentOrmModel.ManchaHoraria> linhas)
@@ -222,7 +222,7 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                 .GroupBy(x => x.Value)
                 .ToDictionary(g => g.Key, g => g.OrderBy(x => Inicio(x.Key)).First().Key);
 
-            var grupoParaAAulaJaPlaneada = continuacoes
+            var vagasPorDocente = continuacoes
                 .Where(x => !x.Value.DocenteAtribuido && primeiroDaVaga[x.Value] == x.Key)
                 .GroupBy(x => EscolaGrupo(x.Key) + "#" + x.Key.FK_Professor)
                 .ToDictionary(g => g.Key, g => g.Select(x => x.Value.FK_Professor + "#" + x.Value.GrupoNecessidade).Distinct().Count());
@@ -240,14 +240,14 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                         par.Key.FK_ProfessorTitular = primeiro.FK_Professor != par.Key.FK_Professor ? primeiro.FK_ProfessorTitular ?? primeiro.FK_Professor : primeiro.FK_ProfessorTitular;
                     else
                     {
-                        resolucao.TryGetValue(Chave(par.Key), out var yaDada);
+                        resolucao.TryGetValue(Chave(par.Key), out var jaDada);
                         resolucao.TryGetValue(Chave(par.Value), out var antigaAula);
-                        var partido = yaDada != null && (antigaAula == null || yaDada.IdHorario != antigaAula.IdHorario);
-                        var jaDoOriginal = yaDada != null && yaDada.FK_ProfessorTitular == par.Value.FK_Professor;
+                        var partido = jaDada != null && (antigaAula == null || jaDada.IdHorario != antigaAula.IdHorario);
+                        var jaDoOriginal = jaDada != null && jaDada.FK_ProfessorTitular == par.Value.FK_Professor;
 
                         var chave = EscolaGrupo(par.Key) + "#" + par.Key.FK_Professor;
                         var horario = horarioDoDocente == null ? null : horarioDoDocente(par.Key);
-                        var encoberto = horario == null ? grupoParaAAulaJaPlaneada[chave] > 1 : antigaAula == null || horario != antigaAula.IdHorario;
+                        var encoberto = horario == null ? vagasPorDocente[chave] > 1 : antigaAula == null || horario != antigaAula.IdHorario;
                         if (comTurmaJaDada.Contains(chave) || encoberto || partido || jaDoOriginal)
                             par.Key.FK_ProfessorTitular = par.Value.FK_Professor;
                     }
@@ -265,8 +265,8 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
             {
                 var fim = Fim(m);
                 if (fim == DateTime.MaxValue) return false;
-                var b = AGSE.Exportacao.SemanaExportacao.Segunda(fim);
-                if (b >= semanaAtual || b >= ultimaSemana) return false;
+                var semanaFim = AGSE.Exportacao.SemanaExportacao.Segunda(fim);
+                if (semanaFim >= semanaAtual || semanaFim >= ultimaSemana) return false;
                 if (!m.DocenteAtribuido)
                     return Colocacao(m, porTurma).Any(c => continuacoes.ContainsKey(c)
                         ? !MesmaVaga(continuacoes[c], m) : c.FK_ProfessorTitular != m.FK_Professor);
@@ -289,11 +289,11 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
             if (!acabadas.Any()) return aFechar;
 
             var acabadasPorChave = acabadas.ToLookup(Chave);
-            var ocorrencias = atuais.GroupBy(x => x.IdHorario)
+            var horarios = atuais.GroupBy(x => x.IdHorario)
                 .Where(g => g.All(x => x.TipoEvento != "2" && acabadasPorChave[Chave(x)].Any())).ToList();
-            var conhecidosDaAgse = ocorrencias.Any() ? conhecidos(ocorrencias.Select(g => g.Key).ToList()) : new HashSet<string>();
+            var conhecidosDaAgse = horarios.Any() ? conhecidos(horarios.Select(g => g.Key).ToList()) : new HashSet<string>();
 
-            foreach (var g in ocorrencias.Where(g => conhecidosDaAgse.Contains(g.Key)))
+            foreach (var g in horarios.Where(g => conhecidosDaAgse.Contains(g.Key)))
                 foreach (var m in g) aFechar.UnionWith(acabadasPorChave[Chave(m)]);
 
             var fechosPorChave = fechos.ToLookup(Chave);
