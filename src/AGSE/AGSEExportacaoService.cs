@@ -161,18 +161,18 @@ namespace galnevex.Integrations.AGSE
         {
             try
             {
-                AGSE_ExportacaoLog erro;
+                AGSE_ExportacaoLog log;
                 using (IDbConnection c = DBFactory.OpenDbConnection())
                 {
-                    erro = c.Select<AGSE_ExportacaoLog>(x => x.IdExportacao == id).FirstOrDefault();
+                    log = c.Select<AGSE_ExportacaoLog>(x => x.IdExportacao == id).FirstOrDefault();
                 }
 
-                if (erro == null)
+                if (log == null)
                 {
                     return Result<string>.FromError("Exportação não encontrada.");
                 }
 
-                return Result<string>.FromOk(erro.Json);
+                return Result<string>.FromOk(log.Json);
             }
             catch
             {

@@ -65,7 +65,7 @@ namespace galnevex.Integrations.AGSE
                         Ciclo = r.IdNivel == (int)NivelEnsinoENSINOBASICO.Profissional ? "Ensino profissional" : (niveis.ContainsKey(r.IdNivel) ? niveis[r.IdNivel] : ""),
                         TemHorariosSemGrupo = horariosSemGrupo.Contains(ChaveDisciplinaNivel(r.IdDisciplina, r.IdNivel)),
                         Cursos = r.AppItem == (int)InovarMais.Core.Shared.AppItem.EnsinoProfissional
-                            ? (cursosProfissional.TryGetValue(r.IdDisciplina, out string c0) ? c0 : "Sem turmas no ano letivo")
+                            ? (cursosProfissional.TryGetValue(r.IdDisciplina, out string cursos) ? cursos : "Sem turmas no ano letivo")
                             : null
                     })
                     .ToList());
@@ -118,13 +118,13 @@ namespace galnevex.Integrations.AGSE
                             var turmasDoCurso = porCurso.Select(x => (x.Turma ?? "").Trim()).Where(t => t != "").Distinct().OrderBy(t => t).ToList();
 
                             var curso = (porCurso.First().Curso ?? "").Trim();
-                            var anoServe = anosDoCurso.Any()
+                            var cursoComAnos = anosDoCurso.Any()
                                 ? $"{curso} - {string.Join(", ", anosDoCurso)} ano"
                                 : curso;
 
                             return turmasDoCurso.Any()
-                                ? $"{anoServe} ({string.Join(", ", turmasDoCurso)})"
-                                : anoServe;
+                                ? $"{cursoComAnos} ({string.Join(", ", turmasDoCurso)})"
+                                : cursoComAnos;
                         })
                         .Distinct()
                         .OrderBy(x => x)));
@@ -395,26 +395,26 @@ namespace galnevex.Integrations.AGSE
                 {
                     foreach (var registo in registos)
                     {
-                        InovarDal.IdentOrmModel.GrupoRecrutamentoDisciplina mancha = null;
+                        InovarDal.IdentOrmModel.GrupoRecrutamentoDisciplina linha = null;
 
                         if (registo.Id > 0)
                         {
-                            mancha = c.GetByIdParam<InovarDal.IdentOrmModel.GrupoRecrutamentoDisciplina>(registo.Id);
+                            linha = c.GetByIdParam<InovarDal.IdentOrmModel.GrupoRecrutamentoDisciplina>(registo.Id);
                         }
 
-                        if (mancha == null)
+                        if (linha == null)
                         {
-                            mancha = new InovarDal.IdentOrmModel.GrupoRecrutamentoDisciplina();
+                            linha = new InovarDal.IdentOrmModel.GrupoRecrutamentoDisciplina();
                         }
 
-                        mancha.IdDisciplina = registo.IdDisciplina;
-                        mancha.IdNivel = registo.IdNivel;
-                        mancha.GrupoRecrutamento = registo.GrupoRecrutamento;
-                        mancha.IdTurma = registo.IdTurma;
-                        mancha.AppItem = registo.App;
-                        mancha.AnoLetivo = registo.IdTurma == null ? (int?)null : anoLetivo;
+                        linha.IdDisciplina = registo.IdDisciplina;
+                        linha.IdNivel = registo.IdNivel;
+                        linha.GrupoRecrutamento = registo.GrupoRecrutamento;
+                        linha.IdTurma = registo.IdTurma;
+                        linha.AppItem = registo.App;
+                        linha.AnoLetivo = registo.IdTurma == null ? (int?)null : anoLetivo;
 
-                        c.Save(mancha, currentUserID);
+                        c.Save(linha, currentUserID);
                     }
                     trans.Commit();
                 }

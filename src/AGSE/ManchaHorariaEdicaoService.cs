@@ -157,13 +157,13 @@ namespace galnevex.Integrations.AGSE
                     // por isso basta lê-lo do primeiro evento encontrado
                     var cab = atuais[0];
 
-                    var novosResolver = new List<ManchaHoraria>();
+                    var aGravar = new List<ManchaHoraria>();
                     var cancelarExistentes = new List<ManchaHoraria>();
 
                     // Eliminados — cancelar a versão atual do respetivo registo, se ainda estiver ativa
                     var idsRemovidos = new HashSet<int>(request.EventosRemovidosIds ?? new List<int>());
                     // Eventos enviados no pedido (lista vazia quando não vêm preenchidos)
-                    var eventosResolvidos = request.Eventos ?? new List<ManchaHorariaEventoV2>();
+                    var eventos = request.Eventos ?? new List<ManchaHorariaEventoV2>();
 
                     foreach (var id in idsRemovidos)
                     {
@@ -176,7 +176,7 @@ namespace galnevex.Integrations.AGSE
 
                     // Eventos enviados com Id > 0 (existentes): compara com a versão atual e,
                     // se houver diferenças, cria nova versão com as alterações.
-                    foreach (var evento in eventosResolvidos.Where(e => e.Id > 0))
+                    foreach (var evento in eventos.Where(e => e.Id > 0))
                     {
                         var existente = atuais.FirstOrDefault(x => x.Id == evento.Id);
                         if (existente == null)
@@ -204,18 +204,18 @@ namespace galnevex.Integrations.AGSE
                         novaVersao.ModifiedBy = null;
                         novaVersao.IdExportacao = null;
 
-                        novosResolver.Add(novaVersao);
+                        aGravar.Add(novaVersao);
                         cancelarExistentes.Add(existente);
                     }
 
                     // Eventos novos (Id == 0): resolver IdTurma e IdDisciplina antes de criar.
-                    var turmasReferenciadas = eventosResolvidos
+                    var turmasReferenciadas = eventos
                         .Where(e => e.Id == 0)
                         .Select(e => e.FkTurma)
                         .Distinct()
                         .ToList();
 
-                    var combosReferenciados = eventosResolvidos
+                    var combosReferenciados = eventos
                         .Where(e => e.Id == 0)
                         .Select(e => new Tuple<int, int, int>(e.FkTurma, e.FkDisciplina, e.Turno))
                         .Distinct()
@@ -226,7 +226,7 @@ namespace galnevex.Integrations.AGSE
                         turmasReferenciadas,
                         combosReferenciados);
 
-                    foreach (var ev in eventosResolvidos.Where(e => e.Id == 0))
+                    foreach (var ev in eventos.Where(e => e.Id == 0))
                     {
                         var novo = new ManchaHoraria
                         {
@@ -248,10 +248,10 @@ namespace galnevex.Integrations.AGSE
                         AplicarCamposEvento(novo, ev);
                         AplicarDadosGerais(novo, request);
 
-                        novosResolver.Add(novo);
+                        aGravar.Add(novo);
                     }
 
-                    HorarioBaseManagerService.RecriarEPersistir(atuais, novosResolver, cancelarExistentes, user, ip, "EdicaoManual");
+                    HorarioBaseManagerService.RecriarEPersistir(atuais, aGravar, cancelarExistentes, user, ip, "EdicaoManual");
 
                     return Result.FromOk();
                 }

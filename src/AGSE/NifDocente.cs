@@ -4,8 +4,8 @@ namespace galnevex.Integrations.AGSE
     {
         internal static bool Vaga(string nif, string nifAgrupamento)
         {
-            var dou = (nifAgrupamento ?? "").Trim();
-            return dou != "" && (nif ?? "").Trim() == dou;
+            var agrupamento = (nifAgrupamento ?? "").Trim();
+            return agrupamento != "" && (nif ?? "").Trim() == agrupamento;
         }
 
         internal static bool Docente(string nif, string nifAgrupamento) => !Vaga(nif, nifAgrupamento) && NifValido(nif);

@@ -40,9 +40,9 @@ namespace galnevex.Integrations.AGSE
                     }
 
                     var idsRemovidos = new HashSet<int>(alteracoes.ToDelete.Select(x => x.Id));
-                    var removidas = HorarioBaseManagerService.AplicarDatasAgregadas(alteracoes.ToSave, atuais, idsRemovidos);
+                    var datasAgregadas = HorarioBaseManagerService.AplicarDatasAgregadas(alteracoes.ToSave, atuais, idsRemovidos);
 
-                    HorarioBaseManagerService.RecriarEPersistir(atuais, alteracoes.ToSave, alteracoes.ToDelete, user, ip, "TransferenciaServico", removidas);
+                    HorarioBaseManagerService.RecriarEPersistir(atuais, alteracoes.ToSave, alteracoes.ToDelete, user, ip, "TransferenciaServico", datasAgregadas);
                 }
 
                 return Result.FromOk();

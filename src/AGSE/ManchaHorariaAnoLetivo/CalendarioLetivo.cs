@@ -93,12 +93,12 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
 
         private HashSet<DateTime> CalcularDias(List<Tuple<DateTime, DateTime>> ano, List<Tuple<DateTime, DateTime>> periodos, List<DateTime> interrupcoes)
         {
-            HashSet<DateTime> nao = new HashSet<DateTime>(interrupcoes);
-            nao.UnionWith(_feriados);
+            HashSet<DateTime> excluidos = new HashSet<DateTime>(interrupcoes);
+            excluidos.UnionWith(_feriados);
             HashSet<DateTime> ret = new HashSet<DateTime>();
             for (DateTime dia = ano[0].Item1; dia <= ano[2].Item2; dia = dia.AddDays(1))
             {
-                if (dia.DayOfWeek == DayOfWeek.Sunday || nao.Contains(dia))
+                if (dia.DayOfWeek == DayOfWeek.Sunday || excluidos.Contains(dia))
                     continue;
                 if (periodos.Any(p => dia >= p.Item1 && dia <= p.Item2))
                     ret.Add(dia);
