@@ -60,8 +60,8 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                     EscolasAgrupamentoByTurmaLookup lookupEscolaAgrupamento;
                     var registosCargos = Cargos(anoLetivo, cargos, datas, out lookupEscolaAgrupamento);
 
-                    var completo = HorariosImportacaoService.GerarCompleto(anoLetivo, registos, registosCargos, lookupEscolaAgrupamento, user, ip, fimAno, necessidadeUntis);
-                    ManchaHorariaEstadoService.GravarGeracao(anoLetivo, completo, user, ip);
+                    var antes = HorariosImportacaoService.GerarCompleto(anoLetivo, registos, registosCargos, lookupEscolaAgrupamento, user, ip, fimAno, necessidadeUntis);
+                    ManchaHorariaEstadoService.GravarGeracao(anoLetivo, antes, user, ip);
                 }
                 return Result.FromOk();
             }
