@@ -60,8 +60,8 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                     EscolasAgrupamentoByTurmaLookup lookupEscolaAgrupamento;
                     var registosCargos = Cargos(anoLetivo, cargos, datas, out lookupEscolaAgrupamento);
 
-                    var completo = HorariosImportacaoService.GerarCompleto(anoLetivo, registos, registosCargos, lookupEscolaAgrupamento, user, ip, fimAno, necessidadeUntis);
-                    ManchaHorariaEstadoService.GravarGeracao(anoLetivo, completo, user, ip);
+                    var antes = HorariosImportacaoService.GerarCompleto(anoLetivo, registos, registosCargos, lookupEscolaAgrupamento, user, ip, fimAno, necessidadeUntis);
+                    ManchaHorariaEstadoService.GravarGeracao(anoLetivo, antes, user, ip);
                 }
                 return Result.FromOk();
             }
@@ -147,7 +147,7 @@ namespace galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo
                 MarcarSemanasSubstituidas(registos[i], SemanasDadasPorOutro(Datas(ocorrencias), registos[i].IdDia, outroDocente));
             }
             // O titular provém da distribuição de serviço das ocorrências da mancha
-            var distribuicao = (LookupDistribuicaoContainer)null;
+            LookupDistribuicaoContainer distribuicao = null;
             var ocorrenciasDaMancha = Enumerable.Range(0, registos.Count).ToDictionary(i => registos[i], i => eventosPorChave[i]);
             var titulares = new Dictionary<ManchaHoraria, int?>();
             Func<ManchaHoraria, int?> titularLetivo = m =>
