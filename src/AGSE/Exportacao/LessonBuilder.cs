@@ -82,7 +82,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     .Distinct(),
                 anoLetivo: anoLetivo);
 
-            var lookComSumariosComMotivoDeDestoutro = new InovarServices.GLOBAL_.MonitorizacaoSumarios.LookupMotivoNaoNumerado(
+            var lookMotivoNaoNumerado = new InovarServices.GLOBAL_.MonitorizacaoSumarios.LookupMotivoNaoNumerado(
                 sumarios
                     .Where(x => x.SemNumeracao || x.NumeracaoCanceladaPelaGestao)
                     .Select(x => x.pk_professorsumario).Distinct().ToList());
@@ -93,7 +93,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var lookHoraExtra = new LookupHorasExtra(idsProfessoresDaquelaEscola, datas.Min(), datas.Max());
 
-            var _atribuicoes = sumarios
+            var atribuicoes = sumarios
                 .ToDictionary(x => $"{x.pk_professorsumario}#{x.App}",
                     x => helperDistribuicao.GetAtribuicaoAula(
                         app: x.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE,
@@ -105,28 +105,28 @@ namespace galnevex.Integrations.AGSE.Exportacao
                         partilhaSubstituidaOuOptProfessorQueFoiSubstituido: x.FK_OfertaTurnoDiscSubstituida
                     ));
 
-            var titularesNaoDocentesReais = sumarios
+            var idsProfessores = sumarios
                 .Select(x => x.Fk_Professor)
-                .Concat(_atribuicoes.Values.Select(a => a.Planeado.IdProfessor))
-                .Concat(_atribuicoes.Values
+                .Concat(atribuicoes.Values.Select(a => a.Planeado.IdProfessor))
+                .Concat(atribuicoes.Values
                     .Where(a => a.Titular != null)
                     .Select(a => a.Titular.IdProfessor))
                 .Where(id => id > 0)
                 .Distinct()
                 .ToList();
 
-            var titularesDaquelaEscola = UtilService.DaIdentProfs(titularesNaoDocentesReais);
+            var professores = UtilService.DaIdentProfs(idsProfessores);
 
             var escolasDeste = sumarios.Select(x => x.FK_Escola).Distinct();
             var hashEscolas = UtilService.HashEscolaAgrupamento(escolasDeste.ToList());
 
             var nifAprovadorSubstituicao = UtilService.DaNifAprovadorSubstituicoes();
 
-            var idsPartilha = sumarios.Where(x => x.App == 2).Select(x => x.FK_OfertaTurno).Distinct().ToList();
-            var idsOptativa = sumarios.Where(x => x.App == 1).Select(x => x.FK_OfertaTurno).Distinct().ToList();
+            var idsTurnoRegular = sumarios.Where(x => x.App == 2).Select(x => x.FK_OfertaTurno).Distinct().ToList();
+            var idsTurnoProfissional = sumarios.Where(x => x.App == 1).Select(x => x.FK_OfertaTurno).Distinct().ToList();
 
-            var alunosPorTurno = loader.GetAlunosPorTurno(periodo, idsPartilha, idsOptativa);
-            var look = alunosPorTurno.ToLookup(x => $"{x.FK_OfertaTurno}#{x.App}");
+            var alunosPorTurno = loader.GetAlunosPorTurno(periodo, idsTurnoRegular, idsTurnoProfissional);
+            var lookAlunos = alunosPorTurno.ToLookup(x => $"{x.FK_OfertaTurno}#{x.App}");
 
             var lookIgefe = new AlunoIgefeLookup(alunosPorTurno.Select(x => x.FK_Aluno).Distinct());
 
@@ -150,19 +150,19 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 var startDateTime = LessonMappingHelpers.CombineDateAndTime(sumario.DataSumario, sumario.HoraInicio);
                 var duracao = (int)(LessonMappingHelpers.CombineDateAndTime(sumario.DataSumario, sumario.HoraTermo) - startDateTime).TotalMinutes;
 
-                var nif = titularesDaquelaEscola.ContainsKey(sumario.Fk_Professor)
-                    ? titularesDaquelaEscola[sumario.Fk_Professor].NumeroContribuinte : null;
+                var nif = professores.ContainsKey(sumario.Fk_Professor)
+                    ? professores[sumario.Fk_Professor].NumeroContribuinte : null;
 
                 if (NifDocente.Vaga(nif, nifUnidadeOrganica))
                 {
-                    if (look[$"{sumario.FK_OfertaTurno}#{sumario.App}"].Any())
+                    if (lookAlunos[$"{sumario.FK_OfertaTurno}#{sumario.App}"].Any())
                     {
                         var app = sumario.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE;
 
                         var codTurma = lookMe.GetCodigoTurmaME(sumario.Pk_Turma, app);
-                        var grupoRecrutamento = string.IsNullOrEmpty(lookGrupoRecrutamento.GetGrupoRecrutamento(sumario.Fk_Disciplina, sumario.Pk_Turma, app)) ? null : alocadorIdHorario.TryResolveSemDocente(sumario.Fk_Professor, sumario.App, sumario.Pk_Turma, sumario.Fk_Disciplina, sumario.Turno);
+                        var idHorario = string.IsNullOrEmpty(lookGrupoRecrutamento.GetGrupoRecrutamento(sumario.Fk_Disciplina, sumario.Pk_Turma, app)) ? null : alocadorIdHorario.TryResolveSemDocente(sumario.Fk_Professor, sumario.App, sumario.Pk_Turma, sumario.Fk_Disciplina, sumario.Turno);
 
-                        if (!string.IsNullOrWhiteSpace(codTurma) && !string.IsNullOrWhiteSpace(grupoRecrutamento))
+                        if (!string.IsNullOrWhiteSpace(codTurma) && !string.IsNullOrWhiteSpace(idHorario))
                         {
                             lessons.Add(new Lesson
                             {
@@ -176,7 +176,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                 SubjectParam = disciplinaInfo.ParametroDisciplinaMISI,
                                 SubjectTraining = LessonMappingHelpers.GetFormacao(sumario.TipoDisciplinaSecundario),
                                 LessonDuration = duracao,
-                                ScheduleId = grupoRecrutamento,
+                                ScheduleId = idHorario,
                                 RemunerationRegimen = "1",
                                 SemDocenteColocado = true,
                                 LessonRecord = new List<LessonRecord> {
@@ -198,7 +198,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 {
                     var chaveFalta = $"#{sumario.DataSumario:ddMMyyyy}#{sumario.HoraInicio}#{sumario.App}";
 
-                    var presencas = Presencas(look[$"{sumario.FK_OfertaTurno}#{sumario.App}"], sumario.DataSumario,
+                    var presencas = Presencas(lookAlunos[$"{sumario.FK_OfertaTurno}#{sumario.App}"], sumario.DataSumario,
                          l => lookIgefe.GetIgefe(l),
                          linha => lookFaltas[$"{linha}{chaveFalta}"].Select(f => f.fk_tipofalta).FirstOrDefault());
 
@@ -206,9 +206,9 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     {
                         var app = sumario.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE;
 
-                        var atribuicoesAula = _atribuicoes[$"{sumario.pk_professorsumario}#{sumario.App}"];
+                        var atribuicoesAula = atribuicoes[$"{sumario.pk_professorsumario}#{sumario.App}"];
 
-                        var idMotivoNumeracao = lookComSumariosComMotivoDeDestoutro.GetMotivo(sumario.pk_professorsumario);
+                        var idMotivoNumeracao = lookMotivoNaoNumerado.GetMotivo(sumario.pk_professorsumario);
 
                         var temHoraExtra = lookHoraExtra.GetHoraExtra(sumario.Fk_Professor, sumario.DataSumario, sumario.HoraInicio, app) != null;
                         var estado = estadoAulaMapper.GetEstadoAula(idMotivoNumeracao, atribuicoesAula.TipoLecionou == "2", temHoraExtra);
@@ -224,8 +224,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
                             if (!string.IsNullOrEmpty(grupoRecrutamento))
                             {
-                                var nifHorario = titularesDaquelaEscola.ContainsKey(atribuicoesAula.Planeado.IdProfessor) ?
-                                                titularesDaquelaEscola[atribuicoesAula.Planeado.IdProfessor].NumeroContribuinte : null;
+                                var nifHorario = professores.ContainsKey(atribuicoesAula.Planeado.IdProfessor) ?
+                                                professores[atribuicoesAula.Planeado.IdProfessor].NumeroContribuinte : null;
                                 if (NifDocente.Docente(nifHorario, nifUnidadeOrganica))
                                 {
                                     var idHorario = alocadorIdHorario.TryResolveAula(
@@ -243,7 +243,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
                                     if (!string.IsNullOrWhiteSpace(idHorario))
                                     {
-                                        var docentes = DocenteAssignmentBuilder.BuildAula(atribuicoesAula, titularesDaquelaEscola, nifUnidadeOrganica, nifAprovadorSubstituicao);
+                                        var docentes = DocenteAssignmentBuilder.BuildAula(atribuicoesAula, professores, nifUnidadeOrganica, nifAprovadorSubstituicao);
                                         var localClassCode = lookLocal.BuildCodigoTurma(app, sumario.Pk_Turma, sumario.FK_Ano);
                                         var codigoTurmaME = lookMe.GetCodigoTurmaME(sumario.Pk_Turma, app);
                                         if (!string.IsNullOrWhiteSpace(codigoTurmaME))
@@ -383,9 +383,9 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     {
                         var codDisciplina = disciplinaInfo.CodDisciplina;
 
-                        var ofertaTurma_i = ofertaTurma.First();
-                        var codigoTurmaLocal = lookLocal.BuildCodigoTurma(ofertaTurma_i.AppItem, ofertaTurma_i.TurmaId, ofertaTurma_i.AnoId);
-                        var codigoTurmaMe = lookMe.GetCodigoTurmaME(ofertaTurma_i.TurmaId, ofertaTurma_i.AppItem);
+                        var primeiroEvento = ofertaTurma.First();
+                        var codigoTurmaLocal = lookLocal.BuildCodigoTurma(primeiroEvento.AppItem, primeiroEvento.TurmaId, primeiroEvento.AnoId);
+                        var codigoTurmaMe = lookMe.GetCodigoTurmaME(primeiroEvento.TurmaId, primeiroEvento.AppItem);
 
                         if (!string.IsNullOrWhiteSpace(codigoTurmaMe))
                         {
@@ -437,9 +437,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
                                     foreach (var grupoHorario in porHorario)
                                     {
-                                        var idHorarios = grupoHorario.IdHorario;
-
-                                        var esteslucaoTransitos = grupoHorario.Professores.Any(p => p.Evento.Estado == EstadoEventoEmFalta.Indefinido);
+                                        var temEventoIndefinido = grupoHorario.Professores.Any(p => p.Evento.Estado == EstadoEventoEmFalta.Indefinido);
 
                                         var docentesDoHorario = grupoHorario.Professores
                                             .Select(p => DocenteAssignmentBuilder.BuildAula(p.Atribuicao, professores, nifUnidadeOrganica, nifAprovadorSubstituicao))
@@ -463,7 +461,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                             SubjectParam = disciplinaInfo.ParametroDisciplinaMISI,
                                             SubjectTraining = LessonMappingHelpers.GetFormacao(codTipoDisciplinaSecundario),
                                             LessonDuration = duracao,
-                                            ScheduleId = idHorarios,
+                                            ScheduleId = grupoHorario.IdHorario,
                                             RemunerationRegimen = remuneracao,
                                             SemDocenteColocado = grupoHorario.SemDocente
                                         };
@@ -498,7 +496,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                                 subjectParam: disciplinaInfo.ParametroDisciplinaMISI,
                                                 subjectTraining: LessonMappingHelpers.GetFormacao(codTipoDisciplinaSecundario),
                                                 inicio: s.DataInicio,
-                                                estado: estadoAulaMapper.GetEstadoAula(aulaEstaALecionar, grupoHorario.SemDocente, esteslucaoTransitos),
+                                                estado: estadoAulaMapper.GetEstadoAula(aulaEstaALecionar, grupoHorario.SemDocente, temEventoIndefinido),
                                                 regime: remuneracao)
                                         };
 
