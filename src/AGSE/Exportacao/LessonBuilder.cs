@@ -172,7 +172,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                 ClassId = codTurma,
                                 LocalClassId = lookLocal.BuildCodigoTurma(app, sumario.Pk_Turma, sumario.FK_Ano),
                                 SubjectId = codDisciplina,
-                                StartDateTime = startDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                StartDateTime = startDateTime.ToString(LessonMappingHelpers.ApiDateTimeFormat),
                                 SubjectParam = disciplinaInfo.ParametroDisciplinaMISI,
                                 SubjectTraining = LessonMappingHelpers.GetFormacao(sumario.TipoDisciplinaSecundario),
                                 LessonDuration = duracao,
@@ -185,7 +185,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                         SubjectParam = disciplinaInfo.ParametroDisciplinaMISI,
                                         SubjectTraining = LessonMappingHelpers.GetFormacao(sumario.TipoDisciplinaSecundario),
 
-                                        StartDateTime = startDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                        StartDateTime = startDateTime.ToString(LessonMappingHelpers.ApiDateTimeFormat),
                                         NationalLessonState = estadoAulaMapper.GetEstadoAula(aulaFutura: false, semDocenteColocado: true, faltaRegistadaDocente: false),
                                         RemunerationRegimen = "1",
                                     }
@@ -260,7 +260,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                                 ClassId = codigoTurmaME,
                                                 LocalClassId = localClassCode,
                                                 SubjectId = codDisciplina,
-                                                StartDateTime = startDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                                StartDateTime = startDateTime.ToString(LessonMappingHelpers.ApiDateTimeFormat),
                                                 SubjectParam = disciplinaInfo.ParametroDisciplinaMISI,
                                                 SubjectTraining = LessonMappingHelpers.GetFormacao(sumario.TipoDisciplinaSecundario),
                                                 LessonDuration = duracao,
@@ -289,7 +289,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                                     SubjectId                       = codDisciplina,
                                                     SubjectParam                    = disciplinaInfo.ParametroDisciplinaMISI,
                                                     SubjectTraining                 = LessonMappingHelpers.GetFormacao(sumario.TipoDisciplinaSecundario),
-                                                    StartDateTime                   = startDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                                    StartDateTime                   = startDateTime.ToString(LessonMappingHelpers.ApiDateTimeFormat),
                                                     Duration                        = duracao,
                                                     Summary                         = sumario.DescricaoSumario,
                                                     SummaryNotes                    = "",
@@ -457,7 +457,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                             ClassId = codigoTurmaMe,
                                             LocalClassId = codigoTurmaLocal,
                                             SubjectId = codDisciplina,
-                                            StartDateTime = s.DataInicio.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                            StartDateTime = s.DataInicio.ToString(LessonMappingHelpers.ApiDateTimeFormat),
                                             SubjectParam = disciplinaInfo.ParametroDisciplinaMISI,
                                             SubjectTraining = LessonMappingHelpers.GetFormacao(codTipoDisciplinaSecundario),
                                             LessonDuration = duracao,
@@ -466,7 +466,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                                             SemDocenteColocado = grupoHorario.SemDocente
                                         };
 
-                                        var diaAula = s.DataInicio.ToString("yyyy-MM-dd");
+                                        var diaAula = s.DataInicio.ToString(LessonMappingHelpers.ApiDateFormat);
 
                                         linha.AssignedFacultyMember = docentesDoHorario
                                             .Where(d => d.Atribuido != null)

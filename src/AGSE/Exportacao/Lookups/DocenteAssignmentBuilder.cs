@@ -125,8 +125,8 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
                     FacultyMemberId = GetNif(atribuido),
                     FacultyMemberName = atribuido.Nome,
                     AssignmentDate = GetDataAtribuicao(i),
-                    StartDate = i.Inicio.ToString("yyyy-MM-dd"),
-                    EndDate = i.Fim.ToString("yyyy-MM-dd"),
+                    StartDate = i.Inicio.ToString(LessonMappingHelpers.ApiDateFormat),
+                    EndDate = i.Fim.ToString(LessonMappingHelpers.ApiDateFormat),
                 };
             }
 
@@ -141,8 +141,8 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
                     ReplacementReasonId = atribuicao.Temporario.Motivo,
                     ApproverId = nifAprovadorSubstituicao,
                     AssignmentDate = GetDataAtribuicao(i),
-                    StartDate = i.Inicio.ToString("yyyy-MM-dd"),
-                    EndDate = i.Fim.ToString("yyyy-MM-dd"),
+                    StartDate = i.Inicio.ToString(LessonMappingHelpers.ApiDateFormat),
+                    EndDate = i.Fim.ToString(LessonMappingHelpers.ApiDateFormat),
                 };
             }
 
@@ -180,7 +180,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
         private static string GetDataAtribuicao(LookupDistribuicaoRegular.OfertaProfessorInfo info)
         {
-            return (info.DataAtribuicao ?? info.Inicio).ToString("yyyy-MM-dd");
+            return (info.DataAtribuicao ?? info.Inicio).ToString(LessonMappingHelpers.ApiDateFormat);
         }
     }
 }
