@@ -57,9 +57,9 @@ namespace galnevex.Integrations.AGSE.Exportacao
         /// </summary>
         public static string BuildSchoolYear(int anoLetivo)
         {
-            string head = anoLetivo.ToString().Substring(2, 2);
-            string foot = (anoLetivo + 1).ToString().Substring(2, 2);
-            return $"{head}-{foot}";
+            string anoInicio = anoLetivo.ToString().Substring(2, 2);
+            string anoFim = (anoLetivo + 1).ToString().Substring(2, 2);
+            return $"{anoInicio}-{anoFim}";
         }
     }
 }

@@ -77,7 +77,6 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 .DefaultIfEmpty(hoje)
                 .Min();
 
-            DateTime primeiroPeriodoDaPrimeiraSemana = primeiroPeriodo;
             DateTime semanaAtual = SemanaExportacao.Segunda(hoje);
 
             // Os professores de todas as linhas planeadas e das linhas válidas,
@@ -95,7 +94,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var planos = RegistoEnvios.Planear(
                 horarios, aceitesPorHorario, recusasPorHorario,
                 idsPorValidar,
-                primeiroPeriodo, primeiroPeriodoDaPrimeiraSemana, hoje);
+                primeiroPeriodo, primeiroPeriodo, hoje);
 
             foreach (var semana in planos)
             {
@@ -156,9 +155,9 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 ? SemanaExportacao.DatasEnviadas(m, semana.Value)
                 : Tuple.Create(m.EventoDocenteInicio, m.EventoDocenteFim);
 
-            string cc = anoLetivo.ToString().Substring(2, 2);
-            string b = (anoLetivo + 1).ToString().Substring(2, 2);
-            string anoParcial = cc + "-" + b;
+            string anoInicio = anoLetivo.ToString().Substring(2, 2);
+            string anoFim = (anoLetivo + 1).ToString().Substring(2, 2);
+            string anoParcial = anoInicio + "-" + anoFim;
             var schoolSchedules = new List<SchoolSchedule>();
 
             foreach (var escola in linhas.GroupBy(x => x.IdEscola))
