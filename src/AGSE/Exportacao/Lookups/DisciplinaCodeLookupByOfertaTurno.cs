@@ -130,13 +130,13 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
                     continue;
                 }
 
-                if (!cache.TryGetValue(row.Igefe, out var codUnidade))
+                if (!cache.TryGetValue(row.Igefe, out var codDisciplina))
                 {
-                    codUnidade = row.Igefe.FromJson<DisciplinaIgefe>()?.cod_disciplina ?? "";
-                    cache[row.Igefe] = codUnidade;
+                    codDisciplina = row.Igefe.FromJson<DisciplinaIgefe>()?.cod_disciplina ?? "";
+                    cache[row.Igefe] = codDisciplina;
                 }
 
-                _hash[GetKey(row.PK_OfertaTurno, row.AppItem)] = codUnidade;
+                _hash[GetKey(row.PK_OfertaTurno, row.AppItem)] = codDisciplina;
             }
         }
 
@@ -147,12 +147,12 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
         public string GetCodDisciplina(int idOfertaTurno, AppItem appItem)
         {
-            if (!_hash.TryGetValue(GetKey(idOfertaTurno, (int)appItem), out var codUnidade))
+            if (!_hash.TryGetValue(GetKey(idOfertaTurno, (int)appItem), out var codDisciplina))
             {
                 return "";
             }
 
-            return codUnidade;
+            return codDisciplina;
         }
 
         private class OfertaTurnoDisciplinaRow

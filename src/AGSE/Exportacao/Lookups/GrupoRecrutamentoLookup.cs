@@ -17,15 +17,15 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
         public GrupoRecrutamentoLookup(IEnumerable<int> idsProfessor)
         {
-            var idsProfessor2 = idsProfessor.ToList();
+            var ids = idsProfessor.ToList();
 
-            if (!idsProfessor2.Any())
+            if (!ids.Any())
             {
                 return;
             }
 
             // Grupos de todos os professores pedidos num unico pedido
-            var query = $"SELECT FK_Professor, IdEnumGrupo FROM D_ProfessorGrupo WHERE FK_Professor IN ({string.Join(",", idsProfessor2)})";
+            var query = $"SELECT FK_Professor, IdEnumGrupo FROM D_ProfessorGrupo WHERE FK_Professor IN ({string.Join(",", ids)})";
 
             var rows = SQL.Q(BdItem.InovarRecorrente, query, SQL.EmptyParam).ToTypedList<ProfessorGrupoRow>();
 

@@ -8,7 +8,7 @@ using InovarServices;
 namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 {
 	/// <summary>
-	/// Represents the result we expect from below queries
+	/// A row of the students query of LessonSummaryDataLoader.GetAlunosPorTurno
 	/// </summary>
 	public class StudentTurnoRow
 	{
