@@ -74,14 +74,14 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var lookupDocentes =
                 InovarServices.EnsinoBasico.UtilService.DaIdentProfs(professoresIds);
 
-            var lookupAlunosFichaHorariaSumario =
+            var idsSumarioRegular =
                 lessonSumaryData
                 .Where(x => x.App == 2)
                 .Select(x => x.pk_professorsumario)
                 .Distinct()
                 .ToList();
 
-            var lookupAlunosNaoFichaHorariaSumario =
+            var idsSumarioProfissional =
                 lessonSumaryData
                 .Where(x => x.App == 1)
                 .Select(x => x.pk_professorsumario)
@@ -90,8 +90,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var lookupAlunosPorSumario = 
                 summaryDataLoader.GetAlunosPorSumario(
-                    lookupAlunosFichaHorariaSumario,
-                    lookupAlunosNaoFichaHorariaSumario
+                    idsSumarioRegular,
+                    idsSumarioProfissional
                     );
 
             var lookupAlunosSumario = lookupAlunosPorSumario
@@ -102,13 +102,13 @@ namespace galnevex.Integrations.AGSE.Exportacao
                   .Select(x => x.FK_Aluno).Distinct()
                 );
 
-            var lookupBetweenFaltasDates = lessonSumaryData
+            var datasSumarios = lessonSumaryData
                 .Select(x => x.DataSumario.Date)
                 .Distinct()
                 .ToList();
 
             var lookupFaltas = summaryDataLoader
-                .GetFaltas(lookupBetweenFaltasDates)
+                .GetFaltas(datasSumarios)
                 .ToLookup(x => $"{x.fk_linhamatricula}#{x.datafalta.ToString("ddMMyyyy")}#{x.horainicio}#{x.App}");
 
             var isTemProfissional = InovarServices.SubSistema.TemProfissional(false);
@@ -221,7 +221,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     continue;
                 }
 
-                var guardianCode = lookupEscolasHorarioMISI.TryGetValue(row.FK_Escola, out var escolaAgrupamento) ? escolaAgrupamento.CodigoEscolaMISI : "";
+                var codigoEscola = lookupEscolasHorarioMISI.TryGetValue(row.FK_Escola, out var escolaAgrupamento) ? escolaAgrupamento.CodigoEscolaMISI : "";
 
                 var grupoRecrutamento = lookupGrupoRecrutamentoDisciplina.GetGrupoRecrutamento(
                         row.Fk_Disciplina,
@@ -229,7 +229,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                         appItem
                         );
 
-                var scheduleId = alocadorIdHorario.TryResolve(guardianCode, grupoRecrutamento, row.Fk_Professor, facultyMemberDistribuicao.TpDocAula == "2", facultyMemberDistribuicao.MotivoSubDoc);
+                var scheduleId = alocadorIdHorario.TryResolve(codigoEscola, grupoRecrutamento, row.Fk_Professor, facultyMemberDistribuicao.TpDocAula == "2", facultyMemberDistribuicao.MotivoSubDoc);
 
                 if (string.IsNullOrWhiteSpace(scheduleId))
                 {
@@ -251,7 +251,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 Lesson lesson = new Lesson
                 {
                     LessonId = lessonId,
-                    SchoolId = guardianCode,
+                    SchoolId = codigoEscola,
                     ClassId = codigoTurmaMe,
                     LocalClassId = localClassId,
                     SubjectId = disciplinaIdentMISI,

@@ -80,7 +80,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
 						if (string.IsNullOrWhiteSpace(horarioId)) continue;
 
-						string _regRem = (prof != null && lookupHoraExtra.GetHoraExtra(prof.ProfessorId, ev.Dia, ev.HoraInicio, ev.AppItem) != null)
+						string regimeRemuneracao = (prof != null && lookupHoraExtra.GetHoraExtra(prof.ProfessorId, ev.Dia, ev.HoraInicio, ev.AppItem) != null)
 							? "2" : "1";
 
 						var lesson = new Lesson
@@ -95,7 +95,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 							SubjectTraining = LessonMappingHelpers.GetFormacao(tipoDisciplina),
 							LessonDuration = duracaoMin,
 							ScheduleId = horarioId,
-							RemunerationRegimen = _regRem
+							RemunerationRegimen = regimeRemuneracao
 						};
 
 						lesson.AssignedFacultyMember = docentes
@@ -141,7 +141,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 								SubjectTraining = LessonMappingHelpers.GetFormacao(tipoDisciplina),
 								StartDateTime = ev.DataInicio.ToString("yyyy-MM-ddTHH:mm:ss"),
 								NationalLessonState = estadoNacional,
-								RemunerationRegimen = _regRem
+								RemunerationRegimen = regimeRemuneracao
 							}
 						};
 
