@@ -133,7 +133,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 						{
 							new LessonRecord
 							{
-								FacultyMemberId = (long?)docForRecord?.NifDoc,
+								FacultyMemberId = docForRecord?.NifDoc,
 								FacultyMemberName = docForRecord?.NomeDoc,
 								FacultyMemberType = docForRecord?.TpDocAula,
 								SubjectId = codigoDisciplina,

@@ -96,7 +96,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                         .GroupBy(r => r.FacultyMemberId)
                         .Select(g =>
                         {
-                            var escolhido = g.FirstOrDefault(r => r.NationalLessonState == "N01");
+                            var escolhido = g.FirstOrDefault(r => r.NationalLessonState == NationalStateEnum.N01.Codigo);
                             if (escolhido != null)
                                 return escolhido;
                             var representante = g.First();
