@@ -51,7 +51,8 @@ namespace galnevex.Integrations.Tests
             Assert.Equal("A=scheduleId: inválido", string.Join(",", NasaScheduleExportService.EnviarSemana(pedido, p => recusa).Select(kv => kv.Key + "=" + kv.Value)));
             Assert.Empty(NasaScheduleExportService.EnviarSemana(pedido, p => new ValidationResult<AGSEExportApiResult>(true, "", null)));
         }
-            /// <summary>Monday 08:30 Mathematics of 7.º A (Carla Mendes) in the timetable; the sumário of 7 October, with Ana absent.</summary>
+
+        /// <summary>Monday 08:30 Mathematics of 7.º A (Carla Mendes) in the timetable; the sumário of 7 October, with Ana absent.</summary>
         private static void AulasDeOutubro()
         {
             SQL.X(BdItem.Regular, "INSERT INTO H_Horario (AnoLectivo, FK_OfertaTurno, DiaSemana, HoraInicio, HoraTermo, Sala) VALUES (2024, 300, 1, '08:30', '09:20', 'S1')");
@@ -134,7 +135,8 @@ namespace galnevex.Integrations.Tests
             }
             Assert.False(new AGSEExportApiService("1001", "InovarAlunos", "2.0").TestConnectivity().IsValid);
         }
-            [Fact]
+
+        [Fact]
         public void Estado_nacional_da_aula_presencas_e_id_da_aula()
         {
             SQL.X(BdItem.Ident, "INSERT INTO D_MotivosSumarioNaoNumerado (Pk_MotivosSumarioNaoNumerado, Descricao, EstadoNacionalAula) VALUES (5, 'Visita de estudo', 'V01')");
