@@ -87,11 +87,11 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     .Where(x => x.SemNumeracao || x.NumeracaoCanceladaPelaGestao)
                     .Select(x => x.pk_professorsumario).Distinct().ToList());
 
-            var idsProfessoresDaquelaEscola = sumarios.Select(x => x.Fk_Professor).Distinct().ToList();
+            var idsProfessoresSumarios = sumarios.Select(x => x.Fk_Professor).Distinct().ToList();
 
             var datas = sumarios.Select(x => x.DataSumario.Date);
 
-            var lookHoraExtra = new LookupHorasExtra(idsProfessoresDaquelaEscola, datas.Min(), datas.Max());
+            var lookHoraExtra = new LookupHorasExtra(idsProfessoresSumarios, datas.Min(), datas.Max());
 
             var atribuicoes = sumarios
                 .ToDictionary(x => $"{x.pk_professorsumario}#{x.App}",

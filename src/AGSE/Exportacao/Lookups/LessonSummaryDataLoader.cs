@@ -85,18 +85,18 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
 
             var faltasProfissional = @"SELECT FK_LinhaMatricula, FK_tipofalta, DataFalta, HoraInicio, HoraTermo, 1 App FROM M_LinhaMatriculaFalta join m_tempotipofalta on FK_LinhaMatriculaFalta = PK_LinhaMatriculaFalta where DataFalta IN (" + wholeDates + ")";
 
-            var faltasEse = SQL
+            var faltas = SQL
                 .Q( BdItem.ESECEP, faltasRegular, SQL.EmptyParam )
                 .ToTypedList<StudentAbsenceRow>();
 
             if ( SubSistema.TemProfissional() )
             {
-                faltasEse.AddRange( SQL
+                faltas.AddRange( SQL
                     .Q( BdItem.E_Digital, faltasProfissional, SQL.EmptyParam )
                     .ToTypedList<StudentAbsenceRow>() );
             }
 
-            return faltasEse;
+            return faltas;
         }
     }
 }

@@ -22,7 +22,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
         public String DescricaoSumario { get; set; }
         public int App { get; set; }
         public int Pk_Turma { get; set; } // idTurmaSumario
-        public int FK_Ano { get; set; } // ano letivo
+        public int FK_Ano { get; set; } // ano escolar
         public int Fk_Professor { get; set; } // id professor
         public int Fk_Disciplina { get; set; } // idDisciplinaSumario
         public int Fk_GrupoOpcaoDisciplinar { get; set; } // idGrupoOpcaoSumario
