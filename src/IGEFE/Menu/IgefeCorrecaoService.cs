@@ -32,7 +32,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
 
         const string MensagemFormatoCodigoPostal = "Código postal inválido (formato 0000-000).";
 
-        /// <summary>ME-004: grava as correções uma a uma e devolve os índices das que não ficaram gravadas.</summary>
+        /// <summary>Grava as correções uma a uma e devolve os índices das que não ficaram gravadas.</summary>
         public static Result<List<int>> CorrigirVarios(List<PedidoCorrecao> pedidos, ContextoUtilizador u) {
             if (u == null || !u.PodeExportar)
                 return Result<List<int>>.FromError("Sem permissão para corrigir dados no menu IGEFE.");
@@ -73,7 +73,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
             var erro = Validar(p);
             if (erro != null)
                 return Result.FromError(erro);
-            // ME-003: limpa no sítio onde se grava
+            // limpa no sítio onde se grava
             p.Valor = Normalizar(p.Campo, p.Valor);
             try {
                 var cpId = 0;
@@ -175,7 +175,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
             return Repetido("O número de identificação", aluService.DaNomeSeDocIdentAlunoJaExiste(numeroProcesso, p.TipoDoc, p.Valor));
         }
 
-        /// <summary>ME-010: mensagem se o NIF já existir noutro aluno; null caso contrário.</summary>
+        /// <summary>Mensagem se o NIF já existir noutro aluno; null caso contrário.</summary>
         internal static string NifDeOutroAluno(int idAluno, string nif) {
             var aluno = new IdentAluno(idAluno);
             if (aluno.IsNew)

@@ -70,7 +70,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
 
             IgefeDisciplinasHelper.GarantirCarregadas();
 			
-			// ME-005: cria as linhas em falta das turmas profissionais antes de montar a matriz
+			// cria as linhas em falta das turmas profissionais antes de montar a matriz
             if (temProfissional)
                 CriarLinhasProfissional(anoLetivo, utilizadorLog);
 
@@ -79,7 +79,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
             var dados = RCA.IGEFEAlunosService.GerarDados(1, "", escola, anoLetivo, "");
             var alunos = AlunoGerado.Construir(dados);
 
-            // os excluídos do RCA (ME-016) vêm do GerarDados, como no export
+            // os excluídos do RCA vêm do GerarDados, como no export
             var excluidos = dados.Item1 != null ? dados.Item1.GetExcluidos() : new List<AlunoExcluido>();
             var nifAprovador = RegrasConfiguracao.LerNifAprovadorSubstituicoes();
 
@@ -114,7 +114,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
             };
         }
         /// <summary>
-        /// ME-005: cria em D_Profissional_Disciplina as linhas em falta das turmas profissionais
+        /// Cria em D_DisciplinaTurmaMISI as linhas em falta das turmas profissionais
         /// do ano, para que apareçam nos separadores próprios do ecrã de Correspondências.
         /// Chama as mesmas funções do site.
         /// </summary>
