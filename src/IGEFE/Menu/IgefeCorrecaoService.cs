@@ -243,7 +243,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
         }
 
         static void GravarConfiguracao(PedidoCorrecao p, string utilizador, ContextoUtilizador u) {
-            var conf = new Configuracao(Configuracao.Columns.Fk_Escola, 1);
+            var conf = new Configuracao(Configuracao.Columns.Fk_Escola, IgefeEscola.IdEscola);
             if (conf.IsNew) { // escola sem linha própria: grava o NIF direto na tabela
                 SQL.X(BdItem.InovarGlobal, "update D_Configuracao set SubstituicoesAprovadorNIF = @Valor", SQL.Parameter("Valor", p.Valor));
                 return;

@@ -107,7 +107,7 @@ namespace galnevex.Integrations.IGEFE.Menu
             if (p.Enviar)
             {
                 // Se a escola chegou a enviar, fica com a exportação automática ativa.
-                EscolaService.IGEFE_AtivarExportacaoAutomatica(1, true, u.UtilizadorLog, u.Ip);
+                EscolaService.IGEFE_AtivarExportacaoAutomatica(IgefeEscola.IdEscola, true, u.UtilizadorLog, u.Ip);
             }
 
             return new ResultadoTarefa
@@ -130,16 +130,16 @@ namespace galnevex.Integrations.IGEFE.Menu
 
             if (p.Enviar)
             {
-                var r = RCA.IGEFEAlunosService.EnviarFicheiros(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
+                var r = RCA.IGEFEAlunosService.EnviarFicheiros(IgefeEscola.IdEscola, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
                     anoLetivoTexto, p.Alunos, p.Matriculas, p.Sumarios, p.Calendario, p.Instrumentos,
                     p.Horarios, periodo, nome, u.UtilizadorLog, Software, false, u.Ip, versao);
                 return Tuple.Create(r.Item1, r.Item2);
             }
 
-            var bytes = RCA.IGEFEAlunosService.GerarZip(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
+            var bytes = RCA.IGEFEAlunosService.GerarZip(IgefeEscola.IdEscola, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
                 anoLetivoTexto, p.Alunos, p.Matriculas, p.Sumarios, p.Calendario, p.Instrumentos,
                 periodo, u.UtilizadorLog, Software, p.Horarios);
-            IGEFERcaService.GravarLogGeracao(1, p.AnoLetivo, p.CodigoEscola, versao, bytes, nome, u.Ip, u.UtilizadorLog);
+            IGEFERcaService.GravarLogGeracao(IgefeEscola.IdEscola, p.AnoLetivo, p.CodigoEscola, versao, bytes, nome, u.Ip, u.UtilizadorLog);
             return Tuple.Create("Ficheiro RCA gerado. Pode descarregá-lo nas exportações anteriores.", true);
         }
 
@@ -149,17 +149,17 @@ namespace galnevex.Integrations.IGEFE.Menu
             var codigo = IgefeEscola.EscolaPrivada() ? 0 : int.Parse(p.CodigoEscola);
             var nome = NomeFicheiro("MEGA", p.AnoLetivo, p.CodigoEscola);
             var anoLetivoTexto = IgefeEscola.AnoLetivoTexto(p.AnoLetivo);
-            var idExportacao = IGEFERcaService.GravaExportacaoIGEFE(1, p.AnoLetivo, p.CodigoEscola, u.UtilizadorLog);
+            var idExportacao = IGEFERcaService.GravaExportacaoIGEFE(IgefeEscola.IdEscola, p.AnoLetivo, p.CodigoEscola, u.UtilizadorLog);
 
             if (p.Enviar)
             {
                 // o envio do RCA regista-se a si próprio (relatório e ZIP) no log das exportações
-                var r = RCA.IGEFEAlunosService.EnviarFicheiros(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
+                var r = RCA.IGEFEAlunosService.EnviarFicheiros(IgefeEscola.IdEscola, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
                     anoLetivoTexto, true, false, false, false, false, false, null, nome, u.UtilizadorLog, Software, u.Ip);
                 return Tuple.Create(r.Item1, r.Item2);
             }
 
-            var bytes = RCA.IGEFEAlunosService.GerarZip(1, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
+            var bytes = RCA.IGEFEAlunosService.GerarZip(IgefeEscola.IdEscola, dataExp, p.VersaoSoftware, codigo, p.AnoLetivo,
                 anoLetivoTexto, true, false, false, false, false, null, u.UtilizadorLog, Software);
             IGEFERcaService.GravaExportacaoIGEFELOG(idExportacao, p.VersaoSoftware, false, false, null, "",
                 bytes, nome, u.Ip, u.UtilizadorLog, u.UtilizadorLog);
@@ -214,7 +214,7 @@ namespace galnevex.Integrations.IGEFE.Menu
                 where e.FK_Escola = @IdEscola and e.Ano = @Ano
                   and l.DeletedOn is null
                 order by l.CreatedOn desc, l.PK_ExportacaoIGEFELog desc",
-                SQL.Parameter("IdEscola", 1), SQL.Parameter("Ano", anoLetivo));
+                SQL.Parameter("IdEscola", IgefeEscola.IdEscola), SQL.Parameter("Ano", anoLetivo));
 
             return rs.ToTypedList<HistoricoRow>().Select(Mapear).ToList();
         }

@@ -76,7 +76,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
 
             var linhas = CorrespondenciasService.Ler(anoLetivo, temProfissional);
             int.TryParse(IgefeEscola.GetCodigoEscolaAgrupamento(anoLetivo), out var escola);
-            var dados = RCA.IGEFEAlunosService.GerarDados(1, "", escola, anoLetivo, "");
+            var dados = RCA.IGEFEAlunosService.GerarDados(IgefeEscola.IdEscola, "", escola, anoLetivo, "");
             var alunos = AlunoGerado.Construir(dados);
 
             // os excluídos do RCA vêm do GerarDados, como no export
@@ -88,7 +88,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 RegrasHorarios.SemManchas(temManchas), RegrasHorarios.GruposPorPreencher(manchas),
                 RegrasHorarios.HorasExtraSemAprovador(manchas, ids => UtilService.DaIdentProfs(ids).ToDictionary(x => x.Key, x => x.Value.Nome)), 
                 comNomesTurmas: true, excluidos: excluidos, docentesNifInvalido: RegrasHorarios.DocentesNifInvalido(manchas, ids => UtilService.DaIdentProfs(ids).ToDictionary(x => x.Key, x => Tuple.Create(x.Value.Nome, x.Value.NumeroContribuinte)),
-				InovarServices.GLOBAL_.EscolaService.GetNIFEscolaComFallbackProfissional(1)));
+				InovarServices.GLOBAL_.EscolaService.GetNIFEscolaComFallbackProfissional(IgefeEscola.IdEscola)));
         }
 
         /// <summary>Une o que é comum às duas vias (salta os alertas que vêm a null).</summary>
@@ -119,7 +119,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
         /// Chama as mesmas funções do site.
         /// </summary>
         static void CriarLinhasProfissional(int anoLetivo, string utilizadorLog) {
-            var idsColetivas = CorrespondenciasService.TurmasProfissionalSemLinhas(1, anoLetivo);
+            var idsColetivas = CorrespondenciasService.TurmasProfissionalSemLinhas(IgefeEscola.IdEscola, anoLetivo);
             if (!idsColetivas.Any())
                 return;
             var misi = new InovarServices.GLOBAL_.MISIService();

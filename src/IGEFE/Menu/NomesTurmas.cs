@@ -86,7 +86,7 @@ namespace galnevex.Integrations.IGEFE.Menu
 
 		internal static bool AnoCurricular123()
 		{
-			Configuracao config = ProfisionalService.GetConfig(1);
+			Configuracao config = ProfisionalService.GetConfig(IgefeEscola.IdEscola);
 
 			return config.AnoCurricular123HasValue && config.AnoCurricular123;
 		}
