@@ -71,8 +71,8 @@ namespace galnevex.Integrations.IGEFE.Menu
         {
             if (p == null) return "Pedido inválido.";
             if (u == null || !u.PodeExportar) return "Sem permissão para exportar.";
-            if (p.AnoLetivo < 2026)
-                return "O menu IGEFE só exporta a partir de " + 2026 + "/" + 2027 + ".";
+            if (p.AnoLetivo < IgefeEscola.PrimeiroAnoLetivo)
+                return "O menu IGEFE só exporta a partir de " + IgefeEscola.PrimeiroAnoLetivo + "/" + (IgefeEscola.PrimeiroAnoLetivo + 1) + ".";
             int codigo;
             if (string.IsNullOrWhiteSpace(p.CodigoEscola) || !int.TryParse(p.CodigoEscola.Trim(), out codigo) || codigo == 0)
                 return "Código de Escola/Agrupamento inválido.";

@@ -47,7 +47,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
     public static class IgefeValidacaoService {
 
         public static Result<EstadoTarefa> IniciarValidacao(int anoLetivo, ContextoUtilizador u) {
-            if (anoLetivo < 2026)
+            if (anoLetivo < IgefeEscola.PrimeiroAnoLetivo)
                 return Result<EstadoTarefa>.FromError("A validação só está disponível a partir de 2026/2027.");
             return IgefeTarefasService.Iniciar("Validar", anoLetivo, u.UtilizadorLog,
                 () => {
