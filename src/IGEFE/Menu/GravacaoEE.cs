@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using InovarDal.DALIDENT;
 using InovarDal.DALMISI;
+using InovarMais.Core.Shared;
 using InovarServices;
 using InovarServices.DALDTOs;
 using InovarServices.EnsinoBasico;
@@ -259,11 +260,11 @@ namespace galnevex.Integrations.IGEFE.Menu
         {
             if (SubSistema.TemRegular())
             {
-                yield return 2;
+                yield return (int)AppItem.Regular;
             }
             if (SubSistema.TemProfissional(false))
             {
-                yield return 1;
+                yield return (int)AppItem.Profissional;
             }
         }
 
@@ -272,7 +273,7 @@ namespace galnevex.Integrations.IGEFE.Menu
             int[] alunos = { idAluno };
             int[] turmas = new int[0];
 
-            if (app == 1)
+            if (app == (int)AppItem.Profissional)
             {
                 return new ProfissionalMatriculaService().ListarIDsMatriculas(alunos, anoLetivo, turmas).Keys.ToList();
             }
@@ -282,7 +283,7 @@ namespace galnevex.Integrations.IGEFE.Menu
 
         private static int MatriculaDoEE(PedidoCorrecao p)
         {
-            bool profissional = p.App == 1;
+            bool profissional = p.App == (int)AppItem.Profissional;
             foreach (int idMatricula in Matriculas(p.App, p.IdAluno, p.AnoLetivo))
             {
                 int idEE = profissional
@@ -298,7 +299,7 @@ namespace galnevex.Integrations.IGEFE.Menu
 
         internal static DTOEncEducacao Ler(int app, int idMatricula)
         {
-            if (app == 1)
+            if (app == (int)AppItem.Profissional)
             {
                 return new ProfissionalMatriculaService().DaDadosEncarregadoEducacaoPelaMatricula(idMatricula);
             }
@@ -307,7 +308,7 @@ namespace galnevex.Integrations.IGEFE.Menu
 
         internal static void GravarFicha(int app, int idMatricula, DTOEncEducacao ee, string utilizador, string ip)
         {
-            if (app == 1)
+            if (app == (int)AppItem.Profissional)
             {
                 new ProfissionalMatriculaService().GravaDadosMatriculaEncEdu(idMatricula, ee, utilizador, ip, false);
                 return;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using InovarMais.Core.Extensions.Collections;
+using InovarMais.Core.Shared;
 using InovarProfissionalDAL.DAL;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_.Profissional;
@@ -62,11 +63,11 @@ namespace galnevex.Integrations.IGEFE.Menu
 				List<int> ids = porApp.Select(t => t.Item2).ToList();
 
 				Dictionary<int, string> resolvidas;
-				if (porApp.Key == 2)
+				if (porApp.Key == (int)AppItem.Regular)
 				{
 					resolvidas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmas(ids, true, " ", "");
 				}
-				else if (porApp.Key == 1 && InovarServices.SubSistema.TemProfissional(false))
+				else if (porApp.Key == (int)AppItem.Profissional && InovarServices.SubSistema.TemProfissional(false))
 				{
 					resolvidas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmasProfissional(ids, true, AnoCurricular123(), " ", "");
 				}
