@@ -40,11 +40,11 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 return Result<List<int>>.FromError("Não há correções a gravar.");
 
             var resultados = new Dictionary<string, Result>();
-            var idSemResultado = new List<int>();
+            var naoGravadas = new List<int>();
             var problemas = new List<string>();
             for (var i = 0; i < pedidos.Count; i++) {
                 var p = pedidos[i];
-                if (p == null) { idSemResultado.Add(i); continue; }
+                if (p == null) { naoGravadas.Add(i); continue; }
                 if (!resultados.TryGetValue(Chave(p), out var r)) {
                     r = Corrigir(p, u);
                     resultados[Chave(p)] = r;
@@ -52,7 +52,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
                         problemas.Add(p.NumProcesso + ": " + (r == null ? "erro" : r.Message));
                 }
                 if (r == null || !r.Ok)
-                    idSemResultado.Add(i);
+                    naoGravadas.Add(i);
             }
 
             var gravadas = resultados.Values.Count(r => r != null && r.Ok);
@@ -60,8 +60,8 @@ namespace galnevex.Integrations.IGEFE.Menu {
             if (problemas.Any())
                 msg += " " + problemas.Count + " com erro: " + string.Join("; ", problemas.Take(10)) + (problemas.Count > 10 ? "; …" : "");
             return gravadas > 0
-                ? Result<List<int>>.FromOk(msg, idSemResultado)
-                : Result<List<int>>.FromError(msg, idSemResultado);
+                ? Result<List<int>>.FromOk(msg, naoGravadas)
+                : Result<List<int>>.FromError(msg, naoGravadas);
         }
 
         internal static string Chave(PedidoCorrecao p) =>

@@ -14,7 +14,6 @@ using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_;
 using galnevex.Integrations.AGSE.Exportacao;
 using galnevex.Integrations.IGEFE.RCA;
-using galnevex.Integrations.IGEFE.Menu;
 using galnevex.Services.Responses;
 
 namespace galnevex.Integrations.IGEFE.Menu

@@ -1,5 +1,4 @@
 using System;
-using galnevex.Integrations.IGEFE;
 
 namespace galnevex.Integrations.IGEFE.Menu
 {

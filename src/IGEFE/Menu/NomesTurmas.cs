@@ -43,9 +43,9 @@ namespace galnevex.Integrations.IGEFE.Menu
 				turma.Turma = nomes.Try(Tuple.Create(turma.App, turma.IdTurma), turma.Turma);
 			}
 
-			foreach (AlunoExcluido fora2 in fora)
+			foreach (AlunoExcluido excluido in fora)
 			{
-				fora2.Turma = nomes.Try(Tuple.Create(fora2.App, fora2.IdTurma), fora2.Turma);
+				excluido.Turma = nomes.Try(Tuple.Create(excluido.App, excluido.IdTurma), excluido.Turma);
 			}
 
 			foreach (ErroGeral g in comErro)
@@ -56,7 +56,7 @@ namespace galnevex.Integrations.IGEFE.Menu
 
 		internal static Dictionary<Tuple<int, int>, string> Ler(IEnumerable<Tuple<int, int>> turmas)
 		{
-			Dictionary<Tuple<int, int>, string> pedidos = new Dictionary<Tuple<int, int>, string>();
+			Dictionary<Tuple<int, int>, string> nomes = new Dictionary<Tuple<int, int>, string>();
 
 			foreach (System.Linq.IGrouping<int, Tuple<int, int>> porApp in turmas.Where(t => t.Item2 > 0).Distinct().GroupBy(t => t.Item1))
 			{
@@ -78,11 +78,11 @@ namespace galnevex.Integrations.IGEFE.Menu
 
 				foreach (KeyValuePair<int, string> resolvida in resolvidas.Where(kv => !String.IsNullOrWhiteSpace(kv.Value)))
 				{
-					pedidos[Tuple.Create(porApp.Key, resolvida.Key)] = resolvida.Value.Trim();
+					nomes[Tuple.Create(porApp.Key, resolvida.Key)] = resolvida.Value.Trim();
 				}
 			}
 
-			return pedidos;
+			return nomes;
 		}
 
 		internal static bool AnoCurricular123()
