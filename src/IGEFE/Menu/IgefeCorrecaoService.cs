@@ -32,7 +32,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
 
         const string MensagemFormatoCodigoPostal = "Código postal inválido (formato 0000-000).";
 
-        /// <summary>ME-004: grava as correções uma a uma e devolve os índices das que não ficaram gravadas.</summary>
+        /// <summary>Grava as correções uma a uma e devolve os índices das que não ficaram gravadas.</summary>
         public static Result<List<int>> CorrigirVarios(List<PedidoCorrecao> pedidos, ContextoUtilizador u) {
             if (u == null || !u.PodeExportar)
                 return Result<List<int>>.FromError("Sem permissão para corrigir dados no menu IGEFE.");
@@ -40,11 +40,11 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 return Result<List<int>>.FromError("Não há correções a gravar.");
 
             var resultados = new Dictionary<string, Result>();
-            var idSemResultado = new List<int>();
+            var naoGravadas = new List<int>();
             var problemas = new List<string>();
             for (var i = 0; i < pedidos.Count; i++) {
                 var p = pedidos[i];
-                if (p == null) { idSemResultado.Add(i); continue; }
+                if (p == null) { naoGravadas.Add(i); continue; }
                 if (!resultados.TryGetValue(Chave(p), out var r)) {
                     r = Corrigir(p, u);
                     resultados[Chave(p)] = r;
@@ -52,7 +52,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
                         problemas.Add(p.NumProcesso + ": " + (r == null ? "erro" : r.Message));
                 }
                 if (r == null || !r.Ok)
-                    idSemResultado.Add(i);
+                    naoGravadas.Add(i);
             }
 
             var gravadas = resultados.Values.Count(r => r != null && r.Ok);
@@ -60,8 +60,8 @@ namespace galnevex.Integrations.IGEFE.Menu {
             if (problemas.Any())
                 msg += " " + problemas.Count + " com erro: " + string.Join("; ", problemas.Take(10)) + (problemas.Count > 10 ? "; …" : "");
             return gravadas > 0
-                ? Result<List<int>>.FromOk(msg, idSemResultado)
-                : Result<List<int>>.FromError(msg, idSemResultado);
+                ? Result<List<int>>.FromOk(msg, naoGravadas)
+                : Result<List<int>>.FromError(msg, naoGravadas);
         }
 
         internal static string Chave(PedidoCorrecao p) =>
@@ -73,7 +73,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
             var erro = Validar(p);
             if (erro != null)
                 return Result.FromError(erro);
-            // ME-003: limpa no sítio onde se grava
+            // limpa no sítio onde se grava
             p.Valor = Normalizar(p.Campo, p.Valor);
             try {
                 var cpId = 0;
@@ -175,7 +175,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
             return Repetido("O número de identificação", aluService.DaNomeSeDocIdentAlunoJaExiste(numeroProcesso, p.TipoDoc, p.Valor));
         }
 
-        /// <summary>ME-010: mensagem se o NIF já existir noutro aluno; null caso contrário.</summary>
+        /// <summary>Mensagem se o NIF já existir noutro aluno; null caso contrário.</summary>
         internal static string NifDeOutroAluno(int idAluno, string nif) {
             var aluno = new IdentAluno(idAluno);
             if (aluno.IsNew)
@@ -243,7 +243,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
         }
 
         static void GravarConfiguracao(PedidoCorrecao p, string utilizador, ContextoUtilizador u) {
-            var conf = new Configuracao(Configuracao.Columns.Fk_Escola, 1);
+            var conf = new Configuracao(Configuracao.Columns.Fk_Escola, IgefeEscola.IdEscola);
             if (conf.IsNew) { // escola sem linha própria: grava o NIF direto na tabela
                 SQL.X(BdItem.InovarGlobal, "update D_Configuracao set SubstituicoesAprovadorNIF = @Valor", SQL.Parameter("Valor", p.Valor));
                 return;

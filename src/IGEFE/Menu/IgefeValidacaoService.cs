@@ -47,7 +47,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
     public static class IgefeValidacaoService {
 
         public static Result<EstadoTarefa> IniciarValidacao(int anoLetivo, ContextoUtilizador u) {
-            if (anoLetivo < 2026)
+            if (anoLetivo < IgefeEscola.PrimeiroAnoLetivo)
                 return Result<EstadoTarefa>.FromError("A validação só está disponível a partir de 2026/2027.");
             return IgefeTarefasService.Iniciar("Validar", anoLetivo, u.UtilizadorLog,
                 () => {
@@ -70,16 +70,16 @@ namespace galnevex.Integrations.IGEFE.Menu {
 
             IgefeDisciplinasHelper.GarantirCarregadas();
 			
-			// ME-005: cria as linhas em falta das turmas profissionais antes de montar a matriz
+			// cria as linhas em falta das turmas profissionais antes de montar a matriz
             if (temProfissional)
                 CriarLinhasProfissional(anoLetivo, utilizadorLog);
 
             var linhas = CorrespondenciasService.Ler(anoLetivo, temProfissional);
             int.TryParse(IgefeEscola.GetCodigoEscolaAgrupamento(anoLetivo), out var escola);
-            var dados = RCA.IGEFEAlunosService.GerarDados(1, "", escola, anoLetivo, "");
+            var dados = RCA.IGEFEAlunosService.GerarDados(IgefeEscola.IdEscola, "", escola, anoLetivo, "");
             var alunos = AlunoGerado.Construir(dados);
 
-            // os excluídos do RCA (ME-016) vêm do GerarDados, como no export
+            // os excluídos do RCA vêm do GerarDados, como no export
             var excluidos = dados.Item1 != null ? dados.Item1.GetExcluidos() : new List<AlunoExcluido>();
             var nifAprovador = RegrasConfiguracao.LerNifAprovadorSubstituicoes();
 
@@ -88,7 +88,7 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 RegrasHorarios.SemManchas(temManchas), RegrasHorarios.GruposPorPreencher(manchas),
                 RegrasHorarios.HorasExtraSemAprovador(manchas, ids => UtilService.DaIdentProfs(ids).ToDictionary(x => x.Key, x => x.Value.Nome)), 
                 comNomesTurmas: true, excluidos: excluidos, docentesNifInvalido: RegrasHorarios.DocentesNifInvalido(manchas, ids => UtilService.DaIdentProfs(ids).ToDictionary(x => x.Key, x => Tuple.Create(x.Value.Nome, x.Value.NumeroContribuinte)),
-				InovarServices.GLOBAL_.EscolaService.GetNIFEscolaComFallbackProfissional(1)));
+				InovarServices.GLOBAL_.EscolaService.GetNIFEscolaComFallbackProfissional(IgefeEscola.IdEscola)));
         }
 
         /// <summary>Une o que é comum às duas vias (salta os alertas que vêm a null).</summary>
@@ -114,12 +114,12 @@ namespace galnevex.Integrations.IGEFE.Menu {
             };
         }
         /// <summary>
-        /// ME-005: cria em D_Profissional_Disciplina as linhas em falta das turmas profissionais
+        /// Cria em D_DisciplinaTurmaMISI as linhas em falta das turmas profissionais
         /// do ano, para que apareçam nos separadores próprios do ecrã de Correspondências.
         /// Chama as mesmas funções do site.
         /// </summary>
         static void CriarLinhasProfissional(int anoLetivo, string utilizadorLog) {
-            var idsColetivas = CorrespondenciasService.TurmasProfissionalSemLinhas(1, anoLetivo);
+            var idsColetivas = CorrespondenciasService.TurmasProfissionalSemLinhas(IgefeEscola.IdEscola, anoLetivo);
             if (!idsColetivas.Any())
                 return;
             var misi = new InovarServices.GLOBAL_.MISIService();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using InovarMais.Core.Extensions.Collections;
+using InovarMais.Core.Shared;
 using InovarProfissionalDAL.DAL;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_.Profissional;
@@ -42,9 +43,9 @@ namespace galnevex.Integrations.IGEFE.Menu
 				turma.Turma = nomes.Try(Tuple.Create(turma.App, turma.IdTurma), turma.Turma);
 			}
 
-			foreach (AlunoExcluido fora2 in fora)
+			foreach (AlunoExcluido excluido in fora)
 			{
-				fora2.Turma = nomes.Try(Tuple.Create(fora2.App, fora2.IdTurma), fora2.Turma);
+				excluido.Turma = nomes.Try(Tuple.Create(excluido.App, excluido.IdTurma), excluido.Turma);
 			}
 
 			foreach (ErroGeral g in comErro)
@@ -55,18 +56,18 @@ namespace galnevex.Integrations.IGEFE.Menu
 
 		internal static Dictionary<Tuple<int, int>, string> Ler(IEnumerable<Tuple<int, int>> turmas)
 		{
-			Dictionary<Tuple<int, int>, string> pedidos = new Dictionary<Tuple<int, int>, string>();
+			Dictionary<Tuple<int, int>, string> nomes = new Dictionary<Tuple<int, int>, string>();
 
 			foreach (System.Linq.IGrouping<int, Tuple<int, int>> porApp in turmas.Where(t => t.Item2 > 0).Distinct().GroupBy(t => t.Item1))
 			{
 				List<int> ids = porApp.Select(t => t.Item2).ToList();
 
 				Dictionary<int, string> resolvidas;
-				if (porApp.Key == 2)
+				if (porApp.Key == (int)AppItem.Regular)
 				{
 					resolvidas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmas(ids, true, " ", "");
 				}
-				else if (porApp.Key == 1 && InovarServices.SubSistema.TemProfissional(false))
+				else if (porApp.Key == (int)AppItem.Profissional && InovarServices.SubSistema.TemProfissional(false))
 				{
 					resolvidas = InovarServices.EnsinoBasico.UtilService.HashNomesTurmasProfissional(ids, true, AnoCurricular123(), " ", "");
 				}
@@ -77,16 +78,16 @@ namespace galnevex.Integrations.IGEFE.Menu
 
 				foreach (KeyValuePair<int, string> resolvida in resolvidas.Where(kv => !String.IsNullOrWhiteSpace(kv.Value)))
 				{
-					pedidos[Tuple.Create(porApp.Key, resolvida.Key)] = resolvida.Value.Trim();
+					nomes[Tuple.Create(porApp.Key, resolvida.Key)] = resolvida.Value.Trim();
 				}
 			}
 
-			return pedidos;
+			return nomes;
 		}
 
 		internal static bool AnoCurricular123()
 		{
-			Configuracao config = ProfisionalService.GetConfig(1);
+			Configuracao config = ProfisionalService.GetConfig(IgefeEscola.IdEscola);
 
 			return config.AnoCurricular123HasValue && config.AnoCurricular123;
 		}
