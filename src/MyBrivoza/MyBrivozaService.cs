@@ -144,7 +144,7 @@ namespace galnevex.Integrations.MyBrivoza
                             estado = EstadoCriacaoCartao.Erro;
                             descErro = item.Resultado.Message;
 
-                            codErro = 99;
+                            codErro = (int)EstadoCriacaoCartaoErro.Interno;
                             if (item.ErroBrivoza.HasValue)
                             {
                                 if (item.ErroBrivoza.Value > 0)

@@ -138,7 +138,7 @@ namespace galnevex.Integrations.MyBrivoza
 
                 var api = new MyBrivozaApiAluno();
                 api.IdEntidade = idEntidade;
-                api.CardEntityTypeID = 1; //1 - Aluno
+                api.CardEntityTypeID = (int)MyBrivozaApiCardEntityType.Aluno;
                 api.ProcessNumber = a.Processo;
                 api.NameOnCard = "";
                 api.BrivozaID = aluno.MyBrivozaID;
@@ -156,7 +156,7 @@ namespace galnevex.Integrations.MyBrivoza
                 api.NIF = aluno.NFiscal.ToString();
                 api.PhoneNumber = aluno.Telemovel;
                 api.DeliveryLocalTypeID = deliveryId.Value;
-                api.GenderTypeID = aluno.Sexo == "F" ? 2 : 1;
+                api.GenderTypeID = aluno.Sexo == "F" ? (int)MyBrivozaApiGenderType.Feminino : (int)MyBrivozaApiGenderType.Masculino;
                 api.BirthDate = aluno.Nascimento;
                 api.EmailAddress = aluno.EmailInstitucional;
                 api.ParentEmailAddress = a.EE != null ? a.EE.Email : "";

@@ -160,7 +160,7 @@ namespace galnevex.Integrations.MyBrivoza
 
                 var pessoal = dados[idPessoal];
 
-                var tipoEntidadeC = aluno.TipoEntidade == CartaoEscolarTipoEntidade.Docente ? 3 : 2;
+                var tipoEntidadeC = aluno.TipoEntidade == CartaoEscolarTipoEntidade.Docente ? (int)MyBrivozaApiCardEntityType.Docente : (int)MyBrivozaApiCardEntityType.Funcionario;
 
                 var objC = new MyBrivozaApiAluno();
 
@@ -194,11 +194,11 @@ namespace galnevex.Integrations.MyBrivoza
 
                 if (string.IsNullOrWhiteSpace(pessoal.Sexo))
                 {
-                    objC.GenderTypeID = 1;
+                    objC.GenderTypeID = (int)MyBrivozaApiGenderType.Masculino;
                 }
                 else
                 {
-                    objC.GenderTypeID = (pessoal.Sexo.Trim().Equals("F", StringComparison.OrdinalIgnoreCase)) ? 2 : 1;
+                    objC.GenderTypeID = (pessoal.Sexo.Trim().Equals("F", StringComparison.OrdinalIgnoreCase)) ? (int)MyBrivozaApiGenderType.Feminino : (int)MyBrivozaApiGenderType.Masculino;
                 }
 
                 objC.BirthDate = pessoal.Data_Nas;
@@ -306,7 +306,7 @@ namespace galnevex.Integrations.MyBrivoza
             {
                 var dto = new CartaoEscolarEntidadeSimples();
 
-                dto.TipoEntidade = (CartaoEscolarTipoEntidade)(!string.IsNullOrWhiteSpace(row.Docente) && row.Docente.ToUpper() == "S" ? 3 : 2);
+                dto.TipoEntidade = !string.IsNullOrWhiteSpace(row.Docente) && row.Docente.ToUpper() == "S" ? CartaoEscolarTipoEntidade.Docente : CartaoEscolarTipoEntidade.Funcionario;
                 dto.IdEntidade = row.Pk_Pessoal;
                 dto.Nome = row.Nome;
                 dto.Processo = row.Numproc;

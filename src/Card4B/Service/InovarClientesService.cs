@@ -105,7 +105,7 @@ namespace galnevex.Integrations.Card4B.Service
         {
             if (string.IsNullOrWhiteSpace(numero))
                 return numero;
-            if (tipoIdent == 5) // Cartão do Cidadão
+            if (tipoIdent == (int)TipoIdent.CC) // Cartão do Cidadão
                 return numero.Replace(" ", "").ToUpper(); //Formato Idêntico ao da base de dados
             return numero;
         }
