@@ -35,13 +35,13 @@ namespace galnevex.Integrations.MyBrivoza
                 return result;
 
             var ids = all.Select(x => x.IdEntidade).Distinct().ToList();
-            var nifMyCacais = GetMyBrivozaIds(ids);
+            var myBrivozaIds = GetMyBrivozaIds(ids);
             var autorizacoes = MyBrivozaService.GetModelsAtivosFromDB(ids, anoletivo).GroupBy(x => x.IdAluno).ToDictionary(x => x.Key, z => z.First());
             var ultimosPedidos = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(new[] { CartaoEscolarTipoEntidade.Aluno }.ToList(), ids);
             foreach (var u in all)
             {
                 var p = MyBrivozaDTOAlunoSimples.FromDTO(u);
-                p.MyBrivozaID = nifMyCacais.Try(u.IdEntidade, "");
+                p.MyBrivozaID = myBrivozaIds.Try(u.IdEntidade, "");
 
                 if (ultimosPedidos.ContainsKey(p.IdEntidade))
                     p.EstadoUltimoPedido = ultimosPedidos[p.IdEntidade];
