@@ -72,8 +72,7 @@ namespace galnevex.Integrations.MyBrivoza
 
         internal static bool TemMyBrivozaID(int idAluno)
         {
-            var current = GetMyBrivozaID(idAluno);
-            return !string.IsNullOrWhiteSpace(current) ? true : false;
+            return !string.IsNullOrWhiteSpace(GetMyBrivozaID(idAluno));
         }
 
         internal static string GetMyBrivozaID(int idAluno)
@@ -198,8 +197,7 @@ namespace galnevex.Integrations.MyBrivoza
 
         private static string GetFotoBase64(int idAluno)
         {
-            var f = new ImagensService();
-            return f.GetFotoAlunoAsBase64(idAluno);
+            return new ImagensService().GetFotoAlunoAsBase64(idAluno);
         }
     }
 }

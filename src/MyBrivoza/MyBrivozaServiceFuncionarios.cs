@@ -352,9 +352,7 @@ namespace galnevex.Integrations.MyBrivoza
         {
             string qWHERE = GetBaseQuery() + " WHERE " + DALPESSOAL.Pessoal.Pk_PessoalColumn.QualifiedName + "IN (" + ids.ToCsv() + ")";
 
-            var lista = SQL.Q(BdItem.InovarDAL, qWHERE, SQL.EmptyParam).ToTypedList<DadosPessoal>();
-
-            return lista;
+            return SQL.Q(BdItem.InovarDAL, qWHERE, SQL.EmptyParam).ToTypedList<DadosPessoal>();
         }
 
         private static DadosPessoal GetDados(int idEntidade)

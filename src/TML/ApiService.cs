@@ -56,8 +56,7 @@ namespace galnevex.Integrations.TML
         public ValidationResult<List<TMLRequisicao>> Send(int anoLetivo, List<CartaoEscolarEntidadeSimples> alunos, ProgressReporter progressReport)
         {
             var models = BuildModels( alunos);
-            var res = Send(anoLetivo, models, progressReport);
-            return res;
+            return Send(anoLetivo, models, progressReport);
 
         }
         private ValidationResult<List<TMLRequisicao>> Send(int anoLetivo, List<RequisitionRequestDTO> alunos, ProgressReporter progressReport)
@@ -301,17 +300,13 @@ namespace galnevex.Integrations.TML
                 return new Address();
             }
             var d = hashfreguesias.Try(ee.IdFreguesia, new DadosFreguesia());
-            var res = BuildAddress(ee.Residencia, hashCPs.Try(ee.IdCodPostal, null), d.Freguesia, d.Concelho);
-
-            return res;
+            return BuildAddress(ee.Residencia, hashCPs.Try(ee.IdCodPostal, null), d.Freguesia, d.Concelho);
         }
         private Address BuildAddress(IdentAluno al, Dictionary<int, BD.T_Codigos_Postai> hashCPs, Dictionary<int, DadosFreguesia> hashfreguesias)
         {
             
             var d = hashfreguesias.Try(al.Id_Freguesia_Residencia, new DadosFreguesia());
-            var res = BuildAddress(al.Residencia, hashCPs.Try(al.Id_Codigo_Postal, null), d.Concelho, d.Freguesia);
-
-            return res;
+            return BuildAddress(al.Residencia, hashCPs.Try(al.Id_Codigo_Postal, null), d.Concelho, d.Freguesia);
         }
         private Address BuildAddress(string street, BD.T_Codigos_Postai cp, string parish, string city)
         {
