@@ -181,7 +181,7 @@ namespace galnevex.Integrations.MyBrivoza
                 return;
             }
 
-            var enviadosAoSigeFuncionarios = new List<string>();
+            var naoEncontradosNoSige = new List<string>();
             var alunosSige = alunos.Select(x => {
                 string idExt = x.TipoEntidade == (int)CartaoEscolarTipoEntidade.Aluno ? x.IdEntidade.ToString() : x.NIF;
                 return new ApiSigeBrivozaMyBrivozaID
@@ -207,7 +207,7 @@ namespace galnevex.Integrations.MyBrivoza
                 }
                 else if (result.Value != null)
                 {
-                    enviadosAoSigeFuncionarios = result.Value.Select(x => x.ExternalID).ToList();
+                    naoEncontradosNoSige = result.Value.Select(x => x.ExternalID).ToList();
                 }
             }
 
@@ -218,7 +218,7 @@ namespace galnevex.Integrations.MyBrivoza
                 {
                     t.ResultadoSige = err;
                 }
-                else if (enviadosAoSigeFuncionarios.Contains(idExt))
+                else if (naoEncontradosNoSige.Contains(idExt))
                 {
                     t.ResultadoSige = "Utilizador não encontrado";
                 }
