@@ -62,10 +62,10 @@ namespace galnevex.Integrations.MyBrivoza
                 , CartaoEscolarTipoEntidade.Docente
             };
 
-            var fks = entidadesFiltro.ToList();
+            var tiposEntidade = entidadesFiltro.ToList();
 
             var myBrivozaIDs = GetMyBrivozaIds(ids);
-            var tipoEstadoPedido = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(fks, ids);
+            var tipoEstadoPedido = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(tiposEntidade, ids);
 
             foreach (var item in users)
             {
