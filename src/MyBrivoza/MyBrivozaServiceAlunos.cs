@@ -35,13 +35,13 @@ namespace galnevex.Integrations.MyBrivoza
                 return result;
 
             var ids = all.Select(x => x.IdEntidade).Distinct().ToList();
-            var nifMyCacais = GetMyBrivozaIds(ids);
+            var myBrivozaIds = GetMyBrivozaIds(ids);
             var autorizacoes = MyBrivozaService.GetModelsAtivosFromDB(ids, anoletivo).GroupBy(x => x.IdAluno).ToDictionary(x => x.Key, z => z.First());
             var ultimosPedidos = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(new[] { CartaoEscolarTipoEntidade.Aluno }.ToList(), ids);
             foreach (var u in all)
             {
                 var p = MyBrivozaDTOAlunoSimples.FromDTO(u);
-                p.MyBrivozaID = nifMyCacais.Try(u.IdEntidade, "");
+                p.MyBrivozaID = myBrivozaIds.Try(u.IdEntidade, "");
 
                 if (ultimosPedidos.ContainsKey(p.IdEntidade))
                     p.EstadoUltimoPedido = ultimosPedidos[p.IdEntidade];
@@ -72,8 +72,7 @@ namespace galnevex.Integrations.MyBrivoza
 
         internal static bool TemMyBrivozaID(int idAluno)
         {
-            var current = GetMyBrivozaID(idAluno);
-            return !string.IsNullOrWhiteSpace(current) ? true : false;
+            return !string.IsNullOrWhiteSpace(GetMyBrivozaID(idAluno));
         }
 
         internal static string GetMyBrivozaID(int idAluno)
@@ -138,7 +137,7 @@ namespace galnevex.Integrations.MyBrivoza
 
                 var api = new MyBrivozaApiAluno();
                 api.IdEntidade = idEntidade;
-                api.CardEntityTypeID = 1; //1 - Aluno
+                api.CardEntityTypeID = (int)MyBrivozaApiCardEntityType.Aluno;
                 api.ProcessNumber = a.Processo;
                 api.NameOnCard = "";
                 api.BrivozaID = aluno.MyBrivozaID;
@@ -156,7 +155,7 @@ namespace galnevex.Integrations.MyBrivoza
                 api.NIF = aluno.NFiscal.ToString();
                 api.PhoneNumber = aluno.Telemovel;
                 api.DeliveryLocalTypeID = deliveryId.Value;
-                api.GenderTypeID = aluno.Sexo == "F" ? 2 : 1;
+                api.GenderTypeID = aluno.Sexo == "F" ? (int)MyBrivozaApiGenderType.Feminino : (int)MyBrivozaApiGenderType.Masculino;
                 api.BirthDate = aluno.Nascimento;
                 api.EmailAddress = aluno.EmailInstitucional;
                 api.ParentEmailAddress = a.EE != null ? a.EE.Email : "";
@@ -198,8 +197,7 @@ namespace galnevex.Integrations.MyBrivoza
 
         private static string GetFotoBase64(int idAluno)
         {
-            var f = new ImagensService();
-            return f.GetFotoAlunoAsBase64(idAluno);
+            return new ImagensService().GetFotoAlunoAsBase64(idAluno);
         }
     }
 }

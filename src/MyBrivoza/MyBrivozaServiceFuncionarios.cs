@@ -62,10 +62,10 @@ namespace galnevex.Integrations.MyBrivoza
                 , CartaoEscolarTipoEntidade.Docente
             };
 
-            var fks = entidadesFiltro.ToList();
+            var tiposEntidade = entidadesFiltro.ToList();
 
             var myBrivozaIDs = GetMyBrivozaIds(ids);
-            var tipoEstadoPedido = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(fks, ids);
+            var tipoEstadoPedido = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(tiposEntidade, ids);
 
             foreach (var item in users)
             {
@@ -160,7 +160,7 @@ namespace galnevex.Integrations.MyBrivoza
 
                 var pessoal = dados[idPessoal];
 
-                var tipoEntidadeC = aluno.TipoEntidade == CartaoEscolarTipoEntidade.Docente ? 3 : 2;
+                var tipoEntidadeC = aluno.TipoEntidade == CartaoEscolarTipoEntidade.Docente ? (int)MyBrivozaApiCardEntityType.Docente : (int)MyBrivozaApiCardEntityType.Funcionario;
 
                 var objC = new MyBrivozaApiAluno();
 
@@ -194,11 +194,11 @@ namespace galnevex.Integrations.MyBrivoza
 
                 if (string.IsNullOrWhiteSpace(pessoal.Sexo))
                 {
-                    objC.GenderTypeID = 1;
+                    objC.GenderTypeID = (int)MyBrivozaApiGenderType.Masculino;
                 }
                 else
                 {
-                    objC.GenderTypeID = (pessoal.Sexo.Trim().Equals("F", StringComparison.OrdinalIgnoreCase)) ? 2 : 1;
+                    objC.GenderTypeID = (pessoal.Sexo.Trim().Equals("F", StringComparison.OrdinalIgnoreCase)) ? (int)MyBrivozaApiGenderType.Feminino : (int)MyBrivozaApiGenderType.Masculino;
                 }
 
                 objC.BirthDate = pessoal.Data_Nas;
@@ -306,7 +306,7 @@ namespace galnevex.Integrations.MyBrivoza
             {
                 var dto = new CartaoEscolarEntidadeSimples();
 
-                dto.TipoEntidade = (CartaoEscolarTipoEntidade)(!string.IsNullOrWhiteSpace(row.Docente) && row.Docente.ToUpper() == "S" ? 3 : 2);
+                dto.TipoEntidade = !string.IsNullOrWhiteSpace(row.Docente) && row.Docente.ToUpper() == "S" ? CartaoEscolarTipoEntidade.Docente : CartaoEscolarTipoEntidade.Funcionario;
                 dto.IdEntidade = row.Pk_Pessoal;
                 dto.Nome = row.Nome;
                 dto.Processo = row.Numproc;
@@ -352,9 +352,7 @@ namespace galnevex.Integrations.MyBrivoza
         {
             string qWHERE = GetBaseQuery() + " WHERE " + DALPESSOAL.Pessoal.Pk_PessoalColumn.QualifiedName + "IN (" + ids.ToCsv() + ")";
 
-            var lista = SQL.Q(BdItem.InovarDAL, qWHERE, SQL.EmptyParam).ToTypedList<DadosPessoal>();
-
-            return lista;
+            return SQL.Q(BdItem.InovarDAL, qWHERE, SQL.EmptyParam).ToTypedList<DadosPessoal>();
         }
 
         private static DadosPessoal GetDados(int idEntidade)
