@@ -70,7 +70,7 @@ CREATE TABLE freguesias_MISI (
     Freguesia nvarchar(100) NULL
 );
 GO
--- IGEFE menu (issue 6): the MISI subject catalogue
+-- IGEFE menu: the MISI subject catalogue
 CREATE TABLE DisciplinasMISI (
     PK_DisciplinaMISI int NOT NULL PRIMARY KEY,
     Codigo varchar(20) NULL,

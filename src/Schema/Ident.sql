@@ -336,7 +336,7 @@ CREATE TABLE D_NivelEnsino (
     Designacao nvarchar(100) NULL
 );
 GO
--- IGEFE RCA export (issue 5)
+-- IGEFE RCA export
 ALTER TABLE Escola ADD Email varchar(200) NULL;
 GO
 ALTER TABLE Escola ADD FK_Dre int NULL;
@@ -418,7 +418,7 @@ CREATE TABLE OrganizacaoPeriodoInterrupcao (
     Dia datetime NOT NULL
 );
 GO
--- IGEFE menu (issue 6): the parents' details the corrections write; the school of each school of the group
+-- IGEFE menu: the parents' details the corrections write; the school of each school of the group
 ALTER TABLE D_EscolasAgrupamento ADD FK_Escola int NULL;
 GO
 ALTER TABLE I_IdentAluno ADD Pai nvarchar(200) NULL;

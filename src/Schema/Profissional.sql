@@ -193,7 +193,7 @@ CREATE TABLE Configuracao (
     AnoCurricular123 bit NULL
 );
 GO
--- IGEFE RCA export (issue 5)
+-- IGEFE RCA export
 ALTER TABLE M_Turma ADD ExportarTurmaParaMISI bit NULL;
 GO
 ALTER TABLE M_Matricula ADD ExportarMISI bit NULL;
@@ -233,12 +233,12 @@ CREATE TABLE D_Escola (
     FK_EscolaMISI int NULL
 );
 GO
--- IGEFE menu (issue 6): the guardian's opt-out of the name sync
+-- IGEFE menu: the guardian's opt-out of the name sync
 ALTER TABLE D_EncarregadoEducacao ADD IgnoraSincronizacao bit NULL;
 GO
 ALTER TABLE M_OfertaCurricular ADD CargaHoraria int NULL;
 GO
--- AGSE (issues 3 and 4): the professional school's timetable, its teachers' non-teaching activities and the sumários' columns
+-- AGSE: the professional school's timetable, its teachers' non-teaching activities and the sumários' columns
 CREATE TABLE H_Horario (
     PK_Horario int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AnoLectivo int NOT NULL,

@@ -287,7 +287,7 @@ CREATE TABLE H_Horario (
     Fim datetime NULL
 );
 GO
--- IGEFE RCA export (issue 5)
+-- IGEFE RCA export
 ALTER TABLE M_Matricula ADD IDMatriculaMISI varchar(50) NULL;
 GO
 ALTER TABLE M_Matricula ADD ExportaAlunoMISI bit NULL;
@@ -442,7 +442,7 @@ CREATE TABLE AnonimizacaoBD (
 GO
 ALTER TABLE D_ExportacaoIGEFELog ADD DeletedOn datetime NULL;
 GO
--- IGEFE menu (issue 6): the school's row and the NIF of who approves substitutions; the guardian's opt-out of the name sync
+-- IGEFE menu: the school's row and the NIF of who approves substitutions; the guardian's opt-out of the name sync
 ALTER TABLE D_Configuracao ADD FK_Escola int NULL;
 GO
 ALTER TABLE D_Configuracao ADD SubstituicoesAprovadorNIF varchar(20) NULL;
