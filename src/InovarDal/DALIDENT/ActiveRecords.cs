@@ -1,4 +1,4 @@
-// The SubSonic classes of the identity database (and the regular database's guardians) that the IGEFE RCA export reads.
+// The SubSonic classes (generated DAL) of the identity database, and of the regular database's guardians.
 using System;
 using System.Data;
 using SubSonic;

@@ -1,4 +1,4 @@
-// The SubSonic classes of the professional school database that the IGEFE RCA export reads.
+// The SubSonic classes (generated DAL) of the professional school database.
 using System;
 using System.Data;
 using SubSonic;

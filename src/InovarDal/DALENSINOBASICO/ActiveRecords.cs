@@ -1,4 +1,4 @@
-// The SubSonic classes of the regular school database that the IGEFE RCA export reads and writes.
+// The SubSonic classes (generated DAL) of the regular school database.
 using System;
 using System.Data;
 using SubSonic;
