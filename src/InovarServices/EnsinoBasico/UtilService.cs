@@ -54,8 +54,7 @@ namespace InovarServices.EnsinoBasico
             return DaIdentProfs(ids.ToList()).ToDictionary(p => p.Key, p => p.Value.Nome);
         }
 
-        /// <summary>The names of regular classes: the year's short name (when known), the separator and the designation, then the suffix.</summary>
-        /// <summary>The classes' names; with the year (e.g. "7.º" + separador + "B") when asked.</summary>
+        /// <summary>The names of regular classes: the year's short name (when asked and known), the separator and the designation, then the suffix.</summary>
         public static Dictionary<int, string> HashNomesTurmas(IEnumerable<int> ids, bool comAno, string separador, string sufixo)
         {
             return NomesTurmas(BdItem.Regular, ids, comAno ? "A.NomeAbreviadoParaTurma" : null, SQL.GetBdName(BdItem.Ident) + ".dbo.D_NomeAnoEscolar", separador, sufixo);
