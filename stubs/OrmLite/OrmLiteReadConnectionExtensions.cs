@@ -37,8 +37,7 @@ namespace ServiceStack.OrmLite
             var def = ModelDefinition<T>.Definition;
             var column = SqlPredicateWriter.MemberNames(field).Single();
             var fd = def.GetFieldDefinition(column);
-            var cmd = OrmLiteUtils.CreateCommand(dbConn, null);
-            using (cmd)
+            using (var cmd = OrmLiteUtils.CreateCommand(dbConn, null))
             {
                 cmd.CommandText = "SELECT TOP 1 " + OrmLiteUtils.Quote(fd == null ? column : fd.FieldName) + " FROM " + OrmLiteUtils.Table(def)
                     + " WHERE " + new SqlPredicateWriter(def, cmd).Write(predicate);

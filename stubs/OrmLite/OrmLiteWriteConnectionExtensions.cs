@@ -20,8 +20,7 @@ namespace ServiceStack.OrmLite
             var def = ModelDefinition<T>.Definition;
             var fields = InsertFields(def);
             var identity = def.FieldDefinitions.FirstOrDefault(f => f.AutoIncrement);
-            var cmd = OrmLiteUtils.CreateCommand(dbConn, null);
-            using (cmd)
+            using (var cmd = OrmLiteUtils.CreateCommand(dbConn, null))
             {
                 cmd.CommandText = InsertSql(def, fields) + " VALUES (" + string.Join(", ", fields.Select(f => OrmLiteUtils.AddParam(cmd, f.GetValue(obj)))) + ")";
                 if (identity == null)
@@ -43,8 +42,7 @@ namespace ServiceStack.OrmLite
             var list = objs.ToList();
             for (int start = 0; start < list.Count; start += perStatement)
             {
-                var cmd = OrmLiteUtils.CreateCommand(dbConn, null);
-                using (cmd)
+                using (var cmd = OrmLiteUtils.CreateCommand(dbConn, null))
                 {
                     var rows = list.Skip(start).Take(perStatement)
                         .Select(o => "(" + string.Join(", ", fields.Select(f => OrmLiteUtils.AddParam(cmd, f.GetValue(o)))) + ")")
@@ -59,8 +57,7 @@ namespace ServiceStack.OrmLite
         public static int Update<T>(this IDbConnection dbConn, T obj)
         {
             var def = ModelDefinition<T>.Definition;
-            var cmd = OrmLiteUtils.CreateCommand(dbConn, null);
-            using (cmd)
+            using (var cmd = OrmLiteUtils.CreateCommand(dbConn, null))
             {
                 var sets = def.FieldDefinitions.Where(f => !f.IsPrimaryKey)
                     .Select(f => OrmLiteUtils.Quote(f.FieldName) + " = " + OrmLiteUtils.AddParam(cmd, f.GetValue(obj))).ToList();
@@ -74,8 +71,7 @@ namespace ServiceStack.OrmLite
         public static int UpdateOnly<T, TKey>(this IDbConnection dbConn, T model, Expression<Func<T, TKey>> onlyFields, Expression<Func<T, bool>> where)
         {
             var def = ModelDefinition<T>.Definition;
-            var cmd = OrmLiteUtils.CreateCommand(dbConn, null);
-            using (cmd)
+            using (var cmd = OrmLiteUtils.CreateCommand(dbConn, null))
             {
                 var sets = SqlPredicateWriter.MemberNames(onlyFields).Select(name =>
                 {
@@ -104,8 +100,7 @@ namespace ServiceStack.OrmLite
             var count = 0;
             for (int start = 0; start < ids.Count; start += MaxParameters)
             {
-                var cmd = OrmLiteUtils.CreateCommand(dbConn, null);
-                using (cmd)
+                using (var cmd = OrmLiteUtils.CreateCommand(dbConn, null))
                 {
                     var names = ids.Skip(start).Take(MaxParameters).Select(id => OrmLiteUtils.AddParam(cmd, id)).ToList();
                     cmd.CommandText = "DELETE FROM " + OrmLiteUtils.Table(def) + " WHERE " + OrmLiteUtils.Quote(def.PrimaryKey.FieldName)
