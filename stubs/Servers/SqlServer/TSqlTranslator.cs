@@ -21,12 +21,12 @@ namespace Servers.SqlServer
             Symbol
         }
 
-        private sealed class Tok
+        private sealed class Token
         {
             public Kind Kind;
             public string Text;
 
-            public Tok(Kind kind, string text)
+            public Token(Kind kind, string text)
             {
                 Kind = kind;
                 Text = text;
@@ -130,7 +130,7 @@ namespace Servers.SqlServer
         {
             sql = ColLength.Replace(sql, m => "(SELECT CASE WHEN COUNT(*) = 0 THEN NULL ELSE 1 END FROM pragma_table_info('" + m.Groups[1].Value
                 + "') WHERE lower(name) = lower('" + m.Groups[2].Value + "'))");
-            List<Tok> t = Tokenize(IdentityInsert.Replace(GoLine.Replace(sql, ";"), ""));
+            List<Token> t = Tokenize(IdentityInsert.Replace(GoLine.Replace(sql, ";"), ""));
             CreateTables(t);
             ThreePartNames(t, database);
             DropCollations(t);
@@ -142,7 +142,7 @@ namespace Servers.SqlServer
             DateLiterals(t);
             Separators(t);
             StringBuilder text = new StringBuilder();
-            foreach (Tok tok in t)
+            foreach (Token tok in t)
             {
                 text.Append(tok.Text);
             }
@@ -151,9 +151,9 @@ namespace Servers.SqlServer
 
         // ---- tokens ----
 
-        private static List<Tok> Tokenize(string sql)
+        private static List<Token> Tokenize(string sql)
         {
-            List<Tok> t = new List<Tok>();
+            List<Token> t = new List<Token>();
             int i = 0;
             while (i < sql.Length)
             {
@@ -165,7 +165,7 @@ namespace Servers.SqlServer
                     {
                         i++;
                     }
-                    t.Add(new Tok(Kind.Space, sql.Substring(start, i - start)));
+                    t.Add(new Token(Kind.Space, sql.Substring(start, i - start)));
                 }
                 else if (c == '-' && Peek(sql, i + 1) == '-')
                 {
@@ -173,13 +173,13 @@ namespace Servers.SqlServer
                     {
                         i++;
                     }
-                    t.Add(new Tok(Kind.Space, " "));
+                    t.Add(new Token(Kind.Space, " "));
                 }
                 else if (c == '/' && Peek(sql, i + 1) == '*')
                 {
                     int end = sql.IndexOf("*/", i + 2, StringComparison.Ordinal);
                     i = end < 0 ? sql.Length : end + 2;
-                    t.Add(new Tok(Kind.Space, " "));
+                    t.Add(new Token(Kind.Space, " "));
                 }
                 else if (c == '\'' || ((c == 'N' || c == 'n') && Peek(sql, i + 1) == '\''))
                 {
@@ -205,14 +205,14 @@ namespace Servers.SqlServer
                             i++;
                         }
                     }
-                    t.Add(new Tok(Kind.Text, sql.Substring(start, i - start)));
+                    t.Add(new Token(Kind.Text, sql.Substring(start, i - start)));
                 }
                 else if (c == '[' || c == '"')
                 {
                     char close = c == '[' ? ']' : '"';
                     int end = sql.IndexOf(close, i + 1);
                     i = end < 0 ? sql.Length : end + 1;
-                    t.Add(new Tok(Kind.Quoted, sql.Substring(start, i - start)));
+                    t.Add(new Token(Kind.Quoted, sql.Substring(start, i - start)));
                 }
                 else if (char.IsDigit(c) || (c == '.' && char.IsDigit(Peek(sql, i + 1))))
                 {
@@ -220,7 +220,7 @@ namespace Servers.SqlServer
                     {
                         i++;
                     }
-                    t.Add(new Tok(Kind.Number, sql.Substring(start, i - start)));
+                    t.Add(new Token(Kind.Number, sql.Substring(start, i - start)));
                 }
                 else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#')
                 {
@@ -228,13 +228,13 @@ namespace Servers.SqlServer
                     {
                         i++;
                     }
-                    t.Add(new Tok(Kind.Word, sql.Substring(start, i - start)));
+                    t.Add(new Token(Kind.Word, sql.Substring(start, i - start)));
                 }
                 else
                 {
                     string two = i + 1 < sql.Length ? sql.Substring(i, 2) : "";
                     i += two == "<>" || two == "<=" || two == ">=" || two == "!=" || two == "||" ? 2 : 1;
-                    t.Add(new Tok(Kind.Symbol, sql.Substring(start, i - start)));
+                    t.Add(new Token(Kind.Symbol, sql.Substring(start, i - start)));
                 }
             }
             return t;
@@ -245,7 +245,7 @@ namespace Servers.SqlServer
             return i < s.Length ? s[i] : '\0';
         }
 
-        private static int Next(List<Tok> t, int i)
+        private static int Next(List<Token> t, int i)
         {
             for (int j = i + 1; j < t.Count; j++)
             {
@@ -257,7 +257,7 @@ namespace Servers.SqlServer
             return t.Count;
         }
 
-        private static int Prev(List<Tok> t, int i)
+        private static int Prev(List<Token> t, int i)
         {
             for (int j = i - 1; j >= 0; j--)
             {
@@ -269,13 +269,13 @@ namespace Servers.SqlServer
             return -1;
         }
 
-        private static bool Is(List<Tok> t, int i, string text)
+        private static bool Is(List<Token> t, int i, string text)
         {
             return i >= 0 && i < t.Count && (t[i].Kind == Kind.Word || t[i].Kind == Kind.Symbol)
                 && string.Equals(t[i].Text, text, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool IsName(List<Tok> t, int i)
+        private static bool IsName(List<Token> t, int i)
         {
             return i >= 0 && i < t.Count && ((t[i].Kind == Kind.Word && !Keywords.Contains(t[i].Text)) || t[i].Kind == Kind.Quoted);
         }
@@ -285,7 +285,7 @@ namespace Servers.SqlServer
             return name.Trim('[', ']', '"');
         }
 
-        private static int Match(List<Tok> t, int open)
+        private static int Match(List<Token> t, int open)
         {
             int depth = 0;
             for (int i = open; i < t.Count; i++)
@@ -302,7 +302,7 @@ namespace Servers.SqlServer
             return t.Count - 1;
         }
 
-        private static int MatchBack(List<Tok> t, int close)
+        private static int MatchBack(List<Token> t, int close)
         {
             int depth = 0;
             for (int i = close; i >= 0; i--)
@@ -319,7 +319,7 @@ namespace Servers.SqlServer
             return 0;
         }
 
-        private static int MatchEnd(List<Tok> t, int caseIndex)
+        private static int MatchEnd(List<Token> t, int caseIndex)
         {
             int depth = 0;
             for (int i = caseIndex; i < t.Count; i++)
@@ -336,7 +336,7 @@ namespace Servers.SqlServer
             return t.Count - 1;
         }
 
-        private static int MatchCase(List<Tok> t, int endIndex)
+        private static int MatchCase(List<Token> t, int endIndex)
         {
             int depth = 0;
             for (int i = endIndex; i >= 0; i--)
@@ -354,7 +354,7 @@ namespace Servers.SqlServer
         }
 
         // Indexes of the commas at the top level of the parentheses that open at `open`.
-        private static List<int> Commas(List<Tok> t, int open, int close)
+        private static List<int> Commas(List<Token> t, int open, int close)
         {
             List<int> commas = new List<int>();
             int depth = 0;
@@ -376,30 +376,30 @@ namespace Servers.SqlServer
             return commas;
         }
 
-        private static void Replace(List<Tok> t, int from, int to, List<Tok> with)
+        private static void Replace(List<Token> t, int from, int to, List<Token> with)
         {
             t.RemoveRange(from, to - from + 1);
             t.InsertRange(from, with);
         }
 
-        private static List<Tok> Slice(List<Tok> t, int from, int to)
+        private static List<Token> Slice(List<Token> t, int from, int to)
         {
             return t.GetRange(from, Math.Max(0, to - from + 1));
         }
 
-        private static Tok W(string text)
+        private static Token Word(string text)
         {
-            return new Tok(Kind.Word, text);
+            return new Token(Kind.Word, text);
         }
 
-        private static Tok S(string text)
+        private static Token Symbol(string text)
         {
-            return new Tok(Kind.Symbol, text);
+            return new Token(Kind.Symbol, text);
         }
 
         // ---- (VALUES (a, b), (c, d)) alias(x, y): the rows as SELECTs joined by UNION ALL (SQLite names no VALUES columns) ----
 
-        private static void TableValues(List<Tok> t)
+        private static void TableValues(List<Token> t)
         {
             for (int i = 0; i < t.Count; i++)
             {
@@ -416,26 +416,26 @@ namespace Servers.SqlServer
                 }
                 int end = Match(t, open);
                 List<string> columns = Slice(t, open + 1, end - 1).Where(x => x.Kind == Kind.Word || x.Kind == Kind.Quoted).Select(x => x.Text).ToList();
-                List<Tok> result = new List<Tok> { S("(") };
+                List<Token> result = new List<Token> { Symbol("(") };
                 int row = Next(t, Next(t, i));
                 while (row < close && Is(t, row, "("))
                 {
                     int rowEnd = Match(t, row);
                     if (result.Count > 1)
                     {
-                        result.Add(W(" UNION ALL "));
+                        result.Add(Word(" UNION ALL "));
                     }
-                    result.Add(W("SELECT "));
+                    result.Add(Word("SELECT "));
                     int from = row + 1;
                     List<int> commas = Commas(t, row, rowEnd);
                     commas.Add(rowEnd);
                     for (int c = 0; c < commas.Count; c++)
                     {
                         result.AddRange(Slice(t, from, commas[c] - 1));
-                        result.Add(W(" AS " + (c < columns.Count ? columns[c] : "column" + (c + 1))));
+                        result.Add(Word(" AS " + (c < columns.Count ? columns[c] : "column" + (c + 1))));
                         if (c < commas.Count - 1)
                         {
-                            result.Add(S(", "));
+                            result.Add(Symbol(", "));
                         }
                         from = commas[c] + 1;
                     }
@@ -445,7 +445,7 @@ namespace Servers.SqlServer
                         row = Next(t, row);
                     }
                 }
-                result.Add(S(") "));
+                result.Add(Symbol(") "));
                 result.Add(t[alias]);
                 Replace(t, i, end, result);
             }
@@ -453,7 +453,7 @@ namespace Servers.SqlServer
 
         // ---- CREATE TABLE: SQL Server column types to SQLite ----
 
-        private static void CreateTables(List<Tok> t)
+        private static void CreateTables(List<Token> t)
         {
             for (int i = 0; i < t.Count; i++)
             {
@@ -483,7 +483,7 @@ namespace Servers.SqlServer
                 }
                 List<int> commas = Commas(t, open, close);
                 commas.Add(close);
-                List<Tok> body = new List<Tok>();
+                List<Token> body = new List<Token>();
                 int from = open + 1;
                 foreach (int comma in commas)
                 {
@@ -515,7 +515,7 @@ namespace Servers.SqlServer
             }
         }
 
-        private static List<Tok> ColumnDefinition(List<Tok> d)
+        private static List<Token> ColumnDefinition(List<Token> d)
         {
             d.RemoveAll(x => Is(x, "CLUSTERED") || Is(x, "NONCLUSTERED"));
             int name = Next(d, -1);
@@ -542,7 +542,7 @@ namespace Servers.SqlServer
                     arguments = "";
                 }
             }
-            List<Tok> rest = Slice(d, typeEnd + 1, d.Count - 1);
+            List<Token> rest = Slice(d, typeEnd + 1, d.Count - 1);
             int identity = rest.FindIndex(x => Is(x, "IDENTITY"));
             string suffix = CharTypes.Contains(typeName) ? " COLLATE NOCASE" : DateTypes.Contains(typeName) ? " text" : "";
             if (identity >= 0)
@@ -554,27 +554,27 @@ namespace Servers.SqlServer
                 int key = rest.FindIndex(x => Is(x, "KEY"));
                 if (key >= 0)
                 {
-                    rest.Insert(key + 1, W(" AUTOINCREMENT"));
+                    rest.Insert(key + 1, Word(" AUTOINCREMENT"));
                 }
                 else
                 {
                     suffix = " PRIMARY KEY AUTOINCREMENT";
                 }
             }
-            List<Tok> result = Slice(d, 0, type - 1);
-            result.Add(W(typeName + arguments + suffix));
+            List<Token> result = Slice(d, 0, type - 1);
+            result.Add(Word(typeName + arguments + suffix));
             result.AddRange(rest);
             return result;
         }
 
-        private static bool Is(Tok tok, string text)
+        private static bool Is(Token tok, string text)
         {
             return tok.Kind == Kind.Word && string.Equals(tok.Text, text, StringComparison.OrdinalIgnoreCase);
         }
 
         // ---- Db.dbo.T -> Db.T (main for the connection's own database), dbo.T -> T ----
 
-        private static void ThreePartNames(List<Tok> t, string database)
+        private static void ThreePartNames(List<Token> t, string database)
         {
             for (int i = 0; i + 2 < t.Count; i++)
             {
@@ -588,7 +588,7 @@ namespace Servers.SqlServer
                     {
                         if (Bare(t[i - 2].Text).Equals(database, StringComparison.OrdinalIgnoreCase))
                         {
-                            t[i - 2] = W("main");
+                            t[i - 2] = Word("main");
                         }
                         t.RemoveRange(i, 2);
                         i--;
@@ -600,7 +600,7 @@ namespace Servers.SqlServer
             }
         }
 
-        private static void DropCollations(List<Tok> t)
+        private static void DropCollations(List<Token> t)
         {
             for (int i = 0; i < t.Count; i++)
             {
@@ -614,12 +614,12 @@ namespace Servers.SqlServer
 
         // ---- string + -> || ----
 
-        private static bool IsArithmetic(List<Tok> t, int i)
+        private static bool IsArithmetic(List<Token> t, int i)
         {
             return i >= 0 && i < t.Count && t[i].Kind == Kind.Symbol && (t[i].Text == "+" || t[i].Text == "-" || t[i].Text == "*" || t[i].Text == "/" || t[i].Text == "%");
         }
 
-        private static int OperandStart(List<Tok> t, int end)
+        private static int OperandStart(List<Token> t, int end)
         {
             if (end < 0 || end >= t.Count)
             {
@@ -652,7 +652,7 @@ namespace Servers.SqlServer
             return -1;
         }
 
-        private static int OperandEnd(List<Tok> t, int start)
+        private static int OperandEnd(List<Token> t, int start)
         {
             if (start < 0 || start >= t.Count)
             {
@@ -690,7 +690,7 @@ namespace Servers.SqlServer
             return -1;
         }
 
-        private static void Concatenations(List<Tok> t)
+        private static void Concatenations(List<Token> t)
         {
             HashSet<int> done = new HashSet<int>();
             for (int i = 0; i < t.Count; i++)
@@ -743,14 +743,14 @@ namespace Servers.SqlServer
                     done.Add(o);
                     if (text && t[o].Text == "+")
                     {
-                        t[o] = S("||");
+                        t[o] = Symbol("||");
                     }
                 }
             }
         }
 
         // Whether the expression between from and to (inclusive) gives text.
-        private static bool IsTextExpression(List<Tok> t, int from, int to)
+        private static bool IsTextExpression(List<Token> t, int from, int to)
         {
             int start = from < t.Count && t[from].Kind == Kind.Space ? Next(t, from) : from;
             while (start <= to)
@@ -774,7 +774,7 @@ namespace Servers.SqlServer
             return false;
         }
 
-        private static bool IsText(List<Tok> t, int start, int end)
+        private static bool IsText(List<Token> t, int start, int end)
         {
             if (Is(t, start, "-") || Is(t, start, "+"))
             {
@@ -837,7 +837,7 @@ namespace Servers.SqlServer
         }
 
         // The THEN and ELSE result expressions of the CASE between start and end.
-        private static List<Tuple<int, int>> CaseResults(List<Tok> t, int start, int end)
+        private static List<Tuple<int, int>> CaseResults(List<Token> t, int start, int end)
         {
             List<Tuple<int, int>> results = new List<Tuple<int, int>>();
             int depth = 0;
@@ -868,7 +868,7 @@ namespace Servers.SqlServer
             return results;
         }
 
-        private static int LastTopLevel(List<Tok> t, int open, int close, string word)
+        private static int LastTopLevel(List<Token> t, int open, int close, string word)
         {
             int depth = 0;
             int found = -1;
@@ -892,13 +892,13 @@ namespace Servers.SqlServer
 
         // ---- functions ----
 
-        private static void Functions(List<Tok> t)
+        private static void Functions(List<Token> t)
         {
             for (int i = 0; i < t.Count; i++)
             {
                 if (t[i].Kind == Kind.Word && t[i].Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
                 {
-                    Replace(t, i, i, new List<Tok> { W("last_insert_rowid"), S("("), S(")") });
+                    Replace(t, i, i, new List<Token> { Word("last_insert_rowid"), Symbol("("), Symbol(")") });
                     continue;
                 }
                 if (t[i].Kind != Kind.Word || Is(t, i - 1, ".") || !Is(t, Next(t, i), "("))
@@ -911,7 +911,7 @@ namespace Servers.SqlServer
                 string rename;
                 if (Renames.TryGetValue(name, out rename))
                 {
-                    t[i] = W(rename);
+                    t[i] = Word(rename);
                 }
                 else if (name.Equals("CONVERT", StringComparison.OrdinalIgnoreCase))
                 {
@@ -937,30 +937,30 @@ namespace Servers.SqlServer
             }
         }
 
-        private static List<Tok> Converted(string type, List<Tok> expression)
+        private static List<Token> Converted(string type, List<Token> expression)
         {
-            List<Tok> result = new List<Tok>();
+            List<Token> result = new List<Token>();
             string bare = Bare(type);
             if (DateTypes.Contains(bare))
             {
-                result.Add(W("tsql_datetime"));
-                result.Add(S("("));
+                result.Add(Word("tsql_datetime"));
+                result.Add(Symbol("("));
                 result.AddRange(expression);
-                result.Add(S(")"));
+                result.Add(Symbol(")"));
                 return result;
             }
             string target = CharTypes.Contains(bare) ? "TEXT" : IntegerTypes.Contains(bare) ? "INTEGER" : RealTypes.Contains(bare) ? "REAL" : "TEXT";
-            result.Add(W("CAST"));
-            result.Add(S("("));
+            result.Add(Word("CAST"));
+            result.Add(Symbol("("));
             result.AddRange(expression);
-            result.Add(W(" AS " + target));
-            result.Add(S(")"));
+            result.Add(Word(" AS " + target));
+            result.Add(Symbol(")"));
             return result;
         }
 
         // ---- TOP n -> LIMIT n ----
 
-        private static void Tops(List<Tok> t)
+        private static void Tops(List<Token> t)
         {
             for (int i = 0; i < t.Count; i++)
             {
@@ -994,7 +994,7 @@ namespace Servers.SqlServer
                         break;
                     }
                 }
-                t.Insert(at, W(" LIMIT " + limit + " "));
+                t.Insert(at, Word(" LIMIT " + limit + " "));
             }
         }
 
@@ -1004,13 +1004,13 @@ namespace Servers.SqlServer
 
         private sealed class JoinParser
         {
-            private readonly List<Tok> t;
+            private readonly List<Token> t;
             private readonly string database;
             private readonly List<Tuple<int, string>> inserts;
             private readonly List<Tuple<string, HashSet<string>>> sources = new List<Tuple<string, HashSet<string>>>();
             private int pos;
 
-            public JoinParser(List<Tok> t, int pos, string database, List<Tuple<int, string>> inserts)
+            public JoinParser(List<Token> t, int pos, string database, List<Tuple<int, string>> inserts)
             {
                 this.t = t;
                 this.pos = pos;
@@ -1187,7 +1187,7 @@ namespace Servers.SqlServer
             }
         }
 
-        private static void NestedJoins(List<Tok> t, string database)
+        private static void NestedJoins(List<Token> t, string database)
         {
             List<Tuple<int, string>> inserts = new List<Tuple<int, string>>();
             for (int i = 0; i < t.Count; i++)
@@ -1199,19 +1199,19 @@ namespace Servers.SqlServer
             }
             foreach (Tuple<int, string> insert in inserts.OrderByDescending(x => x.Item1))
             {
-                t.Insert(insert.Item1, new Tok(Kind.Symbol, insert.Item2));
+                t.Insert(insert.Item1, new Token(Kind.Symbol, insert.Item2));
             }
         }
 
         // ---- 'yyyyMMdd' compared with a date -> the stored text ----
 
-        private static bool IsComparison(List<Tok> t, int i)
+        private static bool IsComparison(List<Token> t, int i)
         {
             return i >= 0 && i < t.Count && t[i].Kind == Kind.Symbol && (t[i].Text == "=" || t[i].Text == "<" || t[i].Text == ">"
                 || t[i].Text == "<=" || t[i].Text == ">=" || t[i].Text == "<>" || t[i].Text == "!=");
         }
 
-        private static void DateLiterals(List<Tok> t)
+        private static void DateLiterals(List<Token> t)
         {
             for (int i = 0; i < t.Count; i++)
             {
@@ -1241,14 +1241,14 @@ namespace Servers.SqlServer
                 if (compared && DateTime.TryParseExact(m.Groups[1].Value + m.Groups[2].Value + m.Groups[3].Value, "yyyyMMdd",
                     CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                 {
-                    t[i] = new Tok(Kind.Text, "'" + SqlValues.FormatDateTime(date) + "'");
+                    t[i] = new Token(Kind.Text, "'" + SqlValues.FormatDateTime(date) + "'");
                 }
             }
         }
 
         // ---- statements that T-SQL runs one after the other without ';' ----
 
-        private static void Separators(List<Tok> t)
+        private static void Separators(List<Token> t)
         {
             int depth = 0;
             for (int i = 0; i < t.Count; i++)
@@ -1266,7 +1266,7 @@ namespace Servers.SqlServer
                     int p = Prev(t, i);
                     if (p >= 0 && !Is(t, p, ";") && !Is(t, p, "ON"))
                     {
-                        t.Insert(i, S(";"));
+                        t.Insert(i, Symbol(";"));
                         i++;
                     }
                 }
