@@ -21,7 +21,7 @@ namespace InovarServices.EnsinoBasico
                 if (valorAntigo == valorNovo) continue;
                 SQL.X(BdItem.Ident, "INSERT INTO LogIdentificacao (Data, FK_Utilizador, IP, FK_Aluno, Campo, ValorAntigo, ValorNovo) VALUES (@data, @u, @ip, @aluno, @campo, @antigo, @novo)",
                     SQL.Parameter("data", agora), SQL.Parameter("u", idUtilizador), SQL.Parameter("ip", ip), SQL.Parameter("aluno", novo.Pk_IdentAluno),
-                    SQL.Parameter("campo", coluna.ColumnName), SQL.Parameter("antigo", (object)valorAntigo ?? DBNull.Value), SQL.Parameter("novo", (object)valorNovo ?? DBNull.Value));
+                    SQL.Parameter("campo", coluna.ColumnName), SQL.Parameter("antigo", valorAntigo), SQL.Parameter("novo", valorNovo));
             }
         }
 
