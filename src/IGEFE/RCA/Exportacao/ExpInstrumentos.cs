@@ -114,31 +114,31 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                     if (turma.Key.AplicacaoOrigem == (int)AppItem.OLMatrizPrincipal)
                     {
-                        var degn = "";
+                        var designacaoAno = "";
                         if (hashAnos.TryGetValue(turma.Key.FK_Ano, out var ano))
                         {
-                            degn = ano.Designacao;
+                            designacaoAno = ano.Designacao;
                         }
 
-                        codigoTurma = $"REG_{turmaInfo.Item1}-{degn}{turmaInfo.Item2}";
+                        codigoTurma = $"REG_{turmaInfo.Item1}-{designacaoAno}{turmaInfo.Item2}";
                     }
                     else
                     {
-                        var deg1 = "";
+                        var anoCurso = "";
                         if (turma.Key.FK_Ano == 14)
                         {
-                            deg1 = "10";
+                            anoCurso = "10";
                         }
                         if (turma.Key.FK_Ano == 15)
                         {
-                            deg1 = "11";
+                            anoCurso = "11";
                         }
                         if (turma.Key.FK_Ano == 16)
                         {
-                            deg1 = "12";
+                            anoCurso = "12";
                         }
 
-                        codigoTurma = $"PRO_{turmaInfo.Item1}-{deg1}{turmaInfo.Item2}";
+                        codigoTurma = $"PRO_{turmaInfo.Item1}-{anoCurso}{turmaInfo.Item2}";
                     }
 
                     var repetirCodigoTurma = turma.Select(x => x.PK_Turma).Distinct().Count() > 1;
@@ -186,9 +186,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 }
             }
 
-            var xano = _ctx.AnoLetivo.ToString().Substring(2, 2) + (_ctx.AnoLetivo + 1).ToString().Substring(2, 2);
+            var anoLetivo = _ctx.AnoLetivo.ToString().Substring(2, 2) + (_ctx.AnoLetivo + 1).ToString().Substring(2, 2);
 
-            return new JS_Instrumento(_ctx.DataExportacao.To_ddmmyyyy_ZeroPadded(), _ctx.Software, _ctx.Versao, _ctx.CodUnidadeOrganica, xano, escolas);
+            return new JS_Instrumento(_ctx.DataExportacao.To_ddmmyyyy_ZeroPadded(), _ctx.Software, _ctx.Versao, _ctx.CodUnidadeOrganica, anoLetivo, escolas);
         }
 
         /// <summary>
