@@ -1658,7 +1658,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
             }
             return Tuple.Create(situacao, dataSituacao);
         }
-        private Tuple<string, DateTime> GetAverbamentoBasico(string transitaExt, bool negativa, bool admitidoExame)
+        private Tuple<string, DateTime> GetAverbamentoBasico(string transitaExt, bool negativa, bool semNota)
         {
             if (negativa)
                 return Tuple.Create("NC", new DateTime(_ctx.AnoLetivo + 1, 7, 31));
