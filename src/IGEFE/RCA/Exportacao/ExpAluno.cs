@@ -964,7 +964,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         if (secundario)
                             novo.FormacaoSecundario = SharedFunctions.GetFormacaoSecundario(designacaoTipo, 0);
 
-                        if (idSituacaoMatricula == 3)
+                        if (idSituacaoMatricula == SituacoesMatricula.Transferido)
                         {
                             novo.Situacao = "MA";
                             novo.DataSituacao = dataMatricula;
@@ -1295,7 +1295,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     novo.SituacaoGlobal = "MA";
                                 else if (situacaoGlobal == 2)
                                     novo.SituacaoGlobal = "AM";
-                                else if (situacaoGlobal == 3)
+                                else if (situacaoGlobal == SituacoesMatricula.Transferido)
                                     novo.SituacaoGlobal = "TR";
                                 else if (situacaoGlobal == 4)
                                     novo.SituacaoGlobal = "EF";
@@ -1638,7 +1638,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 case 2: // App
                     situacao = "AM";
                     break;
-                case 3: // Admitido por Transferência
+                case SituacoesMatricula.Transferido: // Admitido por Transferência
                     situacao = "TR";
                     break;
                 case 4: // Excluído
