@@ -172,11 +172,11 @@ namespace galnevex.Integrations.IGEFE.RCA
         private static ResultadoEnvio GerarManchas(int anoLetivo, string utilizador, string ip)
         {
             var r = new ResultadoEnvio();
-            var manchaService = galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo.ManchaHorariaAnoLetivoService.Gerar(anoLetivo, utilizador, ip);
+            var resultadoManchas = galnevex.Integrations.AGSE.ManchaHorariaAnoLetivo.ManchaHorariaAnoLetivoService.Gerar(anoLetivo, utilizador, ip);
 
-            if (!manchaService.Ok)
+            if (!resultadoManchas.Ok)
             {
-                r.Linhas.Add("Manchas horárias não geradas, seguem as gravadas: " + manchaService.Message);
+                r.Linhas.Add("Manchas horárias não geradas, seguem as gravadas: " + resultadoManchas.Message);
             }
 
             return r;
@@ -370,11 +370,11 @@ namespace galnevex.Integrations.IGEFE.RCA
         {
             var r = new ResultadoEnvio();
 
-            var semUso = dados.p_alns.FindAll(x => !x.p_dis.Any());
-            if (semUso.Count > 0)
+            var semIdentificacao = dados.p_alns.FindAll(x => !x.p_dis.Any());
+            if (semIdentificacao.Count > 0)
             {
                 r.Linhas.Add("Não é possível gerar o ficheiro devido ao(s) seguinte(s) aluno(s) não terem tipo/número de identificação ou NIF preenchido:");
-                r.Linhas.AddRange(semUso.Select(x => x.num_al_ext + " - " + x.nome));
+                r.Linhas.AddRange(semIdentificacao.Select(x => x.num_al_ext + " - " + x.nome));
                 r.Sucesso = false;
                 return r;
             }
