@@ -11,13 +11,13 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 {
     public static class PreExportacao
     {
-        public static PreExportacao.Resultado SendNewStudents(
+        public static Resultado SendNewStudents(
           JS_Aluno data)
         {
-            return PreExportacao.SendNewStudents(data, false);
+            return SendNewStudents(data, false);
         }
 
-        public static PreExportacao.Resultado SendNewStudents(
+        public static Resultado SendNewStudents(
           JS_Aluno data,
           bool testes)
         {
@@ -99,7 +99,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                     erroNoTry = string.Join(System.Environment.NewLine, errorClass.messages.Select(x => x.cod_msg + " - " + x.msg));
             }
             RemoverNaoExportaveis(data, rejeitados, aceites);
-            return new PreExportacao.Resultado()
+            return new Resultado()
             {
                 Alunos = data,
                 Erros = erros,
@@ -118,7 +118,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
         al.msg1, al.msg2, al.msg3, al.msg4, al.msg5, al.msg6, al.msg7, al.msg8, al.msg9, al.msg10,
         al.msg11, al.msg12, al.msg13, al.msg14, al.msg15
       };
-            msgs.RemoveAll(new Predicate<string>(string.IsNullOrEmpty));
+            msgs.RemoveAll(string.IsNullOrEmpty);
             if (al.res != 200)
             {
                 erros.Add(al.num_al_ext + " - " + al.nome + System.Environment.NewLine + string.Join(System.Environment.NewLine, msgs));
