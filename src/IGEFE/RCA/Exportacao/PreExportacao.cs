@@ -35,14 +35,14 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 !SharedFunctions.IsValidJson<JS_PreExportacaoResposta.InClass>(restResponse.Content) &&
                 !SharedFunctions.IsValidJson<JS_PreExportacaoResposta.ErrorClass>(restResponse.Content) && !testes)
             {
-                RestClient restClient2 = new RestClient(ConfigurationManager.AppSettings["IGEFEProxy:BaseUrl"] ?? "https://services.proxy.example/");
+                RestClient restClientProxy = new RestClient(ConfigurationManager.AppSettings["IGEFEProxy:BaseUrl"] ?? "https://services.proxy.example/");
                 restRequest = new RestRequest("igefe/registo_alunos", Method.POST);
                 restRequest.AddHeader("username", "<IGEFE_USERNAME>");
                 restRequest.AddHeader("password", "<IGEFE_PASSWORD>");
                 restRequest.Timeout = 1000000;
                 restRequest.RequestFormat = DataFormat.Json;
                 restRequest.AddJsonBody(data);
-                restResponse = restClient2.Execute(restRequest);
+                restResponse = restClientProxy.Execute(restRequest);
             }
             string content = restResponse.Content;
             List<string> erros = new List<string>();
@@ -55,7 +55,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 JS_PreExportacaoResposta.InClass inClass = content.FromJson<JS_PreExportacaoResposta.InClass>();
                 if (inClass != null)
                 {
-                    List<string> stringList = new List<string>();
+                    List<string> atualizacoes = new List<string>();
                     if (inClass.alunos.Any())
                     {
                         var lookup = data.p_alns.ToLookup(x => x.num_al_ext);
@@ -70,18 +70,18 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 !string.IsNullOrEmpty(al.cod_al_me) &&
                                 Microsoft.VisualBasic.Information.IsNumeric(al.num_al_ext))
                             {
-                                stringList.Add("update i_identaluno set ID_IGEFE = '" + al.cod_al_me.Replace("'", "''") +
+                                atualizacoes.Add("update i_identaluno set ID_IGEFE = '" + al.cod_al_me.Replace("'", "''") +
                                                "' where numeroprocesso = " + al.num_al_ext);
                                 foreach (var bi in lookup[al.num_al_ext])
                                     bi.cod_al_me = al.cod_al_me;
                             }
                         }
                     }
-                    if (stringList.Any())
+                    if (atualizacoes.Any())
                     {
-                        foreach (List<string> sqlList in new InovarServices.GLOBAL_.UtilService()
-                                     .GetSplittedList<string>(stringList, 100))
-                            InovarMais.Core.SQL.X(InovarMais.Core.Shared.BdItem.BdIdent, string.Join(";", sqlList),
+                        foreach (List<string> lote in new InovarServices.GLOBAL_.UtilService()
+                                     .GetSplittedList<string>(atualizacoes, 100))
+                            InovarMais.Core.SQL.X(InovarMais.Core.Shared.BdItem.BdIdent, string.Join(";", lote),
                                 InovarMais.Core.SQL.EmptyParam);
                     }
                 }
