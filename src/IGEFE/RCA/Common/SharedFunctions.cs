@@ -23,7 +23,7 @@ namespace  galnevex.Integrations.IGEFE.RCA.Common
             {
                 try
                 {
-                    var obj = strInput.FromJson<T>();
+                    strInput.FromJson<T>();
                     return true;
                 }
                 catch (Exception) //some other exception
