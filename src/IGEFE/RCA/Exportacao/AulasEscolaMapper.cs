@@ -41,7 +41,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
         // ============================================================
         public static JS_AulasEscola.PAula MapLesson(Lesson lesson)
         {
-            bool isPending =
+            bool hasFacultyMember =
                 (lesson.AssignedFacultyMember != null && lesson.AssignedFacultyMember.Any()) ||
                 (lesson.LocalTemporaryFacultyMember != null && lesson.LocalTemporaryFacultyMember.Any());
 
@@ -59,7 +59,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 Formacao = lesson.SubjectTraining,
                 DtAula = IgefeDateHelper.ToDdMmYyyyHhMm(lesson.StartDateTime),
                 DurAula = lesson.LessonDuration,
-                DocAtrib = isPending ? "S" : "N",
+                DocAtrib = hasFacultyMember ? "S" : "N",
                 RegAula = lesson.RemunerationRegimen,
                 PTrm = new List<JS_AulasEscola.PTrm>
                 {
