@@ -288,7 +288,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                             if (ListDscplsTrm.Any())
                             {
-                                foreach (var fkNivel in ((IEnumerable<registo>)app).GroupBy(x => x.PK_Curso))
+                                foreach (var fkNivel in app.GroupBy(x => x.PK_Curso))
                                 {
                                     var primaryRegisto = fkNivel.First();
 
