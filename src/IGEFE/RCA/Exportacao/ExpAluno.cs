@@ -288,9 +288,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                             if (ListDscplsTrm.Any())
                             {
-                                foreach (var fkNivel in app.GroupBy(x => x.PK_Curso))
+                                foreach (var porCurso in app.GroupBy(x => x.PK_Curso))
                                 {
-                                    var primaryRegisto = fkNivel.First();
+                                    var primaryRegisto = porCurso.First();
 
                                     var nivel = SharedFunctions.RetificaAnoParaExportacao(primaryRegisto.FK_Ano);
 
