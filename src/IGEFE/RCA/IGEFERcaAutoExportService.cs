@@ -604,7 +604,7 @@ namespace galnevex.Integrations.IGEFE.RCA
             string anoEscolar = anoLetivo + "-" + (anoLetivo + 1).ToString().Substring(2);
             string ficheiroGerado = "A" + anoLetivo + codigoAgrupamento + SufixoFicheiroZip;
 
-            ResultadoEnvio resultado = IGEFEAlunosService.Enviar(
+            return IGEFEAlunosService.Enviar(
                 IdEscola,
                 DateTime.Now,
                 versaoSoftware,
@@ -627,8 +627,6 @@ namespace galnevex.Integrations.IGEFE.RCA
                 automatica != null,
                 gerarManchas,
                 out byte[] _);
-
-            return resultado;
         }
 
         internal static string ResolveCodigoEscolaAgrupamento(int idEscola, int ano)
