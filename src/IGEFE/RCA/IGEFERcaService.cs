@@ -71,14 +71,14 @@ namespace galnevex.Integrations.IGEFE.RCA
                     .And(ExportacaoIGEFE.Columns.Ano).IsEqualTo(ano)
                     .ExecuteDataSet();
 
-            var idExportacaoIGEFE = ds.Tables[0];
-            if (idExportacaoIGEFE.Rows.Count == 0)
+            var tabela = ds.Tables[0];
+            if (tabela.Rows.Count == 0)
             {
                 return 0;
             }
             else
             {
-                var valor = idExportacaoIGEFE.Rows[0][ExportacaoIGEFE.Columns.Pk_ExportacaoIGEFE];
+                var valor = tabela.Rows[0][ExportacaoIGEFE.Columns.Pk_ExportacaoIGEFE];
                 if (valor != DBNull.Value)
                     return Convert.ToInt32(valor);
                 else
