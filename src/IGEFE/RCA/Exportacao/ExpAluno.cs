@@ -204,9 +204,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         // Validação dos documentos do aluno: bloqueia/manda em vazio conforme o tipo e dígito de controlo
                         var listaNaoEnviados = new List<CampoNaoEnviado>();
                         var nifAluno = lookup.NFiscalHasValue ? lookup.NFiscal.ToString() : "";
-                        var nifAlunoFinal = Enviar("Aluno", "NIF", tipoDocAluno, nifAluno, listaNaoEnviados);
-                        var nissAlunoFinal = Enviar("Aluno", "NISS", tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
-                        var snsAlunoFinal = Enviar("Aluno", "SNS", tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
+                        var nifAlunoFinal = ValorAEnviar("Aluno", "NIF", tipoDocAluno, nifAluno, listaNaoEnviados);
+                        var nissAlunoFinal = ValorAEnviar("Aluno", "NISS", tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
+                        var snsAlunoFinal = ValorAEnviar("Aluno", "SNS", tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
 
                         var ListPDi = new List<JS_Aluno.PDi> {
                             new JS_Aluno.PDi(tipoDocAluno, numDocAluno, paridadeAluno, nifAlunoFinal, nissAlunoFinal, snsAlunoFinal, lookup.ValidadeDocIdent.To_ddmmyyyy_ZeroPadded(), paisEmissorAlunoFinal)
@@ -456,9 +456,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     : ae.DataMatriculaSituacaoGlobal;
 
                             // Documentos do EE com validação
-                            var nifEE = Enviar("EE", "NIF", tipoDocEE, ae.NIF_EE, listaNaoEnviados);
-                            var nissEE = Enviar("EE", "NISS", tipoDocEE, ae.NISSEE, listaNaoEnviados);
-                            var snsEE = Enviar("EE", "SNS", tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
+                            var nifEE = ValorAEnviar("EE", "NIF", tipoDocEE, ae.NIF_EE, listaNaoEnviados);
+                            var nissEE = ValorAEnviar("EE", "NISS", tipoDocEE, ae.NISSEE, listaNaoEnviados);
+                            var snsEE = ValorAEnviar("EE", "SNS", tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
                             var paisEmissorEE = SiglaPaisEmissor(lookupNacionalidade, ae.PaisEmissorDocEE);
                             var paisEmissorEEFinal = DocumentosRca.PaisEmissor(tipoDocEE, paisEmissorEE, lookupNacionalidade.GetNacionalidade(ae.NacionalidadeEE));
                             var ctxAlunoGerado = alns.GetContexto();
@@ -588,7 +588,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
         }
 
         /// <summary>Esvazia o campo se o registo não estiver bem preenchido conforme o tipo de documento. Devolve o valor a enviar.</summary>
-        private static string Enviar(string alvo, string campo, string tpDi, string valor, List<CampoNaoEnviado> naoEnviados, string nif = "", string niss = "")
+        private static string ValorAEnviar(string alvo, string campo, string tpDi, string valor, List<CampoNaoEnviado> naoEnviados, string nif = "", string niss = "")
         {
             var valorFinal = DocumentosRca.Preparar(
                 alvo, campo, tpDi, valor, out var nao, nif, niss);
