@@ -591,8 +591,8 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
         private static string ValorAEnviar(string alvo, string campo, string tpDi, string valor, List<CampoNaoEnviado> naoEnviados, string nif = "", string niss = "")
         {
             var valorFinal = DocumentosRca.Preparar(
-                alvo, campo, tpDi, valor, out var nao, nif, niss);
-            if (nao != null) naoEnviados.Add(nao);
+                alvo, campo, tpDi, valor, out var naoEnviado, nif, niss);
+            if (naoEnviado != null) naoEnviados.Add(naoEnviado);
             return valorFinal;
         }
 
