@@ -69,7 +69,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
             var dataFim = new DateTime(_ctx.AnoLetivo + 1, 08, 31).To_ddmmyyyy_ZeroPadded();
             var anoLetivo = _ctx.AnoLetivo.ToString().Substring(2, 2) + (_ctx.AnoLetivo + 1).ToString().Substring(2, 2);
 
-            var dbf = GetDataSource();
+            var dataSource = GetDataSource();
 
             var lEscolas = new HashSet<int>();
             var lAlunos = new HashSet<int>();
@@ -81,7 +81,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
             // Agrupamento por escola preservando a ordem de inserção
             var porEscola = new Dictionary<int, List<registo>>();
 
-            foreach (var ae in dbf)
+            foreach (var ae in dataSource)
             {
                 lEscolas.Add(ae.FK_Escola);
                 lAlunos.Add(ae.FK_IdentAluno);
