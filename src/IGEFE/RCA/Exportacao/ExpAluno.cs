@@ -69,7 +69,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
             var dataFim = new DateTime(_ctx.AnoLetivo + 1, 08, 31).To_ddmmyyyy_ZeroPadded();
             var anoLetivo = _ctx.AnoLetivo.ToString().Substring(2, 2) + (_ctx.AnoLetivo + 1).ToString().Substring(2, 2);
 
-            var dbf = GetDataSource();
+            var dataSource = GetDataSource();
 
             var lEscolas = new HashSet<int>();
             var lAlunos = new HashSet<int>();
@@ -81,7 +81,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
             // Agrupamento por escola preservando a ordem de inserção
             var porEscola = new Dictionary<int, List<registo>>();
 
-            foreach (var ae in dbf)
+            foreach (var ae in dataSource)
             {
                 lEscolas.Add(ae.FK_Escola);
                 lAlunos.Add(ae.FK_IdentAluno);
@@ -204,9 +204,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         // Validação dos documentos do aluno: bloqueia/manda em vazio conforme o tipo e dígito de controlo
                         var listaNaoEnviados = new List<CampoNaoEnviado>();
                         var nifAluno = lookup.NFiscalHasValue ? lookup.NFiscal.ToString() : "";
-                        var nifAlunoFinal = Enviar("Aluno", "NIF", tipoDocAluno, nifAluno, listaNaoEnviados);
-                        var nissAlunoFinal = Enviar("Aluno", "NISS", tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
-                        var snsAlunoFinal = Enviar("Aluno", "SNS", tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
+                        var nifAlunoFinal = ValorAEnviar("Aluno", "NIF", tipoDocAluno, nifAluno, listaNaoEnviados);
+                        var nissAlunoFinal = ValorAEnviar("Aluno", "NISS", tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
+                        var snsAlunoFinal = ValorAEnviar("Aluno", "SNS", tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
 
                         var ListPDi = new List<JS_Aluno.PDi> {
                             new JS_Aluno.PDi(tipoDocAluno, numDocAluno, paridadeAluno, nifAlunoFinal, nissAlunoFinal, snsAlunoFinal, lookup.ValidadeDocIdent.To_ddmmyyyy_ZeroPadded(), paisEmissorAlunoFinal)
@@ -288,9 +288,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                             if (ListDscplsTrm.Any())
                             {
-                                foreach (var fkNivel in ((IEnumerable<registo>)app).GroupBy(x => x.PK_Curso))
+                                foreach (var porCurso in app.GroupBy(x => x.PK_Curso))
                                 {
-                                    var primaryRegisto = fkNivel.First();
+                                    var primaryRegisto = porCurso.First();
 
                                     var nivel = SharedFunctions.RetificaAnoParaExportacao(primaryRegisto.FK_Ano);
 
@@ -456,9 +456,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     : ae.DataMatriculaSituacaoGlobal;
 
                             // Documentos do EE com validação
-                            var nifEE = Enviar("EE", "NIF", tipoDocEE, ae.NIF_EE, listaNaoEnviados);
-                            var nissEE = Enviar("EE", "NISS", tipoDocEE, ae.NISSEE, listaNaoEnviados);
-                            var snsEE = Enviar("EE", "SNS", tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
+                            var nifEE = ValorAEnviar("EE", "NIF", tipoDocEE, ae.NIF_EE, listaNaoEnviados);
+                            var nissEE = ValorAEnviar("EE", "NISS", tipoDocEE, ae.NISSEE, listaNaoEnviados);
+                            var snsEE = ValorAEnviar("EE", "SNS", tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
                             var paisEmissorEE = SiglaPaisEmissor(lookupNacionalidade, ae.PaisEmissorDocEE);
                             var paisEmissorEEFinal = DocumentosRca.PaisEmissor(tipoDocEE, paisEmissorEE, lookupNacionalidade.GetNacionalidade(ae.NacionalidadeEE));
                             var ctxAlunoGerado = alns.GetContexto();
@@ -588,11 +588,11 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
         }
 
         /// <summary>Esvazia o campo se o registo não estiver bem preenchido conforme o tipo de documento. Devolve o valor a enviar.</summary>
-        private static string Enviar(string alvo, string campo, string tpDi, string valor, List<CampoNaoEnviado> naoEnviados, string nif = "", string niss = "")
+        private static string ValorAEnviar(string alvo, string campo, string tpDi, string valor, List<CampoNaoEnviado> naoEnviados, string nif = "", string niss = "")
         {
             var valorFinal = DocumentosRca.Preparar(
-                alvo, campo, tpDi, valor, out var nao, nif, niss);
-            if (nao != null) naoEnviados.Add(nao);
+                alvo, campo, tpDi, valor, out var naoEnviado, nif, niss);
+            if (naoEnviado != null) naoEnviados.Add(naoEnviado);
             return valorFinal;
         }
 
@@ -964,7 +964,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         if (secundario)
                             novo.FormacaoSecundario = SharedFunctions.GetFormacaoSecundario(designacaoTipo, 0);
 
-                        if (idSituacaoMatricula == 3)
+                        if (idSituacaoMatricula == SituacoesMatricula.Transferido)
                         {
                             novo.Situacao = "MA";
                             novo.DataSituacao = dataMatricula;
@@ -1295,7 +1295,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     novo.SituacaoGlobal = "MA";
                                 else if (situacaoGlobal == 2)
                                     novo.SituacaoGlobal = "AM";
-                                else if (situacaoGlobal == 3)
+                                else if (situacaoGlobal == SituacoesMatricula.Transferido)
                                     novo.SituacaoGlobal = "TR";
                                 else if (situacaoGlobal == 4)
                                     novo.SituacaoGlobal = "EF";
@@ -1638,7 +1638,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 case 2: // App
                     situacao = "AM";
                     break;
-                case 3: // Admitido por Transferência
+                case SituacoesMatricula.Transferido: // Admitido por Transferência
                     situacao = "TR";
                     break;
                 case 4: // Excluído
@@ -1658,7 +1658,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
             }
             return Tuple.Create(situacao, dataSituacao);
         }
-        private Tuple<string, DateTime> GetAverbamentoBasico(string transitaExt, bool negativa, bool admitidoExame)
+        private Tuple<string, DateTime> GetAverbamentoBasico(string transitaExt, bool negativa, bool semNota)
         {
             if (negativa)
                 return Tuple.Create("NC", new DateTime(_ctx.AnoLetivo + 1, 7, 31));

@@ -11,13 +11,13 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 {
     public static class PreExportacao
     {
-        public static PreExportacao.Resultado SendNewStudents(
+        public static Resultado SendNewStudents(
           JS_Aluno data)
         {
-            return PreExportacao.SendNewStudents(data, false);
+            return SendNewStudents(data, false);
         }
 
-        public static PreExportacao.Resultado SendNewStudents(
+        public static Resultado SendNewStudents(
           JS_Aluno data,
           bool testes)
         {
@@ -35,14 +35,14 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 !SharedFunctions.IsValidJson<JS_PreExportacaoResposta.InClass>(restResponse.Content) &&
                 !SharedFunctions.IsValidJson<JS_PreExportacaoResposta.ErrorClass>(restResponse.Content) && !testes)
             {
-                RestClient restClient2 = new RestClient(ConfigurationManager.AppSettings["IGEFEProxy:BaseUrl"] ?? "https://services.proxy.example/");
+                RestClient restClientProxy = new RestClient(ConfigurationManager.AppSettings["IGEFEProxy:BaseUrl"] ?? "https://services.proxy.example/");
                 restRequest = new RestRequest("igefe/registo_alunos", Method.POST);
                 restRequest.AddHeader("username", "<IGEFE_USERNAME>");
                 restRequest.AddHeader("password", "<IGEFE_PASSWORD>");
                 restRequest.Timeout = 1000000;
                 restRequest.RequestFormat = DataFormat.Json;
                 restRequest.AddJsonBody(data);
-                restResponse = restClient2.Execute(restRequest);
+                restResponse = restClientProxy.Execute(restRequest);
             }
             string content = restResponse.Content;
             List<string> erros = new List<string>();
@@ -55,7 +55,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                 JS_PreExportacaoResposta.InClass inClass = content.FromJson<JS_PreExportacaoResposta.InClass>();
                 if (inClass != null)
                 {
-                    List<string> stringList = new List<string>();
+                    List<string> atualizacoes = new List<string>();
                     if (inClass.alunos.Any())
                     {
                         var lookup = data.p_alns.ToLookup(x => x.num_al_ext);
@@ -70,18 +70,18 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 !string.IsNullOrEmpty(al.cod_al_me) &&
                                 Microsoft.VisualBasic.Information.IsNumeric(al.num_al_ext))
                             {
-                                stringList.Add("update i_identaluno set ID_IGEFE = '" + al.cod_al_me.Replace("'", "''") +
+                                atualizacoes.Add("update i_identaluno set ID_IGEFE = '" + al.cod_al_me.Replace("'", "''") +
                                                "' where numeroprocesso = " + al.num_al_ext);
                                 foreach (var bi in lookup[al.num_al_ext])
                                     bi.cod_al_me = al.cod_al_me;
                             }
                         }
                     }
-                    if (stringList.Any())
+                    if (atualizacoes.Any())
                     {
-                        foreach (List<string> sqlList in new InovarServices.GLOBAL_.UtilService()
-                                     .GetSplittedList<string>(stringList, 100))
-                            InovarMais.Core.SQL.X(InovarMais.Core.Shared.BdItem.BdIdent, string.Join(";", sqlList),
+                        foreach (List<string> lote in new InovarServices.GLOBAL_.UtilService()
+                                     .GetSplittedList<string>(atualizacoes, 100))
+                            InovarMais.Core.SQL.X(InovarMais.Core.Shared.BdItem.BdIdent, string.Join(";", lote),
                                 InovarMais.Core.SQL.EmptyParam);
                     }
                 }
@@ -99,7 +99,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                     erroNoTry = string.Join(System.Environment.NewLine, errorClass.messages.Select(x => x.cod_msg + " - " + x.msg));
             }
             RemoverNaoExportaveis(data, rejeitados, aceites);
-            return new PreExportacao.Resultado()
+            return new Resultado()
             {
                 Alunos = data,
                 Erros = erros,
@@ -118,7 +118,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
         al.msg1, al.msg2, al.msg3, al.msg4, al.msg5, al.msg6, al.msg7, al.msg8, al.msg9, al.msg10,
         al.msg11, al.msg12, al.msg13, al.msg14, al.msg15
       };
-            msgs.RemoveAll(new Predicate<string>(string.IsNullOrEmpty));
+            msgs.RemoveAll(string.IsNullOrEmpty);
             if (al.res != 200)
             {
                 erros.Add(al.num_al_ext + " - " + al.nome + System.Environment.NewLine + string.Join(System.Environment.NewLine, msgs));
