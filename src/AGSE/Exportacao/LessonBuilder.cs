@@ -359,15 +359,15 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     };
             }
 
-            var idsTitularesNaoDocentesReais = atribuicoes.Values
+            var idsOutrosTitulares = atribuicoes.Values
                 .Where(a => a.Titular != null && a.Titular.IdProfessor > 0 && !professores.ContainsKey(a.Titular.IdProfessor))
                 .Select(a => a.Titular.IdProfessor)
                 .Distinct()
                 .ToList();
-            if (idsTitularesNaoDocentesReais.Any())
+            if (idsOutrosTitulares.Any())
             {
-                var hashTitularesNaoDocentesReais = UtilService.DaIdentProfs(idsTitularesNaoDocentesReais);
-                foreach (var kv in hashTitularesNaoDocentesReais.Where(p => p.Key > 0))
+                var outrosTitulares = UtilService.DaIdentProfs(idsOutrosTitulares);
+                foreach (var kv in outrosTitulares.Where(p => p.Key > 0))
                     professores[kv.Key] = kv.Value;
             }
 
