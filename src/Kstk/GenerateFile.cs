@@ -67,22 +67,22 @@ namespace galnevex.Integrations.Kstk
             lPKAluno.AddRange(matriculasProfissionais.lPkAlunos.Distinct());
             var lPKEEProfissional = matriculasProfissionais.lPKEE.Distinct().ToList();
 
-            var alun = new Alunos(lPKAluno.Distinct().ToList());
-            ret.Alunos = csvBuilder.GetString(withColumnHeaders, alun.GetDatatable());
+            var alunos = new Alunos(lPKAluno.Distinct().ToList());
+            ret.Alunos = csvBuilder.GetString(withColumnHeaders, alunos.GetDatatable());
 
             var eeRegular = new EncarregadosEducacao(lPKEERegular);
             var eeProfissional = new EncarregadosEducacaoPro(lPKEEProfissional);
             ret.EncarregadosEducacao = csvBuilder.GetString(withColumnHeaders, eeRegular.GetDatatable(), eeProfissional.GetDatatable());
 
-            var prof = new Professores();
-            ret.Professores = csvBuilder.GetString(withColumnHeaders, prof.GetDatatable());
+            var professores = new Professores();
+            ret.Professores = csvBuilder.GetString(withColumnHeaders, professores.GetDatatable());
 
             var faltaR = new FaltasRegular();
             var faltaP = new FaltasProfissional();
             ret.Assiduidade = csvBuilder.GetString(withColumnHeaders, faltaR.GetDatatable(anoLetivo), faltaP.GetDatatable(anoLetivo));
 
-            var provModular = new ClassificacoesProfissional();
-            string avaliacoesProfissionalModular = JoinStrings(provModular.GetCSV(anoLetivo).ToArray());
+            var classifProfissional = new ClassificacoesProfissional();
+            string avaliacoesProfissionalModular = JoinStrings(classifProfissional.GetCSV(anoLetivo).ToArray());
 
             if (MomentosAvaliacaoHelper.VerificaConfiguracaoUsaSemestres(anoLetivo))
             {
@@ -96,8 +96,8 @@ namespace galnevex.Integrations.Kstk
                 ret.Avaliacoes = JoinStrings(classifRegular.GetCSV(anoLetivo, csvBuilder, withColumnHeaders), classifIntercalRegular.GetCSV(anoLetivo, csvBuilder, false), avaliacoesProfissionalModular);
             }
 
-            var provPorModulo = new ClassificacoesProfissionalPorModulo();
-            ret.AvaliacoesPorModuloProfissional = csvBuilder.GetString(withColumnHeaders, provPorModulo.GetDatatable(anoLetivo));
+            var classifProfissionalPorModulo = new ClassificacoesProfissionalPorModulo();
+            ret.AvaliacoesPorModuloProfissional = csvBuilder.GetString(withColumnHeaders, classifProfissionalPorModulo.GetDatatable(anoLetivo));
 
             var oferta = new OfertaProfissional();
             ret.OfertasProfissional = csvBuilder.GetString(withColumnHeaders, oferta.GetDatatable(anoLetivo));
