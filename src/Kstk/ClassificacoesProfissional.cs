@@ -25,14 +25,14 @@ namespace galnevex.Integrations.Kstk
             if (!SQL.CanConnectTo(InovarMais.Core.Shared.BdItem.Profissional))
                 return csv;
 
-            var csvit = Utils.GetCSV(InovarMais.Core.Shared.BdItem.Profissional, GetSQL(anoLetivo));
-            var csvit_avaliacaoPAP_FCT = GetCSV_AvaliacoesPAP_FCT_NC(anoLetivo);
+            var csvNotasFinais = Utils.GetCSV(InovarMais.Core.Shared.BdItem.Profissional, GetSQL(anoLetivo));
+            var csvAvaliacoesPAP_FCT_NC = GetCSV_AvaliacoesPAP_FCT_NC(anoLetivo);
 
-            if (csvit != null && csvit.Any())
-                csv.AddRange(csvit);
+            if (csvNotasFinais != null && csvNotasFinais.Any())
+                csv.AddRange(csvNotasFinais);
 
-            if (csvit_avaliacaoPAP_FCT != null && csvit_avaliacaoPAP_FCT.Any())
-                csv.AddRange(csvit_avaliacaoPAP_FCT);
+            if (csvAvaliacoesPAP_FCT_NC != null && csvAvaliacoesPAP_FCT_NC.Any())
+                csv.AddRange(csvAvaliacoesPAP_FCT_NC);
 
             return csv;
         }
@@ -112,30 +112,30 @@ where DataCartaCurso is not null AND AnoLectivoConclusao = {anoLetivo} ";
 
         private string RetornaAvaliacao(string CodAvaliacao, string DescricaoAvaliacao, DataRow dr)
         {
-            var lines = new ArrayList();
+            var fields = new ArrayList();
 
             var columnToSelect = DescricaoAvaliacao == "Nota Curso" ? "MediaCurso" : CodAvaliacao;
 
-            lines.Add("\"" + CodAvaliacao + "_" + dr.Try("PK_Habilitacao", 0).ToString() + "\"");
-            lines.Add("\"" + dr.Try("FK_Aluno", "") + "\"");
-            lines.Add("\"" + dr.Try("AnoLectivoConclusao") + "\"");
-            lines.Add("\"\"");
-            lines.Add("\"\"");
-            lines.Add("\"CI\"");
-            lines.Add("\"Classificação Interna\"");
-            lines.Add("\"" + CodAvaliacao + "\"");
-            lines.Add("\"" + DescricaoAvaliacao + "\"");
-            lines.Add("\"" + dr.Try("DataCartaCurso", DateTime.MinValue).ToString("yyyy-MM-dd") + "\"");
-            lines.Add("\"\"");
-            lines.Add("\"\"");
-            lines.Add("\"" + dr.Try(columnToSelect, 0).ToString() + "\"");
-            lines.Add("\"1\"");
-            lines.Add("\"Passou\"");
-            lines.Add("\"\"");
-            lines.Add("\"N\"");
-            lines.Add("\"\"");
-            lines.Add("\"1\"");
-            return string.Join(",", lines.ToArray());
+            fields.Add("\"" + CodAvaliacao + "_" + dr.Try("PK_Habilitacao", 0).ToString() + "\"");
+            fields.Add("\"" + dr.Try("FK_Aluno", "") + "\"");
+            fields.Add("\"" + dr.Try("AnoLectivoConclusao") + "\"");
+            fields.Add("\"\"");
+            fields.Add("\"\"");
+            fields.Add("\"CI\"");
+            fields.Add("\"Classificação Interna\"");
+            fields.Add("\"" + CodAvaliacao + "\"");
+            fields.Add("\"" + DescricaoAvaliacao + "\"");
+            fields.Add("\"" + dr.Try("DataCartaCurso", DateTime.MinValue).ToString("yyyy-MM-dd") + "\"");
+            fields.Add("\"\"");
+            fields.Add("\"\"");
+            fields.Add("\"" + dr.Try(columnToSelect, 0).ToString() + "\"");
+            fields.Add("\"1\"");
+            fields.Add("\"Passou\"");
+            fields.Add("\"\"");
+            fields.Add("\"N\"");
+            fields.Add("\"\"");
+            fields.Add("\"1\"");
+            return string.Join(",", fields.ToArray());
         }
     }
 }
