@@ -41,7 +41,7 @@ namespace galnevex.Integrations.Kstk
         public string GetSQL(int anoLetivo, int anoLetivoAtual)
         {
             string DataBase = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.InovarPlus) + ".dbo.";
-            string DataBaseI9 = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9Global) + ".dbo.";
+            string DataBaseI9Global = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9Global) + ".dbo.";
 
             return $@"
 select distinct 
@@ -105,10 +105,10 @@ CASE ISNULL(m.CodigoMISI_Nee, 0) WHEN 1 THEN 'S' WHEN 2 THEN 'N/A' ELSE 'N' END 
     join {DataBase}C_MatrizCurricular on PK_MatrizCurricular = FK_MatrizCurricular 
     join {DataBase}C_Curso C on PK_Curso = FK_Curso 
     join {DataBase}D_SituacaoMatricula s on PK_SituacaoMatricula = LMS.FK_SituacaoMatricula
-    join {DataBaseI9}I_IdentAluno I on PK_IdentAluno = m.FK_Aluno 
+    join {DataBaseI9Global}I_IdentAluno I on PK_IdentAluno = m.FK_Aluno 
     join {DataBase}D_NomeAnoEscolar anEsc on anEsc.PK_NomeAnoEscolar = t.FK_Ano 
-    join {DataBaseI9}D_EscolasAgrupamento {Constants.ESC} on T.FK_EscolaAgrupamento = PK_EscolaAgrupamento
-    join (select top 1 * from {DataBaseI9}D_ESCOLA) AS {Constants.ESCGlobal} ON 1 = 1 
+    join {DataBaseI9Global}D_EscolasAgrupamento {Constants.ESC} on T.FK_EscolaAgrupamento = PK_EscolaAgrupamento
+    join (select top 1 * from {DataBaseI9Global}D_ESCOLA) AS {Constants.ESCGlobal} ON 1 = 1 
 where t.AnoLectivo = {anoLetivo}";
         }
     }

@@ -79,7 +79,7 @@ namespace galnevex.Integrations.Kstk
         public string GetSQL(int anoLetivo)
         {
             string DataBase = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9) + ".dbo.";
-            string DataBaseI9 = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9Global) + ".dbo.";
+            string DataBaseI9Global = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.I9Global) + ".dbo.";
             string DataBaseRegular = InovarMais.Core.SQL.GetBdName(InovarMais.Core.Shared.BdItem.Regular) + ".dbo.";
 
             return $@"
@@ -128,16 +128,16 @@ select distinct
 from {DataBase}M_Matricula M 
     join {DataBase}m_turma t on PK_Turma = FK_Turma 
     join {DataBaseRegular}[SituacaoMatricula] s on FK_SituacaoDaMatricula = PK_SituacaoMatricula 
-    join {DataBaseI9}D_EscolasAgrupamento escAgrp on PK_EscolaAgrupamento = T.FK_Escola 
+    join {DataBaseI9Global}D_EscolasAgrupamento escAgrp on PK_EscolaAgrupamento = T.FK_Escola 
     left join {DataBaseRegular}Escolas_MISI escMisi on escMisi.Cod_Escola = escAgrp.CodigoEscolaMISI 
     left join {DataBaseRegular}Agrupamentos_MISI agrpMisi on agrpMisi.Cod_Agrupamento = escMisi.Agrup_ID 
-    join {DataBaseI9}D_NomeAnoEscolar anEsc on anEsc.PK_NomeAnoEscolar = M.FK_AnoNaTurma 
+    join {DataBaseI9Global}D_NomeAnoEscolar anEsc on anEsc.PK_NomeAnoEscolar = M.FK_AnoNaTurma 
     join {DataBase}M_LinhaMatricula on PK_Matricula = FK_Matricula 
     join {DataBase}M_OfertaTurno on PK_OfertaTurno = FK_OfertaTurno 
     join {DataBase}M_OfertaCurricular on PK_OfertaCurricular = FK_OfertaCurricular 
     join {DataBase}C_MatrizCurricular on PK_MatrizCurricular = FK_MatrizCurricular 
     join {DataBase}C_Curso c on PK_Curso = FK_Curso 
-    join {DataBaseI9}I_IdentAluno I on PK_IdentAluno = m.FK_Aluno
+    join {DataBaseI9Global}I_IdentAluno I on PK_IdentAluno = m.FK_Aluno
     left join {DataBase}M_AvaliacaoMatriculaTurma AMT on AMT.FK_Matricula = m.PK_Matricula AND AMT.FK_Turma = m.FK_Turma
     left join {DataBase}D_AvaliacaoMatricula AM on AM.PK_AvaliacaoMatricula = AMT.FK_AvaliacaoMatricula
 where t.AnoLectivo = {anoLetivo} ";
