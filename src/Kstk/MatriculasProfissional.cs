@@ -24,12 +24,12 @@ namespace galnevex.Integrations.Kstk
             lPKEE.Clear();
             foreach (DataRow dr in dt.Rows)
             {
-                int iAux = 0;
-                int.TryParse(dr["ERPPK_ALUNO"].ToString().Replace("PROF_", ""), out iAux);
-                lPkAlunos.Add(iAux);
+                int pk = 0;
+                int.TryParse(dr["ERPPK_ALUNO"].ToString().Replace("PROF_", ""), out pk);
+                lPkAlunos.Add(pk);
 
-                int.TryParse(dr["ERPPK_EE"].ToString().Replace("PROF_", ""), out iAux);
-                lPKEE.Add(iAux);
+                int.TryParse(dr["ERPPK_EE"].ToString().Replace("PROF_", ""), out pk);
+                lPKEE.Add(pk);
             }
 
             if (Config.DataTransformer != null)

@@ -49,17 +49,17 @@ namespace galnevex.Integrations.Kstk
                 dr[Constants.COD_RESULTADO_MATRICULA] = s.Codigo;
                 dr[Constants.NOME_RESULTADO_MATRICULA] = s.Descricao;
 
-                int iAux = 0;
-                int.TryParse(dr[Constants.ERPPK_ALUNO].ToString().Replace("REG_", ""), out iAux);
-                lPkAlunos.Add(iAux);
+                int pk = 0;
+                int.TryParse(dr[Constants.ERPPK_ALUNO].ToString().Replace("REG_", ""), out pk);
+                lPkAlunos.Add(pk);
 
-                int.TryParse(dr[Constants.ERPPK_EE].ToString().Replace("REG_", ""), out iAux);
-                lPKEE.Add(iAux);
+                int.TryParse(dr[Constants.ERPPK_EE].ToString().Replace("REG_", ""), out pk);
+                lPKEE.Add(pk);
 
                 if (lTurmasPIEF.Count > 0)
                 {
-                    int iTurmaAux = 0;
-                    if (int.TryParse(dr[Constants.COD_TURMA].ToString().Replace("REG_", ""), out iTurmaAux) && lTurmasPIEF.Contains(iTurmaAux))
+                    int pkTurma = 0;
+                    if (int.TryParse(dr[Constants.COD_TURMA].ToString().Replace("REG_", ""), out pkTurma) && lTurmasPIEF.Contains(pkTurma))
                         dr[Constants.TURMA_PIEF] = "S";
                 }
             }
