@@ -95,7 +95,7 @@ namespace galnevex.Integrations.Kstk
 
         private string GetSQLAvalicaoInternaFinal(int anoLetivo)
         {
-            var sql = string.Format(@"
+            return string.Format(@"
 select 
     'CIF_' + cast(lN.PK_LinhaMatriculaNota as varchar) 'ERPPK_AVALIACAO',
     m.FK_Aluno 'ERPPK_ALUNO',
@@ -132,13 +132,11 @@ from M_Matricula M
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
     left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {0}", anoLetivo);
-
-            return sql;
         }
 
         private string GetSQLAvalicaoFinal(int anoLetivo)
         {
-            var sql = string.Format(@"
+            return string.Format(@"
 select 
     'CF_' + cast(lN.PK_LinhaMatriculaNota as varchar) 'ERPPK_AVALIACAO',
     m.FK_Aluno 'ERPPK_ALUNO',
@@ -175,13 +173,11 @@ from {0}M_Matricula M
     join {0}C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina
     left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from {0}M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno
 where t.AnoLectivo = {1}", dbAluno, anoLetivo);
-
-            return sql;
         }
 
         private string GetSQLExamesSecundario(int anoLetivo)
         {
-            var sql = string.Format(@"
+            return string.Format(@"
 select                                                                               
 	'EX1F_' + cast(ex.pk_linhamatriculanotassecundario as varchar) 'ERPPK_AVALIACAO',                      
      m.FK_Aluno 'ERPPK_ALUNO',                                                                     
@@ -249,13 +245,11 @@ from M_Matricula M
     join C_Disciplina D on D.PK_Disciplina = MC.FK_Disciplina                     
     left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from M_OfertaProfessor group by FK_OfertaTurno) OP on OP.FK_OfertaTurno = OT.PK_OfertaTurno            
 where t.AnoLectivo = {0} and ISNULL(Nota_CE_2, 0) > 0", anoLetivo);
-
-            return sql;
         }
 
         private string GetSQLExames(int anoLetivo)
         {
-            var sql = string.Format(@"
+            return string.Format(@"
 select distinct 
     'EX1F_' + cast(re.pk_registoExames2_3Ciclo as varchar) 'ERPPK_AVALIACAO',
     RE.FK_Aluno 'ERPPK_ALUNO',
@@ -307,8 +301,6 @@ select distinct
 from {0}D_RegistoExames RE
     join {0}C_Disciplina D on PK_Disciplina = FK_Disciplina
 where AnoLectivo = {1} and NotaExame2Fase > 0  and year(RE.CreatedOn) = {2}", dbAluno, anoLetivo, anoLetivo + 1);
-
-            return sql;
         }
     }
 }

@@ -30,8 +30,7 @@ namespace galnevex.Integrations.Kstk
             string strBDGeral = SQL.GetBdName( BdItem.Geral ) + ".dbo.";
 
 
-            string sql =
-$@"
+            return $@"
 SELECT  
     'REG_' + cast(PK_EncarregadoEducacao as varchar) 'ERPPK_EE',
     Nome 'NOME_EE', 
@@ -66,8 +65,6 @@ FROM {strBDRegular}D_EncarregadoEducacao
     LEFT JOIN {strBDGeral}ClasseProfissao_MISI PC ON PC.PK_ClasseProfissaoMISI = PF.Classe_id 
     LEFT JOIN {strBDGeral}SituacaoEmprego_MISI SE ON SE.PK_SituacaoEmpregoMISI = FK_SituacaoEmprego 
 WHERE PK_EncarregadoEducacao IN {this.strIds}";
-
-            return sql;
         }
     }
 }

@@ -31,8 +31,7 @@ namespace galnevex.Integrations.Kstk
         {
             string strBDGeral = SQL.GetBdName( BdItem.Geral ) + ".dbo.";
 
-            string sql =
-$@"
+            return $@"
 SELECT  
     'PROF_' + cast(PK_EncarregadoEducacao as varchar) 'ERPPK_EE',
     Nome 'NOME_EE', 
@@ -67,7 +66,6 @@ FROM D_EncarregadoEducacao
     LEFT JOIN {strBDGeral}ClasseProfissao_MISI PC ON PC.PK_ClasseProfissaoMISI = PF.Classe_id 
     LEFT JOIN {strBDGeral}SituacaoEmprego_MISI SE ON SE.PK_SituacaoEmpregoMISI = FK_SituacaoEmprego 
 WHERE PK_EncarregadoEducacao IN {this.strIds}";
-            return sql;
         }
     }
 }

@@ -48,8 +48,7 @@ namespace galnevex.Integrations.Kstk
         {
             string strBDProfissional = SQL.GetBdName( BdItem.Professional ) + ".dbo.";
 
-            string sql =
-$@"
+            return $@"
 select distinct    
     'PROF_' + cast(PK_LinhaMatriculaFalta as varchar) 'ERPPK_FALTA', 
     FK_Aluno 'ERPPK_ALUNO',
@@ -73,8 +72,6 @@ from {strBDProfissional}M_LinhaMatriculaFalta
     join {strBDProfissional}C_Disciplina D on PK_Disciplina = FK_Disciplina  
     left join (select FK_OfertaTurno, min(FK_Professor) FK_Professor from {strBDProfissional}M_ProfessorTurno group by FK_OfertaTurno) PT on PK_OfertaTurno = PT.FK_OfertaTurno
 where AnoLectivo = {ano} ";
-
-            return sql; 
         }
 
 

@@ -34,8 +34,7 @@ namespace galnevex.Integrations.Kstk
         {
             string strBDRegular = SQL.GetBdName( BdItem.Regular ) + ".dbo.";
 
-            string sql =
-$@"
+            return $@"
 select 'REG_' + cast(PK_MatriculaFalta as varchar) 'ERPPK_FALTA', 
     FK_Aluno 'ERPPK_ALUNO', 
     t.AnoLectivo 'ANO_LECTIVO_MATRICULA', 
@@ -55,7 +54,6 @@ from {strBDRegular}M_MatriculaFalta MF
     join {strBDRegular}C_MatrizCurricular cm on cm.PK_MatrizCurricular = FK_MatrizCurricular 
     join {strBDRegular}C_Disciplina D on PK_Disciplina = FK_Disciplina 
 where AnoLectivo = {anoLetivo} ";
-            return sql;
         }
     }
 }
