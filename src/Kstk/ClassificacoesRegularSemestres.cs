@@ -136,9 +136,7 @@ where t.AnoLectivo = @anoLetivo";
             if (!alunos.Any())
                 return new DataTable();
 
-            var avaliacoes = new List<Avaliacao>();
-
-            avaliacoes = new API("DWH", AppItem.Ident)
+            var avaliacoes = new API("DWH", AppItem.Ident)
                 .ListarTodasAsAvaliacoes(
                     anoLetivo,
                     new List<string> { TiposDeAvaliacaoAPI.AI.ToString() },
