@@ -268,14 +268,14 @@ namespace galnevex.Integrations.AGSE
                     return Result<List<ProfessorTurmaGrupo>>.FromError(turmas.Message);
                 }
 
-                var idsTurmas = turmas.Value.Where(t => t.IdNivelEnsino == idNivel)
+                var nomesTurmas = turmas.Value.Where(t => t.IdNivelEnsino == idNivel)
                     .GroupBy(t => t.IdTurma).ToDictionary(g => g.Key, g => g.First().NomeTurma);
-                if (!idsTurmas.Any())
+                if (!nomesTurmas.Any())
                 {
                     return Result<List<ProfessorTurmaGrupo>>.FromOk(new List<ProfessorTurmaGrupo>());
                 }
 
-                var ids = string.Join(",", idsTurmas.Keys);
+                var ids = string.Join(",", nomesTurmas.Keys);
 
                 // O ensino profissional tem o seu próprio curso por disciplina, matriz curricular e oferta curricular,
                 // por isso os professores dessas turmas vão para outra estrutura que a do ensino regular.
@@ -322,7 +322,7 @@ namespace galnevex.Integrations.AGSE
                     .Select(p => new ProfessorTurmaGrupo()
                     {
                         IdTurma = p.IdTurma,
-                        Turma = idsTurmas[p.IdTurma],
+                        Turma = nomesTurmas[p.IdTurma],
                         IdProfessor = p.IdProfessor,
                         Professor = nomes.TryGetValue(p.IdProfessor, out string n) ? n : "",
                         Grupos = gruposPorProfessor.TryGetValue(p.IdProfessor, out var grupos) ? grupos : new List<NamedItem<string>>()
