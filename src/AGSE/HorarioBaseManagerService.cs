@@ -365,8 +365,8 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
             internal string ResolveNaVaga(string idEscola, string grupoRecrutamento, int fkProfessor, string idHorarioDaVaga)
             {
                 var chaveDoPar = GetChave(idEscola, grupoRecrutamento, fkProfessor, true, null);
-                if (_porProfessor.TryGetValue(chaveDoPar, out var daVaga))
-                    return daVaga;
+                if (_porProfessor.TryGetValue(chaveDoPar, out var existente))
+                    return existente;
                 _porProfessor[chaveDoPar] = idHorarioDaVaga;
                 AtualizarPrimeiroPorProfessor(fkProfessor, idHorarioDaVaga, false);
                 return idHorarioDaVaga;
@@ -386,11 +386,11 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
                 // Substituto de si proprio usa a sua chave simples; os outros, a chave do par com o titular.
                 if (substituicao && fkTitular.HasValue)
                 {
-                    var chaveDoTitular = fkTitular.Value == fkProfessor
+                    var chaveDoSubstituto = fkTitular.Value == fkProfessor
                         ? GetChave(idEscola, grupoRecrutamento, fkProfessor, true, null)
                         : GetChave(idEscola, grupoRecrutamento, fkProfessor, true, null, true, motivoSubstituicao, fkTitular);
-                    if (_porProfessor.TryGetValue(chaveDoTitular, out var daDoTitular))
-                        return daDoTitular;
+                    if (_porProfessor.TryGetValue(chaveDoSubstituto, out var doSubstituto))
+                        return doSubstituto;
                 }
                 if (!_porProfessor.TryGetValue(GetChave(idEscola, grupoRecrutamento, fkProfessor, true, null, substituicao, motivoSubstituicao), out var id))
                     return null;
