@@ -412,7 +412,7 @@ namespace galnevex.Integrations.AGSE
                         linha.GrupoRecrutamento = registo.GrupoRecrutamento;
                         linha.IdTurma = registo.IdTurma;
                         linha.AppItem = registo.App;
-                        linha.AnoLetivo = registo.IdTurma == null ? (int?)null : anoLetivo;
+                        linha.AnoLetivo = registo.IdTurma == null ? null : anoLetivo;
 
                         c.Save(linha, currentUserID);
                     }

@@ -133,7 +133,7 @@ Where h.AnoLetivo = @anoLetivo" + (incluirFechados ? "" : " and h.Estado <> '2'"
             DateTime valor;
             return DateTime.TryParseExact(data, FormatosDataAceites, CultureInfo.InvariantCulture, DateTimeStyles.None, out valor)
                 ? valor
-                : (DateTime?)null;
+                : null;
         }
 
         internal static ManchaHoraria PrepararComoPendente(ManchaHoraria m)

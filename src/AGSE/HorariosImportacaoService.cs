@@ -428,7 +428,7 @@ namespace galnevex.Integrations.AGSE {
           continue;
         }
 
-        int? idTurma = cru.FK_Turma > 0 ? (int?)cru.FK_Turma : null;
+        int? idTurma = cru.FK_Turma > 0 ? cru.FK_Turma : null;
         var doDocente = docentesAulasPorProfessor[cru.FK_Professor].Concat(novos.Where(x => x.FK_Professor == cru.FK_Professor));
         var destino = DestinoDoCargo(doDocente, idTurma);
 
