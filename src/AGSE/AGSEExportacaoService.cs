@@ -134,12 +134,12 @@ namespace galnevex.Integrations.AGSE
             try
             {
                 AGSE_Exportacao r;
-                AGSE_ExportacaoLog erro;
+                AGSE_ExportacaoLog log;
                 using (IDbConnection c = DBFactory.OpenDbConnection())
                 {
                     r = c.Select<AGSE_Exportacao>(x => x.Id == id).FirstOrDefault();
 
-                    erro = c.Select<AGSE_ExportacaoLog>(x => x.IdExportacao == id).FirstOrDefault();
+                    log = c.Select<AGSE_ExportacaoLog>(x => x.IdExportacao == id).FirstOrDefault();
                 }
 
                 if (r == null)
@@ -148,7 +148,7 @@ namespace galnevex.Integrations.AGSE
                 }
 
                 Integrations.AGSE.Models.AGSEExportacao model = ToModel(r);
-                model.Erros = erro != null ? erro.Erros : null;
+                model.Erros = log != null ? log.Erros : null;
                 return Result<Integrations.AGSE.Models.AGSEExportacao>.FromOk(model);
             }
             catch
