@@ -386,7 +386,7 @@ namespace galnevex.Integrations.AGSE
             {
                 return Result.FromError("Não foi possível concluir a operação.");
             }
-            string currentUserID = InovarServices.EnsinoBasico.UtilService.BuildBySubSonic(user, ip, 250);
+            string userIp = InovarServices.EnsinoBasico.UtilService.BuildBySubSonic(user, ip, 250);
 
             try
             {
@@ -414,7 +414,7 @@ namespace galnevex.Integrations.AGSE
                         linha.AppItem = registo.App;
                         linha.AnoLetivo = registo.IdTurma == null ? null : anoLetivo;
 
-                        c.Save(linha, currentUserID);
+                        c.Save(linha, userIp);
                     }
                     trans.Commit();
                 }
