@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using galnevex.Integrations.AGSE.Exportacao.Lookups;
 using galnevex.Integrations.AGSE.Mappers;
+using InovarMais.Core.Shared;
 using InovarServices.EnsinoBasico;
 using InovarServices.GLOBAL_.Aulas;
 using InovarServices.GLOBAL_.MonitorizacaoSumarios;
@@ -42,7 +43,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     HoraInicio = s.HoraInicio,
                     HoraTermo = s.HoraTermo,
                     DescricaoSumario = s.Descricao,
-                    App = s.App == InovarMais.Core.Shared.AppItem.GD ? 2 : 1,
+                    App = s.App == AppItem.Regular ? (int)AppItem.Regular : (int)AppItem.Profissional,
                     Pk_Turma = s.TurmaId,
                     FK_Ano = s.AnoId,
                     Fk_Professor = s.ProfessorId,
@@ -56,7 +57,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                     FK_OfertaTurno = s.OfertaTurnoId,
                     DataEscrita = s.DataEscrita
                 })
-                .OrderBy(x => x.App == 2 ? 0 : 1)
+                .OrderBy(x => x.App == (int)AppItem.Regular ? 0 : 1)
                 .ThenBy(x => x.pk_professorsumario)
                 .ToList();
         }
@@ -78,7 +79,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var lookGrupoRecrutamento = new DisciplinaGrupoRecrutamentoLookup(
                 idsDisciplina: sumarios.Select(x => x.Fk_Disciplina).Distinct(),
                 idsTurmaPorApp: sumarios
-                    .Select(x => Tuple.Create(x.Pk_Turma, x.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE))
+                    .Select(x => Tuple.Create(x.Pk_Turma, x.App == (int)AppItem.Regular ? AppItem.Regular : AppItem.Profissional))
                     .Distinct(),
                 anoLetivo: anoLetivo);
 
@@ -96,7 +97,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
             var atribuicoes = sumarios
                 .ToDictionary(x => $"{x.pk_professorsumario}#{x.App}",
                     x => helperDistribuicao.GetAtribuicaoAula(
-                        app: x.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE,
+                        app: x.App == (int)AppItem.Regular ? AppItem.Regular : AppItem.Profissional,
                         idProfessor: x.Fk_Professor,
                         dataSumario: x.DataSumario,
                         idTurma: x.Pk_Turma, idDisciplina: x.Fk_Disciplina, idGrupoOpcao: x.Fk_GrupoOpcaoDisciplinar,
@@ -122,8 +123,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var nifAprovadorSubstituicao = UtilService.DaNifAprovadorSubstituicoes();
 
-            var idsTurnoRegular = sumarios.Where(x => x.App == 2).Select(x => x.FK_OfertaTurno).Distinct().ToList();
-            var idsTurnoProfissional = sumarios.Where(x => x.App == 1).Select(x => x.FK_OfertaTurno).Distinct().ToList();
+            var idsTurnoRegular = sumarios.Where(x => x.App == (int)AppItem.Regular).Select(x => x.FK_OfertaTurno).Distinct().ToList();
+            var idsTurnoProfissional = sumarios.Where(x => x.App == (int)AppItem.Profissional).Select(x => x.FK_OfertaTurno).Distinct().ToList();
 
             var alunosPorTurno = loader.GetAlunosPorTurno(periodo, idsTurnoRegular, idsTurnoProfissional);
             var lookAlunos = alunosPorTurno.ToLookup(x => $"{x.FK_OfertaTurno}#{x.App}");
@@ -136,7 +137,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var temProfissional = InovarServices.SubSistema.TemProfissional(false);
             var lookMe = new CodigoTurmaMeLookup(
-                sumarios.Select(x => Tuple.Create(x.Pk_Turma, x.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE)).Distinct().ToList());
+                sumarios.Select(x => Tuple.Create(x.Pk_Turma, x.App == (int)AppItem.Regular ? AppItem.Regular : AppItem.Profissional)).Distinct().ToList());
             var lookLocal = new TurmaLocalCodeLookup(anoLetivo, temProfissional);
 
             var lessons = new List<Lesson>();
@@ -157,7 +158,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 {
                     if (lookAlunos[$"{sumario.FK_OfertaTurno}#{sumario.App}"].Any())
                     {
-                        var app = sumario.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE;
+                        var app = sumario.App == (int)AppItem.Regular ? AppItem.Regular : AppItem.Profissional;
 
                         var codTurma = lookMe.GetCodigoTurmaME(sumario.Pk_Turma, app);
                         var idHorario = string.IsNullOrEmpty(lookGrupoRecrutamento.GetGrupoRecrutamento(sumario.Fk_Disciplina, sumario.Pk_Turma, app)) ? null : alocadorIdHorario.TryResolveSemDocente(sumario.Fk_Professor, sumario.App, sumario.Pk_Turma, sumario.Fk_Disciplina, sumario.Turno);
@@ -204,7 +205,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
                     if (presencas.Any())
                     {
-                        var app = sumario.App == 2 ? InovarMais.Core.Shared.AppItem.GD : InovarMais.Core.Shared.AppItem.GABINETE;
+                        var app = sumario.App == (int)AppItem.Regular ? AppItem.Regular : AppItem.Profissional;
 
                         var atribuicoesAula = atribuicoes[$"{sumario.pk_professorsumario}#{sumario.App}"];
 
