@@ -145,7 +145,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
             foreach (var sumario in sumarios.Where(x => x.DataSumario.Date < periodo.Hoje))
             {
                 var disciplinaInfo = lookDisciplina.GetDisciplina(sumario.MatrizCurricularId, sumario.Pk_Turma, sumario.App);
-                if (disciplinaInfo == null || string.IsNullOrEmpty(disciplinaInfo.CodDisciplina) || disciplinaInfo.CodDisciplina == "--")
+                if (disciplinaInfo == null || string.IsNullOrEmpty(disciplinaInfo.CodDisciplina) || disciplinaInfo.CodDisciplina == DisciplinaCodeLookup.CodDisciplinaPorModulos)
                     continue;
                 var codDisciplina = disciplinaInfo.CodDisciplina;
                 var startDateTime = LessonMappingHelpers.CombineDateAndTime(sumario.DataSumario, sumario.HoraInicio);
@@ -380,7 +380,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 {
                     var disciplinaInfo = lookDisciplina.GetDisciplina(ofertaTurma.First().MatrizCurricularId, ofertaTurma.First().TurmaId, (int)ofertaTurma.First().AppItem);
 
-                    if (disciplinaInfo != null && !string.IsNullOrEmpty(disciplinaInfo.CodDisciplina) && disciplinaInfo.CodDisciplina != "--")
+                    if (disciplinaInfo != null && !string.IsNullOrEmpty(disciplinaInfo.CodDisciplina) && disciplinaInfo.CodDisciplina != DisciplinaCodeLookup.CodDisciplinaPorModulos)
                     {
                         var codDisciplina = disciplinaInfo.CodDisciplina;
 

@@ -237,7 +237,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                             {
                                 continue;
                             }
-                            if (primeiroEvento.IdDisciplina == "--")
+                            if (primeiroEvento.IdDisciplina == Lookups.DisciplinaCodeLookup.CodDisciplinaPorModulos)
                             {
                                 continue;
                             }
