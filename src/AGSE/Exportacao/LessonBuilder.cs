@@ -133,7 +133,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var datasDeste = sumarios.Select(x => x.DataSumario.Date).Distinct().ToList();
             var faltas = loader.GetFaltas(datasDeste);
-            var lookFaltas = faltas.ToLookup(x => $"{x.fk_linhamatricula}#{x.datafalta:ddMMyyyy}#{x.horainicio}#{x.App}");
+            var lookFaltas = faltas.ToLookup(x => $"{x.fk_linhamatricula}#{x.datafalta.ToString(LessonMappingHelpers.FaltaLookupDateKeyFormat)}#{x.horainicio}#{x.App}");
 
             var temProfissional = InovarServices.SubSistema.TemProfissional(false);
             var lookMe = new CodigoTurmaMeLookup(
@@ -197,7 +197,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 }
                 else if (NifDocente.Docente(nif, nifUnidadeOrganica))
                 {
-                    var chaveFalta = $"#{sumario.DataSumario:ddMMyyyy}#{sumario.HoraInicio}#{sumario.App}";
+                    var chaveFalta = $"#{sumario.DataSumario.ToString(LessonMappingHelpers.FaltaLookupDateKeyFormat)}#{sumario.HoraInicio}#{sumario.App}";
 
                     var presencas = Presencas(lookAlunos[$"{sumario.FK_OfertaTurno}#{sumario.App}"], sumario.DataSumario,
                          l => lookIgefe.GetIgefe(l),
@@ -533,7 +533,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                         StudentId = g.Key,
                         Present = fkTipoFalta == 0 || fkTipoFalta == 6,
                         AbsenceType = LessonMappingHelpers.GetTipoFalta(fkTipoFalta),
-                        AbsenceJustification = fkTipoFalta == 4 ? "14" : null
+                        AbsenceJustification = fkTipoFalta == 4 ? JustificationEnum.Tipo14.Codigo : null
                     };
                 })
                 .ToList();
