@@ -22,7 +22,7 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 {"organizationalUnit", organizationUnit},
                 {"swName", swName},
                 {"swVersion", swVersion},
-                {"exportDate", exportDate.ToString("yyyy-MM-dd")},
+                {"exportDate", exportDate.ToString(LessonMappingHelpers.ApiDateFormat)},
                 {"username", config.Username},
                 {"password", config.Password}
             };

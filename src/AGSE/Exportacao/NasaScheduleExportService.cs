@@ -224,10 +224,10 @@ namespace galnevex.Integrations.AGSE.Exportacao
                             Tuple<string, string> datasPrimeiro = datas(primeiroEvento);
                             string evInicio = linhasNormalizadas.Count == 1
                                 ? datasPrimeiro.Item1
-                                : linhasNormalizadas.Min(x => HorarioBaseManagerService.ParseData(datas(x).Item1).Value).ToString("yyyy-MM-dd");
+                                : linhasNormalizadas.Min(x => HorarioBaseManagerService.ParseData(datas(x).Item1).Value).ToString(LessonMappingHelpers.ApiDateFormat);
                             string evFim = linhasNormalizadas.Count == 1
                                 ? datasPrimeiro.Item2
-                                : linhasNormalizadas.Max(x => HorarioBaseManagerService.ParseData(datas(x).Item2).Value).ToString("yyyy-MM-dd");
+                                : linhasNormalizadas.Max(x => HorarioBaseManagerService.ParseData(datas(x).Item2).Value).ToString(LessonMappingHelpers.ApiDateFormat);
                             List<string> turmas = linhasNormalizadas.Select(x => x.IdTurma).Distinct().ToList();
 
                             if (string.IsNullOrEmpty(primeiroEvento.EventoDocenteInicio)
