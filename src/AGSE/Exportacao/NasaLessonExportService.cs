@@ -130,11 +130,11 @@ namespace galnevex.Integrations.AGSE.Exportacao
         internal static AssignedFacultyMember JuntarAtribuido(List<AssignedFacultyMember> partes, string diaAula)
         {
             partes = QueCobrem(partes, p => p.StartDate, p => p.EndDate, diaAula);
-            var aula = partes[0];
-            aula.AssignmentDate = Menor(partes.Select(p => p.AssignmentDate));
-            aula.StartDate = Menor(partes.Select(p => p.StartDate));
-            aula.EndDate = Maior(partes.Select(p => p.EndDate));
-            return aula;
+            var docente = partes[0];
+            docente.AssignmentDate = Menor(partes.Select(p => p.AssignmentDate));
+            docente.StartDate = Menor(partes.Select(p => p.StartDate));
+            docente.EndDate = Maior(partes.Select(p => p.EndDate));
+            return docente;
         }
 
         internal static LocalTemporaryFacultyMember JuntarTemporario(List<LocalTemporaryFacultyMember> partes, string diaAula)
@@ -146,12 +146,12 @@ namespace galnevex.Integrations.AGSE.Exportacao
                 .ThenBy(p => int.TryParse(p.ReplacementReasonId, out var motivo) ? motivo : int.MaxValue)
                 .ThenBy(p => p.ApproverId != 0 ? 0 : 1)
                 .ToList();
-            var aula = ordenadas[0];
-            aula.ApproverId = ordenadas.Select(p => p.ApproverId).FirstOrDefault(a => a != 0);
-            aula.AssignmentDate = Menor(partes.Select(p => p.AssignmentDate));
-            aula.StartDate = Menor(partes.Select(p => p.StartDate));
-            aula.EndDate = Maior(partes.Select(p => p.EndDate));
-            return aula;
+            var docente = ordenadas[0];
+            docente.ApproverId = ordenadas.Select(p => p.ApproverId).FirstOrDefault(a => a != 0);
+            docente.AssignmentDate = Menor(partes.Select(p => p.AssignmentDate));
+            docente.StartDate = Menor(partes.Select(p => p.StartDate));
+            docente.EndDate = Maior(partes.Select(p => p.EndDate));
+            return docente;
         }
 
         private static List<T> QueCobrem<T>(List<T> partes, Func<T, string> inicio, Func<T, string> fim, string dia)
