@@ -118,8 +118,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var professores = UtilService.DaIdentProfs(idsProfessores);
 
-            var escolasDeste = sumarios.Select(x => x.FK_Escola).Distinct();
-            var hashEscolas = UtilService.HashEscolaAgrupamento(escolasDeste.ToList());
+            var idsEscola = sumarios.Select(x => x.FK_Escola).Distinct();
+            var hashEscolas = UtilService.HashEscolaAgrupamento(idsEscola.ToList());
 
             var nifAprovadorSubstituicao = UtilService.DaNifAprovadorSubstituicoes();
 
@@ -131,8 +131,8 @@ namespace galnevex.Integrations.AGSE.Exportacao
 
             var lookIgefe = new AlunoIgefeLookup(alunosPorTurno.Select(x => x.FK_Aluno).Distinct());
 
-            var datasDeste = sumarios.Select(x => x.DataSumario.Date).Distinct().ToList();
-            var faltas = loader.GetFaltas(datasDeste);
+            var datasSumarios = sumarios.Select(x => x.DataSumario.Date).Distinct().ToList();
+            var faltas = loader.GetFaltas(datasSumarios);
             var lookFaltas = faltas.ToLookup(x => $"{x.fk_linhamatricula}#{x.datafalta.ToString(LessonMappingHelpers.FaltaLookupDateKeyFormat)}#{x.horainicio}#{x.App}");
 
             var temProfissional = InovarServices.SubSistema.TemProfissional(false);
