@@ -52,9 +52,7 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
                 return;
             }
 
-            var primaria = GetRows(idsList, appsList, origemApp);
-
-            PreencherHash(primaria);
+            PreencherHash(GetRows(idsList, appsList, origemApp));
         }
 
         /// <summary>
