@@ -127,16 +127,16 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
             if (appItem == AppItem.E_Digital)
             {
                 var designacaoAno = idAno == 14 || idAno == 15 || idAno == 16 ? (idAno - 4).ToString() : "";
-                var turmaTuple = _turmasAgrupadasProfissional[idTurma];
-                return ProfissionalPrefix + turmaTuple.Item1 + "-" + designacaoAno + turmaTuple.Item2;
+                var turmaProfissional = _turmasAgrupadasProfissional[idTurma];
+                return ProfissionalPrefix + turmaProfissional.Item1 + "-" + designacaoAno + turmaProfissional.Item2;
             }
             if (!_anosEscolares.TryGetValue(idAno, out var designacaoAnoEscolar))
             {
                 designacaoAnoEscolar = "";
             }
 
-            var designacaoTurma = _turmasAgrupadasRegular[idTurma];
-            return RegularPrefix + designacaoTurma.Item1 + "-" + designacaoAnoEscolar + designacaoTurma.Item2;
+            var turmaRegular = _turmasAgrupadasRegular[idTurma];
+            return RegularPrefix + turmaRegular.Item1 + "-" + designacaoAnoEscolar + turmaRegular.Item2;
         }
 
         private class AnoEscolarRow
