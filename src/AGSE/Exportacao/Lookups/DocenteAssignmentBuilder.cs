@@ -119,30 +119,30 @@ namespace galnevex.Integrations.AGSE.Exportacao.Lookups
             var atribuido = GetProfessorComPeriodo(professores, atribuicao.Titular, nifUnidadeOrganica);
             if (atribuido != null)
             {
-                var i = atribuicao.Titular.Info;
+                var info = atribuicao.Titular.Info;
                 result.Atribuido = new AssignedFacultyMember
                 {
                     FacultyMemberId = GetNif(atribuido),
                     FacultyMemberName = atribuido.Nome,
-                    AssignmentDate = GetDataAtribuicao(i),
-                    StartDate = i.Inicio.ToString(LessonMappingHelpers.ApiDateFormat),
-                    EndDate = i.Fim.ToString(LessonMappingHelpers.ApiDateFormat),
+                    AssignmentDate = GetDataAtribuicao(info),
+                    StartDate = info.Inicio.ToString(LessonMappingHelpers.ApiDateFormat),
+                    EndDate = info.Fim.ToString(LessonMappingHelpers.ApiDateFormat),
                 };
             }
 
             var temporario = GetProfessorComPeriodo(professores, atribuicao.Temporario, nifUnidadeOrganica);
             if (temporario != null)
             {
-                var i = atribuicao.Temporario.Info;
+                var info = atribuicao.Temporario.Info;
                 result.Temporario = new LocalTemporaryFacultyMember
                 {
                     FacultyMemberId = GetNif(temporario),
                     FacultyMemberName = temporario.Nome,
                     ReplacementReasonId = atribuicao.Temporario.Motivo,
                     ApproverId = nifAprovadorSubstituicao,
-                    AssignmentDate = GetDataAtribuicao(i),
-                    StartDate = i.Inicio.ToString(LessonMappingHelpers.ApiDateFormat),
-                    EndDate = i.Fim.ToString(LessonMappingHelpers.ApiDateFormat),
+                    AssignmentDate = GetDataAtribuicao(info),
+                    StartDate = info.Inicio.ToString(LessonMappingHelpers.ApiDateFormat),
+                    EndDate = info.Fim.ToString(LessonMappingHelpers.ApiDateFormat),
                 };
             }
 
