@@ -145,9 +145,9 @@ namespace galnevex.Integrations.AGSE.Exportacao
         {
             Func<ManchaHoraria, DateTime> ultimoDia = m =>
             {
-                DateTime primeiro = DiaDaAula(m, semana) ?? DiaDaSemana(m.IdDia, semana);
+                DateTime dia = DiaDaAula(m, semana) ?? DiaDaSemana(m.IdDia, semana);
                 DateTime? fim = HorarioBaseManagerService.ParseData(m.EventoDocenteFim);
-                return fim != null && fim < primeiro ? fim.Value : primeiro;
+                return fim != null && fim < dia ? fim.Value : dia;
             };
             return linhas
                 .OrderBy(m => m.TipoEvento == "2")
