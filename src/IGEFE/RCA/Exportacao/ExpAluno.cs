@@ -187,7 +187,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     IdIdentAluno = ae.FK_IdentAluno,
                                     NumProcesso = lookup.NumeroProcesso.ToString(),
                                     Nome = lookup.Nome ?? "",
-                                    App = ae.profissional ? 1 : 2,
+                                    App = ae.profissional ? (int)AppItem.Profissional : (int)AppItem.Regular,
                                     IdMatricula = ae.IdMatricula,
                                     IdTurma = ae.IdTurma,
                                     Turma = ae.NomeTurma ?? "",
@@ -399,7 +399,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             {
                                 IdIdentAluno = ae.FK_IdentAluno,
                                 IdEE = ae.IdEE,
-                                App = ae.profissional ? 1 : 2,
+                                App = ae.profissional ? (int)AppItem.Profissional : (int)AppItem.Regular,
                                 IdTipoDocAluno = lookup.Id_TipoDocIdent,
                                 IdTipoDocEE = ae.idTipoDocEE,
                                 TipoEE = ae.tipoEE,
@@ -689,13 +689,13 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
             if (lIdEEAlunos.Any())
             {
-                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEAlunos, 2).GroupBy(x => x.IdEE))
+                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEAlunos, (int)AppItem.Regular).GroupBy(x => x.IdEE))
                     result[Tuple.Create(grupo.Key, AppItem.AppSecundario)] = grupo.Select(x => x.CodigoConsentimento).ToList();
             }
 
             if (lIdEEProf.Any())
             {
-                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEProf, 1).GroupBy(x => x.IdEE))
+                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEProf, (int)AppItem.Profissional).GroupBy(x => x.IdEE))
                     result[Tuple.Create(grupo.Key, AppItem.AppProfissional)] = grupo.Select(x => x.CodigoConsentimento).ToList();
             }
 
@@ -863,7 +863,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     parametro = dtoExistente._NomeParametro;
                                 if (!string.IsNullOrEmpty(dtoExistente?._Igefe))
                                     igefe = dtoExistente._Igefe;
-                                if (parametrosMega.TryGetValue(Tuple.Create(idLinha, 2), out var parametroMegaExistente) && !string.IsNullOrEmpty(parametroMegaExistente))
+                                if (parametrosMega.TryGetValue(Tuple.Create(idLinha, (int)AppItem.Regular), out var parametroMegaExistente) && !string.IsNullOrEmpty(parametroMegaExistente))
                                     parametro = parametroMegaExistente;
 
                                 existente.DisciplinaIgefe = igefe;
@@ -878,7 +878,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                         var novo = new registo();
                         novo.IdTurma = agrupacao.Item1;
-                        novo.App = 2;
+                        novo.App = (int)AppItem.Regular;
 
                         var ee = encarregados.Try(row.Try("FK_EncarregadoEducacao", 0), eeVazio);
                         AplicarDadosEE(novo, ee.Pk_EncarregadoEducacao, ee.Sns, ee.CodigoEnquadramento, ee.PlataformaConsentimento, ee.Niss, ee.IdTipoDoc, ee.Tipo, ee.Nome, ee.DataNascimento, ee.Sexo, ee.Fk_Naturalidade, ee.Fk_Nacionalidade, ee.Residencia, ee.Fk_CodigoPostal, ee.Fk_PaisEmissorDocHasValue ? ee.Fk_PaisEmissorDoc : 0);
@@ -948,7 +948,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.ParametroDisciplinaMISI = dto._NomeParametro;
                         if (!string.IsNullOrEmpty(dto?._Igefe))
                             novo.DisciplinaIgefe = dto._Igefe;
-                        if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), 2), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
+                        if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), (int)AppItem.Regular), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
                             novo.ParametroDisciplinaMISI = parametroMega;
 
                         novo.FormacaoSecundario = "";
@@ -1212,7 +1212,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.lUFCD = new List<string>();
                             novo.lUFCDDoTipoUC = new HashSet<string>();
                             novo.IdTurma = agrupacao.Item1;
-                            novo.App = 1;
+                            novo.App = (int)AppItem.Profissional;
                             novo.IdMatricula = idMatricula;
 
                             var ee = encarregadosProf.Try(row.Try("FK_EncarregadoEducacao", 0), eeProfVazio);
@@ -1263,7 +1263,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 novo.ParametroDisciplinaMISI = dto._NomeParametro;
                             if (!string.IsNullOrEmpty(dto?._Igefe))
                                 novo.DisciplinaIgefe = dto._Igefe;
-                            if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), 1), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
+                            if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), (int)AppItem.Profissional), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
                                 novo.ParametroDisciplinaMISI = parametroMega;
 
                             novo.FormacaoSecundario = "FE";
