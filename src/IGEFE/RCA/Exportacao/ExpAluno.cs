@@ -204,9 +204,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         // Validação dos documentos do aluno: bloqueia/manda em vazio conforme o tipo e dígito de controlo
                         var listaNaoEnviados = new List<CampoNaoEnviado>();
                         var nifAluno = lookup.NFiscalHasValue ? lookup.NFiscal.ToString() : "";
-                        var nifAlunoFinal = ValorAEnviar("Aluno", "NIF", tipoDocAluno, nifAluno, listaNaoEnviados);
-                        var nissAlunoFinal = ValorAEnviar("Aluno", "NISS", tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
-                        var snsAlunoFinal = ValorAEnviar("Aluno", "SNS", tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
+                        var nifAlunoFinal = ValorAEnviar(DocumentosRca.Aluno, DocumentosRca.Nif, tipoDocAluno, nifAluno, listaNaoEnviados);
+                        var nissAlunoFinal = ValorAEnviar(DocumentosRca.Aluno, DocumentosRca.Niss, tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
+                        var snsAlunoFinal = ValorAEnviar(DocumentosRca.Aluno, DocumentosRca.Sns, tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
 
                         var ListPDi = new List<JS_Aluno.PDi> {
                             new JS_Aluno.PDi(tipoDocAluno, numDocAluno, paridadeAluno, nifAlunoFinal, nissAlunoFinal, snsAlunoFinal, lookup.ValidadeDocIdent.To_ddmmyyyy_ZeroPadded(), paisEmissorAlunoFinal)
@@ -456,9 +456,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     : ae.DataMatriculaSituacaoGlobal;
 
                             // Documentos do EE com validação
-                            var nifEE = ValorAEnviar("EE", "NIF", tipoDocEE, ae.NIF_EE, listaNaoEnviados);
-                            var nissEE = ValorAEnviar("EE", "NISS", tipoDocEE, ae.NISSEE, listaNaoEnviados);
-                            var snsEE = ValorAEnviar("EE", "SNS", tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
+                            var nifEE = ValorAEnviar(DocumentosRca.EE, DocumentosRca.Nif, tipoDocEE, ae.NIF_EE, listaNaoEnviados);
+                            var nissEE = ValorAEnviar(DocumentosRca.EE, DocumentosRca.Niss, tipoDocEE, ae.NISSEE, listaNaoEnviados);
+                            var snsEE = ValorAEnviar(DocumentosRca.EE, DocumentosRca.Sns, tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
                             var paisEmissorEE = SiglaPaisEmissor(lookupNacionalidade, ae.PaisEmissorDocEE);
                             var paisEmissorEEFinal = DocumentosRca.PaisEmissor(tipoDocEE, paisEmissorEE, lookupNacionalidade.GetNacionalidade(ae.NacionalidadeEE));
                             var ctxAlunoGerado = alns.GetContexto();
