@@ -894,9 +894,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         novo.MatricEletronica = row.Try("IDMatriculaMISI", "");
                         novo.NEE = row.Try("AlunoComNEE", false);
                         novo.NomeTurma = agrupacao.Item2;
-                        novo.PK_Curso = "REG_CURSO_" + row.Try("PK_Curso", "");
+                        novo.PK_Curso = Prefixos.RegularCurso + row.Try("PK_Curso", "");
                         var idDisciplina = row.Try("PK_Disciplina", 0);
-                        novo.PK_Disciplina = "REG_DISCIPLINA_" + idDisciplina;
+                        novo.PK_Disciplina = Prefixos.RegularDisciplina + idDisciplina;
                         novo.PK_NivelEnsino = row.Try("FK_NivelEnsino", 0);
                         novo.regular = true;
                         novo.profissional = false;
@@ -925,11 +925,11 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 anoEscolar = row.Try("FK_Ano", 0);
 
                             var designacaoAno = nomesAnoEscolar.Try(anoEscolar, nomeAnoVazio).Designacao;
-                            novo.CodigoTurma = "REG_" + agrupacao.Item1 + "-" + designacaoAno + agrupacao.Item2;
+                            novo.CodigoTurma = Prefixos.RegularTurma + agrupacao.Item1 + "-" + designacaoAno + agrupacao.Item2;
                         }
                         else
                         {
-                            novo.CodigoTurma = "REG_" + agrupacao.Item1;
+                            novo.CodigoTurma = Prefixos.RegularTurma + agrupacao.Item1;
                         }
 
                         var idMatriculaRow = row.Try("PK_Matricula", 0);
@@ -1228,9 +1228,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.MatricEletronica = "";
                             novo.NEE = row.Try("AlunoComNEE", false);
                             novo.NomeTurma = agrupacao.Item2;
-                            novo.PK_Curso = "PRO_CURSO_" + row.Try("PK_Curso", "");
+                            novo.PK_Curso = Prefixos.ProfissionalCurso + row.Try("PK_Curso", "");
                             var idDisciplina = row.Try("PK_Disciplina", 0);
-                            novo.PK_Disciplina = "PRO_DISCIPLINA_" + idDisciplina;
+                            novo.PK_Disciplina = Prefixos.ProfissionalDisciplina + idDisciplina;
                             novo.PK_NivelEnsino = row.Try("FK_NivelEnsino", 0);
 
                             if (_ctx.AnoLetivo >= 2023)
@@ -1243,11 +1243,11 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 if (novo.FK_AnoAluno == 16)
                                     anoCurso = "12";
 
-                                novo.CodigoTurma = "PRO_" + agrupacao.Item1 + "-" + anoCurso + agrupacao.Item2;
+                                novo.CodigoTurma = Prefixos.ProfissionalTurma + agrupacao.Item1 + "-" + anoCurso + agrupacao.Item2;
                             }
                             else
                             {
-                                novo.CodigoTurma = "PRO_" + agrupacao.Item1;
+                                novo.CodigoTurma = Prefixos.ProfissionalTurma + agrupacao.Item1;
                             }
 
                             novo.regular = false;

@@ -120,7 +120,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             designacaoAno = ano.Designacao;
                         }
 
-                        codigoTurma = $"REG_{turmaInfo.Item1}-{designacaoAno}{turmaInfo.Item2}";
+                        codigoTurma = $"{Prefixos.RegularTurma}{turmaInfo.Item1}-{designacaoAno}{turmaInfo.Item2}";
                     }
                     else
                     {
@@ -138,7 +138,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             anoCurso = "12";
                         }
 
-                        codigoTurma = $"PRO_{turmaInfo.Item1}-{anoCurso}{turmaInfo.Item2}";
+                        codigoTurma = $"{Prefixos.ProfissionalTurma}{turmaInfo.Item1}-{anoCurso}{turmaInfo.Item2}";
                     }
 
                     var repetirCodigoTurma = turma.Select(x => x.PK_Turma).Distinct().Count() > 1;
