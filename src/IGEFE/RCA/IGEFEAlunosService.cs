@@ -113,8 +113,7 @@ namespace galnevex.Integrations.IGEFE.RCA
             try
             {
                 var ctx = ContextoExportacao.Criar(idEscola, versaoSoftware, codigoEscola, anoEconomico, sw);
-                var exportAlunos = new ExpAluno(ctx);
-                return exportAlunos.Generate();
+                return new ExpAluno(ctx).Generate();
             }
             finally
             {
