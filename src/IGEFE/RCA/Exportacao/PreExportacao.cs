@@ -72,8 +72,8 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             {
                                 atualizacoes.Add("update i_identaluno set ID_IGEFE = '" + al.cod_al_me.Replace("'", "''") +
                                                "' where numeroprocesso = " + al.num_al_ext);
-                                foreach (var bi in lookup[al.num_al_ext])
-                                    bi.cod_al_me = al.cod_al_me;
+                                foreach (var aluno in lookup[al.num_al_ext])
+                                    aluno.cod_al_me = al.cod_al_me;
                             }
                         }
                     }
