@@ -18,8 +18,8 @@ public class LookupCodigoTurmaME
         {
             var codigosTurma = TurmasIgefeFactory.GetCodigosDGEstE(grp.Select(x => x.Item1).ToList(), (int)grp.Key);
 
-            foreach (CodigoTurmaDGEstE turmasIgefe in codigosTurma)
-                _hash[GetKey(turmasIgefe.IdTurma, grp.Key)] = turmasIgefe.Codigo;
+            foreach (CodigoTurmaDGEstE codigoTurma in codigosTurma)
+                _hash[GetKey(codigoTurma.IdTurma, grp.Key)] = codigoTurma.Codigo;
         }
     }
 
