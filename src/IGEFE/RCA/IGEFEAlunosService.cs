@@ -148,8 +148,7 @@ namespace galnevex.Integrations.IGEFE.RCA
         {
             if (ctx.UsaEduConnect)
             {
-                var nasaHorario = new NasaScheduleExportService();
-                return nasaHorario.GenerateSemanas(anoEconomico, DateTime.Today).Where(x=> x.Item2 != null).Select(s =>
+                return new NasaScheduleExportService().GenerateSemanas(anoEconomico, DateTime.Today).Where(x=> x.Item2 != null).Select(s =>
                     Tuple.Create(NomeFicheiroHorarios(s.Item1), JsonConvert.SerializeObject(s.Item2))).ToList();
             }
             else
