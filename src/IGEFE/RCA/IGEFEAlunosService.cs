@@ -113,8 +113,7 @@ namespace galnevex.Integrations.IGEFE.RCA
             try
             {
                 var ctx = ContextoExportacao.Criar(idEscola, versaoSoftware, codigoEscola, anoEconomico, sw);
-                var exportAlunos = new ExpAluno(ctx);
-                return exportAlunos.Generate();
+                return new ExpAluno(ctx).Generate();
             }
             finally
             {
@@ -149,8 +148,7 @@ namespace galnevex.Integrations.IGEFE.RCA
         {
             if (ctx.UsaEduConnect)
             {
-                var nasaHorario = new NasaScheduleExportService();
-                return nasaHorario.GenerateSemanas(anoEconomico, DateTime.Today).Where(x=> x.Item2 != null).Select(s =>
+                return new NasaScheduleExportService().GenerateSemanas(anoEconomico, DateTime.Today).Where(x=> x.Item2 != null).Select(s =>
                     Tuple.Create(NomeFicheiroHorarios(s.Item1), JsonConvert.SerializeObject(s.Item2))).ToList();
             }
             else

@@ -187,7 +187,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     IdIdentAluno = ae.FK_IdentAluno,
                                     NumProcesso = lookup.NumeroProcesso.ToString(),
                                     Nome = lookup.Nome ?? "",
-                                    App = ae.profissional ? 1 : 2,
+                                    App = ae.profissional ? (int)AppItem.Profissional : (int)AppItem.Regular,
                                     IdMatricula = ae.IdMatricula,
                                     IdTurma = ae.IdTurma,
                                     Turma = ae.NomeTurma ?? "",
@@ -204,9 +204,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         // Validação dos documentos do aluno: bloqueia/manda em vazio conforme o tipo e dígito de controlo
                         var listaNaoEnviados = new List<CampoNaoEnviado>();
                         var nifAluno = lookup.NFiscalHasValue ? lookup.NFiscal.ToString() : "";
-                        var nifAlunoFinal = ValorAEnviar("Aluno", "NIF", tipoDocAluno, nifAluno, listaNaoEnviados);
-                        var nissAlunoFinal = ValorAEnviar("Aluno", "NISS", tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
-                        var snsAlunoFinal = ValorAEnviar("Aluno", "SNS", tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
+                        var nifAlunoFinal = ValorAEnviar(DocumentosRca.Aluno, DocumentosRca.Nif, tipoDocAluno, nifAluno, listaNaoEnviados);
+                        var nissAlunoFinal = ValorAEnviar(DocumentosRca.Aluno, DocumentosRca.Niss, tipoDocAluno, lookup.SubsidioNumero, listaNaoEnviados);
+                        var snsAlunoFinal = ValorAEnviar(DocumentosRca.Aluno, DocumentosRca.Sns, tipoDocAluno, lookup.N_Benef, listaNaoEnviados, ValidacaoDocumentos.Limpar(nifAluno), ValidacaoDocumentos.Limpar(lookup.SubsidioNumero));
 
                         var ListPDi = new List<JS_Aluno.PDi> {
                             new JS_Aluno.PDi(tipoDocAluno, numDocAluno, paridadeAluno, nifAlunoFinal, nissAlunoFinal, snsAlunoFinal, lookup.ValidadeDocIdent.To_ddmmyyyy_ZeroPadded(), paisEmissorAlunoFinal)
@@ -399,7 +399,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             {
                                 IdIdentAluno = ae.FK_IdentAluno,
                                 IdEE = ae.IdEE,
-                                App = ae.profissional ? 1 : 2,
+                                App = ae.profissional ? (int)AppItem.Profissional : (int)AppItem.Regular,
                                 IdTipoDocAluno = lookup.Id_TipoDocIdent,
                                 IdTipoDocEE = ae.idTipoDocEE,
                                 TipoEE = ae.tipoEE,
@@ -456,9 +456,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     : ae.DataMatriculaSituacaoGlobal;
 
                             // Documentos do EE com validação
-                            var nifEE = ValorAEnviar("EE", "NIF", tipoDocEE, ae.NIF_EE, listaNaoEnviados);
-                            var nissEE = ValorAEnviar("EE", "NISS", tipoDocEE, ae.NISSEE, listaNaoEnviados);
-                            var snsEE = ValorAEnviar("EE", "SNS", tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
+                            var nifEE = ValorAEnviar(DocumentosRca.EE, DocumentosRca.Nif, tipoDocEE, ae.NIF_EE, listaNaoEnviados);
+                            var nissEE = ValorAEnviar(DocumentosRca.EE, DocumentosRca.Niss, tipoDocEE, ae.NISSEE, listaNaoEnviados);
+                            var snsEE = ValorAEnviar(DocumentosRca.EE, DocumentosRca.Sns, tipoDocEE, ae.SNSEE, listaNaoEnviados, ValidacaoDocumentos.Limpar(ae.NIF_EE), ValidacaoDocumentos.Limpar(ae.NISSEE));
                             var paisEmissorEE = SiglaPaisEmissor(lookupNacionalidade, ae.PaisEmissorDocEE);
                             var paisEmissorEEFinal = DocumentosRca.PaisEmissor(tipoDocEE, paisEmissorEE, lookupNacionalidade.GetNacionalidade(ae.NacionalidadeEE));
                             var ctxAlunoGerado = alns.GetContexto();
@@ -689,13 +689,13 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
             if (lIdEEAlunos.Any())
             {
-                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEAlunos, 2).GroupBy(x => x.IdEE))
+                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEAlunos, (int)AppItem.Regular).GroupBy(x => x.IdEE))
                     result[Tuple.Create(grupo.Key, AppItem.AppSecundario)] = grupo.Select(x => x.CodigoConsentimento).ToList();
             }
 
             if (lIdEEProf.Any())
             {
-                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEProf, 1).GroupBy(x => x.IdEE))
+                foreach (var grupo in ConsentimentoFactory.GetByEEs(lIdEEProf, (int)AppItem.Profissional).GroupBy(x => x.IdEE))
                     result[Tuple.Create(grupo.Key, AppItem.AppProfissional)] = grupo.Select(x => x.CodigoConsentimento).ToList();
             }
 
@@ -863,7 +863,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                     parametro = dtoExistente._NomeParametro;
                                 if (!string.IsNullOrEmpty(dtoExistente?._Igefe))
                                     igefe = dtoExistente._Igefe;
-                                if (parametrosMega.TryGetValue(Tuple.Create(idLinha, 2), out var parametroMegaExistente) && !string.IsNullOrEmpty(parametroMegaExistente))
+                                if (parametrosMega.TryGetValue(Tuple.Create(idLinha, (int)AppItem.Regular), out var parametroMegaExistente) && !string.IsNullOrEmpty(parametroMegaExistente))
                                     parametro = parametroMegaExistente;
 
                                 existente.DisciplinaIgefe = igefe;
@@ -878,7 +878,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
 
                         var novo = new registo();
                         novo.IdTurma = agrupacao.Item1;
-                        novo.App = 2;
+                        novo.App = (int)AppItem.Regular;
 
                         var ee = encarregados.Try(row.Try("FK_EncarregadoEducacao", 0), eeVazio);
                         AplicarDadosEE(novo, ee.Pk_EncarregadoEducacao, ee.Sns, ee.CodigoEnquadramento, ee.PlataformaConsentimento, ee.Niss, ee.IdTipoDoc, ee.Tipo, ee.Nome, ee.DataNascimento, ee.Sexo, ee.Fk_Naturalidade, ee.Fk_Nacionalidade, ee.Residencia, ee.Fk_CodigoPostal, ee.Fk_PaisEmissorDocHasValue ? ee.Fk_PaisEmissorDoc : 0);
@@ -894,9 +894,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                         novo.MatricEletronica = row.Try("IDMatriculaMISI", "");
                         novo.NEE = row.Try("AlunoComNEE", false);
                         novo.NomeTurma = agrupacao.Item2;
-                        novo.PK_Curso = "REG_CURSO_" + row.Try("PK_Curso", "");
+                        novo.PK_Curso = Prefixos.RegularCurso + row.Try("PK_Curso", "");
                         var idDisciplina = row.Try("PK_Disciplina", 0);
-                        novo.PK_Disciplina = "REG_DISCIPLINA_" + idDisciplina;
+                        novo.PK_Disciplina = Prefixos.RegularDisciplina + idDisciplina;
                         novo.PK_NivelEnsino = row.Try("FK_NivelEnsino", 0);
                         novo.regular = true;
                         novo.profissional = false;
@@ -925,11 +925,11 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 anoEscolar = row.Try("FK_Ano", 0);
 
                             var designacaoAno = nomesAnoEscolar.Try(anoEscolar, nomeAnoVazio).Designacao;
-                            novo.CodigoTurma = "REG_" + agrupacao.Item1 + "-" + designacaoAno + agrupacao.Item2;
+                            novo.CodigoTurma = Prefixos.RegularTurma + agrupacao.Item1 + "-" + designacaoAno + agrupacao.Item2;
                         }
                         else
                         {
-                            novo.CodigoTurma = "REG_" + agrupacao.Item1;
+                            novo.CodigoTurma = Prefixos.RegularTurma + agrupacao.Item1;
                         }
 
                         var idMatriculaRow = row.Try("PK_Matricula", 0);
@@ -948,7 +948,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.ParametroDisciplinaMISI = dto._NomeParametro;
                         if (!string.IsNullOrEmpty(dto?._Igefe))
                             novo.DisciplinaIgefe = dto._Igefe;
-                        if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), 2), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
+                        if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), (int)AppItem.Regular), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
                             novo.ParametroDisciplinaMISI = parametroMega;
 
                         novo.FormacaoSecundario = "";
@@ -1212,7 +1212,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.lUFCD = new List<string>();
                             novo.lUFCDDoTipoUC = new HashSet<string>();
                             novo.IdTurma = agrupacao.Item1;
-                            novo.App = 1;
+                            novo.App = (int)AppItem.Profissional;
                             novo.IdMatricula = idMatricula;
 
                             var ee = encarregadosProf.Try(row.Try("FK_EncarregadoEducacao", 0), eeProfVazio);
@@ -1228,9 +1228,9 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                             novo.MatricEletronica = "";
                             novo.NEE = row.Try("AlunoComNEE", false);
                             novo.NomeTurma = agrupacao.Item2;
-                            novo.PK_Curso = "PRO_CURSO_" + row.Try("PK_Curso", "");
+                            novo.PK_Curso = Prefixos.ProfissionalCurso + row.Try("PK_Curso", "");
                             var idDisciplina = row.Try("PK_Disciplina", 0);
-                            novo.PK_Disciplina = "PRO_DISCIPLINA_" + idDisciplina;
+                            novo.PK_Disciplina = Prefixos.ProfissionalDisciplina + idDisciplina;
                             novo.PK_NivelEnsino = row.Try("FK_NivelEnsino", 0);
 
                             if (_ctx.AnoLetivo >= 2023)
@@ -1243,11 +1243,11 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 if (novo.FK_AnoAluno == 16)
                                     anoCurso = "12";
 
-                                novo.CodigoTurma = "PRO_" + agrupacao.Item1 + "-" + anoCurso + agrupacao.Item2;
+                                novo.CodigoTurma = Prefixos.ProfissionalTurma + agrupacao.Item1 + "-" + anoCurso + agrupacao.Item2;
                             }
                             else
                             {
-                                novo.CodigoTurma = "PRO_" + agrupacao.Item1;
+                                novo.CodigoTurma = Prefixos.ProfissionalTurma + agrupacao.Item1;
                             }
 
                             novo.regular = false;
@@ -1263,7 +1263,7 @@ namespace galnevex.Integrations.IGEFE.RCA.Exportacao
                                 novo.ParametroDisciplinaMISI = dto._NomeParametro;
                             if (!string.IsNullOrEmpty(dto?._Igefe))
                                 novo.DisciplinaIgefe = dto._Igefe;
-                            if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), 1), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
+                            if (parametrosMega.TryGetValue(Tuple.Create(row.Try("Pk_LinhaMatricula", 0), (int)AppItem.Profissional), out var parametroMega) && !string.IsNullOrEmpty(parametroMega))
                                 novo.ParametroDisciplinaMISI = parametroMega;
 
                             novo.FormacaoSecundario = "FE";
