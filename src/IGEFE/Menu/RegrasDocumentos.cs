@@ -1,4 +1,5 @@
 using System.Linq;
+using InovarServices;
 
 namespace galnevex.Integrations.IGEFE.Menu
 {
@@ -57,8 +58,8 @@ namespace galnevex.Integrations.IGEFE.Menu
         // de verificacao — nos restantes basta nao estar vazio.
         public static bool NidValido(int idTipo, string numero)
         {
-            if (idTipo == 1) return BiValido(numero);
-            if (idTipo == 5) return CcValido(numero);
+            if (idTipo == (int)TipoIdentificacaoEnum.BilheteIdentidade) return BiValido(numero);
+            if (idTipo == (int)TipoIdentificacaoEnum.CartaoCidadao) return CcValido(numero);
             return !string.IsNullOrWhiteSpace(numero);
         }
 
