@@ -75,8 +75,8 @@ namespace galnevex.Integrations.IGEFE.Menu {
                 CriarLinhasProfissional(anoLetivo, utilizadorLog);
 
             var linhas = CorrespondenciasService.Ler(anoLetivo, temProfissional);
-            int.TryParse(IgefeEscola.GetCodigoEscolaAgrupamento(anoLetivo), out var escola);
-            var dados = RCA.IGEFEAlunosService.GerarDados(IgefeEscola.IdEscola, "", escola, anoLetivo, "");
+            int.TryParse(IgefeEscola.GetCodigoEscolaAgrupamento(anoLetivo), out var codigoEscola);
+            var dados = RCA.IGEFEAlunosService.GerarDados(IgefeEscola.IdEscola, "", codigoEscola, anoLetivo, "");
             var alunos = AlunoGerado.Construir(dados);
 
             // os excluídos do RCA vêm do GerarDados, como no export
@@ -119,14 +119,14 @@ namespace galnevex.Integrations.IGEFE.Menu {
         /// Chama as mesmas funções do site.
         /// </summary>
         static void CriarLinhasProfissional(int anoLetivo, string utilizadorLog) {
-            var idsColetivas = CorrespondenciasService.TurmasProfissionalSemLinhas(IgefeEscola.IdEscola, anoLetivo);
-            if (!idsColetivas.Any())
+            var idsTurmas = CorrespondenciasService.TurmasProfissionalSemLinhas(IgefeEscola.IdEscola, anoLetivo);
+            if (!idsTurmas.Any())
                 return;
             var misi = new InovarServices.GLOBAL_.MISIService();
             var catalogo = misi.DaListaDisciplinasMISI_Collection().Load().GetList();
             var log = Limitar("Menu IGEFE - " + utilizadorLog, 50);
-            foreach (var idColetiva in idsColetivas)
-                misi.CriaApagaRegistosTabelaDisciplinasTurmaMISI_Profissional(idColetiva, catalogo, log);
+            foreach (var idTurma in idsTurmas)
+                misi.CriaApagaRegistosTabelaDisciplinasTurmaMISI_Profissional(idTurma, catalogo, log);
         }
 
         static string Limitar(string s, int max) => s.Length <= max ? s : s.Substring(0, max);
