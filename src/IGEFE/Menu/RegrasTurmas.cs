@@ -19,15 +19,15 @@ namespace galnevex.Integrations.IGEFE.Menu
 					continue;
 				}
 
-				foreach (TrmPAlu matricula in aluno.Matricula.trm_p_alu)
+				foreach (TrmPAlu turma in aluno.Matricula.trm_p_alu)
 				{
-					if (!String.IsNullOrEmpty(matricula.trm_cod) && String.IsNullOrWhiteSpace(matricula.trm_cod_me) && !turmas.ContainsKey(matricula.trm_cod))
+					if (!String.IsNullOrEmpty(turma.trm_cod) && String.IsNullOrWhiteSpace(turma.trm_cod_me) && !turmas.ContainsKey(turma.trm_cod))
 					{
-						turmas[matricula.trm_cod] = new TurmaComErro
+						turmas[turma.trm_cod] = new TurmaComErro
 						{
-							IdTurma = matricula.GetIdTurma(),
-							App = matricula.GetApp(),
-							Turma = String.IsNullOrEmpty(matricula.trm_des) ? matricula.trm_cod : matricula.trm_des
+							IdTurma = turma.GetIdTurma(),
+							App = turma.GetApp(),
+							Turma = String.IsNullOrEmpty(turma.trm_des) ? turma.trm_cod : turma.trm_des
 						};
 					}
 				}
