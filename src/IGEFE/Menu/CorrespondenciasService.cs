@@ -113,13 +113,13 @@ namespace galnevex.Integrations.IGEFE.Menu
 
         internal static List<TurmaComErro> TurmasComFalta(List<LinhaDisciplina> linhas, HashSet<Tuple<int, int>> alunosFora = null)
         {
-            var porAluno = new List<LinhaDisciplina>();
+            var semCorrespondencia = new List<LinhaDisciplina>();
             foreach (var grupo in linhas.GroupBy(l => new { l.App, l.IdTurma, l.IdMatriz, l.NivelMatricula }))
             {
                 var tem = TemCorrespondencia(grupo, grupo.Key.NivelMatricula);
                 if (tem.HasValue && !tem.Value)
                 {
-                    porAluno.Add(grupo.First());
+                    semCorrespondencia.Add(grupo.First());
                 }
             }
 
@@ -130,7 +130,7 @@ namespace galnevex.Integrations.IGEFE.Menu
                 .GroupBy(g => Tuple.Create(g.Key.App, g.Key.IdTurma))
                 .ToDictionary(t => t.Key, t => t.Select(g => g.Key.IdAluno).Distinct().Count());
 
-            return porAluno.GroupBy(l => new { l.App, l.IdTurma })
+            return semCorrespondencia.GroupBy(l => new { l.App, l.IdTurma })
                 .Select(g => new TurmaComErro()
                 {
                     IdTurma = g.Key.IdTurma,
