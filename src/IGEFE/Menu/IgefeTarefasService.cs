@@ -73,7 +73,7 @@ namespace galnevex.Integrations.IGEFE.Menu
                 {
                 }
 
-                var falta = "Não foi possível iniciar a " + NomeTipo(tipo) + ".";
+                var falha = "Não foi possível iniciar a " + NomeTipo(tipo) + ".";
                 lock (_lock)
                 {
                     if (_estado.Id == id)
@@ -81,11 +81,11 @@ namespace galnevex.Integrations.IGEFE.Menu
                         _estado.EmCurso = false;
                         _estado.Fim = DateTime.Now;
                         _estado.Sucesso = false;
-                        _estado.Mensagem = falta;
+                        _estado.Mensagem = falha;
                     }
                 }
 
-                return Result<EstadoTarefa>.FromError(falta + " Tente novamente.");
+                return Result<EstadoTarefa>.FromError(falha + " Tente novamente.");
             }
 
             return Result<EstadoTarefa>.FromOk("", instantaneo);
