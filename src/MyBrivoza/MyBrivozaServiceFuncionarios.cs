@@ -273,16 +273,16 @@ namespace galnevex.Integrations.MyBrivoza
 
         private static List<CartaoEscolarEntidadeSimples> GetDocentesNaoDocentesSimples(int anoLetivo, int anoCivil, bool verificaTemFoto)
         {
-            var queryBySchool = GetDados(anoLetivo, anoCivil);
+            var dados = GetDados(anoLetivo, anoCivil);
 
-            return BuildDtos(queryBySchool, verificaTemFoto);
+            return BuildDtos(dados, verificaTemFoto);
         }
 
         private static List<CartaoEscolarEntidadeSimples> GetDocentesNaoDocentesSimples(List<int> idsEntidades)
         {
-            var query = GetDados(idsEntidades);
+            var dados = GetDados(idsEntidades);
 
-            return BuildDtos(query, false);
+            return BuildDtos(dados, false);
         }
 
         private static CartaoEscolarEntidadeSimples GetDocenteNaoDocenteSimples(int idEntidade)
@@ -290,11 +290,11 @@ namespace galnevex.Integrations.MyBrivoza
             return GetDocentesNaoDocentesSimples(new List<int> { idEntidade }).FirstOrDefault();
         }
 
-        private static List<CartaoEscolarEntidadeSimples> BuildDtos(List<DadosPessoal> dt, bool verificaTemFoto)
+        private static List<CartaoEscolarEntidadeSimples> BuildDtos(List<DadosPessoal> dados, bool verificaTemFoto)
         {
             var lista = new List<CartaoEscolarEntidadeSimples>();
 
-            var listaIds = dt.Select(x => x.Pk_Pessoal).Distinct().ToList();
+            var listaIds = dados.Select(x => x.Pk_Pessoal).Distinct().ToList();
             var listaIdsComFoto = new List<int>();
 
             if (verificaTemFoto)
@@ -302,7 +302,7 @@ namespace galnevex.Integrations.MyBrivoza
                 listaIdsComFoto = ImagensService.IdsPessoalComFotos(listaIds);
             }
 
-            foreach (var row in dt)
+            foreach (var row in dados)
             {
                 var dto = new CartaoEscolarEntidadeSimples();
 
@@ -341,11 +341,11 @@ namespace galnevex.Integrations.MyBrivoza
         {
             string qWHERE = GetBaseQuery() + " WHERE (" + DALPESSOAL.Pessoal.ActivoColumn.QualifiedName + " <> 0) AND (" + DALPESSOAL.Pessoal.DeletedColumn.QualifiedName + " = 0) AND (" + DALPESSOAL.PessoalTempoServico.AnoColumn.QualifiedName + " = @ano)  AND (" + DALPESSOAL.Pessoal.DocenteColumn.QualifiedName + " = @tipo) ";
 
-            var lista1 = SQL.Q(BdItem.InovarDAL, qWHERE, SQL.Parameter("ano", anoLetivo), SQL.Parameter("tipo", "S")).ToTypedList<DadosPessoal>();
+            var docentes = SQL.Q(BdItem.InovarDAL, qWHERE, SQL.Parameter("ano", anoLetivo), SQL.Parameter("tipo", "S")).ToTypedList<DadosPessoal>();
 
-            var lista2 = SQL.Q(BdItem.InovarDAL, qWHERE, SQL.Parameter("ano", anoCivil), SQL.Parameter("tipo", "N")).ToTypedList<DadosPessoal>();
+            var naoDocentes = SQL.Q(BdItem.InovarDAL, qWHERE, SQL.Parameter("ano", anoCivil), SQL.Parameter("tipo", "N")).ToTypedList<DadosPessoal>();
 
-            return lista1.Concat(lista2).ToList();
+            return docentes.Concat(naoDocentes).ToList();
         }
 
         private static List<DadosPessoal> GetDados(List<int> ids)
