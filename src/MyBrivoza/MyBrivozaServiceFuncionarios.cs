@@ -65,16 +65,16 @@ namespace galnevex.Integrations.MyBrivoza
             var tiposEntidade = entidadesFiltro.ToList();
 
             var myBrivozaIDs = GetMyBrivozaIds(ids);
-            var tipoEstadoPedido = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(tiposEntidade, ids);
+            var ultimosPedidos = MyBrivozaLogService.GetPedidoMaisRecentePorEntidades(tiposEntidade, ids);
 
             foreach (var item in users)
             {
                 var dto = MyBrivozaDTOAlunoSimples.FromDTO(item);
                 dto.MyBrivozaID = myBrivozaIDs.Try(item.IdEntidade, "");
 
-                if (tipoEstadoPedido.ContainsKey(dto.IdEntidade))
+                if (ultimosPedidos.ContainsKey(dto.IdEntidade))
                 {
-                    dto.EstadoUltimoPedido = tipoEstadoPedido[dto.IdEntidade];
+                    dto.EstadoUltimoPedido = ultimosPedidos[dto.IdEntidade];
                 }
 
                 dto.Bicas = true;
@@ -129,18 +129,18 @@ namespace galnevex.Integrations.MyBrivoza
                 .ExecuteScalar<string>();
         }
 
-        internal static List<MyBrivozaApiAluno> BuildObjectosApi(string nifEscola, int anoletivo, int anoCivil, List<MyBrivozaDTOAlunoSimples> alunos, MyBrivozaApiRequestType tipoPedido, bool forcarTipoPedido = false)
+        internal static List<MyBrivozaApiAluno> BuildObjectosApi(string nifEscola, int anoletivo, int anoCivil, List<MyBrivozaDTOAlunoSimples> funcionarios, MyBrivozaApiRequestType tipoPedido, bool forcarTipoPedido = false)
         {
             var objectos = new List<MyBrivozaApiAluno>();
 
-            if (alunos == null || !alunos.Any())
+            if (funcionarios == null || !funcionarios.Any())
             {
                 return new List<MyBrivozaApiAluno>();
             }
 
-            var escola = MyBrivozaEscolas.GetCodigoMyBrivoza(nifEscola);
+            var deliveryId = MyBrivozaEscolas.GetCodigoMyBrivoza(nifEscola);
 
-            if (!escola.HasValue)
+            if (!deliveryId.HasValue)
             {
                 return objectos;
             }
@@ -149,9 +149,9 @@ namespace galnevex.Integrations.MyBrivoza
 
             var hashCodigoPostal = UtilService.HashCodigoPostal(dados.Values.Select(x => x.Id_CodPostal));
 
-            foreach (var aluno in alunos)
+            foreach (var funcionario in funcionarios)
             {
-                int idPessoal = aluno.IdEntidade;
+                int idPessoal = funcionario.IdEntidade;
 
                 if (!dados.ContainsKey(idPessoal))
                 {
@@ -160,13 +160,13 @@ namespace galnevex.Integrations.MyBrivoza
 
                 var pessoal = dados[idPessoal];
 
-                var tipoEntidadeC = aluno.TipoEntidade == CartaoEscolarTipoEntidade.Docente ? (int)MyBrivozaApiCardEntityType.Docente : (int)MyBrivozaApiCardEntityType.Funcionario;
+                var tipoEntidadeC = funcionario.TipoEntidade == CartaoEscolarTipoEntidade.Docente ? (int)MyBrivozaApiCardEntityType.Docente : (int)MyBrivozaApiCardEntityType.Funcionario;
 
                 var objC = new MyBrivozaApiAluno();
 
                 objC.IdEntidade = idPessoal;
                 objC.CardEntityTypeID = tipoEntidadeC; // 2 - Funcionário; 3 - Docente
-                objC.ProcessNumber = aluno.Processo;
+                objC.ProcessNumber = funcionario.Processo;
                 objC.NameOnCard = "";
 
                 objC.BrivozaID = pessoal.MyBrivozaID;
@@ -189,7 +189,7 @@ namespace galnevex.Integrations.MyBrivoza
                 objC.RequestTypeID = (int)tipoPedido;
                 objC.NIF = pessoal.Cf.HasValue ? pessoal.Cf.ToString() : "";
                 objC.PhoneNumber = pessoal.TelemovelInstitucional;
-                objC.DeliveryLocalTypeID = escola.Value;
+                objC.DeliveryLocalTypeID = deliveryId.Value;
 
 
                 if (string.IsNullOrWhiteSpace(pessoal.Sexo))
