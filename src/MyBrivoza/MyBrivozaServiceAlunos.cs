@@ -48,9 +48,9 @@ namespace galnevex.Integrations.MyBrivoza
 
                 if (autorizacoes.ContainsKey(p.IdEntidade))
                 {
-                    var atualP = autorizacoes[p.IdEntidade];
-                    p.Bicas = atualP.Bicas;
-                    p.Buscas = atualP.Buscas;
+                    var autorizacao = autorizacoes[p.IdEntidade];
+                    p.Bicas = autorizacao.Bicas;
+                    p.Buscas = autorizacao.Buscas;
                 }
 
                 result.Add(p);
@@ -184,9 +184,9 @@ namespace galnevex.Integrations.MyBrivoza
 
                 if (autorizacoes.ContainsKey(idEntidade))
                 {
-                    var auto = autorizacoes[idEntidade];
-                    api.Bicas = auto.Bicas;
-                    api.Buscas = auto.Buscas;
+                    var autorizacao = autorizacoes[idEntidade];
+                    api.Bicas = autorizacao.Bicas;
+                    api.Buscas = autorizacao.Buscas;
                 }
 
                 result.Add(api);
