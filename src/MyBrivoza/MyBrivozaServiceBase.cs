@@ -4,9 +4,9 @@ namespace galnevex.Integrations.MyBrivoza
 {
     public class MyBrivozaServiceBase
     {
-        internal static MyBrivozaApiIdentificationDocumentType? GetTipoDocumentoBrivoza(int idOutroDocIdent)
+        internal static MyBrivozaApiIdentificationDocumentType? GetTipoDocumentoBrivoza(int idTipoDocIdent)
         {
-        switch ((TipoIdentificacaoEnum)idOutroDocIdent)
+        switch ((TipoIdentificacaoEnum)idTipoDocIdent)
         {
             case TipoIdentificacaoEnum.CartaoCidadao: return MyBrivozaApiIdentificationDocumentType.CC;
             case TipoIdentificacaoEnum.BilheteIdentidade: return MyBrivozaApiIdentificationDocumentType.BI;
