@@ -25,17 +25,17 @@ namespace galnevex.Integrations.MyBrivoza
             return SetConfig(GetConfigOrNew(), ativo, url, key);
         }
 
-        private static MyBrivozaConfig SetConfig(MyBrivozaConfig cfig, bool ativo, string url, string key)
+        private static MyBrivozaConfig SetConfig(MyBrivozaConfig config, bool ativo, string url, string key)
         {
-            if (cfig == null)
+            if (config == null)
             {
-                cfig = new MyBrivozaConfig();
+                config = new MyBrivozaConfig();
             }
-            cfig.Ativo = ativo;
-            cfig.AppKey = key;
-            cfig.Url = url;
-            NewModelPersistence.SerializeModel(cfig, ModelPersistenceKey);
-            return cfig;
+            config.Ativo = ativo;
+            config.AppKey = key;
+            config.Url = url;
+            NewModelPersistence.SerializeModel(config, ModelPersistenceKey);
+            return config;
         }
 
         public static MyBrivozaConfig GetConfig()
