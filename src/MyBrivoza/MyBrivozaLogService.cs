@@ -131,9 +131,9 @@ namespace galnevex.Integrations.MyBrivoza
 			}
 			else
 			{
-				var tipoPesoal = tipoEntidade == CartaoEscolarTipoEntidade.Docente ? 1 : 2;
+				var tipoPessoal = tipoEntidade == CartaoEscolarTipoEntidade.Docente ? 1 : 2;
 
-				return new PessoalService().DaListaPessoalPorListaPK(ids, tipoPesoal)
+				return new PessoalService().DaListaPessoalPorListaPK(ids, tipoPessoal)
 				.Select(x => new DadosEntidade { Id = x.PK_Pessoal, Nome = x.Nome, Processo = x.NumProcesso.ToString() })
 				.ToDictionary(x => x.Id);
 			}

@@ -45,15 +45,15 @@ namespace galnevex.Integrations.Card4B.Service
             if (string.IsNullOrEmpty(primeiroAlunoData.NomeTurma)) // Se o aluno não estiver matrículado no ano lectivo activo
                 return ValidationResult<RequisitionRequestDTO>.NotValidResult($"Aluno não matrículado em: {anoLectivoActivo}."); 
 
-            IEnumerable<TML.ApiModels.RequisitionRequestDTO> requisitionRequestDTOGenrico;
+            IEnumerable<TML.ApiModels.RequisitionRequestDTO> requisitionRequestDTOGenerico;
             using (var apiService = new ApiService(InovarServices.GLOBAL_.EscolaService.GetNIFEscola(1, AppItem.EnsinoBasico), "API", ""))
             {
                 // gera a lista de DTOs para todos os alunos (mesmo que o serviço aceite apenas um por chamada, o método é o mesmo)
-                requisitionRequestDTOGenrico = apiService.BuildModels(dataServiceAlunos);
+                requisitionRequestDTOGenerico = apiService.BuildModels(dataServiceAlunos);
             }
 
             // como este serviço é específico para um aluno, alteramos o nome da variável
-            var requisitionRequestDTO = requisitionRequestDTOGenrico.FirstOrDefault();
+            var requisitionRequestDTO = requisitionRequestDTOGenerico.FirstOrDefault();
 
             if (requisitionRequestDTO is null)
                 return ValidationResult<RequisitionRequestDTO>.NotValidResult(erro);
