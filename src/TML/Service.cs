@@ -287,14 +287,14 @@ namespace galnevex.Integrations.TML
 
             foreach (var r in res)
             {
-                var r1 = dTable.NewRow();
-                r1["Data"] = r.Data;
-                r1["Processo"] = r.Processo;
-                r1["Nome"] = r.Nome;
-                r1["Sucesso"] = r.Erro ? "Não" : "Sim";
-                r1["Erro Mensagem"] = r.ErroDescricao;
+                var dr = dTable.NewRow();
+                dr["Data"] = r.Data;
+                dr["Processo"] = r.Processo;
+                dr["Nome"] = r.Nome;
+                dr["Sucesso"] = r.Erro ? "Não" : "Sim";
+                dr["Erro Mensagem"] = r.ErroDescricao;
 
-                dTable.Rows.Add(r1);
+                dTable.Rows.Add(dr);
             }
 
             using (PrettyXLSX pxlsx = new PrettyXLSX())
@@ -315,14 +315,14 @@ namespace galnevex.Integrations.TML
 
             foreach (var r in l)
             {
-                var r1 = dTable.NewRow();
-                r1["Data"] = r.Data;
-                r1["Processo"] = r.Processo;
-                r1["Nome"] = r.Nome;
-                r1["Sucesso"] = r.Erro ? "Não" : "Sim";
-                r1["Erro Mensagem"] = r.ErroDescricao;
+                var dr = dTable.NewRow();
+                dr["Data"] = r.Data;
+                dr["Processo"] = r.Processo;
+                dr["Nome"] = r.Nome;
+                dr["Sucesso"] = r.Erro ? "Não" : "Sim";
+                dr["Erro Mensagem"] = r.ErroDescricao;
 
-                dTable.Rows.Add(r1);
+                dTable.Rows.Add(dr);
             }
 
             using (PrettyXLSX pxlsx = new PrettyXLSX())
